@@ -1,0 +1,452 @@
+using System;
+using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Web.Services.Protocols;
+using SC.Common;
+using DALRITRO.Server.Business;
+using DALRITRO.Server.Model;
+
+namespace DALRITRO.Server.WindowsService
+{
+    /// <summary>
+    /// ComputerScan
+    /// </summary>
+    internal class ComputerScan : ComputerAction
+    {
+        /// <summary>
+        /// The _ IP address range
+        /// </summary>
+        private IPAddressRangeEx _ipAddressRange;
+        /// <summary>
+        /// Initializes a new instance of the <see cref="ComputerScan" /> class.
+        /// </summary>
+        /// <param name="consoleIP">The console IP.</param>
+        /// <param name="consoleLoginName">Name of the console login.</param>
+        /// <param name="ipAddressRange">The IP address range.</param>
+        public ComputerScan(string consoleIP, string consoleLoginName, IPAddressRangeEx ipAddressRange)
+            : base(consoleIP, consoleLoginName)
+        {
+            _ipAddressRange = ipAddressRange;
+        }
+
+        /// <summary>
+        /// Gets the IP address range.
+        /// </summary>
+        /// <value>The IP address range.</value>
+        public IPAddressRangeEx IPAddressRange { get { return _ipAddressRange; } }
+
+        /// <summary>
+        /// Executes this instance.
+        /// </summary>
+        public override void Execute()
+        {
+            // A missing range still raises the finished event, with the exception, so listeners
+            // are not left waiting.
+            if (_ipAddressRange == null)
+            {
+                OnComputerActionFinished(this, new ComputerActionFinishedEventArgs(false, new ArgumentNullException("IPAddressRange"), base._consoleLoginName, base._consoleIP));
+                return;
+            }
+
+            Logger.Instance.Info(String.Format("Thread [{0}] scan {1} IP address.", Thread.CurrentThread.ManagedThreadId, _ipAddressRange.IPCount));
+
+            bool isCancelled = false;
+            // Cancellation is checked before each address and again before its scan, so at most
+            // the address in progress is finished after a cancel.
+            for (int index = 0; index < _ipAddressRange.IPCount; index++)
+            {
+                if (CancelScanEvent.WaitOne(0, false))
+                {
+                    isCancelled = true;
+                    break;
+                }
+
+                string ip = _ipAddressRange.IPAddressList[index];
+                string name = ConvertNameToIP(ip);
+                // When the conversion returns something other than the input, the input was a
+                // name; an empty result means it could not be resolved, which is logged and the
+                // entry is skipped.
+                if (ip != name)
+                {
+                    if (!String.IsNullOrEmpty(name))
+                    {
+                        Logger.Instance.Info(String.Format("Thread [{0}] obtain an IP address {1} by {2}.", Thread.CurrentThread.ManagedThreadId, name, ip));
+                    }
+                    else
+                    {
+                        BusinessFacade businessFacade = new BusinessFacade(base._consoleLoginName, base._consoleIP);
+                        businessFacade.LogAdminEvent(AdminEventCategoryEnum.Event, AdminEventEnum.FailedToScan, String.Format("\"{0}\": Scan failed. Failed to obtain an IP address.", ip));
+                        OnComputerActionException(this, new ComputerActionExceptionEventArgs(new Exception(String.Format("Failed to obtain an IP address by {0}.", ip))));
+                        continue;
+                    }
+                }
+
+                if (CancelScanEvent.WaitOne(0, false))
+                {
+                    isCancelled = true;
+                    break;
+                }
+
+                base.OnComputerActionStart(this, new ComputerActionStartEventArgs(name));
+                Logger.Instance.Info(string.Format("Thread [{0}] was scanning: {1}", Thread.CurrentThread.ManagedThreadId, name));
+
+                // ScanIPAddress takes the address first and the name second, so here the resolved
+                // address goes first and the original name goes second, or null when the input was
+                // already an address.
+                var result = ScanIPAddress(base._consoleIP, base._consoleLoginName, name, ip == name ? null : ip);
+                if (result.IsCancelled)
+                {
+                    isCancelled = true;
+                    break;
+                }
+
+                if (result.Exception == null)
+                {
+                    var ci = result.RemoteInstallClientInfo;
+                    if (ci != null)
+                    {
+                        Logger.Instance.Info(String.Format("IP {0} was found, computer name was {1}, domain/workgroup was {2}.", name, ci.HostName, ci.Domain));
+                            
+                        // A failure to save one computer is reported and the loop moves on to the
+                        // next address.
+                        try
+                        {
+                            SaveIPScanResult(base._consoleIP, base._consoleLoginName, ci);
+                        }
+                        catch (Exception ex)
+                        {
+                            OnComputerActionException(this, new ComputerActionExceptionEventArgs(ex));
+                        }
+                    }
+                    else
+                    {
+                        Logger.Instance.Info(String.Format("IP {0} was not found.", name));
+                    }
+                }
+                else
+                {
+                    OnComputerActionException(this, new ComputerActionExceptionEventArgs(result.Exception));
+                }
+            }
+
+            if (isCancelled)
+            {
+                Logger.Instance.Info(String.Format("Thread [{0}] scan task was cancelled.", Thread.CurrentThread.ManagedThreadId));
+            }
+
+            Logger.Instance.Info(String.Format("Thread [{0}] scan task exited.", Thread.CurrentThread.ManagedThreadId));
+
+            // Raised once at the end, whether the loop completed or was cancelled.
+            OnComputerActionFinished(this, new ComputerActionFinishedEventArgs(isCancelled, null, base._consoleLoginName, base._consoleIP));
+        }
+
+        /// <summary>
+        /// Scans the IP address.
+        /// </summary>
+        /// <param name="consoleIP">The console IP.</param>
+        /// <param name="consoleLoginName">Name of the console login.</param>
+        /// <param name="ip">The ip.</param>
+        /// <param name="name">The name.</param>
+        /// <returns>IPScanResult.</returns>
+        public static IPScanResult ScanIPAddress(string consoleIP, string consoleLoginName, string ip, string name)
+        {
+            IPScanResult ipScanResult = new IPScanResult();
+            // The cancel event is polled with a zero timeout throughout, so each check returns at
+            // once and does not block.
+            if (CancelScanEvent.WaitOne(0, false))
+            {
+                return ipScanResult.GetCancelledIPScan();
+            }
+
+            byte[] bytes = new byte[] { 0, 0, 0, 16, 0, 1, 0, 0, 0, 0, 0, 0, 32, 67, 75, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65,
+                65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 0, 0, 33, 0, 1 };
+            byte[] RecvBytes = new byte[512];
+            int bytesRead = 0;
+            byte[][] rb = new byte[18][];
+            if (CancelScanEvent.WaitOne(0, false))
+            {
+                return ipScanResult.GetCancelledIPScan();
+            }
+
+            // UDP port 137; a single request is sent and a single reply is awaited.
+            IPEndPoint iep1 = new IPEndPoint(IPAddress.Parse(ip), 137);
+            Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            try
+            {
+                // Receive times out after 3000 ms, so a host that does not answer costs about 3
+                // seconds and ends in the SocketException handler.
+                sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 3000);
+                sock.SendTo(bytes, bytes.Length, SocketFlags.None, iep1);
+                EndPoint tempRemoteEP = new IPEndPoint(IPAddress.Any, 0);
+                bytesRead = sock.ReceiveFrom(RecvBytes, ref tempRemoteEP);
+            }
+            catch (SocketException ex)
+            {
+                if (CancelScanEvent.WaitOne(0, false))
+                {
+                    return ipScanResult.GetCancelledIPScan();
+                }
+
+                Logger.Instance.Info("There was a problem scanning {0} ({1}) (this might be normal): {2}", iep1, name, ex);
+
+                if (String.IsNullOrEmpty(name))
+                {
+                    BusinessFacade clientBusinessFacade = new BusinessFacade(consoleLoginName, consoleIP);
+                    clientBusinessFacade.LogAdminEvent(AdminEventCategoryEnum.Event, AdminEventEnum.FailedToScan, String.Format("[{0}]: Scan failed. {1}", ip, ex.Message.EndsWith(".") ? ex.Message : String.Format("{0}.", ex.Message)));
+                }
+                else
+                {
+                    BusinessFacade clientBusinessFacade = new BusinessFacade(consoleLoginName, consoleIP);
+                    clientBusinessFacade.LogAdminEvent(AdminEventCategoryEnum.Event, AdminEventEnum.FailedToScan, String.Format("\"{0}\" [{1}]: Scan failed. {2}", name, ip, ex.Message.EndsWith(".") ? ex.Message : String.Format("{0}.", ex.Message)));
+                }
+            }
+            catch (Exception ex)
+            {
+                if (CancelScanEvent.WaitOne(0, false))
+                {
+                    return ipScanResult.GetCancelledIPScan();
+                }
+
+                Logger.Instance.Info("There was a problem scanning {0} ({1}) (this might be normal): {2}", iep1, name, ex);
+
+                if (String.IsNullOrEmpty(name))
+                {
+                    BusinessFacade clientBusinessFacade = new BusinessFacade(consoleLoginName, consoleIP);
+                    clientBusinessFacade.LogAdminEvent(AdminEventCategoryEnum.Event, AdminEventEnum.FailedToScan, String.Format("[{0}]: Scan failed. {1}", ip, ex.Message.EndsWith(".") ? ex.Message : String.Format("{0}.", ex.Message)));
+                }
+                else
+                {
+                    BusinessFacade clientBusinessFacade = new BusinessFacade(consoleLoginName, consoleIP);
+                    clientBusinessFacade.LogAdminEvent(AdminEventCategoryEnum.Event, AdminEventEnum.FailedToScan, String.Format("\"{0}\" [{1}]: Scan failed. {2}", name, ip, ex.Message.EndsWith(".") ? ex.Message : String.Format("{0}.", ex.Message)));
+                }
+
+                // Other failures, unlike socket errors, are also returned to the caller as the
+                // result's exception.
+                ipScanResult.Exception = new Exception(string.Format("Failed to scan {0}.", ip), ex);
+            }
+            finally
+            {
+                // The socket is closed on every path, including cancellation inside a catch.
+                sock.Close();
+            }
+
+            if (CancelScanEvent.WaitOne(0, false))
+            {
+                return ipScanResult.GetCancelledIPScan();
+            }
+
+            int k = 0;
+            string hostName = "", domain = "", macAddress = "";
+            try
+            {
+                // If nothing was received, bytesRead stays 0, parsing is skipped, and the result
+                // has neither client info nor an exception.
+                if (bytesRead > 0)
+                {
+                    for (int j = 0; j < 18; j++)
+                    {
+                        rb[j] = new byte[(bytesRead - 56) % 18];
+                        for (int n = 0; n < (bytesRead - 56) % 18; n++)
+                        {
+                            rb[j][n] = RecvBytes[57 + (18 * n) + j];
+                        }
+                    }
+
+                    for (int n = 0; n < (bytesRead - 56) % 18; n++)
+                    {
+                        if (Convert.ToString(rb[15][n], 16) == "0")
+                        {
+                            if (Convert.ToString(rb[16][n], 16) == "4" || Convert.ToString(rb[16][n], 16) == "44")
+                            {
+                                Byte[] tempbyte1 = new byte[15];
+                                for (int flag = 0; flag < 15; flag++)
+                                {
+                                    tempbyte1[flag] = rb[flag][n];
+                                }
+                                hostName = Encoding.Default.GetString(tempbyte1).Trim();
+                            }
+                        }
+
+                        if (Convert.ToString(rb[15][n], 16) == "0")
+                        {
+                            if (Convert.ToString(rb[16][n], 16) == "84" || Convert.ToString(rb[16][n], 16).ToUpper(CultureInfo.CurrentCulture) == "C4")
+                            {
+
+                                Byte[] tempbyte2 = new byte[15];
+                                for (int flag = 0; flag < 15; flag++)
+                                {
+                                    tempbyte2[flag] = rb[flag][n];
+                                }
+                                domain = Encoding.Default.GetString(tempbyte2).Trim();
+                            }
+
+                        }
+
+                        if (Convert.ToString(rb[15][n], 16) == "0" && Convert.ToString(rb[16][n], 16) == "0" && Convert.ToString(rb[17][n], 16) == "0")
+                        {
+                            k = n;
+                            for (int flag = 0; flag < 6; flag++)
+                            {
+                                if (flag < 5)
+                                {
+                                    macAddress += Convert.ToString(rb[flag][k], 16).PadLeft(2, '0').ToUpper(CultureInfo.CurrentCulture) + "-";
+                                }
+
+                                if (flag == 5)
+                                {
+                                    macAddress += Convert.ToString(rb[flag][k], 16).PadLeft(2, '0').ToUpper(CultureInfo.CurrentCulture);
+                                }
+                            }
+
+                            // Setting n to its loop bound ends the loop after the first entry that
+                            // matches.
+                            n = (bytesRead - 56) % 18;
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                if (CancelScanEvent.WaitOne(0, false))
+                {
+                    return ipScanResult.GetCancelledIPScan();
+                }
+
+                Logger.Instance.Info("There was a problem scanning {0} ({1}) (this might be normal): {2}", iep1, name, ex);
+
+                if (String.IsNullOrEmpty(name))
+                {
+                    BusinessFacade clientBusinessFacade = new BusinessFacade(consoleLoginName, consoleIP);
+                    clientBusinessFacade.LogAdminEvent(AdminEventCategoryEnum.Event, AdminEventEnum.FailedToScan, String.Format("[{0}]: Scan failed. {1}", ip, ex.Message.EndsWith(".") ? ex.Message : String.Format("{0}.", ex.Message)));
+                }
+                else
+                {
+                    BusinessFacade clientBusinessFacade = new BusinessFacade(consoleLoginName, consoleIP);
+                    clientBusinessFacade.LogAdminEvent(AdminEventCategoryEnum.Event, AdminEventEnum.FailedToScan, String.Format("\"{0}\" [{1}]: Scan failed. {2}", name, ip, ex.Message.EndsWith(".") ? ex.Message : String.Format("{0}.", ex.Message)));
+                }
+
+                ipScanResult.Exception = new Exception(string.Format("Failed to obtain {0}'s information.", ip), ex);
+            }
+
+            // A computer is reported only when all three of host name, domain and MAC address were
+            // found; otherwise the result has no client info.
+            if (macAddress.Length > 0 && hostName.Length > 0 && domain.Length > 0)
+            {
+                if (CancelScanEvent.WaitOne(0, false))
+                {
+                    return ipScanResult.GetCancelledIPScan();
+                }
+
+                // A host name that fails validation is turned into an error instead of client
+                // info.
+                if (!Validation.IsValidHostname(hostName))
+                {
+                    ipScanResult.Exception = new Exception(string.Format("{0}'s computer name [{1}] is invalid.", ip, hostName));
+                }
+                else
+                {
+                    ipScanResult.RemoteInstallClientInfo = new RemoteInstallClientInfo
+                    {
+                        HostName = hostName,
+                        IPAddress = ip,
+                        MacAddress = macAddress,
+                        Domain = domain,
+                        LastDetectionTime = DateTime.Now,
+                        IsManagedClient = false,
+                        ServerAddress = string.Empty,
+                        ManagedClientVersion = string.Empty,
+                        SolsalixVersion = string.Empty,
+                        MbaeVersion = string.Empty,
+                        Status = (byte)ClientStatusCode.Found,
+                        ExecutionResult = string.Empty,
+                        IsModified = true
+                    };
+
+                    ipScanResult.IsCancelled = CancelScanEvent.WaitOne(0, false);
+                }
+            }
+
+            return ipScanResult;
+        }
+
+        /// <summary>
+        /// Saves the IP scan result.
+        /// </summary>
+        /// <param name="consoleIP">The console IP.</param>
+        /// <param name="consoleLoginName">Name of the console login.</param>
+        /// <param name="client">The client.</param>
+        public static void SaveIPScanResult(string consoleIP, string consoleLoginName, RemoteInstallClientInfo client)
+        {
+            // Entries are keyed by MAC address; the first sighting creates the stored record, and
+            // later sightings update the cached entry in place.
+            if (SCWebService.FoundComputerList.TryAdd(client.MacAddress, client))
+            {
+                BusinessFacade clientBusinessFacade = new BusinessFacade(consoleLoginName, consoleIP);
+                clientBusinessFacade.CreateRemoteInstallClient(client);
+            }
+            else
+            {
+                RemoteInstallClientInfo installClient;
+                if (SCWebService.FoundComputerList.TryGetValue(client.MacAddress, out installClient))
+                {
+                    // The record is rewritten only when host name, domain or address changed;
+                    // LastDetectionTime alone never triggers a write.
+                    installClient.IsModified = installClient.HostName != client.HostName
+                        || installClient.Domain != client.Domain
+                        || installClient.IPAddress != client.IPAddress;
+
+                    if (installClient.IsModified)
+                    {
+                        installClient.HostName = client.HostName;
+                        installClient.Domain = client.Domain;
+                        installClient.IPAddress = client.IPAddress;
+                        installClient.LastDetectionTime = client.LastDetectionTime;
+                        BusinessFacade clientBusinessFacade = new BusinessFacade(consoleLoginName, consoleIP);
+                        clientBusinessFacade.ModifyRemoteInstallClient(true, installClient);
+                    }
+                    else
+                    {
+                        // Either way the cached entry ends up with IsModified set to true.
+                        installClient.IsModified = true;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// IPScanResult
+        /// </summary>
+        public class IPScanResult
+        {
+            /// <summary>
+            /// Gets or sets the remote install client information.
+            /// </summary>
+            /// <value>The remote install client information.</value>
+            public RemoteInstallClientInfo RemoteInstallClientInfo { get; set; }
+            /// <summary>
+            /// Gets or sets a value indicating whether this instance is cancelled.
+            /// </summary>
+            /// <value><c>true</c> if this instance is cancelled; otherwise, <c>false</c>.</value>
+            public bool IsCancelled { get; set; }
+            /// <summary>
+            /// Gets or sets the exception.
+            /// </summary>
+            /// <value>The exception.</value>
+            public Exception Exception { get; set; }
+            /// <summary>
+            /// Gets the cancelled IP scan.
+            /// </summary>
+            /// <returns></returns>
+            public IPScanResult GetCancelledIPScan()
+            {
+                // Marks this same instance as cancelled and returns it, so any fields set earlier
+                // stay on it.
+                this.IsCancelled = true;
+                return this;
+            }
+        }
+    }
+}

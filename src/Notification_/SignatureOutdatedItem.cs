@@ -1,0 +1,79 @@
+using System;
+using DALRITRO.Common;
+using DALRITRO.Server.Model;
+using System.Web.Services;
+using DALRITRO.Server.Business;
+using DALRITRO.Server.DataAccess;
+using DALRITRO.Common.SCHelper;
+
+namespace DALRITRO.Server.WindowsService.Notification_
+{
+    class SignatureOutdatedItem : NotificationItem
+    {
+        public SignatureOutdatedItem(
+            NotificationEngine engine, DateTime lastCheckSignatureTime
+        ) : base(engine)
+        {
+            this.Sender = new SignatureOutdatedSender(lastCheckSignatureTime);
+            
+            // ToString() is passed as the label, so the sender gets "signature outdated
+            // notification".
+            this.Sender.InitNotificationSender(
+                AlertTypeEnum.SignatureOutdatedFor,
+                AdminEventCategoryEnum.SignatureUpdate, null,
+                engine.ServerHost, engine.ServerDomain, engine.ServerIP,
+                ToString()
+            );
+
+            // The alert is sent only when the signature-outdated alert is enabled in the engine's
+            // notification settings.
+            this.RequireSend = this.Sender.IsEnabled(engine.NotificationSetting);
+        }
+
+       
+
+        public override string ToString()
+        {
+            return "signature outdated notification";
+        }
+
+        /// <summary>
+        /// Returns 2 days unless a SignatureOutdated parameter parses as an integer. When several
+        /// parse, the last one wins. A value that fails to parse is logged and the earlier value is
+        /// kept.
+        /// </summary>
+        private int GetSignatureOutdatedDays(Notification notificationSetting)
+        {
+            int signatureOutdatedDays = 2; //default signature outdated days          
+            foreach (Alert alert in notificationSetting.AlertList)
+            {
+                if (alert.AlertType == AlertTypeEnum.SignatureOutdatedFor)
+                {
+                    //get signatureOutdated in alert parameter
+                    int tempSignatureOutdated = -1;
+                    foreach (Parameter parameter in alert.Parameters)
+                    {
+                        if (parameter.Name != "SignatureOutdated")
+                        {
+                            continue;
+                        }
+
+                        // TryParse sets tempSignatureOutdated to 0 on failure, so it is assigned
+                        // only on success. For example, "5" gives 5 days, while "abc" keeps the
+                        // default of 2.
+                        if (Int32.TryParse(parameter.Value, out tempSignatureOutdated) == true)
+                        {
+                            signatureOutdatedDays = tempSignatureOutdated;
+                        }
+                        else
+                        {
+                            Logger.Instance.Error("Failed to parse SignatureOutdated in database, value: {0}", parameter.Value);
+                        }
+                    }
+                }
+            }
+
+            return signatureOutdatedDays;
+        }
+    }
+}

@@ -1,0 +1,55 @@
+using System.Web.Services.Protocols;
+using System.Xml;
+using DALRITRO.Server.Business;
+
+namespace DALRITRO.Server.WindowsService
+{
+    internal class WebServiceHelper
+    {
+        public enum FaultCode
+        { 
+            ClientFault,
+            ServerFault
+        }
+        /// <summary>
+        /// Overload that uses 1000 as the default error number.
+        /// </summary>
+        public static SoapException RaiseException(string uri, string errMessage, string errSource, FaultCode code)
+        {
+            return RaiseException(uri, errMessage, 1000, errSource, code);
+        }
+
+        /// <summary>
+        /// Builds a SOAP fault whose detail is &lt;Detail&gt;&lt;Error&gt; with ErrorNumber,
+        /// ErrorMessage and ErrorSource children. The message and source must not be null, or
+        /// ToString throws.
+        /// </summary>
+        public static SoapException RaiseException(string uri, string errMessage, int errNumber, string errSource, FaultCode code)
+        {
+            XmlDocument doc = new XmlDocument();
+            string schemaSOAPFault = "<Detail><Error></Error></Detail>";
+            doc.LoadXml(schemaSOAPFault);
+            XmlNode error = doc.GetElementsByTagName("Error")[0];
+            XmlElement elem = doc.CreateElement("ErrorNumber");
+            elem.InnerText = errNumber.ToString();
+            error.AppendChild(elem);
+            elem = doc.CreateElement("ErrorMessage");
+            elem.InnerText = errMessage.ToString();
+            error.AppendChild(elem);
+            elem = doc.CreateElement("ErrorSource");
+            elem.InnerText = errSource.ToString();
+            error.AppendChild(elem);
+
+            // A client fault means the request was at fault. Any other value of code maps to a
+            // server fault.
+            XmlQualifiedName faultcode = code == FaultCode.ClientFault ? SoapException.ClientFaultCode : SoapException.ServerFaultCode;
+            SoapException ex = new SoapException(errMessage, faultcode, uri, doc.DocumentElement);
+            return ex;
+        }
+
+        public static string GetUserName()
+        {
+            return AppHelper.SystemUser;
+        }
+    }
+}
