@@ -1,6 +1,7 @@
 using System;
 using SC.Common.SCHelper;
 using DALRITRO.Server.Model;
+using SC.Common.Collections;
 
 namespace DALRITRO.Server.WindowsService
 {

@@ -5,6 +5,8 @@ using DALRITRO.Server.DataAccess.WebServices;
 using Microsoft.Web.Services3.Design;
 using System.Net;
 using SC.Common;
+using SCHelper = SC.Common.SCHelper;
+using SC.Common.Collections;
 
 namespace DALRITRO.Server.WindowsService
 {

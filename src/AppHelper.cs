@@ -1046,7 +1046,7 @@ namespace DALRITRO.Server.WindowsService
                         }
                         if (ip.Length == 0) // couldn't get ip, log the ipv6 address of the request
                         {
-                            Common.Logger.Instance.Info(String.Format("Client IP is: {0}", tmpIp));
+                            SC.Common.Logger.Instance.Info(String.Format("Client IP is: {0}", tmpIp));
                         }
                     }
                 }

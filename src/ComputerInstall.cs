@@ -105,10 +105,10 @@ namespace DALRITRO.Server.WindowsService
                 {
                     // A "continue" this early skips ModifyRemoteInstallClient. The finally block
                     // still records the cancel.
-                    if (clientInfo.Status == (byte)ClientComputerStatus.Cancelled)
+                    if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                         continue;
 
-                    clientInfo.Status = (byte)ClientComputerStatus.Installing;
+                    clientInfo.Status = (byte)RemoteComputerStatusEnum.Installing;
                     clientInfo.ExecutionResult = "Installing...";
                     OnComputerActionStart(this, new ComputerActionStartEventArgs(clientInfo.IPAddress));
 
@@ -119,7 +119,7 @@ namespace DALRITRO.Server.WindowsService
                         isCancelled = true;
                         break;
                     }
-                    if (clientInfo.Status == (byte)ClientComputerStatus.Cancelled)
+                    if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                         continue;
 
                     facade.StartComputerAction(clientInfo.ID, RemoteComputerActionEnum.Push_Install);
@@ -129,12 +129,12 @@ namespace DALRITRO.Server.WindowsService
                         isCancelled = true;
                         break;
                     }
-                    if (clientInfo.Status == (byte)ClientComputerStatus.Cancelled)
+                    if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                         continue;
 
                     // When an earlier entry in this batch has the same host name and has already
                     // been given a result, that result is copied instead of installing twice. An
-                    // entry still at OnlineAndManuallyInstallNeeded has no result yet and is
+                    // entry still at InstallQueue has no result yet and is
                     // ignored.
                     bool isAnother = true;
                     for (int j = 0; j < i; j++)
@@ -142,7 +142,7 @@ namespace DALRITRO.Server.WindowsService
                         RemoteInstallClientInfo client;
                         if (this._clients[j].HostName == clientInfo.HostName && SCWebService.FoundComputerList.TryGetValue(this._clients[j].MacAddress, out client))
                         {
-                            if (client.Status != (byte)ClientComputerStatus.OnlineAndManuallyInstallNeeded)
+                            if (client.Status != (byte)RemoteComputerStatusEnum.InstallQueue)
                             {
                                 clientInfo.Status = client.Status;
                                 clientInfo.ExecutionResult = client.ExecutionResult;
@@ -201,7 +201,7 @@ namespace DALRITRO.Server.WindowsService
                             isCancelled = true;
                             break;
                         }
-                        if (clientInfo.Status == (byte)ClientComputerStatus.Cancelled)
+                        if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                             continue;
 
                         // NetUse returns the command output. Only exit code 0 counts as connected.
@@ -225,7 +225,7 @@ namespace DALRITRO.Server.WindowsService
                                     isCancelled = true;
                                     break;
                                 }
-                                if (clientInfo.Status == (byte)ClientComputerStatus.Cancelled)
+                                if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                                     continue;
                                 isConnected = (exitCode == 0);
 
@@ -260,7 +260,7 @@ namespace DALRITRO.Server.WindowsService
                                 isCancelled = true;
                                 break;
                             }
-                            if (clientInfo.Status == (byte)ClientComputerStatus.Cancelled)
+                            if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                                 continue;
 
                             string remoteDir = string.Format("\\\\{0}\\C$\\{1}", clientInfo.IPAddress, temporaryRemoteServiceDirectory);
@@ -282,7 +282,7 @@ namespace DALRITRO.Server.WindowsService
                                     isCancelled = true;
                                     break;
                                 }
-                                if (clientInfo.Status == (byte)ClientComputerStatus.Cancelled)
+                                if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                                     break;
 
                                 if (!string.IsNullOrEmpty(file))
@@ -297,7 +297,7 @@ namespace DALRITRO.Server.WindowsService
                             if (isCancelled)
                                 break;
 
-                            if (clientInfo.Status == (byte)ClientComputerStatus.Cancelled)
+                            if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                                 continue;
 
                             if (CancelScanEvent.WaitOne(0, false))
@@ -305,7 +305,7 @@ namespace DALRITRO.Server.WindowsService
                                 isCancelled = true;
                                 break;
                             }
-                            if (clientInfo.Status == (byte)ClientComputerStatus.Cancelled)
+                            if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                                 continue;
 
 #region Remote Service Install Service Support 
@@ -320,7 +320,7 @@ namespace DALRITRO.Server.WindowsService
                                 isCancelled = true;
                                 break;
                             }
-                            if (clientInfo.Status == (byte)ClientComputerStatus.Cancelled)
+                            if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                                 continue;
 
                             // scinstall.exe is the program the WMI path launches by name, and its
@@ -335,7 +335,7 @@ namespace DALRITRO.Server.WindowsService
                                 isCancelled = true;
                                 break;
                             }
-                            if (clientInfo.Status == (byte)ClientComputerStatus.Cancelled)
+                            if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                                 continue;
 
                             // From here on, the remote installer may be running and a cancel
@@ -448,7 +448,7 @@ namespace DALRITRO.Server.WindowsService
                                     isCancelled = true;
                                     break;
                                 }
-                                if (clientInfo.Status == (byte)ClientComputerStatus.Cancelled)
+                                if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                                     continue;
 
                                 string installExeName = "scinstall.exe";
@@ -474,7 +474,7 @@ namespace DALRITRO.Server.WindowsService
                                             // client loop.
                                             break;
                                         }
-                                        if (clientInfo.Status == (byte)ClientComputerStatus.Cancelled)
+                                        if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                                             break;
                                         try
                                         {
@@ -514,7 +514,7 @@ namespace DALRITRO.Server.WindowsService
                                             break;
                                         }
 
-                                    } while (clientInfo.Status != (byte)ClientComputerStatus.Cancelled);
+                                    } while (clientInfo.Status != (byte)RemoteComputerStatusEnum.InstallCancelling);
 
                                 }
                                 else
@@ -529,7 +529,7 @@ namespace DALRITRO.Server.WindowsService
                                 isCancelled = true;
                                 break;
                             }
-                            if (clientInfo.Status == (byte)ClientComputerStatus.Cancelled)
+                            if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                                 continue;
 
                             // The WMI path and the new service path write no controller log, so
@@ -620,7 +620,7 @@ namespace DALRITRO.Server.WindowsService
                             isCancelled = true;
                             break;
                         }
-                        if (clientInfo.Status == (byte)ClientComputerStatus.Cancelled)
+                        if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                             continue;
 
                         #region 3. update database
@@ -632,7 +632,7 @@ namespace DALRITRO.Server.WindowsService
                             // A non-empty server address means the client registered with a
                             // server. Otherwise, any registration error text is appended to the
                             // result.
-                            clientInfo.Status = (byte)ClientComputerStatus.OnlineAndManuallyInstallNeededButCouldBeDeployed;
+                            clientInfo.Status = (byte)RemoteComputerStatusEnum.Installed;
                             clientInfo.IsManagedClient = true;
                             clientInfo.SolsalixVersion = solsalixVersion;
                             clientInfo.MbaeVersion = mbaeVersionString;
@@ -666,7 +666,7 @@ namespace DALRITRO.Server.WindowsService
                                 ipc = GetProperErrorMessage(ipc, null, null, registrationError, true);
                             }
 
-                            clientInfo.Status = (byte)ClientComputerStatus.InstallationFailed;
+                            clientInfo.Status = (byte)RemoteComputerStatusEnum.InstallationFailed;
                             // Messages beginning with the reboot text keep status
                             // InstallationFailed, but are worded as a successful install.
                             if (!ipc.StartsWith("Reboot is required to complete the installation"))
@@ -714,7 +714,7 @@ namespace DALRITRO.Server.WindowsService
 
                     // Any exception on one computer fails only that computer and the loop moves
                     // on. The message becomes the stored result.
-                    clientInfo.Status = (byte)ClientComputerStatus.InstallationFailed;
+                    clientInfo.Status = (byte)RemoteComputerStatusEnum.InstallationFailed;
                     clientInfo.ExecutionResult = string.Format("Installation failed. {0}", ex.Message);
                     facade.ModifyRemoteInstallClient(false, clientInfo);
                     continue;
@@ -728,7 +728,7 @@ namespace DALRITRO.Server.WindowsService
                             // When a computer was cancelled after the installer started, the
                             // remote folder is left, since the installer may still be using it. In
                             // every other case it is removed. A failed delete is only logged.
-                            if (clientInfo.Status != (byte)ClientComputerStatus.Cancelled || !hasInvokeAnother)
+                            if (clientInfo.Status != (byte)RemoteComputerStatusEnum.InstallCancelling || !hasInvokeAnother)
                             {
                                 string remoteDir = string.Format("\\\\{0}\\C$\\{1}", clientInfo.IPAddress, temporaryRemoteServiceDirectory);
                                 Logger.Instance.Info("Delete folder: " + remoteDir);
@@ -752,7 +752,7 @@ namespace DALRITRO.Server.WindowsService
 
                     // This covers a per-computer cancel seen at any stage, including one found
                     // after the push was launched.
-                    if (clientInfo.Status == (byte)ClientComputerStatus.Cancelled)
+                    if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                     {
                         if (!hasInvokeAnother)
                             clientInfo.ExecutionResult = "The installation task was cancelled.";
@@ -782,7 +782,7 @@ namespace DALRITRO.Server.WindowsService
                     RemoteInstallClientInfo clientInfo = null;
                     if (SCWebService.FoundComputerList.TryGetValue(this._clients[i].MacAddress, out clientInfo))
                     {
-                        clientInfo.Status = (byte)ClientComputerStatus.Cancelled;
+                        clientInfo.Status = (byte)RemoteComputerStatusEnum.InstallCancelling;
                         // The "could not be stopped" wording applies only to the computer that was
                         // in progress, and only if its installer had been started.
                         if (hasInvokeAnother == false || i > cancelIndex)
@@ -963,7 +963,7 @@ namespace DALRITRO.Server.WindowsService
                     isCancelled = true;
                     return true;
                 }
-                if (clientInfo.Status == (byte)ClientComputerStatus.Cancelled)
+                if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                     return true;
 
                 if (!isDomainAdminName)
@@ -1020,7 +1020,7 @@ namespace DALRITRO.Server.WindowsService
                     isCancelled = true;
                     return true;
                 }
-                if (clientInfo.Status == (byte)ClientComputerStatus.Cancelled)
+                if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                     return true;
 
                 // Here a nonzero exit is a failure with no fallback.

@@ -360,7 +360,7 @@ namespace DALRITRO.Server.WindowsService
                         ManagedClientVersion = string.Empty,
                         SolsalixVersion = string.Empty,
                         MbaeVersion = string.Empty,
-                        Status = (byte)ClientStatusCode.Found,
+                        Status = (byte)RemoteComputerStatusEnum.Found,
                         ExecutionResult = string.Empty,
                         IsModified = true
                     };

@@ -75,12 +75,12 @@ namespace DALRITRO.Server.WindowsService
                 {
                     try
                     {
-                        if (clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+                        if (clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
                         {
                             continue;
                         }
 
-                        clientInfo.Status = (Byte)RemoteInstallClientInfoEnum.Status.Simulating;
+                        clientInfo.Status = (Byte)RemoteComputerStatusEnum.InSimulation;
                         clientInfo.ExecutionResult = "Simulating...";
 
                         OnComputerActionStart(this, new ComputerActionStartEventArgs(clientInfo.IPAddress));
@@ -93,7 +93,7 @@ namespace DALRITRO.Server.WindowsService
                             break;
                         }
 
-                        if (clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+                        if (clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
                         {
                             continue;
                         }
@@ -106,7 +106,7 @@ namespace DALRITRO.Server.WindowsService
                             break;
                         }
 
-                        if (clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+                        if (clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
                         {
                             continue;
                         }
@@ -121,7 +121,7 @@ namespace DALRITRO.Server.WindowsService
                                 &&
                                 DALRITRO.Server.WindowsService.SCWebService.FoundComputerList.TryGetValue(_clients[j].MacAddress, out info)
                                 &&
-                                info.Status != (Byte)RemoteInstallClientInfoEnum.Status.ScanSDK
+                                info.Status != (Byte)RemoteComputerStatusEnum.Simulating
                                )
                             {
                                 //如果已经远程安装了，则不需要再测试
@@ -151,7 +151,7 @@ namespace DALRITRO.Server.WindowsService
                                                                     true, cunSccommVersion, curSolsalixVersion, curMbaeVersion, localDomain,
                                                                     localNetBiosDomain, _localAdminName, _localAdminPassword, _useWMI);
 
-                                if (clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+                                if (clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
                                 {
                                     continue;
                                 }
@@ -178,12 +178,12 @@ namespace DALRITRO.Server.WindowsService
                                 {
                                     if (string.IsNullOrEmpty(testResult.ManagedClientVersion))
                                     {
-                                        clientInfo.Status = (byte)RemoteInstallClientInfoEnum.Status.Success;
+                                        clientInfo.Status = (byte)RemoteComputerStatusEnum.Success;
                                         clientInfo.ExecutionResult = "Simulation passed.";
                                     }
                                     else
                                     {
-                                        clientInfo.Status = (byte)RemoteInstallClientInfoEnum.Status.Failed;
+                                        clientInfo.Status = (byte)RemoteComputerStatusEnum.Failed;
                                         clientInfo.ExecutionResult = "Simulation failed. Client software installed on the remote machine was an older version, you can perform an upgrade installation.";
                                     }
 
@@ -209,7 +209,7 @@ namespace DALRITRO.Server.WindowsService
                                         executionResult = GetProperErrorMessage(executionResult, null, null, testResult.ClientRegisterInfo, false);
                                     }
 
-                                    clientInfo.Status = (Byte)RemoteInstallClientInfoEnum.Status.Failed;
+                                    clientInfo.Status = (Byte)RemoteComputerStatusEnum.Failed;
                                     clientInfo.ExecutionResult = string.Format("Simulation failed. {0}", executionResult);
 
                                     if (testResult.IsGetTestResultFile)
@@ -233,7 +233,7 @@ namespace DALRITRO.Server.WindowsService
                             else
                             {
                                 clientInfo.ExecutionResult = "Simulation failed. Failed to get client installation version.";
-                                clientInfo.Status = (byte)RemoteInstallClientInfoEnum.Status.Failed;
+                                clientInfo.Status = (byte)RemoteComputerStatusEnum.Failed;
                             }
 
                             if (oriExecutionResult != null)
@@ -259,14 +259,14 @@ namespace DALRITRO.Server.WindowsService
                     {
                         OnComputerActionException(this, new ComputerActionExceptionEventArgs(ex));
 
-                        clientInfo.Status = (Byte)RemoteInstallClientInfoEnum.Status.Failed;
+                        clientInfo.Status = (Byte)RemoteComputerStatusEnum.Failed;
                         clientInfo.ExecutionResult = string.Format("Simulation failed. {0}", ex.Message);
 
                         facade.ModifyRemoteInstallClient(false, clientInfo);
                     }
                     finally
                     {
-                        if (clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+                        if (clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
                         {
                             clientInfo.ExecutionResult = "The simulation task was cancelled.";
 
@@ -291,7 +291,7 @@ namespace DALRITRO.Server.WindowsService
 
                     if (DALRITRO.Server.WindowsService.SCWebService.FoundComputerList.TryGetValue(_clients[i].MacAddress, out clientInfo))
                     {
-                        clientInfo.Status = (Byte)RemoteInstallClientInfoEnum.Status.Cancelling;
+                        clientInfo.Status = (Byte)RemoteComputerStatusEnum.SimulateCancelling;
                         clientInfo.ExecutionResult = "The simulation task was cancelled.";
 
                         try
@@ -331,7 +331,7 @@ namespace DALRITRO.Server.WindowsService
                 return result.GetCancelledIPTest();
             }
 
-            if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+            if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
             {
                 return result.GetCancelledIPTest();
             }
@@ -387,7 +387,7 @@ namespace DALRITRO.Server.WindowsService
                     return result.GetCancelledIPTest();
                 }
 
-                if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+                if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
                 {
                     return result.GetCancelledIPTest();
                 }
@@ -410,7 +410,7 @@ namespace DALRITRO.Server.WindowsService
                             return result.GetCancelledIPTest();
                         }
 
-                        if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+                        if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
                         {
                             return result.GetCancelledIPTest();
                         }
@@ -445,7 +445,7 @@ namespace DALRITRO.Server.WindowsService
                         return result.GetCancelledIPTest();
                     }
 
-                    if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+                    if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
                     {
                         return result.GetCancelledIPTest();
                     }
@@ -464,7 +464,7 @@ namespace DALRITRO.Server.WindowsService
                         return result.GetCancelledIPTest();
                     }
 
-                    if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+                    if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
                     {
                         return result.GetCancelledIPTest();
                     }
@@ -478,7 +478,7 @@ namespace DALRITRO.Server.WindowsService
                         return result.GetCancelledIPTest();
                     }
 
-                    if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+                    if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
                     {
                         return result.GetCancelledIPTest();
                     }
@@ -493,7 +493,7 @@ namespace DALRITRO.Server.WindowsService
                         return result.GetCancelledIPTest();
                     }
 
-                    if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+                    if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
                     {
                         return result.GetCancelledIPTest();
                     }
@@ -505,7 +505,7 @@ namespace DALRITRO.Server.WindowsService
                         return result.GetCancelledIPTest();
                     }
 
-                    if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+                    if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
                     {
                         return result.GetCancelledIPTest();
                     }
@@ -610,7 +610,7 @@ namespace DALRITRO.Server.WindowsService
                                 return result.GetCancelledIPTest();
                             }
 
-                            if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+                            if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
                             {
                                 return result.GetCancelledIPTest();
                             }
@@ -683,7 +683,7 @@ namespace DALRITRO.Server.WindowsService
                                 return result.GetCancelledIPTest();
                             }
 
-                            if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+                            if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
                             {
                                 return result.GetCancelledIPTest();
                             }
@@ -729,7 +729,7 @@ namespace DALRITRO.Server.WindowsService
                             return result.GetCancelledIPTest();
                         }
 
-                        if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+                        if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
                         {
                             return result.GetCancelledIPTest();
                         }
@@ -754,7 +754,7 @@ namespace DALRITRO.Server.WindowsService
                                     return result.GetCancelledIPTest();
                                 }
 
-                                if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+                                if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
                                 {
                                     return result.GetCancelledIPTest();
                                 }
@@ -801,7 +801,7 @@ namespace DALRITRO.Server.WindowsService
                                     return result.GetCancelledIPTest();
                                 }
                             }
-                            while (!isSupportSignleCancel || clientInfo.Status != (Byte)RemoteInstallClientInfoEnum.Status.Cancelling);
+                            while (!isSupportSignleCancel || clientInfo.Status != (Byte)RemoteComputerStatusEnum.SimulateCancelling);
 
                             if (!isProcessExited)
                             {
@@ -819,7 +819,7 @@ namespace DALRITRO.Server.WindowsService
                         return result.GetCancelledIPTest();
                     }
 
-                    if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+                    if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
                     {
                         return result.GetCancelledIPTest();
                     }
@@ -891,7 +891,7 @@ namespace DALRITRO.Server.WindowsService
                     return result.GetCancelledIPTest();
                 }
 
-                if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteInstallClientInfoEnum.Status.Cancelling)
+                if (isSupportSignleCancel && clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
                 {
                     return result.GetCancelledIPTest();
                 }

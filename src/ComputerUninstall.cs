@@ -93,13 +93,13 @@ namespace DALRITRO.Server.WindowsService
                     string targetFolder = string.Format("scclientuninstall_{0}", Guid.NewGuid().ToString().Replace("-", "_"));
                     try
                     {
-                        if (client.Status == (byte)RemoteComputerStatus.Canceled)
+                        if (client.Status == (byte)RemoteComputerStatusEnum.UninstallCancelling)
                         {
                             // A continue inside this try still runs the finally block, which
                             // removes the share connection and records the cancellation.
                             continue;
                         }
-                        client.Status = (byte)RemoteComputerStatus.Handling;
+                        client.Status = (byte)RemoteComputerStatusEnum.Uninstalling;
                         client.ExecutionResult = "Uninstalling...";
                         OnComputerActionStart(this, new ComputerActionStartEventArgs(client.IPAddress));
 
@@ -109,7 +109,7 @@ namespace DALRITRO.Server.WindowsService
                             isCanceled = true;
                             break;
                         }
-                        if (client.Status == (byte)RemoteComputerStatus.Canceled)
+                        if (client.Status == (byte)RemoteComputerStatusEnum.UninstallCancelling)
                         {
                             continue;
                         }
@@ -120,7 +120,7 @@ namespace DALRITRO.Server.WindowsService
                             isCanceled = true;
                             break;
                         }
-                        if (client.Status == (byte)RemoteComputerStatus.Canceled)
+                        if (client.Status == (byte)RemoteComputerStatusEnum.UninstallCancelling)
                         {
                             continue;
                         }
@@ -134,7 +134,7 @@ namespace DALRITRO.Server.WindowsService
                             RemoteInstallClientInfo c;
                             if ((_clients[j].HostName == client.HostName) && SCWebService.FoundComputerList.TryGetValue(_clients[j].MacAddress, out c))
                             {
-                                if (c.Status != (byte)RemoteComputerStatus.Waiting)
+                                if (c.Status != (byte)RemoteComputerStatusEnum.UninstallQueue)
                                 {
                                     client.Status = c.Status;
                                     client.ExecutionResult = c.ExecutionResult;
@@ -184,7 +184,7 @@ namespace DALRITRO.Server.WindowsService
                                 isCanceled = true;
                                 break;
                             }
-                            if (client.Status == (byte)RemoteComputerStatus.Canceled)
+                            if (client.Status == (byte)RemoteComputerStatusEnum.UninstallCancelling)
                             {
                                 continue;
                             }
@@ -203,7 +203,7 @@ namespace DALRITRO.Server.WindowsService
                                         isCanceled = true;
                                         break;
                                     }
-                                    if (client.Status == (byte)RemoteComputerStatus.Canceled)
+                                    if (client.Status == (byte)RemoteComputerStatusEnum.UninstallCancelling)
                                     {
                                         continue;
                                     }
@@ -240,7 +240,7 @@ namespace DALRITRO.Server.WindowsService
                                     isCanceled = true;
                                     break;
                                 }
-                                if (client.Status == (byte)RemoteComputerStatus.Canceled)
+                                if (client.Status == (byte)RemoteComputerStatusEnum.UninstallCancelling)
                                 {
                                     continue;
                                 }
@@ -260,7 +260,7 @@ namespace DALRITRO.Server.WindowsService
                                     isCanceled = true;
                                     break;
                                 }
-                                if (client.Status == (byte)RemoteComputerStatus.Canceled)
+                                if (client.Status == (byte)RemoteComputerStatusEnum.UninstallCancelling)
                                 {
                                     continue;
                                 }
@@ -273,7 +273,7 @@ namespace DALRITRO.Server.WindowsService
                                     isCanceled = true;
                                     break;
                                 }
-                                if (client.Status == (byte)RemoteComputerStatus.Canceled)
+                                if (client.Status == (byte)RemoteComputerStatusEnum.UninstallCancelling)
                                 {
                                     continue;
                                 }
@@ -285,7 +285,7 @@ namespace DALRITRO.Server.WindowsService
                                     isCanceled = true;
                                     break;
                                 }
-                                if (client.Status == (byte)RemoteComputerStatus.Canceled)
+                                if (client.Status == (byte)RemoteComputerStatusEnum.UninstallCancelling)
                                 {
                                     continue;
                                 }
@@ -380,7 +380,7 @@ namespace DALRITRO.Server.WindowsService
                                             isCanceled = true;
                                             break;
                                         }
-                                        if (client.Status == (byte)RemoteComputerStatus.Canceled)
+                                        if (client.Status == (byte)RemoteComputerStatusEnum.UninstallCancelling)
                                         {
                                             continue;
                                         }
@@ -434,7 +434,7 @@ namespace DALRITRO.Server.WindowsService
                                             isCanceled = true;
                                             break;
                                         }
-                                        if (client.Status == (byte)RemoteComputerStatus.Canceled)
+                                        if (client.Status == (byte)RemoteComputerStatusEnum.UninstallCancelling)
                                         {
                                             continue;
                                         }
@@ -477,7 +477,7 @@ namespace DALRITRO.Server.WindowsService
                                         isCanceled = true;
                                         break;
                                     }
-                                    if (client.Status == (byte)RemoteComputerStatus.Canceled)
+                                    if (client.Status == (byte)RemoteComputerStatusEnum.UninstallCancelling)
                                     {
                                         continue;
                                     }
@@ -502,7 +502,7 @@ namespace DALRITRO.Server.WindowsService
                                                 // after the WMI block then leaves the computer loop.
                                                 break;
                                             }
-                                            if (client.Status == (byte)RemoteComputerStatus.Canceled)
+                                            if (client.Status == (byte)RemoteComputerStatusEnum.UninstallCancelling)
                                             {
                                                 break;
                                             }
@@ -542,7 +542,7 @@ namespace DALRITRO.Server.WindowsService
                                                 isCanceled = true;
                                                 break;
                                             }
-                                        } while (client.Status != (byte)RemoteComputerStatus.Canceled);
+                                        } while (client.Status != (byte)RemoteComputerStatusEnum.UninstallCancelling);
                                     }
                                     else
                                     {
@@ -554,7 +554,7 @@ namespace DALRITRO.Server.WindowsService
                                     isCanceled = true;
                                     break;
                                 }
-                                if (client.Status == (byte)RemoteComputerStatus.Canceled)
+                                if (client.Status == (byte)RemoteComputerStatusEnum.UninstallCancelling)
                                 {
                                     continue;
                                 }
@@ -653,7 +653,7 @@ namespace DALRITRO.Server.WindowsService
                                 isCanceled = true;
                                 break;
                             }
-                            if (client.Status == (byte)RemoteComputerStatus.Canceled)
+                            if (client.Status == (byte)RemoteComputerStatusEnum.UninstallCancelling)
                             {
                                 continue;
                             }
@@ -662,7 +662,7 @@ namespace DALRITRO.Server.WindowsService
                             {
                                 // On success the version and server fields are cleared so the
                                 // record no longer describes an installed client.
-                                client.Status = (byte)RemoteComputerStatus.FinishedWaitingForReboot;
+                                client.Status = (byte)RemoteComputerStatusEnum.FinishedWaitingForReboot;
                                 client.ExecutionResult = "Uninstalled successfully and pending reboot.";
                                 client.IsManagedClient = false;
                                 client.SolsalixVersion = "";
@@ -677,7 +677,7 @@ namespace DALRITRO.Server.WindowsService
                                 // text shown to the user.
                                 retryResult = serverConnectedResult;
                                 serverConnectedResult = GetProperErrorMessage(serverConnectedResult, null, null, null, false);
-                                client.Status = (byte)RemoteComputerStatus.Failed;
+                                client.Status = (byte)RemoteComputerStatusEnum.Failed;
                                 client.ExecutionResult = string.Format("Uninstallation failed. {0}", serverConnectedResult);
                                 // Values from the result file are kept on failure, so a partial
                                 // removal shows what remains. A non-empty server address counts as
@@ -711,7 +711,7 @@ namespace DALRITRO.Server.WindowsService
                         OnComputerActionException(this, new ComputerActionExceptionEventArgs(ex));
                         // Any exception marks only this computer as failed, and the loop goes on
                         // to the next one.
-                        client.Status = (byte)RemoteComputerStatus.Failed;
+                        client.Status = (byte)RemoteComputerStatusEnum.Failed;
                         client.ExecutionResult = string.Format("Uninstallation failed. {0}", ex.Message);
                         business.ModifyRemoteInstallClient(false, client);
                     }
@@ -723,7 +723,7 @@ namespace DALRITRO.Server.WindowsService
                             {
                                 // The tool folder is kept when the computer was cancelled after
                                 // removal started, because the tools may still be running.
-                                if (client.Status != (byte)RemoteComputerStatus.Canceled || !isUninstallMsg)
+                                if (client.Status != (byte)RemoteComputerStatusEnum.UninstallCancelling || !isUninstallMsg)
                                 {
                                     string remoteFolder = string.Format(@"\\{0}\C$\{1}", client.IPAddress, targetFolder);
                                     Logger.Instance.Info("Delete folder: {0}", remoteFolder);
@@ -742,7 +742,7 @@ namespace DALRITRO.Server.WindowsService
                             Utility.GetProgramExecuteResult("net.exe", string.Format(@"use \\{0}\C$ /delete", client.IPAddress));
                         }
                         // A per-computer cancellation is recorded here, whichever step noticed it.
-                        if (client.Status == (byte)RemoteComputerStatus.Canceled)
+                        if (client.Status == (byte)RemoteComputerStatusEnum.UninstallCancelling)
                         {
                             if (!isUninstallMsg)
                             {
@@ -773,7 +773,7 @@ namespace DALRITRO.Server.WindowsService
                     RemoteInstallClientInfo client;
                     if (SCWebService.FoundComputerList.TryGetValue(_clients[i].MacAddress, out client))
                     {
-                        client.Status = (byte)RemoteComputerStatus.Canceled;
+                        client.Status = (byte)RemoteComputerStatusEnum.UninstallCancelling;
                         // Only the computer in hand, when its removal had already started, gets
                         // the "could not be stopped" text. Later ones never started.
                         if (!isUninstallMsg || i > index)

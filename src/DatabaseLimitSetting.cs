@@ -49,7 +49,7 @@ namespace DALRITRO.Server.WindowsService
                 }
                 else
                 {
-                    Common.Logger.Instance.Error("Failed to parse AlertMaxDatabaseLimit in config file, value: {0}", check);
+                    SC.Common.Logger.Instance.Error("Failed to parse AlertMaxDatabaseLimit in config file, value: {0}", check);
                 }
             }
 
@@ -63,7 +63,7 @@ namespace DALRITRO.Server.WindowsService
                 }
                 else
                 {
-                    Common.Logger.Instance.Error("Failed to parse AlertMaxDatabaseThreshold in config file, value: {0}", check);
+                    SC.Common.Logger.Instance.Error("Failed to parse AlertMaxDatabaseThreshold in config file, value: {0}", check);
                 }
             }
 

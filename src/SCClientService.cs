@@ -11,8 +11,8 @@ using System.Data.Linq;
 
 using DALRITRO.Server.Business;
 using DALRITRO.Server.Model;
-using DALRITRO.Common;
-using DALRITRO.Common.SCHelper;
+using SC.Common;
+using SC.Common.SCHelper;
 using DALRITRO.Server.WindowsService.Notification_;
 
 
@@ -91,7 +91,7 @@ namespace DALRITRO.Server.WindowsService
                         try
                         {
                             Domain.GetComputerDomain();
-                            hostUUID = DALRITRO.Common.ADHelper.GetADGuidComputer(request.HostName,
+                            hostUUID = SC.Common.ADHelper.GetADGuidComputer(request.HostName,
                                 Domain.GetComputerDomain().Name, true);
                         }
                         catch

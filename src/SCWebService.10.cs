@@ -174,7 +174,7 @@ namespace DALRITRO.Server.WindowsService
 			{
 				if (_computerActionThreadCount > 0)
 				{
-					if (_computerAction != ComputerActionEnum.None)
+					if (_computerAction != ComputerActionEnum.NoAction)
 					{
 					    Logger.Instance.Info("Cancel computer remote task...");
 
@@ -644,7 +644,7 @@ namespace DALRITRO.Server.WindowsService
 				{
 					foreach (var deleteClientInfo in result)
 					{
-						ClientCache.Current.RemoveClientFromCache(deleteClientInfo.ID);
+						ClientCache.Current.RemoveClientFromCache(deleteClientInfo.x_ID);
 					}
 				}
 

@@ -40,7 +40,7 @@ namespace DALRITRO.Server.WindowsService
 
                 // A failed session check always raises fault 1001 with the timeout message,
                 // whatever the reason for the failure.
-                if (!Session.Current.ValidateSession(sessionID, out user, out role, out p))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role, out p))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 // Role names are compared case-insensitively. An Admin role bypasses the
@@ -146,7 +146,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 string user, role;
 
-                if (!Session.Current.ValidateSession(sessionID, out user, out role))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 int OUInterval = AppHelper.CheckOUInterval;
@@ -197,7 +197,7 @@ namespace DALRITRO.Server.WindowsService
                 string       role, user;
                 AdminPermission p;
 
-                if (!Session.Current.ValidateSession(sessionID, out user, out role, out p))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role, out p))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 // The domain check runs before the permission check. A caller outside a domain
@@ -262,7 +262,7 @@ namespace DALRITRO.Server.WindowsService
                 string       role, user;
                 AdminPermission p;
 
-                if (!Session.Current.ValidateSession(sessionID, out user, out role, out p))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role, out p))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 if (string.Compare(role, "Admin", true) != 0 &&
@@ -321,7 +321,7 @@ namespace DALRITRO.Server.WindowsService
                 string       role, user;
                 AdminPermission p;
 
-                if (!Session.Current.ValidateSession(sessionID, out user, out role, out p))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role, out p))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 if (string.Compare(role, "Admin", true) != 0 &&
@@ -374,7 +374,7 @@ namespace DALRITRO.Server.WindowsService
                 string       role, user;
                 AdminPermission p;
 
-                if (!Session.Current.ValidateSession(sessionID, out user, out role, out p))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role, out p))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 if (string.Compare(role, "Admin", true) != 0 &&
@@ -423,7 +423,7 @@ namespace DALRITRO.Server.WindowsService
                 string       role, user;
                 AdminPermission p;
 
-                if (!Session.Current.ValidateSession(sessionID, out user, out role, out p))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role, out p))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 if (string.Compare(role, "Admin", true) != 0 &&
@@ -472,7 +472,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 string user, role;
 
-                if (!Session.Current.ValidateSession(sessionID, out user, out role))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 ClientInfo ci;
@@ -522,7 +522,7 @@ namespace DALRITRO.Server.WindowsService
         {
             // Temporary domain admin credentials held by the session take priority. The configured
             // credentials are read only when the session has none.
-            if (!Session.Current.GetTempDomainAdmin(sessionID, out domainAdminName, out domainAdminPass))
+            if (!DALRITRO.Server.WindowsService.Session.Current.GetTempDomainAdmin(sessionID, out domainAdminName, out domainAdminPass))
             {
                 try
                 {
@@ -552,7 +552,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 string user, role;
 
-                if (!Session.Current.ValidateSession(sessionID, out user, out role))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 if (!AppHelper.ServerIsInDomain)
@@ -647,7 +647,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 string user, role;
 
-                if (!Session.Current.ValidateSession(sessionID, out user, out role))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 if (!AppHelper.ServerIsInDomain)
@@ -720,7 +720,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 string user, role;
 
-                if (!Session.Current.ValidateSession(sessionID, out user, out role))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 if (!AppHelper.ServerIsInDomain)
@@ -796,7 +796,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 string user, role;
 
-                if (!Session.Current.ValidateSession(sessionID, out user, out role))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 if (!AppHelper.ServerIsInDomain)
@@ -881,7 +881,7 @@ namespace DALRITRO.Server.WindowsService
 
                 string user, role;
 
-                if (!Session.Current.ValidateSession(sessionID, out user, out role))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 // A supplied policy ID only has to exist. The result depends solely on the current
@@ -922,7 +922,7 @@ namespace DALRITRO.Server.WindowsService
                 string role, user;
                 AdminPermission p;
 
-                if (!Session.Current.ValidateSession(sessionID, out user, out role, out p))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role, out p))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 // The permission is checked before the domain check here, which is the reverse of

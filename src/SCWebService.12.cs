@@ -19,7 +19,7 @@ using DALRITRO.Server.DataAccess;
 using DALRITRO.Server.WindowsService.Notification_;
 using System.Net;
 using SC.Common.SCHelper;
-using SC.HttpSysTransport;
+using DALRITRO.HttpSysTransport;
 using System.Configuration;
 using System.Configuration.Install;
 
@@ -37,7 +37,7 @@ namespace DALRITRO.Server.WindowsService
                 string userName;
                 string domain;
                 AdminPermission permission;
-                if (!Session.Current.ValidateSession(sessionID, out userName, out domain,
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out domain,
                     out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
@@ -94,7 +94,7 @@ namespace DALRITRO.Server.WindowsService
                 string userName;
                 string domain;
                 AdminPermission permission;
-                if (!Session.Current.ValidateSession(sessionID, out userName, out domain,
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out domain,
                     out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
@@ -155,7 +155,7 @@ namespace DALRITRO.Server.WindowsService
                 string userName;
                 string domain;
                 AdminPermission permission;
-                if (!Session.Current.ValidateSession(sessionID, out userName, out domain,
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out domain,
                     out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
@@ -216,7 +216,7 @@ namespace DALRITRO.Server.WindowsService
                 string userName;
                 string domain;
                 AdminPermission permission;
-                if (!Session.Current.ValidateSession(sessionID, false, out   userName, out   domain,
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, false, out   userName, out   domain,
                     out  permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
@@ -248,7 +248,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 string userName;
                 string domain;
-                if (!Session.Current.ValidateSession(sessionID, out userName, out domain))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out domain))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -279,7 +279,7 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                if (!Session.Current.ValidateSession(sessionId, false))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, false))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -318,7 +318,7 @@ namespace DALRITRO.Server.WindowsService
                 string domain;
                 AdminPermission permission;
 
-                if (!Session.Current.ValidateSession(sessionId, out userName, out domain, out permission) || !permission.HasPermission(FunctionEnum.Administrator_EditElements) || !permission.HasPermission(FunctionEnum.Administrator_SystemSettings))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out userName, out domain, out permission) || !permission.HasPermission(FunctionEnum.Administrator_EditElements) || !permission.HasPermission(FunctionEnum.Administrator_SystemSettings))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -377,7 +377,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userID = null;
-                if (!Session.Current.ValidateSession(sessionId, false))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, false))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -407,7 +407,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userID = null;
-                if (!Session.Current.ValidateSession(sessionId, false))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, false))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -435,9 +435,6 @@ namespace DALRITRO.Server.WindowsService
 
         public static ConcurrentDictionary<string, RemoteInstallClientInfo> FoundComputerList =
             new ConcurrentDictionary<string, RemoteInstallClientInfo>();
-
-        private static readonly ConcurrentDictionary<string, ManualResetEvent> CancelBatchImportDomainUserEvent =
-            new ConcurrentDictionary<string, ManualResetEvent>();
 
         private static int _computerActionThreadCount = 0;
         private static readonly object _syncObject = new object();
@@ -557,7 +554,7 @@ namespace DALRITRO.Server.WindowsService
                 string userName;
                 string domain;
                 AdminPermission permission;
-                if (!Session.Current.ValidateSession(sessionId, out userName, out domain, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out userName, out domain, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -609,7 +606,7 @@ namespace DALRITRO.Server.WindowsService
                 string userName;
                 string domain;
                 AdminPermission permission;
-                if (!Session.Current.ValidateSession(sessionId, out userName, out domain, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out userName, out domain, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -665,7 +662,7 @@ namespace DALRITRO.Server.WindowsService
                 string userName;
                 string domain;
                 AdminPermission permission;
-                if (!Session.Current.ValidateSession(sessionId, out userName, out domain, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out userName, out domain, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -691,7 +688,7 @@ namespace DALRITRO.Server.WindowsService
                 string userName;
                 string domain;
                 AdminPermission permission;
-                if (!Session.Current.ValidateSession(sessionId, out userName, out domain, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out userName, out domain, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }

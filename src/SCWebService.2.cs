@@ -1138,7 +1138,7 @@ namespace DALRITRO.Server.WindowsService
             byte[] cipherText = null;
 
             // create temp txt file in the plain text
-            string fileTextName = this.GetTempFileName("txt");
+            string fileTextName = GetTempFileName("txt");
             // ASCII encoding turns any character outside ASCII into '?' before the text is
             // encrypted.
             using (StreamWriter sw = new StreamWriter(fileTextName, false, Encoding.ASCII))

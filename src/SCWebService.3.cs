@@ -14,6 +14,7 @@ namespace DALRITRO.Server.WindowsService
     using DALRITRO.Server.Model;
     using SC.Common;
     using Microsoft.Web.Services3;
+    using SCHelper = SC.Common.SCHelper;
     #endregion
 
     public partial class SCWebService : System.Web.Services.WebService
@@ -28,7 +29,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 string userName, ip;
                 SCHelper.AdminPermission adminPermission;
-                if (!Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -82,7 +83,7 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                if (!Session.Current.ValidateSession(sessionID, isManualAccess))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -95,12 +96,12 @@ namespace DALRITRO.Server.WindowsService
                 }
 
                 LicenseManager licenseManager = LicenseManager.CreateObject();
-                if (!licenseManager.GetIsProductRegistered(ProductSettings.GetProductCode(SCHelper.LicenseTypeEnum.SOLSALIX)))
+                if (!licenseManager.GetIsProductRegistered(ProductSettings.GetProductCode(SCHelper.LicenseTypeEnum.DrabeRia3)))
                 {
                     result = result.Where(it => !String.Equals(it.Source, "MBAE", StringComparison.InvariantCultureIgnoreCase));
                 }
 
-                if (!licenseManager.GetIsProductRegistered(ProductSettings.GetProductCode(SCHelper.LicenseTypeEnum.MBAE)))
+                if (!licenseManager.GetIsProductRegistered(ProductSettings.GetProductCode(SCHelper.LicenseTypeEnum.DrabeRiaAntiExploit)))
                 {
                     result = result.Where(it => String.Equals(it.Source, "MBAE", StringComparison.InvariantCultureIgnoreCase));
                 }
@@ -141,7 +142,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 string userName, ip;
                 SCHelper.AdminPermission adminPermission;
-                if (!Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -197,14 +198,14 @@ namespace DALRITRO.Server.WindowsService
             {
                 string userName, ip;
                 Guid userID;
-                if (!Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out ip, out userID))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out ip, out userID))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
 
                 LicenseManager licenseManager = LicenseManager.CreateObject();
-                bool isSOLSALIX = licenseManager.GetIsProductRegistered(ProductSettings.GetProductCode(SCHelper.LicenseTypeEnum.SOLSALIX));
-                bool isMBAE = licenseManager.GetIsProductRegistered(ProductSettings.GetProductCode(SCHelper.LicenseTypeEnum.MBAE));
+                bool isSOLSALIX = licenseManager.GetIsProductRegistered(ProductSettings.GetProductCode(SCHelper.LicenseTypeEnum.DrabeRia3));
+                bool isMBAE = licenseManager.GetIsProductRegistered(ProductSettings.GetProductCode(SCHelper.LicenseTypeEnum.DrabeRiaAntiExploit));
                 bool showMBAE = isSOLSALIX && !isMBAE;
                 string productFilter = isMBAE && !isSOLSALIX ? "Anti-Malware" : (showMBAE ? "Anti-Exploit" : string.Empty);
 
@@ -255,13 +256,13 @@ namespace DALRITRO.Server.WindowsService
             {
                 string userName, ip;
                 Guid userID;
-                if (!Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out ip, out userID))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out ip, out userID))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
                 LicenseManager licenseManager = LicenseManager.CreateObject();
-                bool isSOLSALIX = licenseManager.GetIsProductRegistered(ProductSettings.GetProductCode(SCHelper.LicenseTypeEnum.SOLSALIX));
-                bool isMBAE = licenseManager.GetIsProductRegistered(ProductSettings.GetProductCode(SCHelper.LicenseTypeEnum.MBAE));
+                bool isSOLSALIX = licenseManager.GetIsProductRegistered(ProductSettings.GetProductCode(SCHelper.LicenseTypeEnum.DrabeRia3));
+                bool isMBAE = licenseManager.GetIsProductRegistered(ProductSettings.GetProductCode(SCHelper.LicenseTypeEnum.DrabeRiaAntiExploit));
                 bool showMBAE = isSOLSALIX && !isMBAE;
                 string productFilter = isMBAE && !isSOLSALIX ? "Anti-Malware" : (showMBAE ? "Anti-Exploit" : string.Empty);
 
@@ -350,7 +351,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 string userName, ip;
                 SCHelper.AdminPermission adminPermission;
-                if (!Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -412,7 +413,7 @@ namespace DALRITRO.Server.WindowsService
                 Guid userID;
                 SCHelper.AdminPermission adminPermission;
                 List<Guid> adminGroupIDList;
-                if (!Session.Current.ValidateSession(sessionID, out userName, out ip, out userID, out adminPermission, out adminGroupIDList))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip, out userID, out adminPermission, out adminGroupIDList))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -532,7 +533,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 string userName, ip;
                 SCHelper.AdminPermission adminPermission;
-                if (!Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -647,7 +648,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 string userName, ip;
                 SCHelper.AdminPermission adminPermission;
-                if (!Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }

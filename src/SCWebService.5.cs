@@ -614,8 +614,8 @@ namespace DALRITRO.Server.WindowsService
 
                 // Session and permission checks come first so that an unauthenticated caller never
                 // triggers an outbound request to the update server.
-                config = this.GetSignatureConfigInfo();
-                return this.CheckSignatureFromInternet(config);
+                config = GetSignatureConfigInfo();
+                return CheckSignatureFromInternet(config);
             }
             catch (MyException myEx)
             {

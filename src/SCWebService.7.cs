@@ -16,6 +16,7 @@ using DALRITRO.Server.Business.EventUtility.Reporting;
 using System.IO;
 using SC.Common;
 using SC.Common.SCHelper;
+using SC.Common.Collections;
 
 namespace DALRITRO.Server.WindowsService
 {
@@ -36,7 +37,7 @@ namespace DALRITRO.Server.WindowsService
             SC.Common.Logger.Instance.Debug("In GetProductLicenseInfo");
             try
             {
-                if (!Session.Current.ValidateSession(sessionID)) //sessionid timeout,have to go back to login page.
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID)) //sessionid timeout,have to go back to login page.
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -68,7 +69,7 @@ namespace DALRITRO.Server.WindowsService
             SC.Common.Logger.Instance.Debug("In GetProductLicenseInfo");
             try
             {
-                if (!Session.Current.ValidateSession(sessionID, isManualAccess)) //sessionid timeout,have to go back to login page.
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess)) //sessionid timeout,have to go back to login page.
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -103,7 +104,7 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                if (!Session.Current.ValidateSession(sessionID)) //sessionid timeout,have to go back to login page.
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID)) //sessionid timeout,have to go back to login page.
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -132,7 +133,7 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                if (!Session.Current.ValidateSession(sessionID)) //sessionid timeout,have to go back to login page.
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID)) //sessionid timeout,have to go back to login page.
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -169,14 +170,14 @@ namespace DALRITRO.Server.WindowsService
             RedeemLicenseKeyResponse ret = new RedeemLicenseKeyResponse();
             try
             {
-                if (!Session.Current.ValidateSession(sessionID))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
                 SC.Common.Logger.Instance.Debug("Entering RedeemLicenseKeyForProduct with product code: {0} and sessionID: {1} in WebService layer", productCode, sessionID);
                 string username = string.Empty;
                 string password = string.Empty;
-                if (!Session.Current.ValidateSession(sessionID, out username, out password))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out username, out password))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -194,7 +195,7 @@ namespace DALRITRO.Server.WindowsService
                 ret.LicenseInfo = response;
                 LicenseTypeEnum? licensetype = ProductSettings.GetLicenseTypeEnum(productCode);
                 BusinessFacade bf = new BusinessFacade(password, username);
-                bf.LogAdminEvent(AdminEventCategoryEnum.LicenseConfiguration, AdminEventEnum.RedeemedLicenseKey, (licensetype.GetValueOrDefault() == LicenseTypeEnum.Malware && licensetype.HasValue) ? string.Format("Redeemed License Key for Anti-Malware, License Key: {0}", licensetype) : string.Format("Redeemed License Key for Anti-Exploit, License Key: {0}", licensetype));
+                bf.LogAdminEvent(AdminEventCategoryEnum.LicenseConfiguration, AdminEventEnum.RedeemedLicenseKey, (licensetype.GetValueOrDefault() == LicenseTypeEnum.DrabeRia3 && licensetype.HasValue) ? string.Format("Redeemed License Key for Anti-Malware, License Key: {0}", licensetype) : string.Format("Redeemed License Key for Anti-Exploit, License Key: {0}", licensetype));
 
             }
             catch (LicenseInvalidException ex)
@@ -234,7 +235,7 @@ namespace DALRITRO.Server.WindowsService
             int ret = 0;
             try
             {
-                if (!Session.Current.ValidateSession(sessionID))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -242,13 +243,13 @@ namespace DALRITRO.Server.WindowsService
 
                 switch (licenseType)
                 {
-                    case LicenseTypeEnum.Malware:
+                    case LicenseTypeEnum.DrabeRia3:
                         ret = ClientCache.Current.GetSOLSALIXClientCount();
                         break;
-                    case LicenseTypeEnum.Anomaly:
+                    case LicenseTypeEnum.DrabeRiaAntiExploit:
                         ret = ClientCache.Current.GetMBAEClientCount();
                         break;
-                    case LicenseTypeEnum.RMW:
+                    case LicenseTypeEnum.DrabeRiaRAPID:
                         ret = ClientCache.Current.GetMELRETROClientCount();
                         break;
                 }
@@ -280,7 +281,7 @@ namespace DALRITRO.Server.WindowsService
                 string username;
                 string password;
                 AdminPermission perm;
-                if (!Session.Current.ValidateSession(sessionID, out password, out username, out perm))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out password, out username, out perm))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -300,8 +301,8 @@ namespace DALRITRO.Server.WindowsService
                 }
                 licenseManager.UnredeemProduct(productCode);
                 BusinessFacade bf = new BusinessFacade(username, password);
-                bf.LogAdminEvent(AdminEventCategoryEnum.LicenseConfiguration, AdminEventEnum.RemoveLicenseKey, licenseType == LicenseTypeEnum.Malware ? "Remove Anti-Malware license key." : "Remove Anti-Exploit license key.");
-                Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshLicense);
+                bf.LogAdminEvent(AdminEventCategoryEnum.LicenseConfiguration, AdminEventEnum.RemoveLicenseKey, licenseType == LicenseTypeEnum.DrabeRia3 ? "Remove Anti-Malware license key." : "Remove Anti-Exploit license key.");
+                DALRITRO.Server.WindowsService.Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshLicense);
             }
             catch (MyException ex)
             {
@@ -325,7 +326,7 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                if (!Session.Current.ValidateSession(sessionID)) //sessionid timeout,have to go back to login page.
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID)) //sessionid timeout,have to go back to login page.
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -402,7 +403,7 @@ namespace DALRITRO.Server.WindowsService
                 string username;
                 string password;
                 AdminPermission perm;
-                if (!Session.Current.ValidateSession(sessionID, out password, out username, out perm))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out password, out username, out perm))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -593,7 +594,7 @@ namespace DALRITRO.Server.WindowsService
                 string username;
                 string password;
                 AdminPermission perm;
-                if (!Session.Current.ValidateSession(sessionID, out password, out username, out perm))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out password, out username, out perm))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }

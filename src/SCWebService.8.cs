@@ -35,7 +35,7 @@ namespace DALRITRO.Server.WindowsService
 			{
 				String applicator, applicatorType;
 				AdminPermission adminPermission;
-				if(!Session.Current.ValidateSession(sessionID, out applicator, out applicatorType, out adminPermission))
+				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out applicator, out applicatorType, out adminPermission))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
@@ -190,7 +190,7 @@ namespace DALRITRO.Server.WindowsService
 			{
 				String applicator, applicatorType;
 				AdminPermission adminPermission;
-				if(!Session.Current.ValidateSession(sessionID, out applicator, out applicatorType, out adminPermission))
+				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out applicator, out applicatorType, out adminPermission))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
@@ -206,7 +206,7 @@ namespace DALRITRO.Server.WindowsService
 
 				BusinessFacade businessFacade = new BusinessFacade(applicatorType, applicator);
 				businessFacade.LogAdminEvent(AdminEventCategoryEnum.Upgrade, AdminEventEnum.DownloadClientPackageFromInternet, "Download client package from Internet.");
-				Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshClientPackage);
+				DALRITRO.Server.WindowsService.Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshClientPackage);
 
 				return info;
 			}
@@ -356,7 +356,7 @@ namespace DALRITRO.Server.WindowsService
 				}
 				else
 				{
-					return Session.Current.ValidateSession(sessionID);
+					return DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID);
 				}
 			}
 			catch(Exception e)
@@ -371,11 +371,11 @@ namespace DALRITRO.Server.WindowsService
 		{
 			try
 			{
-				if(!Session.Current.ValidateSession(sessionID, false))
+				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, false))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
-				return Session.Current.GetNotifyDataType(sessionID);
+				return DALRITRO.Server.WindowsService.Session.Current.GetNotifyDataType(sessionID);
 			}
 			catch(MyException me)
 			{
@@ -396,7 +396,7 @@ namespace DALRITRO.Server.WindowsService
 		{
 			try
 			{
-				if(!Session.Current.ValidateSession(sessionID))
+				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
@@ -433,7 +433,7 @@ namespace DALRITRO.Server.WindowsService
 		{
 			try
 			{
-				if(!Session.Current.ValidateSession(sessionID))
+				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
@@ -472,7 +472,7 @@ namespace DALRITRO.Server.WindowsService
 			{
 				String applicator, applicatorType;
 				AdminPermission adminPermission;
-				if(!Session.Current.ValidateSession(sessionID, out applicator, out applicatorType, out adminPermission))
+				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out applicator, out applicatorType, out adminPermission))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
@@ -520,7 +520,7 @@ namespace DALRITRO.Server.WindowsService
 			{
 				String applicator, applicatorType;
 				AdminPermission adminPermission;
-				if(!Session.Current.ValidateSession(sessionID, out applicator, out applicatorType, out adminPermission))
+				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out applicator, out applicatorType, out adminPermission))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
@@ -593,7 +593,7 @@ namespace DALRITRO.Server.WindowsService
 			{
 				String applicator, applicatorType;
 				AdminPermission adminPermission;
-				if(!Session.Current.ValidateSession(sessionID, out applicator, out applicatorType, out adminPermission))
+				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out applicator, out applicatorType, out adminPermission))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}

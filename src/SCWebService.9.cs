@@ -8,6 +8,7 @@ using System.Linq;
 using SC.Common;
 using DALRITRO.Server.Model;
 using DALRITRO.Server.Business;
+using SCHelper = SC.Common.SCHelper;
 
 namespace DALRITRO.Server.WindowsService
 {

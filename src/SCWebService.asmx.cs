@@ -9,7 +9,7 @@ using System.Data.SqlClient;
 using Microsoft.Web.Services3;
 
 using DALRITRO.Server.Model;
-using DALRITRO.Common;
+using SC.Common;
 using DALRITRO.Server.Business;
 using DALRITRO.Server.DataAccess;
 
@@ -33,7 +33,7 @@ namespace DALRITRO.Server.WindowsService
                 // Session validation runs first so no group lookup or query happens for an expired
                 // or unknown session. A false result becomes MyException 1001, which the first
                 // catch passes on to the client with that number.
-                if (!Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -91,7 +91,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userName, source;
-                if (!Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -141,7 +141,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userName, source;
-                if (!Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -192,7 +192,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userName, source;
-                if (!Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -246,7 +246,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userName, source;
-                if (!Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -296,7 +296,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userName, source;
-                if (!Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }              
@@ -393,7 +393,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userName, source;
-                if (!Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -440,7 +440,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userName, source;
-                if (!Session.Current.ValidateSession(sessionID, out userName, out source))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out source))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }           
@@ -483,7 +483,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userName, source;
-                if (!Session.Current.ValidateSession(sessionID, out userName, out source))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out source))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -525,7 +525,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userName, source;
-                if (!Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -575,7 +575,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userName, source;
-                if (!Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -624,7 +624,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userName, source;
-                if (!Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -674,7 +674,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userName, source;
-                if (!Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }

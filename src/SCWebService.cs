@@ -18,6 +18,7 @@ using DALRITRO.Server.Business.Licensing;
 using DALRITRO.Server.DataAccess;
 using DALRITRO.Server.Model;
 using FileInfo = System.IO.FileInfo;
+using SC.Common.Collections;
 
 namespace DALRITRO.Server.WindowsService
 {
@@ -144,7 +145,7 @@ namespace DALRITRO.Server.WindowsService
                 AdminPermission LocalPermission;
                 List<Guid> LocalGroupList;
 
-                if (!Session.Current.ValidateSession(sessionID, out LocalSessionID, out LocalOperator,
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out LocalSessionID, out LocalOperator,
                     out LocalSqlSessionID, out LocalPermission, out LocalGroupList))
                 {
                     // Code 1001 marks an expired or invalid session, and every method here uses
@@ -251,7 +252,7 @@ namespace DALRITRO.Server.WindowsService
 
                 // Clients are told to refresh the admin list only after the create succeeded,
                 // because any exception before this line skips it.
-                Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshAdmin);
+                DALRITRO.Server.WindowsService.Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshAdmin);
 
                 return result;
             }
@@ -319,7 +320,7 @@ namespace DALRITRO.Server.WindowsService
                 AdminPermission localPermission;
                 List<Guid> localGroupList;
 
-                if (!Session.Current.ValidateSession(sessionID, out localSessionID, out localOperator,
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out localSessionID, out localOperator,
                     out localSqlSessionId, out localPermission, out localGroupList))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
@@ -416,7 +417,7 @@ namespace DALRITRO.Server.WindowsService
                     throw new MyException(GlobalStrings.DomainAdminMissing2_Message, 1008, e);
                 }
 
-                Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshAdmin);
+                DALRITRO.Server.WindowsService.Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshAdmin);
             }
             catch (MyException exception)
             {
@@ -484,7 +485,7 @@ namespace DALRITRO.Server.WindowsService
                 String localOperator;
                 AdminPermission localPermission;
 
-                if (!Session.Current.ValidateSession(sessionID, out localSessionID, out localOperator,
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out localSessionID, out localOperator,
                     out localPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
@@ -564,7 +565,7 @@ namespace DALRITRO.Server.WindowsService
                 AdminPermission LocalPermission;
                 List<Guid> LocalGroupList;
 
-                if (!Session.Current.ValidateSession(sessionID, out LocalSessionID, out LocalOperator,
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out LocalSessionID, out LocalOperator,
                     out LocalSqlSessionID, out LocalPermission, out LocalGroupList))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
@@ -619,8 +620,8 @@ namespace DALRITRO.Server.WindowsService
                 {
                     if (string.Compare(adminInfo.UserName, "Admin", true) != 0)
                     {
-                        Session.Current.RemoveSessionByUserID(adminInfo.x_ID, adminInfo.IsADGroup);
-                        Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshAdmin);
+                        DALRITRO.Server.WindowsService.Session.Current.RemoveSessionByUserID(adminInfo.x_ID, adminInfo.IsADGroup);
+                        DALRITRO.Server.WindowsService.Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshAdmin);
                         // The operator modified their own account and lost their session above, so
                         // the call ends with the session-timeout code even though the change was
                         // saved.
@@ -631,12 +632,12 @@ namespace DALRITRO.Server.WindowsService
                     }
                     else
                     {
-                        Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshAdmin);
+                        DALRITRO.Server.WindowsService.Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshAdmin);
                     }
                 }
                 else
                 {
-                    Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshAdmin);
+                    DALRITRO.Server.WindowsService.Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshAdmin);
                 }
             }
             catch (MyException exception)
@@ -694,7 +695,7 @@ namespace DALRITRO.Server.WindowsService
                 String LocalOperator;
                 AdminPermission LocalPermission;
 
-                if (!Session.Current.ValidateSession(sessionID, out LocalSessionID, out LocalOperator,
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out LocalSessionID, out LocalOperator,
                     out LocalPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
@@ -715,8 +716,8 @@ namespace DALRITRO.Server.WindowsService
                 // refresh notice and the cache entry. If the delete throws, sessions and cache are
                 // left untouched.
                 new BusinessFacade(LocalOperator, LocalSessionID).RemoveAdmin(adminInfo);
-                Session.Current.RemoveSessionByUserID(adminInfo.x_ID, adminInfo.IsADGroup);
-                Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshAdmin);
+                DALRITRO.Server.WindowsService.Session.Current.RemoveSessionByUserID(adminInfo.x_ID, adminInfo.IsADGroup);
+                DALRITRO.Server.WindowsService.Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshAdmin);
                 UserCache.Current.DeleteUser(adminInfo.x_ID);
 
                 // Removing your own account succeeds and is then reported as an expired session,
@@ -765,7 +766,7 @@ namespace DALRITRO.Server.WindowsService
                 String LocalOperator;
                 AdminPermission LocalPermission;
 
-                if (!Session.Current.ValidateSession(sessionID, out LocalSessionID, out LocalOperator,
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out LocalSessionID, out LocalOperator,
                     out LocalPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
@@ -786,7 +787,7 @@ namespace DALRITRO.Server.WindowsService
                 // flag is only acted on after the loop, so the cleanup is never cut short.
                 for (int i = 0, count = adminList.Count; i < count; i++)
                 {
-                    Session.Current.RemoveSessionByUserID(adminList[i].x_ID, adminList[i].IsADGroup);
+                    DALRITRO.Server.WindowsService.Session.Current.RemoveSessionByUserID(adminList[i].x_ID, adminList[i].IsADGroup);
                     if (string.Compare(LocalOperator, adminList[i].UserName, true) == 0)
                     {
                         localExitCurrentSession = true;
@@ -794,7 +795,7 @@ namespace DALRITRO.Server.WindowsService
                     UserCache.Current.DeleteUser(adminList[i].x_ID);
                 }
 
-                Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshAdmin);
+                DALRITRO.Server.WindowsService.Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshAdmin);
 
                 // The session-timeout code is thrown last, after the refresh notice, so other
                 // clients still learn that the list changed.
@@ -840,7 +841,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 // Listing only needs a valid session. There is no AccessAdmin or built-in "Admin"
                 // check as in the other admin methods.
-                if (!Session.Current.ValidateSession(sessionID))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }

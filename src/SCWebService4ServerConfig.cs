@@ -9,6 +9,8 @@ using Microsoft.Web.Services3;
 using SC.Common;
 using DALRITRO.Server.Model;
 using DALRITRO.Server.Business;
+using SCHelper = SC.Common.SCHelper;
+using SC.Common.Collections;
 
 namespace DALRITRO.Server.WindowsService
 {
@@ -34,11 +36,11 @@ namespace DALRITRO.Server.WindowsService
 				SCHelper.AdminPermission userPermission;
 				List<Guid> userGroupIDs;
 				#region Validate
-				if (!Session.Current.ValidateSession(
+				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(
 					sessionID, out hostName, out loginName, out userID, out userPermission, out userGroupIDs))
 				{
 					throw new MyException(
-						this.GlobalStrings.SessionTimeout_Message,
+						GlobalStrings.SessionTimeout_Message,
 						(int)WebServiceHelper.ExceptionNumber.SessionInvalid);
 				}
 				// The login name "Admin", compared without regard to case, bypasses the SetClient
@@ -53,7 +55,7 @@ namespace DALRITRO.Server.WindowsService
 				if (UserCache.Current.AllGroupIDList.IndexOf(clientGroupInfo.ID) < 0)
 				{
 					throw new Exception(
-						string.Format(this.GlobalStrings.NotExistsClientGroup_Message,
+						string.Format(GlobalStrings.NotExistsClientGroup_Message,
 						clientGroupInfo.GroupName));
 				}
 				// For this fixed group ID, the per-group access check is skipped. Visibility is
@@ -64,7 +66,7 @@ namespace DALRITRO.Server.WindowsService
 					if (UserCache.Current.CanAccessGroup(userID, clientGroupInfo.ID) == false)
 					{
 						throw new Exception(
-							string.Format(this.GlobalStrings.UnauthorizedAccessGroup_Message,
+							string.Format(GlobalStrings.UnauthorizedAccessGroup_Message,
 							clientGroupInfo.GroupName));
 					}
 				}
@@ -131,7 +133,7 @@ namespace DALRITRO.Server.WindowsService
 						else
 						{
 							throw new MyException(
-								string.Format(this.GlobalStrings.GroupHasNoClient_Message,
+								string.Format(GlobalStrings.GroupHasNoClient_Message,
 								clientGroupInfo.GroupName),
 								(int)WebServiceHelper.ExceptionNumber.ServerError);
 						}
@@ -139,7 +141,7 @@ namespace DALRITRO.Server.WindowsService
 					else
 					{
 						throw new MyException(
-							string.Format(this.GlobalStrings.GroupHasNoClient_Message,
+							string.Format(GlobalStrings.GroupHasNoClient_Message,
 							clientGroupInfo.GroupName),
 							(int)WebServiceHelper.ExceptionNumber.ServerError);
 					}
@@ -147,7 +149,7 @@ namespace DALRITRO.Server.WindowsService
 				else
 				{
 					throw new MyException(
-						string.Format(this.GlobalStrings.NotExistsClientGroup_Message,
+						string.Format(GlobalStrings.NotExistsClientGroup_Message,
 						clientGroupInfo.GroupName),
 						(int)WebServiceHelper.ExceptionNumber.ServerError);
 				}
@@ -218,11 +220,11 @@ namespace DALRITRO.Server.WindowsService
 			{
 				string hostName, loginName;
 				SCHelper.AdminPermission userPermission;
-				if (!Session.Current.ValidateSession(
+				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(
 					sessionID, out hostName, out loginName, out userPermission))
 				{
 					throw new MyException(
-						this.GlobalStrings.SessionTimeout_Message,
+						GlobalStrings.SessionTimeout_Message,
 						(int)WebServiceHelper.ExceptionNumber.SessionInvalid);
 				}
 				if (!(string.Compare(loginName, "Admin", true) == 0 ||
@@ -251,7 +253,7 @@ namespace DALRITRO.Server.WindowsService
 				}
 
 				// Marks this session so that its client refreshes the policy list.
-				Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshPolicy);
+				DALRITRO.Server.WindowsService.Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshPolicy);
 			}
 			catch (MyException ex)
 			{
@@ -268,7 +270,7 @@ namespace DALRITRO.Server.WindowsService
 					ex);
 				throw WebServiceHelper.RaiseException(
 					"ResetPolicyPriority",
-					this.GlobalStrings.NotExistsPolicies_Message,
+					GlobalStrings.NotExistsPolicies_Message,
 					ex.Source,
 					WebServiceHelper.FaultCode.ServerFault);
 			}
@@ -312,12 +314,12 @@ namespace DALRITRO.Server.WindowsService
 			{
 				if (!policyInfo.PolicyContent.IsEnabled)
 				{
-					throw new MyException(this.GlobalStrings.DisablePolicy_Message, (int)WebServiceHelper.ExceptionNumber.ServerError);
+					throw new MyException(GlobalStrings.DisablePolicy_Message, (int)WebServiceHelper.ExceptionNumber.ServerError);
 				}
 			}
 			else
 			{
-				throw new MyException(this.GlobalStrings.RemovePolicy_Message, (int)WebServiceHelper.ExceptionNumber.ServerError);
+				throw new MyException(GlobalStrings.RemovePolicy_Message, (int)WebServiceHelper.ExceptionNumber.ServerError);
 			}
 			#endregion
 		}
@@ -339,11 +341,11 @@ namespace DALRITRO.Server.WindowsService
 				string hostName, loginName;
 				SCHelper.AdminPermission userPermission;
 				Guid userID;
-				if (!Session.Current.ValidateSession(
+				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(
 					sessionID, out hostName, out loginName, out userID, out userPermission))
 				{
 					throw new MyException(
-						this.GlobalStrings.SessionTimeout_Message,
+						GlobalStrings.SessionTimeout_Message,
 						(int)WebServiceHelper.ExceptionNumber.SessionInvalid);
 				}
 				if (!(string.Compare(loginName, "Admin", true) == 0 ||
@@ -368,7 +370,7 @@ namespace DALRITRO.Server.WindowsService
 					policyInfo.x_ID, policyInfo.x_Version, deploymentInfo);
 				BusinessFacade businessFacade = new BusinessFacade(loginName, hostName);
 				businessFacade.SetPolicyDeployment(policyInfo, deploymentInfo);
-				Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshPolicy);
+				DALRITRO.Server.WindowsService.Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshPolicy);
 			}
 			catch (MyException ex)
 			{
@@ -383,7 +385,7 @@ namespace DALRITRO.Server.WindowsService
 					ex);
 				throw WebServiceHelper.RaiseException(
 					"SetPolicyDeployment",
-					this.GlobalStrings.NotExistsPolicy_Message,
+					GlobalStrings.NotExistsPolicy_Message,
 					ex.Source,
 					WebServiceHelper.FaultCode.ServerFault);
 			}
@@ -456,10 +458,10 @@ namespace DALRITRO.Server.WindowsService
 			{
 				// This only checks that the session is valid. No permission is required to ask
 				// whether a policy can be deleted.
-				if (!Session.Current.ValidateSession(sessionID))
+				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID))
 				{
 					throw new MyException(
-						this.GlobalStrings.SessionTimeout_Message,
+						GlobalStrings.SessionTimeout_Message,
 						(int)WebServiceHelper.ExceptionNumber.SessionInvalid);
 				}
 				// A default policy can never be removed or disabled, so this raises an error
@@ -467,7 +469,7 @@ namespace DALRITRO.Server.WindowsService
 				if (PolicyCache.Current.IsDefaultPolicy(policyID))
 				{
 					throw new MyException(string.Format(
-						this.GlobalStrings.OperationDefaultPolicy_Message,
+						GlobalStrings.OperationDefaultPolicy_Message,
 						"removed or disabled"),
 						(int)WebServiceHelper.ExceptionNumber.ServerError);
 				}
@@ -506,11 +508,11 @@ namespace DALRITRO.Server.WindowsService
 			{
 				string hostName, loginName;
 				SCHelper.AdminPermission userPermission;
-				if (!Session.Current.ValidateSession(
+				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(
 					sessionID, out hostName, out loginName, out userPermission))
 				{
 					throw new MyException(
-						this.GlobalStrings.SessionTimeout_Message,
+						GlobalStrings.SessionTimeout_Message,
 						(int)WebServiceHelper.ExceptionNumber.SessionInvalid);
 				}
 				if (!(string.Compare(loginName, "Admin", true) == 0 ||
@@ -538,7 +540,7 @@ namespace DALRITRO.Server.WindowsService
 					ex);
 				throw WebServiceHelper.RaiseException(
 					"AddIgnoreObjectToPolicy",
-					this.GlobalStrings.NotExistsPolicy_Message,
+					GlobalStrings.NotExistsPolicy_Message,
 					ex.Source,
 					WebServiceHelper.FaultCode.ServerFault);
 			}
@@ -587,11 +589,11 @@ namespace DALRITRO.Server.WindowsService
 			{
 				string hostName, loginName;
 				SCHelper.AdminPermission userPermission;
-				if (!Session.Current.ValidateSession(
+				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(
 					sessionID, out hostName, out loginName, out userPermission))
 				{
 					throw new MyException(
-						this.GlobalStrings.SessionTimeout_Message,
+						GlobalStrings.SessionTimeout_Message,
 						(int)WebServiceHelper.ExceptionNumber.SessionInvalid);
 				}
 				if (!(string.Compare(loginName, "Admin", true) == 0 ||
@@ -619,7 +621,7 @@ namespace DALRITRO.Server.WindowsService
 					ex);
 				throw WebServiceHelper.RaiseException(
 					"AddExclusionObjectToPolicy",
-					this.GlobalStrings.NotExistsPolicy_Message,
+					GlobalStrings.NotExistsPolicy_Message,
 					ex.Source,
 					WebServiceHelper.FaultCode.ServerFault);
 			}
@@ -667,11 +669,11 @@ namespace DALRITRO.Server.WindowsService
 			{
 				string hostName, loginName;
 				SCHelper.AdminPermission userPermission;
-				if (!Session.Current.ValidateSession(
+				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(
 					sessionID, out hostName, out loginName, out userPermission))
 				{
 					throw new MyException(
-						this.GlobalStrings.SessionTimeout_Message,
+						GlobalStrings.SessionTimeout_Message,
 						(int)WebServiceHelper.ExceptionNumber.SessionInvalid);
 				}
 				if (!(string.Compare(loginName, "Admin", true) == 0 ||
@@ -751,7 +753,7 @@ namespace DALRITRO.Server.WindowsService
 						badMachineName.Append("...");
 					}
 					throw new Exception(string.Format(
-						this.GlobalStrings.ExcludeObject_Message,
+						GlobalStrings.ExcludeObject_Message,
 						badMachineName.ToString(),
 						(badClientCount == 1 ? " has" : "s have")));
 				}
@@ -780,7 +782,7 @@ namespace DALRITRO.Server.WindowsService
 					ex);
 				throw WebServiceHelper.RaiseException(
 					"AddIgnoreObjectToClientPolicy",
-					this.GlobalStrings.NotExistsPolicy_Message,
+					GlobalStrings.NotExistsPolicy_Message,
 					ex.Source,
 					WebServiceHelper.FaultCode.ServerFault);
 			}
@@ -837,11 +839,11 @@ namespace DALRITRO.Server.WindowsService
 				string hostName, loginName;
 				SCHelper.AdminPermission userPermission;
 
-				if (!Session.Current.ValidateSession(
+				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(
 					sessionID, out hostName, out loginName, out userPermission))
 				{
 					throw new MyException(
-						this.GlobalStrings.SessionTimeout_Message,
+						GlobalStrings.SessionTimeout_Message,
 						(int)WebServiceHelper.ExceptionNumber.SessionInvalid);
 				}
 
@@ -872,7 +874,7 @@ namespace DALRITRO.Server.WindowsService
 				
 				throw WebServiceHelper.RaiseException(
 					methodName,
-					this.GlobalStrings.NotExistsPolicy_Message,
+					GlobalStrings.NotExistsPolicy_Message,
 					ex.Source,
 					WebServiceHelper.FaultCode.ServerFault);
 			}
@@ -936,11 +938,11 @@ namespace DALRITRO.Server.WindowsService
 				string hostName, loginName;
 				SCHelper.AdminPermission userPermission;
 				
-				if (!Session.Current.ValidateSession(
+				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(
 					sessionID, out hostName, out loginName, out userPermission))
 				{
 					throw new MyException(
-						this.GlobalStrings.SessionTimeout_Message,
+						GlobalStrings.SessionTimeout_Message,
 						(int)WebServiceHelper.ExceptionNumber.SessionInvalid);
 				}
 
@@ -1042,7 +1044,7 @@ namespace DALRITRO.Server.WindowsService
 				
 				throw WebServiceHelper.RaiseException(
 					methodName,
-					this.GlobalStrings.NotExistsPolicy_Message,
+					GlobalStrings.NotExistsPolicy_Message,
 					ex.Source,
 					WebServiceHelper.FaultCode.ServerFault);
 			}

@@ -30,7 +30,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userName; string roles; AdminPermission permission;
-                if (!Session.Current.ValidateSession(sessionID, out userName, out roles, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out roles, out permission))
                 {
                     // An invalid or expired session is reported with the SessionTimedOutError
                     // code, which the MyException catch passes on to the client unchanged.
@@ -263,7 +263,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userName; string roles; AdminPermission permission;
-                if (!Session.Current.ValidateSession(sessionID, out userName, out roles, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out roles, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)MyExceptionCode.SessionTimedOutError);
                 }
@@ -397,7 +397,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userName; string roles; AdminPermission permission;
-                if (!Session.Current.ValidateSession(sessionID, out userName, out roles, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out roles, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)MyExceptionCode.SessionTimedOutError);
                 }
@@ -574,7 +574,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userName; string roles; AdminPermission permission;
-                if (!Session.Current.ValidateSession(sessionID, out userName, out roles, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out roles, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)MyExceptionCode.SessionTimedOutError);
                 }
@@ -689,7 +689,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userName; string roles; AdminPermission permission;
-                if (!Session.Current.ValidateSession(sessionID, out userName, out roles, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out roles, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)MyExceptionCode.SessionTimedOutError);
                 }
@@ -848,7 +848,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string userName; string roles; AdminPermission permission;
-                if (!Session.Current.ValidateSession(sessionID, out userName, out roles, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out roles, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)MyExceptionCode.SessionTimedOutError);
                 }

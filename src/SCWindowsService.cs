@@ -10,10 +10,10 @@ using System.Threading;
 using Microsoft.Web.Services3.Addressing;
 using Microsoft.Web.Services3.Messaging;
 using System.Configuration;
-using DALRITRO.Common;
+using SC.Common;
 using DALRITRO.HttpSysTransport;
 using System.IO;
-using DALRITRO.Common.SCHelper;
+using SC.Common.SCHelper;
 using DALRITRO.Server.Business;
 using DALRITRO.Server.Model;
 using System.Web;
@@ -25,6 +25,7 @@ using System.Text.RegularExpressions;
 using System.Diagnostics;
 using System.DirectoryServices.ActiveDirectory;
 using DALRITRO.Server.Business.Licensing;
+using LicenseManager = DALRITRO.Server.Business.Licensing.LicenseManager;
 
 namespace DALRITRO.Server.WindowsService
 {
@@ -522,7 +523,7 @@ namespace DALRITRO.Server.WindowsService
                     throw new Exception("SyslogConfiguration is null, first create some settings.");
 
                 // Missing facility and severity default to 1, and a missing port to 0.
-                DALRITRO.Common.Syslog.SysLogger.Instance.Configure(syslogConfig.Facility ?? (byte)1,
+                SC.Common.Syslog.SysLogger.Instance.Configure(syslogConfig.Facility ?? (byte)1,
                     syslogConfig.Severity ?? (byte)1,
                     syslogConfig.ApplicationName,
                     syslogConfig.Protocol,
@@ -1252,7 +1253,7 @@ namespace DALRITRO.Server.WindowsService
 
                 lock (needToExecuteSignatureUpdatesLock)
                 {
-                    var productInfo = LicenseManager.GetProductLicenseInfo(LicenseTypeEnum.Antimalware);
+                    var productInfo = LicenseManager.GetProductLicenseInfo(LicenseTypeEnum.DrabeRia3);
                     // Updates are permitted when licensed, on evaluation, or in grace with fresh
                     // licence data.
                     return (productInfo.IsLicensed || productInfo.IsEval || (productInfo.IsGrace && !productInfo.IsLicenseDataStale));
@@ -1275,12 +1276,12 @@ namespace DALRITRO.Server.WindowsService
                     }
                     catch (InvalidDataException idex)
                     {
-                        bf.LogAdminEvent(AdminEventCategoryEnum.SignatureUpdate, AdminEventEnum.SignatureDownloadSuccess, idex.Message);
+                        bf.LogAdminEvent(AdminEventCategoryEnum.SignatureUpdate, AdminEventEnum.DownloadedUpdatedDefinitionsFromInternet, idex.Message);
                         throw;
                     }
 
                     // Log the DB update in event viewer
-                    bf.LogAdminEvent(AdminEventCategoryEnum.SignatureUpdate, AdminEventEnum.SignatureDownloadSuccess, 
+                    bf.LogAdminEvent(AdminEventCategoryEnum.SignatureUpdate, AdminEventEnum.DownloadedUpdatedDefinitionsFromInternet, 
                         $"Anti-Malware signature database has been updated, version: {SCHelper.GetSignatureDisplayVersion(AppHelper.DatabaseVersion)}.");
                 }
             }

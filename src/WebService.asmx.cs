@@ -11,6 +11,7 @@ using Microsoft.Web.Services3;
 using SC.Common;
 using DALRITRO.Server.Business;
 using DALRITRO.Server.Model;
+using SCHelper = SC.Common.SCHelper;
 
 namespace DALRITRO.Server.WindowsService{
     public partial class SCWebService : WebService

@@ -11,6 +11,21 @@ namespace DALRITRO.Server.WindowsService
             ClientFault,
             ServerFault
         }
+
+        /// <summary>
+        /// Fault numbers, and the SQL error numbers that are reported as SQLServerErr.
+        /// </summary>
+        public enum ExceptionNumber
+        {
+            ServerNotFoundSQL = -1,
+            ServerNotAccess = 2,
+            ServerNoUser = 5,
+            NetBiosError = 53,
+            DuplicateServer = 87,
+            ServerError = 100,
+            SessionInvalid = 1001,
+            SQLServerErr = 1005
+        }
         /// <summary>
         /// Overload that uses 1000 as the default error number.
         /// </summary>

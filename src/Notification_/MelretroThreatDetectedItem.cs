@@ -5,6 +5,7 @@ using System.Text;
 using DALRITRO.Server.DataAccess;
 using SC.Common;
 using DALRITRO.Server.Model;
+using SCHelper = SC.Common.SCHelper;
 
 namespace DALRITRO.Server.WindowsService.Notification_
 {

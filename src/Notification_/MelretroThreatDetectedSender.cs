@@ -5,6 +5,7 @@ using System.Timers;
 using DALRITRO.Server.Business;
 using DALRITRO.Server.Model;
 using SC.Common;
+using SCHelper = SC.Common.SCHelper;
 
 namespace DALRITRO.Server.WindowsService.Notification_
 {
@@ -52,7 +53,7 @@ namespace DALRITRO.Server.WindowsService.Notification_
             // One shared instance batches MELRETRO entries from all items until a timer tick sends and
             // clears them.
             _melretroLogList = new List<string>();
-            _threshold = new BusinessFacade().GetThreatDetectedThreshold(AlertProducts.Rootkit);
+            _threshold = new BusinessFacade().GetThreatDetectedThreshold(AlertProducts.MELRETRO);
         }
 
         public void AddMelretroThreatDetected(List<string> melretroLogList)
@@ -145,7 +146,7 @@ namespace DALRITRO.Server.WindowsService.Notification_
             }
             catch (Exception ex)
             {
-                Logger.Instance.Error(String.Format("Send {0} threat detected notification email failed. {1}", AlertProducts.Rootkit, ex));
+                Logger.Instance.Error(String.Format("Send {0} threat detected notification email failed. {1}", AlertProducts.MELRETRO, ex));
             }
             finally
             {

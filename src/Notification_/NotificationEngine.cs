@@ -6,6 +6,7 @@ using SC.Common;
 using DALRITRO.Server.Business;
 using DALRITRO.Server.Model;
 using DALRITRO.Server.DataAccess;
+using SCHelper = SC.Common.SCHelper;
 
 namespace DALRITRO.Server.WindowsService.Notification_
 {

@@ -2,6 +2,7 @@ using System;
 using System.Net.NetworkInformation;
 using SC.Common;
 using DALRITRO.Server.Model;
+using SCHelper = SC.Common.SCHelper;
 
 namespace DALRITRO.Server.WindowsService.Notification_
 {

@@ -2,6 +2,7 @@ using System;
 using DALRITRO.Server.Model;
 using DALRITRO.Server.DataAccess;
 using SC.Common;
+using SCHelper = SC.Common.SCHelper;
 
 namespace DALRITRO.Server.WindowsService.Notification_
 {

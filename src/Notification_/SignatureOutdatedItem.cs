@@ -1,10 +1,10 @@
 using System;
-using DALRITRO.Common;
+using SC.Common;
 using DALRITRO.Server.Model;
 using System.Web.Services;
 using DALRITRO.Server.Business;
 using DALRITRO.Server.DataAccess;
-using DALRITRO.Common.SCHelper;
+using SC.Common.SCHelper;
 
 namespace DALRITRO.Server.WindowsService.Notification_
 {
@@ -19,7 +19,7 @@ namespace DALRITRO.Server.WindowsService.Notification_
             // ToString() is passed as the label, so the sender gets "signature outdated
             // notification".
             this.Sender.InitNotificationSender(
-                AlertTypeEnum.SignatureOutdatedFor,
+                AlertTypeEnum.SOLSALIX_MELRETRO_Signature_Update_Failure,
                 AdminEventCategoryEnum.SignatureUpdate, null,
                 engine.ServerHost, engine.ServerDomain, engine.ServerIP,
                 ToString()
@@ -47,7 +47,7 @@ namespace DALRITRO.Server.WindowsService.Notification_
             int signatureOutdatedDays = 2; //default signature outdated days          
             foreach (Alert alert in notificationSetting.AlertList)
             {
-                if (alert.AlertType == AlertTypeEnum.SignatureOutdatedFor)
+                if (alert.AlertType == (long)AlertTypeEnum.SOLSALIX_MELRETRO_Signature_Update_Failure)
                 {
                     //get signatureOutdated in alert parameter
                     int tempSignatureOutdated = -1;

@@ -1,7 +1,7 @@
 using System;
 using System.Web.Services;
-using DALRITRO.Common;
-using DALRITRO.Common.SCHelper;
+using SC.Common;
+using SC.Common.SCHelper;
 using DALRITRO.Server.Business;
 using DALRITRO.Server.DataAccess;
 using DALRITRO.Server.Model;

@@ -1,9 +1,9 @@
-using DALRITRO.Common;
+using SC.Common;
 using DALRITRO.Server.Model;
 using System.Web.Services;
 using DALRITRO.Server.Business;
 using DALRITRO.Server.DataAccess;
-using DALRITRO.Common.SCHelper;
+using SC.Common.SCHelper;
 
 namespace DALRITRO.Server.WindowsService.Notification_
 {

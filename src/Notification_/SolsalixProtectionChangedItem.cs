@@ -3,6 +3,7 @@ using DALRITRO.Server.Business;
 using DALRITRO.Server.Model;
 using SC.Common;
 using DALRITRO.Server.DataAccess;
+using SCHelper = SC.Common.SCHelper;
 
 namespace DALRITRO.Server.WindowsService.Notification_
 {

@@ -5,6 +5,7 @@ using SC.Common;
 using DALRITRO.Server.DataAccess;
 using DALRITRO.Server.Business;
 using DALRITRO.Server.Model;
+using SCHelper = SC.Common.SCHelper;
 
 namespace DALRITRO.Server.WindowsService.Notification_
 {

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Timers;
 using DALRITRO.Server.Business;
 using DALRITRO.Server.Model;
+using SC.Common;
+using SCHelper = SC.Common.SCHelper;
 
 namespace DALRITRO.Server.WindowsService.Notification_
 {
@@ -54,7 +56,7 @@ namespace DALRITRO.Server.WindowsService.Notification_
             BusinessFacade facade = new BusinessFacade();
             // Threshold values are read once, when the singleton is created; later changes to them
             // are not picked up by this instance.
-            _threshold = facade.GetThreatDetectedThreshold(AlertProducts.Antimalware);
+            _threshold = facade.GetThreatDetectedThreshold(AlertProducts.SOLSALIX);
         }
 
         /// <summary>
