@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using SC.Common;
@@ -98,32 +98,17 @@ namespace DALRITRO.Server.WindowsService
             }
 
             IPAddress address;
-            if (IPAddress.TryParse(ipOrName, out address))
+            if (IPAddress.TryParse(ipOrName, out address) && address.AddressFamily == AddressFamily.InterNetwork)
             {
-                return address.AddressFamily == AddressFamily.InterNetwork ? ipOrName : string.Empty;
+                return ipOrName;
             }
 
-            try
-            {
-                foreach (IPAddress resolved in Dns.GetHostAddresses(ipOrName.Trim()))
-                {
-                    if (resolved.AddressFamily == AddressFamily.InterNetwork)
-                    {
-                        return resolved.ToString();
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                Logger.Instance.Info("Failed to obtain an IP address by {0}: {1}", ipOrName, ex.Message);
-            }
-
-            return string.Empty;
+            return Utility.GetIpByHostName(ipOrName.Trim());
         }
 
         /// <summary>
         /// Whether the server address a client reported names this server: the configured service
-        /// host, this machine's name, or one of its own (non-loopback) addresses.
+        /// host, or a name or address of this computer (also after resolving the name).
         /// </summary>
         public static bool IsThisServerAddress(string serverAddress)
         {
@@ -134,42 +119,19 @@ namespace DALRITRO.Server.WindowsService
 
             string address = serverAddress.Trim();
             string serviceHost = AppHelper.GetServiceHost();
-            if ((!string.IsNullOrEmpty(serviceHost) && string.Compare(address, serviceHost.Trim(), true) == 0)
-                || string.Compare(address, Dns.GetHostName(), true) == 0)
+            if (!string.IsNullOrEmpty(serviceHost) && string.Compare(address, serviceHost.Trim(), true) == 0)
             {
                 return true;
             }
 
-            try
+            string[] ownAddresses = Utility.GetAllComputerAddress();
+            if (ownAddresses.Contains(address, StringComparer.OrdinalIgnoreCase))
             {
-                List<IPAddress> localAddresses = new List<IPAddress>();
-                foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
-                {
-                    foreach (UnicastIPAddressInformation unicast in networkInterface.GetIPProperties().UnicastAddresses)
-                    {
-                        if (!IPAddress.IsLoopback(unicast.Address))
-                        {
-                            localAddresses.Add(unicast.Address);
-                        }
-                    }
-                }
-
-                IPAddress parsed;
-                IPAddress[] reported = IPAddress.TryParse(address, out parsed) ? new[] { parsed } : Dns.GetHostAddresses(address);
-                foreach (IPAddress one in reported)
-                {
-                    if (localAddresses.Contains(one))
-                    {
-                        return true;
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                Logger.Instance.Info("Failed to compare server address {0}: {1}", address, ex.Message);
+                return true;
             }
 
-            return false;
+            string ip = Utility.GetIpByHostName(address);
+            return ip.Length > 0 && ownAddresses.Contains(ip);
         }
 
         /// <summary>
@@ -184,34 +146,15 @@ namespace DALRITRO.Server.WindowsService
         }
 
         /// <summary>
-        /// Splits "DOMAIN\user" or "user@domain" into its parts and returns true. A bare name
-        /// returns false, with the name as UserName and "." (the local computer) as DomainName.
+        /// Splits "DOMAIN\user" or "user@domain" (Utility.IsDomainUser) and returns true for a domain
+        /// account. For a local account the domain is "." (this computer) when none is named.
         /// </summary>
         public static bool IsDomainUser(string account, out DomainUser user)
         {
-            user = new DomainUser { DomainName = ".", UserName = account ?? string.Empty };
-            if (string.IsNullOrEmpty(account))
-            {
-                return false;
-            }
-
-            int index = account.IndexOf('\\');
-            if (index > 0 && index < account.Length - 1)
-            {
-                user.DomainName = account.Substring(0, index);
-                user.UserName = account.Substring(index + 1);
-                return true;
-            }
-
-            index = account.LastIndexOf('@');
-            if (index > 0 && index < account.Length - 1)
-            {
-                user.UserName = account.Substring(0, index);
-                user.DomainName = account.Substring(index + 1);
-                return true;
-            }
-
-            return false;
+            string userName, domainName;
+            bool isDomainUser = Utility.IsDomainUser(account, out userName, out domainName);
+            user = new DomainUser { UserName = userName, DomainName = domainName.Length > 0 ? domainName : "." };
+            return isDomainUser;
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Security.Cryptography;
+using DALRITRO.Server.Model;
 using SC.Common;
 using Xunit;
 
@@ -28,12 +29,17 @@ namespace DALRITRO.Server.WindowsService.Tests
 		}
 
 		[Fact]
-		public void IsValidEmail_AcceptsAnAddressAndRefusesMalformedOnes()
+		public void ValidateNotificationInfo_AcceptsAddressesAndRefusesAMalformedRecipient()
 		{
-			Assert.True(Validation.IsValidEmail(" admin.x@mail.example.com"));
-			Assert.False(Validation.IsValidEmail("admin@localhost"));
-			Assert.False(Validation.IsValidEmail("admin@@example.com"));
-			Assert.False(Validation.IsValidEmail("admin example.com"));
+			var info = new Notification();
+			info.EmailNotification.SmtpServer.Port = 25;
+			info.EmailNotification.EmailFormat.SenderEmail = "server@mail.example.com";
+			info.EmailNotification.Recipients = " admin.x@example.com;ops@example.org";
+
+			AppHelper.ValidateNotificationInfo(info);
+			info.EmailNotification.Recipients = "admin@example.com;admin@@example.com";
+			var ex = Assert.ThrowsAny<Exception>(() => AppHelper.ValidateNotificationInfo(info));
+			Assert.Contains("Recipients", ex.Message);
 		}
 
 		[Fact]
@@ -68,19 +74,33 @@ namespace DALRITRO.Server.WindowsService.Tests
 		}
 
 		[Fact]
-		public void ConfigFileHelper_ReadsPresentKeysKeepsDefaultsAndSavesChanges()
+		public void GetServerAccount_ReadsPushInstallConfKeepingDefaultsForMissingKeys()
+		{
+			string file = Path.Combine(AppHelper.Path, "PushInstall.conf");
+			File.WriteAllText(file, "<configuration><appSettings><add key=\"LocalProcessUserName\" value=\"svc\" /></appSettings></configuration>");
+			try
+			{
+				string user, password;
+				AppHelper.GetServerAccount(out user, out password);
+
+				Assert.Equal("svc", user);
+				Assert.Equal("", password);
+			}
+			finally
+			{
+				File.Delete(file);
+			}
+		}
+
+		[Fact]
+		public void ConfigFileHelper_SetAppSettingIsOnDiskAtOnce()
 		{
 			string file = Path.GetTempFileName();
 			try
 			{
-				File.WriteAllText(file, "<configuration><appSettings><add key=\"LocalProcessUserName\" value=\"svc\" /></appSettings></configuration>");
-				var settings = new Dictionary<string, string> { { "LocalProcessUserName", "" }, { "LocalProcessPassword", "none" } };
-
-				new ConfigFileHelper(file, true).GetAppSettings(settings);
+				File.WriteAllText(file, "<configuration><appSettings /></configuration>");
 				new ConfigFileHelper(file, true).SetAppSetting("Group", "g1");
 
-				Assert.Equal("svc", settings["LocalProcessUserName"]);
-				Assert.Equal("none", settings["LocalProcessPassword"]);
 				var saved = new Dictionary<string, string> { { "Group", null } };
 				new ConfigFileHelper(file, true).GetAppSettings(saved);
 				Assert.Equal("g1", saved["Group"]);
