@@ -603,7 +603,10 @@ namespace DALRITRO.Server.WindowsService
             ConfigurationManager.RefreshSection("appSettings");
             ConfigurationManager.RefreshSection("connectionStrings");
 
-            string isReload = ConfigurationManager.AppSettings["ClientsReload"];
+            // Read from the file itself: Mono's RefreshSection does not re-read the file, so
+            // ConfigurationManager.AppSettings would keep the value the service started with.
+            KeyValueConfigurationElement reloadSetting = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings["ClientsReload"];
+            string isReload = reloadSetting != null ? reloadSetting.Value : null;
 
             // Only "1" triggers a cache reload. The flag is written back as "0", and that save
             // fires the watcher again, but the second pass finds "0" and does not reload again.

@@ -1,4 +1,8 @@
 using System;
+using Dapper;
+using DALRITRO.Server.DataAccess;
+using DALRITRO.Server.WindowsService;
+using SC.Common;
 
 namespace DALRITRO.Server.Business
 {
@@ -8,12 +12,22 @@ namespace DALRITRO.Server.Business
     public partial class BusinessFacade
     {
         /// <summary>
-        /// Throws when the database named by connectionString cannot be reached or its version is not
-        /// databaseVersion.
+        /// Throws when the database named by connectionString (SQL Server form, clear password) cannot be reached
+        /// or its version is not databaseVersion. isRemote (false for the embedded database) changes nothing here:
+        /// both are checked the same way.
         /// </summary>
         public void ValidateDatabase(string connectionString, string databaseVersion, bool isRemote)
         {
-            throw new NotImplementedException("#8");
+            string version;
+            using (var connection = DataAccessHelper.OpenConnection(connectionString, false))
+            {
+                version = connection.QueryFirstOrDefault<string>("SELECT \"Version\" FROM \"DatabaseVersionInfo\"");
+            }
+            if (version == null || version.Trim() != databaseVersion)
+            {
+                Logger.Instance.Error("The database version is {0}, the server needs {1}.", version, databaseVersion);
+                throw new Exception(GlobalStrings.UpgradeDatabase_Message);
+            }
         }
 
         /// <summary>

@@ -1,4 +1,6 @@
 using System;
+using Dapper;
+using DALRITRO.Server.DataAccess;
 using DALRITRO.Server.Model;
 
 namespace DALRITRO.Server.Business
@@ -43,7 +45,21 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void LogAdminEvent(AdminEventCategoryEnum category, AdminEventEnum adminEvent, string description)
         {
-            throw new NotImplementedException("#8");
+            using (var connection = DataAccessHelper.OpenConnection())
+            {
+                connection.Execute(
+                    "INSERT INTO \"AdminLogInfo\" (\"UserName\", \"IPAddress\", \"LogTime\", \"Category\", \"Event\", \"Description\") " +
+                    "VALUES (@UserName, @IPAddress, @LogTime, @Category, @Event, @Description)",
+                    new
+                    {
+                        UserName = _userName,
+                        IPAddress = _clientIP,
+                        LogTime = DateTime.Now,
+                        Category = (int)category,
+                        Event = (int)adminEvent,
+                        Description = description
+                    });
+            }
         }
     }
 }

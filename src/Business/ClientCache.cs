@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Dapper;
+using DALRITRO.Server.DataAccess;
 using DALRITRO.Server.Model;
+using SC.Common;
 
 namespace DALRITRO.Server.Business
 {
@@ -10,6 +14,9 @@ namespace DALRITRO.Server.Business
     public class ClientCache
     {
         private static readonly ClientCache _current = new ClientCache();
+
+        private readonly object _syncRoot = new object();
+        private Dictionary<Guid, ClientInfo> _clients;
 
         /// <summary>
         /// The one cache of the service.
@@ -24,7 +31,33 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void Reload()
         {
-            throw new NotImplementedException("#8");
+            Dictionary<Guid, ClientInfo> clients;
+            using (var connection = DataAccessHelper.OpenConnection())
+            {
+                clients = connection.Query<ClientInfo>(
+                    "SELECT c.*, p.\"Name\" AS \"x_PolicyName\" FROM \"ClientInfo\" c " +
+                    "LEFT JOIN \"PolicyInfo\" p ON p.\"x_ID\" = c.\"x_PolicyID\"").ToDictionary(c => c.x_ID);
+            }
+            lock (_syncRoot)
+            {
+                _clients = clients;
+            }
+            Logger.Instance.Info("The client cache is loaded: {0} clients.", clients.Count);
+        }
+
+        /// <summary>
+        /// The cached clients, loaded from the database on first use. Callers lock _syncRoot.
+        /// </summary>
+        private Dictionary<Guid, ClientInfo> Clients
+        {
+            get
+            {
+                if (_clients == null)
+                {
+                    Reload();
+                }
+                return _clients;
+            }
         }
 
         /// <summary>
@@ -32,7 +65,10 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public bool ClientExists(Guid clientID)
         {
-            throw new NotImplementedException("#8");
+            lock (_syncRoot)
+            {
+                return Clients.ContainsKey(clientID);
+            }
         }
 
         /// <summary>
@@ -40,7 +76,12 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public ClientInfo GetClientByID(Guid clientID)
         {
-            throw new NotImplementedException("#8");
+            ClientInfo client;
+            if (!GetClientByID(clientID, out client))
+            {
+                throw new KeyNotFoundException(string.Format("Client {0} is not in the cache.", clientID));
+            }
+            return client;
         }
 
         /// <summary>
@@ -48,7 +89,10 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public bool GetClientByID(Guid clientID, out ClientInfo client)
         {
-            throw new NotImplementedException("#8");
+            lock (_syncRoot)
+            {
+                return Clients.TryGetValue(clientID, out client);
+            }
         }
 
         /// <summary>
@@ -56,23 +100,32 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public List<ClientInfo> GetAllClient()
         {
-            throw new NotImplementedException("#8");
+            lock (_syncRoot)
+            {
+                return Clients.Values.ToList();
+            }
         }
 
         /// <summary>
-        /// Adds the client to the cache.
+        /// Adds the client to the cache (replaces a cached one with the same ID).
         /// </summary>
         public void AddClientToCache(ClientInfo client)
         {
-            throw new NotImplementedException("#8");
+            lock (_syncRoot)
+            {
+                Clients[client.x_ID] = client;
+            }
         }
 
         /// <summary>
-        /// Replaces the cached client with this one.
+        /// Replaces the cached client with this one (adds it when it is not cached).
         /// </summary>
         public void UpdateClientInCache(ClientInfo client)
         {
-            throw new NotImplementedException("#8");
+            lock (_syncRoot)
+            {
+                Clients[client.x_ID] = client;
+            }
         }
 
         /// <summary>
@@ -80,7 +133,10 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void RemoveClientFromCache(Guid clientID)
         {
-            throw new NotImplementedException("#8");
+            lock (_syncRoot)
+            {
+                Clients.Remove(clientID);
+            }
         }
 
         /// <summary>

@@ -1,15 +1,29 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Dapper;
+using DALRITRO.Server.DataAccess;
 using DALRITRO.Server.Model;
 
 namespace DALRITRO.Server.Business
 {
     /// <summary>
-    /// In-memory cache of the client group tree and of the groups each admin may access.
+    /// In-memory cache of the client group tree and of the groups each admin may access. An admin (or AD group
+    /// admin) whose GroupRole is All, and the built-in Admin, may access every group; any other admin the groups
+    /// it manages (AdminClientGroup) and their child groups, none when it manages none. A user's AD groups add
+    /// the groups those AD group admins may access.
     /// </summary>
     public class UserCache
     {
         private static readonly UserCache _current = new UserCache();
+
+        private readonly object _syncRoot = new object();
+        // Group ID -> parent group ID.
+        private Dictionary<Guid, Guid> _groups;
+        // Admin ID -> the groups it manages, or null when it may access every group.
+        private Dictionary<Guid, List<Guid>> _adminGroups;
+        // User ID -> the AD groups of the user (SetUserGroups fills it at logon).
+        private readonly Dictionary<Guid, List<Guid>> _userADGroups = new Dictionary<Guid, List<Guid>>();
 
         /// <summary>
         /// The one cache of the service.
@@ -24,7 +38,75 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public List<Guid> AllGroupIDList
         {
-            get { throw new NotImplementedException("#8"); }
+            get
+            {
+                lock (_syncRoot)
+                {
+                    EnsureLoaded();
+                    return _groups.Keys.ToList();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reloads the group tree and the admins' groups from the database.
+        /// </summary>
+        public void Reload()
+        {
+            Dictionary<Guid, Guid> groups;
+            var adminGroups = new Dictionary<Guid, List<Guid>>();
+            using (var connection = DataAccessHelper.OpenConnection())
+            {
+                groups = connection.Query<ClientGroupInfo>("SELECT \"ID\", \"PID\" FROM \"ClientGroupInfo\"")
+                    .ToDictionary(g => g.ID, g => g.PID);
+                foreach (AdminInfo admin in connection.Query<AdminInfo>(
+                    "SELECT \"x_ID\", \"UserName\", \"GroupRole\" FROM \"AdminInfo\""))
+                {
+                    bool isAll = admin.GroupRole == GroupRoleEnum.All
+                        || string.Equals(admin.UserName, "Admin", StringComparison.OrdinalIgnoreCase);
+                    adminGroups[admin.x_ID] = isAll ? null : new List<Guid>();
+                }
+                foreach (var row in connection.Query<(Guid AdminID, Guid GroupID)>(
+                    "SELECT \"AdminID\", \"GroupID\" FROM \"AdminClientGroup\""))
+                {
+                    List<Guid> managed;
+                    if (adminGroups.TryGetValue(row.AdminID, out managed) && managed != null)
+                    {
+                        managed.Add(row.GroupID);
+                    }
+                }
+            }
+            lock (_syncRoot)
+            {
+                _groups = groups;
+                _adminGroups = adminGroups;
+            }
+        }
+
+        /// <summary>
+        /// Loads the cache on first use. Callers lock _syncRoot.
+        /// </summary>
+        private void EnsureLoaded()
+        {
+            if (_groups == null)
+            {
+                Reload();
+            }
+        }
+
+        /// <summary>
+        /// The admin entries that give the user access: its own and those of its AD groups.
+        /// </summary>
+        private IEnumerable<Guid> GetAccessEntries(Guid userID, List<Guid> userGroupIDs)
+        {
+            yield return userID;
+            if (userGroupIDs != null)
+            {
+                foreach (Guid groupID in userGroupIDs)
+                {
+                    yield return groupID;
+                }
+            }
         }
 
         /// <summary>
@@ -32,7 +114,12 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public bool CanAccessGroup(Guid userID, Guid groupID)
         {
-            throw new NotImplementedException("#8");
+            List<Guid> userGroupIDs;
+            lock (_syncRoot)
+            {
+                _userADGroups.TryGetValue(userID, out userGroupIDs);
+            }
+            return GetBufferredClientGroupID(userID, userGroupIDs).Contains(groupID);
         }
 
         /// <summary>
@@ -40,7 +127,15 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public bool isAllGroupsRole(Guid userID)
         {
-            throw new NotImplementedException("#8");
+            lock (_syncRoot)
+            {
+                EnsureLoaded();
+                List<Guid> userGroupIDs;
+                _userADGroups.TryGetValue(userID, out userGroupIDs);
+                List<Guid> managed;
+                return GetAccessEntries(userID, userGroupIDs)
+                    .Any(id => _adminGroups.TryGetValue(id, out managed) && managed == null);
+            }
         }
 
         /// <summary>
@@ -48,7 +143,39 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public List<Guid> GetBufferredClientGroupID(Guid userID, List<Guid> userGroupIDs)
         {
-            throw new NotImplementedException("#8");
+            lock (_syncRoot)
+            {
+                EnsureLoaded();
+                var result = new HashSet<Guid>();
+                foreach (Guid id in GetAccessEntries(userID, userGroupIDs))
+                {
+                    List<Guid> managed;
+                    if (!_adminGroups.TryGetValue(id, out managed))
+                    {
+                        continue;
+                    }
+                    if (managed == null)
+                    {
+                        return _groups.Keys.ToList();
+                    }
+                    result.UnionWith(managed.Where(g => _groups.ContainsKey(g)));
+                }
+
+                // Add the child groups of the managed ones.
+                bool added = true;
+                while (added)
+                {
+                    added = false;
+                    foreach (KeyValuePair<Guid, Guid> group in _groups)
+                    {
+                        if (result.Contains(group.Value) && result.Add(group.Key))
+                        {
+                            added = true;
+                        }
+                    }
+                }
+                return result.ToList();
+            }
         }
 
         /// <summary>
@@ -112,7 +239,12 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void ClearUserCache()
         {
-            throw new NotImplementedException("#18");
+            lock (_syncRoot)
+            {
+                // The group tree and the admins' groups are read again on next use.
+                _groups = null;
+                _adminGroups = null;
+            }
         }
     }
 }
