@@ -118,7 +118,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(ex, "Error setting notification info: {0}", ex);
 
-                throw WebServiceHelper.RaiseException("GetNotificationInfo", ex.Message, ex.Number,
+                throw WebServiceHelper.RaiseException("SetNotificationInfo", ex.Message, ex.Number,
                     ex.Source, WebServiceHelper.FaultCode.ServerFault);
             }
             catch (SqlException ex)
@@ -128,12 +128,12 @@ namespace DALRITRO.Server.WindowsService
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
                     //Failed to connect to server.
-                    throw WebServiceHelper.RaiseException("GetNotificationInfo", ex.Message, 1005,
+                    throw WebServiceHelper.RaiseException("SetNotificationInfo", ex.Message, 1005,
                         ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
-                    throw WebServiceHelper.RaiseException("GetNotificationInfo", ex.Message, ex.Source,
+                    throw WebServiceHelper.RaiseException("SetNotificationInfo", ex.Message, ex.Source,
                         WebServiceHelper.FaultCode.ServerFault);
                 }
 
@@ -142,7 +142,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(ex, "Error setting notification info: {0}", ex);
 
-                throw WebServiceHelper.RaiseException("GetNotificationInfo", ex.Message,
+                throw WebServiceHelper.RaiseException("SetNotificationInfo", ex.Message,
                     ex.Source, WebServiceHelper.FaultCode.ServerFault);
             }
         }

@@ -1153,7 +1153,8 @@ namespace DALRITRO.Server.WindowsService
             // launch tool
             ProcessStartInfo psi = new ProcessStartInfo();
             // Both paths are quoted so the install folder and the temp paths may contain spaces.
-            psi.FileName = "\"" + Path.Combine(AppHelper.Path, "Tools\\ilenc.exe") + "\"";
+            // (FileName unquoted: ShellExecute takes it as is, and Mono cannot start a quoted one.)
+            psi.FileName = Path.Combine(AppHelper.Path, "Tools\\ilenc.exe");
             psi.Arguments = "\"" + fileTextName + "\" \"" + fileEncryptedName + "\"";
             psi.WindowStyle = ProcessWindowStyle.Hidden;
 

@@ -539,7 +539,7 @@ namespace DALRITRO.Server.WindowsService
                     {
                         string processName = Utility.GetProcessNameByPort(intWebPort).ToLower();
                         if ((processName.Length > 0)
-                             && (processName != "sc.server.windowsservice"))
+                             && (processName != "dalritro.server.windowsservice"))
                         {
                             if (!(processName == "system" && intWebPort.ToString() == oldServerPort))
                             {
@@ -562,7 +562,7 @@ namespace DALRITRO.Server.WindowsService
                 bf.LogAdminEvent(AdminEventCategoryEnum.LicenseConfiguration, AdminEventEnum.ChangeNetworkSetting, "Change server address setting.");
                 //update config file and registry.
                 ProcessStartInfo psi = new ProcessStartInfo();
-                psi.FileName = "\"" + Path.Combine(AppHelper.Path, "IPManagement.exe") + "\"";
+                psi.FileName = Path.Combine(AppHelper.Path, "IPManagement.exe");
                 psi.Arguments = "-server \"" + networkSetting.ServerAddress + "\" \"" + intServerPort.ToString() + "\" \"" + intWebPort.ToString() + "\"";
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
                 Process p = new Process();

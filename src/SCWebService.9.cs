@@ -408,6 +408,15 @@ namespace DALRITRO.Server.WindowsService
 
 				Logger.Instance.Info(actionName);
 
+				if (_computerAction == ComputerActionEnum.Install || _computerAction == ComputerActionEnum.Uninstall)
+				{
+					// Push install/uninstall alert naming the computers of the task.
+					string clients = string.Join(", ", (_remoteClientMacAddressInAction ?? new string[0]).Select(mac =>
+						FoundComputerList.TryGetValue(mac, out RemoteInstallClientInfo computer) ? computer.HostName : mac));
+					Notification_.NotificationEngine.Current.AddNotificationItem(new Notification_.PushInstallOrUninstallItem(
+						Notification_.NotificationEngine.Current, _computerAction == ComputerActionEnum.Install, clients));
+				}
+
 				//All threads have finished. Reset values
 				_executingIP = string.Empty;
 				// Resetting to NoAction lets GetComputerScanResult and the next

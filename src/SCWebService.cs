@@ -36,16 +36,6 @@ namespace DALRITRO.Server.WindowsService
         private static OrganizationUnit domainOUTreeCache = null;
         private static DateTime oldGetOUTreeTime;
 
-        [DllImport("kernel32", EntryPoint = "BeginUpdateResource", SetLastError = true)]
-        private static extern IntPtr BeginUpdateResource(string pFileName, bool bDeleteExistingResources);
-
-        [DllImport("kernel32", EntryPoint = "UpdateResource", SetLastError = true)]
-        private static extern int UpdateResource(IntPtr hUpdate, StringBuilder lpType, StringBuilder lpName,
-            short wLanguage, byte[] lpData, int cbData);
-
-        [DllImport("kernel32", EntryPoint = "EndUpdateResource", SetLastError = true)]
-        private static extern int EndUpdateResource(IntPtr hUpdate, bool fDiscard);
-
         /// <summary>
         /// This property is nullable, so null means no time has been recorded yet.
         /// </summary>

@@ -29,7 +29,7 @@ using LicenseManager = DALRITRO.Server.Business.Licensing.LicenseManager;
 
 namespace DALRITRO.Server.WindowsService
 {
-    public class SCWindowsService : System.ServiceProcess.ServiceBase
+    public partial class SCWindowsService : System.ServiceProcess.ServiceBase
     {
         private static bool IsConsole { get; set; } = false;
         private System.ComponentModel.IContainer components;
@@ -499,6 +499,17 @@ namespace DALRITRO.Server.WindowsService
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex, "There was an error setting up licensing: {0}", ex);
+            }
+
+            try
+            {
+                // Server start alert, and the address alert when ServiceHost/Port/AdminPort differ from the last run's.
+                NotificationEngine.Current.AddNotificationItem(new ServerStartItem(NotificationEngine.Current));
+                NotificationEngine.Current.AddNotificationItem(new ServerAddressChangedItem(NotificationEngine.Current));
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Error(ex, "There was an error queuing the server start notifications: {0}", ex);
             }
 
             Logger.Instance.Info("Service Started.");

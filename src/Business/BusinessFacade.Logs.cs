@@ -1,5 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Dapper;
+using DALRITRO.Server.DataAccess;
 using DALRITRO.Server.Model;
 
 namespace DALRITRO.Server.Business
@@ -14,7 +19,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void AddSystemLog(ClientSystemLogInfo log)
         {
-            throw new NotImplementedException("#10");
+            InsertSystemLogs(new List<ClientSystemLogInfo> { log });
         }
 
         /// <summary>
@@ -22,7 +27,11 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void BatchAddSystemLog(Guid clientID, List<ClientSystemLogInfo> logs)
         {
-            throw new NotImplementedException("#10");
+            foreach (ClientSystemLogInfo log in logs)
+            {
+                log.ClientID = clientID;
+            }
+            InsertSystemLogs(logs);
         }
 
         /// <summary>
@@ -30,7 +39,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void AddSecurityLog(ClientSecurityLogInfo log, ClientInfo client)
         {
-            throw new NotImplementedException("#10");
+            InsertSecurityLogs(client, new List<ClientSecurityLogInfo> { log });
         }
 
         /// <summary>
@@ -38,7 +47,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void BatchAddSecurityLog(ClientInfo client, List<ClientSecurityLogInfo> logs)
         {
-            throw new NotImplementedException("#10");
+            InsertSecurityLogs(client, logs);
         }
 
         /// <summary>
@@ -46,7 +55,22 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public List<ClientSystemLogInfo> GetSystemLogByClientID(Guid clientID, ClientSystemLogSearchFilter filter)
         {
-            throw new NotImplementedException("#12");
+            var parameters = new DynamicParameters(new { clientID });
+            var sql = new StringBuilder("SELECT * FROM \"ClientSystemLogInfo\" WHERE \"ClientID\" = @clientID");
+            if (filter != null)
+            {
+                AddTimeConditions(sql, parameters, "\"Time\"", filter.StartTime, filter.EndTime);
+                if (!string.IsNullOrEmpty(filter.LogType))
+                {
+                    sql.Append(" AND \"LogType\" = @logType");
+                    parameters.Add("logType", filter.LogType);
+                }
+            }
+            sql.Append(" ORDER BY \"Time\" DESC, \"x_ID\" DESC");
+            using (var connection = DataAccessHelper.OpenConnection())
+            {
+                return connection.Query<ClientSystemLogInfo>(sql.ToString(), parameters).ToList();
+            }
         }
 
         /// <summary>
@@ -54,7 +78,33 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public List<ClientSecurityLogInfo> GetSecurityLogListByCondition(ClientSecurityLogSearchFilter filter, string sortBy, bool descend, int indexPage, int pageRows, string productFilter, bool isAllGroupsRole)
         {
-            throw new NotImplementedException("#12");
+            var parameters = new DynamicParameters();
+            string sortColumn = "Time";
+            if (!string.IsNullOrEmpty(sortBy))
+            {
+                // Only a property of ClientSecurityLogInfo names a column to sort by.
+                PropertyInfo property = typeof(ClientSecurityLogInfo).GetProperty(sortBy.Trim(),
+                    BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                if (property != null)
+                {
+                    sortColumn = property.Name;
+                }
+            }
+            string direction = descend ? " DESC" : " ASC";
+            string sql = "SELECT l.* FROM \"ClientSecurityLogInfo\" l" +
+                SecurityLogCondition(filter, productFilter, isAllGroupsRole, parameters) +
+                " ORDER BY l.\"" + sortColumn + "\"" + direction + ", l.\"x_ID\"" + direction;
+            if (pageRows > 0)
+            {
+                // indexPage counts from 1; less than 1 is the first page.
+                sql += " LIMIT @pageRows OFFSET @offset";
+                parameters.Add("pageRows", pageRows);
+                parameters.Add("offset", (long)(Math.Max(indexPage, 1) - 1) * pageRows);
+            }
+            using (var connection = DataAccessHelper.OpenConnection())
+            {
+                return connection.Query<ClientSecurityLogInfo>(sql, parameters).ToList();
+            }
         }
 
         /// <summary>
@@ -62,7 +112,13 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public int GetSecurityLogCountByCondition(ClientSecurityLogSearchFilter filter, string productFilter, bool isAllGroupsRole)
         {
-            throw new NotImplementedException("#12");
+            var parameters = new DynamicParameters();
+            string sql = "SELECT count(*) FROM \"ClientSecurityLogInfo\" l" +
+                SecurityLogCondition(filter, productFilter, isAllGroupsRole, parameters);
+            using (var connection = DataAccessHelper.OpenConnection())
+            {
+                return (int)connection.ExecuteScalar<long>(sql, parameters);
+            }
         }
 
         /// <summary>
@@ -70,7 +126,10 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void DeleteSystemLog(ClientInfo client)
         {
-            throw new NotImplementedException("#12");
+            using (var connection = DataAccessHelper.OpenConnection())
+            {
+                connection.Execute("DELETE FROM \"ClientSystemLogInfo\" WHERE \"ClientID\" = @x_ID", new { client.x_ID });
+            }
         }
 
         /// <summary>
@@ -78,7 +137,10 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void DeleteSecurityLog(ClientInfo client)
         {
-            throw new NotImplementedException("#12");
+            using (var connection = DataAccessHelper.OpenConnection())
+            {
+                connection.Execute("DELETE FROM \"ClientSecurityLogInfo\" WHERE \"ClientID\" = @x_ID", new { client.x_ID });
+            }
         }
 
         /// <summary>
@@ -86,7 +148,11 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void DeleteClientLog(ClientInfo[] clients)
         {
-            throw new NotImplementedException("#12");
+            using (var connection = DataAccessHelper.OpenConnection())
+            {
+                connection.Execute("DELETE FROM \"ClientSystemLogInfo\" WHERE \"ClientID\" = ANY(@clientIDs)",
+                    new { clientIDs = clients.Select(c => c.x_ID).ToArray() });
+            }
         }
 
         /// <summary>
@@ -94,7 +160,10 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void DeleteAllClientLog()
         {
-            throw new NotImplementedException("#12");
+            using (var connection = DataAccessHelper.OpenConnection())
+            {
+                connection.Execute("DELETE FROM \"ClientSystemLogInfo\"");
+            }
         }
 
         /// <summary>
@@ -102,7 +171,10 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void DeleteAllClientSecurityLog()
         {
-            throw new NotImplementedException("#12");
+            using (var connection = DataAccessHelper.OpenConnection())
+            {
+                connection.Execute("DELETE FROM \"ClientSecurityLogInfo\"");
+            }
         }
 
         /// <summary>
@@ -110,7 +182,10 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void BatchDeleteClientSecurityLog(List<long> logIDs)
         {
-            throw new NotImplementedException("#12");
+            using (var connection = DataAccessHelper.OpenConnection())
+            {
+                connection.Execute("DELETE FROM \"ClientSecurityLogInfo\" WHERE \"x_ID\" = ANY(@logIDs)", new { logIDs = logIDs.ToArray() });
+            }
         }
 
         /// <summary>
@@ -118,7 +193,29 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public List<AdminLogInfo> GetAdminLogList(AdminLogSearchFilter filter, string sortBy, int indexPage, int pageRows)
         {
-            throw new NotImplementedException("#12");
+            var parameters = new DynamicParameters();
+            string sortColumn = "LogTime";
+            if (!string.IsNullOrEmpty(sortBy))
+            {
+                PropertyInfo property = typeof(AdminLogInfo).GetProperty(sortBy.Trim(),
+                    BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                if (property != null)
+                {
+                    sortColumn = property.Name;
+                }
+            }
+            string sql = "SELECT * FROM \"AdminLogInfo\"" + AdminLogCondition(filter, parameters) +
+                " ORDER BY \"" + sortColumn + "\" DESC, \"x_ID\" DESC";
+            if (pageRows > 0)
+            {
+                sql += " LIMIT @pageRows OFFSET @offset";
+                parameters.Add("pageRows", pageRows);
+                parameters.Add("offset", (long)(Math.Max(indexPage, 1) - 1) * pageRows);
+            }
+            using (var connection = DataAccessHelper.OpenConnection())
+            {
+                return connection.Query<AdminLogInfo>(sql, parameters).ToList();
+            }
         }
 
         /// <summary>
@@ -126,7 +223,12 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public int GetAdminLogCount(AdminLogSearchFilter filter)
         {
-            throw new NotImplementedException("#12");
+            var parameters = new DynamicParameters();
+            using (var connection = DataAccessHelper.OpenConnection())
+            {
+                return (int)connection.ExecuteScalar<long>(
+                    "SELECT count(*) FROM \"AdminLogInfo\"" + AdminLogCondition(filter, parameters), parameters);
+            }
         }
 
         /// <summary>
@@ -134,7 +236,100 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void ClearAdminLog()
         {
-            throw new NotImplementedException("#12");
+            using (var connection = DataAccessHelper.OpenConnection())
+            {
+                connection.Execute("DELETE FROM \"AdminLogInfo\"");
+            }
+        }
+
+        /// <summary>
+        /// The WHERE clause of the security log queries (table alias l). productFilter names the product whose
+        /// logs are left out: "Anti-Malware" leaves all but the MBAE logs out, "Anti-Exploit" the MBAE logs.
+        /// Without filter.GroupIDs, only an admin of all groups sees any log.
+        /// </summary>
+        private static string SecurityLogCondition(ClientSecurityLogSearchFilter filter, string productFilter, bool isAllGroupsRole, DynamicParameters parameters)
+        {
+            var sql = new StringBuilder(" WHERE true");
+            filter = filter ?? new ClientSecurityLogSearchFilter();
+            AddTimeConditions(sql, parameters, "l.\"Time\"", filter.StartTime, filter.EndTime);
+            if (filter.ClientID.HasValue)
+            {
+                sql.Append(" AND l.\"ClientID\" = @clientID");
+                parameters.Add("clientID", filter.ClientID.Value);
+            }
+            if (!string.IsNullOrEmpty(filter.HostName))
+            {
+                sql.Append(" AND strpos(lower(l.\"HostName\"), lower(@hostName)) > 0");
+                parameters.Add("hostName", filter.HostName);
+            }
+            if (!string.IsNullOrEmpty(filter.ThreatName))
+            {
+                sql.Append(" AND strpos(lower(l.\"ThreatName\"), lower(@threatName)) > 0");
+                parameters.Add("threatName", filter.ThreatName);
+            }
+            if (!string.IsNullOrEmpty(filter.Source))
+            {
+                sql.Append(" AND lower(l.\"Source\") = lower(@source)");
+                parameters.Add("source", filter.Source);
+            }
+            if (productFilter == "Anti-Malware")
+            {
+                sql.Append(" AND " + IsExploitCondition);
+            }
+            else if (productFilter == "Anti-Exploit")
+            {
+                sql.Append(" AND NOT " + IsExploitCondition);
+            }
+            if (filter.GroupIDs != null && filter.GroupIDs.Count > 0)
+            {
+                sql.Append(" AND l.\"ClientID\" IN (SELECT \"x_ID\" FROM \"ClientInfo\" WHERE \"GroupID\" = ANY(@groupIDs))");
+                parameters.Add("groupIDs", filter.GroupIDs.ToArray());
+            }
+            else if (!isAllGroupsRole)
+            {
+                sql.Append(" AND false");
+            }
+            return sql.ToString();
+        }
+
+        /// <summary>
+        /// The WHERE clause of the admin log queries.
+        /// </summary>
+        private static string AdminLogCondition(AdminLogSearchFilter filter, DynamicParameters parameters)
+        {
+            var sql = new StringBuilder(" WHERE true");
+            if (filter != null)
+            {
+                AddTimeConditions(sql, parameters, "\"LogTime\"", filter.StartTime, filter.EndTime);
+                if (filter.Category.HasValue)
+                {
+                    sql.Append(" AND \"Category\" = @category");
+                    parameters.Add("category", (int)filter.Category.Value);
+                }
+                if (!string.IsNullOrEmpty(filter.UserName))
+                {
+                    sql.Append(" AND strpos(lower(\"UserName\"), lower(@userName)) > 0");
+                    parameters.Add("userName", filter.UserName);
+                }
+            }
+            return sql.ToString();
+        }
+
+        /// <summary>
+        /// Adds "column &gt;= start" and "column &lt;= end" for the limits given.
+        /// </summary>
+        private static void AddTimeConditions(StringBuilder sql, DynamicParameters parameters, string column, DateTime? start, DateTime? end)
+        {
+            if (start.HasValue)
+            {
+                sql.Append(" AND " + column + " >= @startTime");
+                parameters.Add("startTime", start.Value);
+            }
+            if (end.HasValue)
+            {
+                sql.Append(" AND " + column + " <= @endTime");
+                parameters.Add("endTime", end.Value);
+            }
         }
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using Dapper;
+using DALRITRO.Server.DataAccess;
 
 namespace DALRITRO.Server.Business
 {
@@ -7,12 +9,20 @@ namespace DALRITRO.Server.Business
     /// </summary>
     public partial class BusinessFacade
     {
+        private const string CheckOUIntervalSetting = "CheckOUInterval";
+        private const int DefaultCheckOUInterval = 60;
+
         /// <summary>
-        /// The directory sync interval in minutes.
+        /// The directory sync interval in minutes (60 until one is stored).
         /// </summary>
         public int GetCheckOUInterval()
         {
-            throw new NotImplementedException("#14");
+            using (var connection = DataAccessHelper.OpenConnection())
+            {
+                string value = connection.QueryFirstOrDefault<string>(
+                    "SELECT \"Value\" FROM \"SystemSetting\" WHERE \"Name\" = @name", new { name = CheckOUIntervalSetting });
+                return value == null ? DefaultCheckOUInterval : int.Parse(value);
+            }
         }
 
         /// <summary>
@@ -20,7 +30,20 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void SetCheckOUInterval(int interval)
         {
-            throw new NotImplementedException("#14");
+            using (var connection = DataAccessHelper.OpenConnection())
+            {
+                SetSystemSetting(connection, CheckOUIntervalSetting, interval.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Writes a name/value pair of the SystemSetting table (adds or replaces it).
+        /// </summary>
+        private static void SetSystemSetting(System.Data.IDbConnection connection, string name, string value)
+        {
+            connection.Execute(
+                "INSERT INTO \"SystemSetting\" (\"Name\", \"Value\") VALUES (@name, @value) " +
+                "ON CONFLICT (\"Name\") DO UPDATE SET \"Value\" = EXCLUDED.\"Value\"", new { name, value });
         }
     }
 }

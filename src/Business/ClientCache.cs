@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Dapper;
 using DALRITRO.Server.DataAccess;
 using DALRITRO.Server.Model;
+using DALRITRO.Server.WindowsService;
 using SC.Common;
 
 namespace DALRITRO.Server.Business
@@ -140,27 +143,42 @@ namespace DALRITRO.Server.Business
         }
 
         /// <summary>
+        /// Clients whose waiting-commands mark was set or cleared since the cache started; a client not in it
+        /// counts as marked, so commands queued before a restart still reach it.
+        /// </summary>
+        private readonly Dictionary<Guid, bool> _commandFlags = new Dictionary<Guid, bool>();
+
+        /// <summary>
         /// Number of online clients.
         /// </summary>
         public int OnlineClientCount
         {
-            get { throw new NotImplementedException("#10"); }
+            get
+            {
+                lock (_syncRoot)
+                {
+                    return Clients.Values.Count(c => c.IsOnline);
+                }
+            }
         }
 
         /// <summary>
-        /// Heartbeat interval for the given number of online clients.
+        /// Heartbeat interval in seconds for the given number of online clients: one minute, and half a minute
+        /// more for each hundred online clients, at most ten minutes.
         /// </summary>
         public static int GetHeartbeatByClientNumber(int onlineClientCount)
         {
-            throw new NotImplementedException("#10");
+            return Math.Min(60 + onlineClientCount / 100 * 30, 600);
         }
 
         /// <summary>
-        /// Cached status of the client.
+        /// Cached status of the client. The agents' heartbeat asks it first, so it also notes the contact.
         /// </summary>
         public StatusEnum GetClientStatus(Guid clientID)
         {
-            throw new NotImplementedException("#10");
+            ClientInfo client = GetClientByID(clientID);
+            NoteContact(client);
+            return client.Status;
         }
 
         /// <summary>
@@ -168,7 +186,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void SetClientStatus(Guid clientID, StatusEnum status)
         {
-            throw new NotImplementedException("#10");
+            GetClientByID(clientID).Status = status;
         }
 
         /// <summary>
@@ -176,7 +194,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public string GetClientVersion(Guid clientID)
         {
-            throw new NotImplementedException("#10");
+            return GetClientByID(clientID).ClientVersion;
         }
 
         /// <summary>
@@ -184,7 +202,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void SetClientVersion(Guid clientID, string version)
         {
-            throw new NotImplementedException("#10");
+            GetClientByID(clientID).ClientVersion = version;
         }
 
         /// <summary>
@@ -192,7 +210,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public string GetMBAEVersion(Guid clientID)
         {
-            throw new NotImplementedException("#10");
+            return GetClientByID(clientID).MBAEVersion;
         }
 
         /// <summary>
@@ -200,7 +218,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void SetMBAEVersion(Guid clientID, string version)
         {
-            throw new NotImplementedException("#10");
+            GetClientByID(clientID).MBAEVersion = version;
         }
 
         /// <summary>
@@ -208,7 +226,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public string GetMELRETROVersion(Guid clientID)
         {
-            throw new NotImplementedException("#10");
+            return GetClientByID(clientID).MELRETROVersion;
         }
 
         /// <summary>
@@ -216,7 +234,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void SetMELRETROVersion(Guid clientID, string version)
         {
-            throw new NotImplementedException("#10");
+            GetClientByID(clientID).MELRETROVersion = version;
         }
 
         /// <summary>
@@ -224,7 +242,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public string GetClientDatabaseVersion(Guid clientID)
         {
-            throw new NotImplementedException("#10");
+            return GetClientByID(clientID).SignatureVersion;
         }
 
         /// <summary>
@@ -232,7 +250,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void SetClientDatabaseVersion(Guid clientID, string version)
         {
-            throw new NotImplementedException("#10");
+            GetClientByID(clientID).SignatureVersion = version;
         }
 
         /// <summary>
@@ -240,7 +258,11 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public bool GetCommandFlagFromClient(Guid clientID)
         {
-            throw new NotImplementedException("#10");
+            lock (_syncRoot)
+            {
+                bool flag;
+                return !_commandFlags.TryGetValue(clientID, out flag) || flag;
+            }
         }
 
         /// <summary>
@@ -248,7 +270,10 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void SetCommandFlagToClient(Guid clientID)
         {
-            throw new NotImplementedException("#10");
+            lock (_syncRoot)
+            {
+                _commandFlags[clientID] = true;
+            }
         }
 
         /// <summary>
@@ -256,31 +281,118 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void UnsetCommandFlagToClient(Guid clientID)
         {
-            throw new NotImplementedException("#10");
+            lock (_syncRoot)
+            {
+                _commandFlags[clientID] = false;
+            }
         }
 
         /// <summary>
-        /// Called when the client has fetched its policy.
+        /// Called when the client has fetched its policy: notes the contact.
         /// </summary>
         public void SetClientCommInterval(Guid clientID)
         {
-            throw new NotImplementedException("#10");
+            NoteContact(GetClientByID(clientID));
         }
 
         /// <summary>
-        /// Marks the clients that stopped calling as offline.
+        /// Marks the clients that stopped calling as offline: those not heard from for three heartbeat intervals
+        /// (their policy's, or the one for the online count when the policy checks automatically). Stores the
+        /// online state and the last contact time of the clients in the database.
         /// </summary>
         public void JudgeClientStatus()
         {
-            throw new NotImplementedException("#10");
+            int autoHeartbeat = GetHeartbeatByClientNumber(OnlineClientCount);
+            DateTime now = DateTime.Now;
+            List<ClientInfo> online = GetAllClient().Where(c => c.IsOnline).ToList();
+            var offline = new List<ClientInfo>();
+            foreach (ClientInfo client in online)
+            {
+                int heartbeat = autoHeartbeat;
+                PolicyInfo policy = client.x_PolicyID.HasValue ? PolicyCache.Current.GetPolicyByID(client.x_PolicyID.Value) : null;
+                if (policy != null && policy.PolicyContent.Updater != null && !policy.PolicyContent.Updater.IsAutoCheck)
+                {
+                    heartbeat = Math.Max(policy.PolicyContent.Updater.CheckInterval * 60, autoHeartbeat);
+                }
+
+                lock (_syncRoot)
+                {
+                    if (!client.x_LastCommunicationTime.HasValue || client.x_LastCommunicationTime.Value.AddSeconds(3 * heartbeat) < now)
+                    {
+                        client.IsOnline = false;
+                        offline.Add(client);
+                    }
+                }
+            }
+            online = online.Except(offline).Where(c => c.x_LastCommunicationTime.HasValue).ToList();
+
+            using (var connection = DataAccessHelper.OpenConnection())
+            {
+                if (offline.Count > 0)
+                {
+                    connection.Execute("UPDATE \"ClientInfo\" SET \"IsOnline\" = false WHERE \"x_ID\" = ANY(@ids)",
+                        new { ids = offline.Select(c => c.x_ID).ToArray() });
+                }
+                if (online.Count > 0)
+                {
+                    connection.Execute(
+                        "UPDATE \"ClientInfo\" c SET \"IsOnline\" = true, \"x_LastCommunicationTime\" = v.t " +
+                        "FROM unnest(@ids, @times) AS v(id, t) WHERE c.\"x_ID\" = v.id",
+                        new { ids = online.Select(c => c.x_ID).ToArray(), times = online.Select(c => c.x_LastCommunicationTime.Value).ToArray() });
+                }
+            }
+            foreach (ClientInfo client in offline)
+            {
+                Logger.Instance.Info("Client {0} ({1}) is offline; its last call was at {2}.", client.x_ID, client.HostName, client.x_LastCommunicationTime);
+            }
         }
 
         /// <summary>
-        /// Writes the clients' policy file when the service stops.
+        /// Writes the clients' policy file when the service stops: ClientPolicy.xml in the service folder, one
+        /// element per cached client with its policy ID, name and version.
         /// </summary>
         public void SaveClientPolicyFile()
         {
-            throw new NotImplementedException("#10");
+            var file = new XElement("ClientPolicies", GetAllClient().Select(c => new XElement("Client",
+                new XAttribute("ID", c.x_ID),
+                new XAttribute("HostName", c.HostName ?? string.Empty),
+                new XAttribute("PolicyID", c.x_PolicyID.HasValue ? c.x_PolicyID.Value.ToString() : string.Empty),
+                new XAttribute("PolicyName", c.x_PolicyName ?? string.Empty),
+                new XAttribute("PolicyVersion", c.x_PolicyVersion))));
+            file.Save(Path.Combine(AppHelper.Path, "ClientPolicy.xml"));
+        }
+
+        /// <summary>
+        /// Notes that the client called now; a client that was offline is stored as online again.
+        /// </summary>
+        private void NoteContact(ClientInfo client)
+        {
+            bool wasOffline;
+            lock (_syncRoot)
+            {
+                wasOffline = !client.IsOnline;
+                client.IsOnline = true;
+                client.x_LastCommunicationTime = DateTime.Now;
+            }
+            if (!wasOffline)
+            {
+                return;
+            }
+
+            Logger.Instance.Info("Client {0} ({1}) is online.", client.x_ID, client.HostName);
+            try
+            {
+                using (var connection = DataAccessHelper.OpenConnection())
+                {
+                    connection.Execute(
+                        "UPDATE \"ClientInfo\" SET \"IsOnline\" = true, \"x_LastCommunicationTime\" = @time WHERE \"x_ID\" = @id",
+                        new { id = client.x_ID, time = client.x_LastCommunicationTime });
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Error(ex, "Error storing that client {0} is online: {1}", client.x_ID, ex);
+            }
         }
 
         /// <summary>
@@ -288,7 +400,10 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void MoveClientToGroup(ClientInfo client, Guid groupID)
         {
-            throw new NotImplementedException("#11");
+            lock (_syncRoot)
+            {
+                client.GroupID = groupID;
+            }
         }
 
         /// <summary>
@@ -296,16 +411,47 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void MoveClientsToGroup(List<ClientInfo> clients, Guid groupID)
         {
-            throw new NotImplementedException("#11");
+            lock (_syncRoot)
+            {
+                foreach (ClientInfo client in clients)
+                {
+                    ClientInfo cached;
+                    if (client != null && Clients.TryGetValue(client.x_ID, out cached))
+                    {
+                        cached.GroupID = groupID;
+                    }
+                }
+            }
         }
 
         /// <summary>
-        /// Gives the clients the policy. The only caller passes true for option; its meaning is not known from
-        /// the callers.
+        /// Gives the cached clients the policy (its version as when a client registers); with isSave it is also
+        /// stored. The agents see it in their next heartbeat.
         /// </summary>
-        public void ResetClientPolicyID(IList<Guid> clientIDs, Guid policyID, int policyVersion, bool option)
+        public void ResetClientPolicyID(IList<Guid> clientIDs, Guid policyID, int policyVersion, bool isSave)
         {
-            throw new NotImplementedException("#11");
+            PolicyInfo policy = PolicyCache.Current.GetPolicyByID(policyID);
+            if (isSave)
+            {
+                using (var connection = DataAccessHelper.OpenConnection())
+                {
+                    connection.Execute("UPDATE \"ClientInfo\" SET \"x_PolicyID\" = @policyID, \"x_PolicyVersion\" = @policyVersion WHERE \"x_ID\" = ANY(@ids)",
+                        new { policyID, policyVersion, ids = clientIDs.ToArray() });
+                }
+            }
+            lock (_syncRoot)
+            {
+                foreach (Guid clientID in clientIDs)
+                {
+                    ClientInfo client;
+                    if (Clients.TryGetValue(clientID, out client))
+                    {
+                        client.x_PolicyID = policyID;
+                        client.x_PolicyName = policy == null ? null : policy.PolicyContent.Name;
+                        client.x_PolicyVersion = policyVersion;
+                    }
+                }
+            }
         }
 
         /// <summary>
@@ -313,7 +459,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public int GetTotalClientCountByGroup(List<Guid> groupIDs)
         {
-            throw new NotImplementedException("#12");
+            return CountClients(groupIDs, c => true);
         }
 
         /// <summary>
@@ -321,7 +467,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public int GetSOLSALIXClientCountByGroup(List<Guid> groupIDs)
         {
-            throw new NotImplementedException("#12");
+            return CountClients(groupIDs, c => IsSOLSALIXClient(c));
         }
 
         /// <summary>
@@ -329,7 +475,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public int GetMBAEClientCountByGroup(List<Guid> groupIDs)
         {
-            throw new NotImplementedException("#12");
+            return CountClients(groupIDs, c => IsMBAEClient(c));
         }
 
         /// <summary>
@@ -337,7 +483,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public int GetOnlineClientCountByGroup(List<Guid> groupIDs)
         {
-            throw new NotImplementedException("#12");
+            return CountClients(groupIDs, c => c.IsOnline);
         }
 
         /// <summary>
@@ -345,7 +491,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public int GetAllOnlineClientCount()
         {
-            throw new NotImplementedException("#12");
+            return OnlineClientCount;
         }
 
         /// <summary>
@@ -353,7 +499,41 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public int GetUnDeployClientCount(Guid groupID, bool isContainsChild)
         {
-            throw new NotImplementedException("#12");
+            return CountClients(new BusinessFacade().GetChildGroupByGroupID(groupID, isContainsChild), c => !IsPolicyDeployed(c));
+        }
+
+        /// <summary>
+        /// Number of cached clients in the groups that match.
+        /// </summary>
+        private int CountClients(List<Guid> groupIDs, Func<ClientInfo, bool> match)
+        {
+            var groups = new HashSet<Guid>(groupIDs);
+            return GetAllClient().Count(c => c.GroupID.HasValue && groups.Contains(c.GroupID.Value) && match(c));
+        }
+
+        /// <summary>
+        /// Whether SOLSALIX is installed on the client.
+        /// </summary>
+        internal static bool IsSOLSALIXClient(ClientInfo client)
+        {
+            return !string.IsNullOrEmpty(client.SolsalixVersion);
+        }
+
+        /// <summary>
+        /// Whether MBAE is installed on the client.
+        /// </summary>
+        internal static bool IsMBAEClient(ClientInfo client)
+        {
+            return !string.IsNullOrEmpty(client.MBAEVersion);
+        }
+
+        /// <summary>
+        /// Whether the client has the current version of its policy.
+        /// </summary>
+        internal static bool IsPolicyDeployed(ClientInfo client)
+        {
+            PolicyInfo policy = client.x_PolicyID.HasValue ? PolicyCache.Current.GetPolicyByID(client.x_PolicyID.Value) : null;
+            return policy != null && client.x_PolicyVersion >= policy.PolicyContent.x_Version;
         }
 
         /// <summary>
@@ -361,7 +541,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public int GetSOLSALIXClientCount()
         {
-            throw new NotImplementedException("#16");
+            return GetAllClient().Count(IsSOLSALIXClient);
         }
 
         /// <summary>
@@ -369,7 +549,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public int GetMBAEClientCount()
         {
-            throw new NotImplementedException("#16");
+            return GetAllClient().Count(IsMBAEClient);
         }
 
         /// <summary>
@@ -377,7 +557,7 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public int GetMELRETROClientCount()
         {
-            throw new NotImplementedException("#16");
+            return GetAllClient().Count(c => !string.IsNullOrEmpty(c.MELRETROVersion));
         }
     }
 }

@@ -39,7 +39,7 @@ namespace DALRITRO.Server.Business
             {
                 rows = connection.Query<PolicyRow>(
                     "SELECT \"x_ID\", \"x_Version\", \"x_LastModificationPerson\", \"Name\", \"IsEnabled\", \"Priority\", " +
-                    "\"PolicyContent\" FROM \"PolicyInfo\" ORDER BY \"Priority\", \"Name\"").ToList();
+                    "\"IsDefault\", \"IsAllClients\", \"PolicyContent\" FROM \"PolicyInfo\" ORDER BY \"Priority\", \"Name\"").ToList();
             }
 
             var policies = new Dictionary<Guid, PolicyInfo>();
@@ -54,7 +54,12 @@ namespace DALRITRO.Server.Business
                 content.Name = row.Name;
                 content.IsEnabled = row.IsEnabled;
                 content.Priority = row.Priority;
-                policies[row.x_ID] = new PolicyInfo { PolicyContent = content };
+                policies[row.x_ID] = new PolicyInfo
+                {
+                    PolicyContent = content,
+                    IsDefault = row.IsDefault,
+                    Deployment = new PolicyDeploymentInfo { IsAllClients = row.IsAllClients }
+                };
             }
             lock (_syncRoot)
             {
@@ -103,43 +108,80 @@ namespace DALRITRO.Server.Business
         }
 
         /// <summary>
-        /// The policy in force for the client.
+        /// The policy in force for the (cached) client: its own policy, or the one a new client would get when
+        /// that is gone. Throws when there is none.
         /// </summary>
         public PolicyInfo RequestPolicyByClientID(Guid clientID)
         {
-            throw new NotImplementedException("#10");
+            ClientInfo client = ClientCache.Current.GetClientByID(clientID);
+            PolicyInfo policy = client.x_PolicyID.HasValue ? GetPolicyByID(client.x_PolicyID.Value) : null;
+            if (policy == null)
+            {
+                policy = FindMatchPolicyForNewClient(client);
+            }
+            if (policy == null)
+            {
+                throw new InvalidOperationException(string.Format("There is no policy for client {0}.", clientID));
+            }
+            return policy;
         }
 
         /// <summary>
-        /// The policy that best matches a new client, or null.
+        /// The policy that best matches a new client, or null: the first enabled policy (by priority) deployed to
+        /// all clients, else the default policy when it is enabled.
         /// </summary>
         public PolicyInfo FindMatchPolicyForNewClient(ClientInfo client)
         {
-            throw new NotImplementedException("#10");
+            lock (_syncRoot)
+            {
+                List<PolicyInfo> enabled = Policies.Values.Where(p => p.PolicyContent.IsEnabled)
+                    .OrderBy(p => p.PolicyContent.Priority).ThenBy(p => p.PolicyContent.Name).ToList();
+                return enabled.FirstOrDefault(p => p.Deployment != null && p.Deployment.IsAllClients)
+                    ?? enabled.FirstOrDefault(p => p.IsDefault);
+            }
         }
 
         /// <summary>
-        /// Replaces the cached content of the policy.
+        /// Replaces the cached content of the policy (adds the policy when it is not cached). Its x_Version is
+        /// what the agents' heartbeats carry.
         /// </summary>
         public void ModifyPolicyInCache(PolicyContentInfo policyContent)
         {
-            throw new NotImplementedException("#11");
+            lock (_syncRoot)
+            {
+                PolicyInfo policy;
+                if (Policies.TryGetValue(policyContent.x_ID, out policy))
+                {
+                    policy.PolicyContent = policyContent;
+                }
+                else
+                {
+                    Policies[policyContent.x_ID] = new PolicyInfo { PolicyContent = policyContent, Deployment = new PolicyDeploymentInfo() };
+                }
+            }
         }
 
         /// <summary>
-        /// Sets where the cached policy is deployed.
+        /// Sets where the cached policy is deployed. policyVersion (the console's copy) is not used.
         /// </summary>
         public void SetPolicyDeployment(Guid policyID, int policyVersion, PolicyDeploymentInfo deploymentInfo)
         {
-            throw new NotImplementedException("#11");
+            lock (_syncRoot)
+            {
+                PolicyInfo policy;
+                if (Policies.TryGetValue(policyID, out policy))
+                {
+                    policy.Deployment = deploymentInfo;
+                }
+            }
         }
 
         /// <summary>
-        /// Whether the policy can be deleted (false while clients use it).
+        /// Whether the policy can be deleted (false while cached clients use it).
         /// </summary>
         public bool CanDeletePoicy(Guid policyID)
         {
-            throw new NotImplementedException("#11");
+            return !ClientCache.Current.GetAllClient().Any(c => c.x_PolicyID == policyID);
         }
 
         /// <summary>
@@ -147,7 +189,8 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public bool IsDefaultPolicy(Guid policyID)
         {
-            throw new NotImplementedException("#11");
+            PolicyInfo policy = GetPolicyByID(policyID);
+            return policy != null && policy.IsDefault;
         }
 
         /// <summary>
@@ -161,6 +204,8 @@ namespace DALRITRO.Server.Business
             public string Name { get; set; }
             public bool IsEnabled { get; set; }
             public int Priority { get; set; }
+            public bool IsDefault { get; set; }
+            public bool IsAllClients { get; set; }
             public string PolicyContent { get; set; }
         }
     }

@@ -183,7 +183,10 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void SetUserGroups(AdminInfo adminInfo)
         {
-            throw new NotImplementedException("#9");
+            lock (_syncRoot)
+            {
+                _userADGroups[adminInfo.x_ID] = adminInfo.Groups ?? new List<Guid>();
+            }
         }
 
         /// <summary>
@@ -191,7 +194,13 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void UpdateUserGroups(AdminInfo adminInfo, List<Guid> accessGroupIDs)
         {
-            throw new NotImplementedException("#9");
+            bool isAll = adminInfo.GroupRole == GroupRoleEnum.All
+                || string.Equals(adminInfo.UserName, "Admin", StringComparison.OrdinalIgnoreCase);
+            lock (_syncRoot)
+            {
+                EnsureLoaded();
+                _adminGroups[adminInfo.x_ID] = isAll ? null : new List<Guid>(accessGroupIDs ?? new List<Guid>());
+            }
         }
 
         /// <summary>
@@ -199,7 +208,14 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void DeleteUser(Guid userID)
         {
-            throw new NotImplementedException("#9");
+            lock (_syncRoot)
+            {
+                if (_adminGroups != null)
+                {
+                    _adminGroups.Remove(userID);
+                }
+                _userADGroups.Remove(userID);
+            }
         }
 
         /// <summary>
@@ -207,15 +223,27 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void AddGroup(Guid groupID, Guid parentID)
         {
-            throw new NotImplementedException("#11");
+            lock (_syncRoot)
+            {
+                EnsureLoaded();
+                _groups[groupID] = parentID;
+            }
         }
 
         /// <summary>
-        /// Removes a group.
+        /// Removes a group and the groups below it.
         /// </summary>
         public void DeleteGroup(Guid groupID)
         {
-            throw new NotImplementedException("#11");
+            lock (_syncRoot)
+            {
+                EnsureLoaded();
+                foreach (Guid childID in _groups.Where(g => g.Value == groupID).Select(g => g.Key).ToList())
+                {
+                    DeleteGroup(childID);
+                }
+                _groups.Remove(groupID);
+            }
         }
 
         /// <summary>
@@ -223,7 +251,10 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void DeleteGroups(List<Guid> groupIDs)
         {
-            throw new NotImplementedException("#11");
+            foreach (Guid groupID in groupIDs)
+            {
+                DeleteGroup(groupID);
+            }
         }
 
         /// <summary>
@@ -231,7 +262,11 @@ namespace DALRITRO.Server.Business
         /// </summary>
         public void MoveGroup(ClientGroupInfo child, ClientGroupInfo parent)
         {
-            throw new NotImplementedException("#11");
+            lock (_syncRoot)
+            {
+                EnsureLoaded();
+                _groups[child.ID] = parent.ID;
+            }
         }
 
         /// <summary>

@@ -121,6 +121,12 @@ namespace SC.Common
             {
                 info.WorkingDirectory = workingDirectory;
             }
+            // A Windows path names its folders with '\': where no file has that name here, it is read with '/'.
+            string unixPath = fileName.Replace('\\', '/');
+            if (Environment.OSVersion.Platform == PlatformID.Unix && unixPath != fileName && !File.Exists(fileName) && File.Exists(unixPath))
+            {
+                info.FileName = fileName = unixPath;
+            }
             string extension = Path.GetExtension(fileName).ToLowerInvariant();
             if (Environment.OSVersion.Platform == PlatformID.Unix && (extension == ".bat" || extension == ".cmd"))
             {

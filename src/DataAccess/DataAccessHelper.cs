@@ -1,6 +1,9 @@
 using System;
 using System.Configuration;
 using System.Data.SqlClient;
+using System.Linq;
+using Dapper;
+using DALRITRO.Server.Business;
 using Npgsql;
 using SC.Common;
 
@@ -14,11 +17,25 @@ namespace DALRITRO.Server.DataAccess
     public static class DataAccessHelper
     {
         /// <summary>
-        /// Stores the client status counts of the hour that starts at hourStart.
+        /// Stores the client status counts (clients and online clients per client group, from ClientCache) of the
+        /// hour that starts at hourStart.
         /// </summary>
         public static void UpdateClientStatusStatistics(DateTime hourStart)
         {
-            throw new NotImplementedException("#12");
+            var rows = ClientCache.Current.GetAllClient()
+                .Where(c => c.GroupID.HasValue)
+                .GroupBy(c => c.GroupID.Value)
+                .Select(g => new { Time = hourStart, GroupID = g.Key, TotalClient = g.Count(), OnlineClient = g.Count(c => c.IsOnline) })
+                .ToList();
+            using (var connection = OpenConnection())
+            using (var transaction = connection.BeginTransaction())
+            {
+                connection.Execute("DELETE FROM \"ClientStatusStatistics\" WHERE \"Time\" = @hourStart", new { hourStart }, transaction);
+                connection.Execute(
+                    "INSERT INTO \"ClientStatusStatistics\" (\"Time\", \"GroupID\", \"TotalClient\", \"OnlineClient\") " +
+                    "VALUES (@Time, @GroupID, @TotalClient, @OnlineClient)", rows, transaction);
+                transaction.Commit();
+            }
         }
 
         /// <summary>

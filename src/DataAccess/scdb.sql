@@ -122,3 +122,170 @@ VALUES ('B40FB42E-694C-46FC-B370-14AEE634654E', 1, 'System', 'Default Policy', t
   <Updater><IsAutoCheck>true</IsAutoCheck><CheckInterval>5</CheckInterval></Updater>
   <SignatureUpdater><IsFromMEEServer>true</IsFromMEEServer></SignatureUpdater>
 </PolicyContentInfo>');
+
+-- #13 Notifications and syslog
+-- Notification: the e-mail notification settings, one row (none: defaults, notifications off). "NotificationContent" is
+-- the whole Notification as XmlSerializer writes it, its SMTP password encrypted with AESEncryption's own key.
+CREATE TABLE "Notification" (
+    "x_ID" integer PRIMARY KEY CHECK ("x_ID" = 1),
+    "NotificationContent" text NOT NULL
+);
+
+-- ThreatDetectedThreshold: how threat alerts of one product (AlertProducts) are batched (none: built-in defaults).
+CREATE TABLE "ThreatDetectedThreshold" (
+    "Product" integer PRIMARY KEY,
+    "MinAlertInterval" integer NOT NULL,
+    "MaxEventDisplayedPerAlert" integer NOT NULL,
+    "TrunkPeriod" integer NOT NULL,
+    "MaxAlertPerTrunk" integer NOT NULL
+);
+
+-- SyslogConfiguration: where the application's events go, one row ("Protocol": 0 UDP, 1 TCP; "PayloadFormat":
+-- 0 RFC 3164, 1 RFC 5424). Start data: off.
+CREATE TABLE "SyslogConfiguration" (
+    "x_ID" integer PRIMARY KEY CHECK ("x_ID" = 1),
+    "Enabled" boolean NOT NULL,
+    "ServerAddress" varchar(256),
+    "Port" integer,
+    "Protocol" integer NOT NULL,
+    "PayloadFormat" integer NOT NULL,
+    "Facility" smallint,
+    "Severity" smallint,
+    "ApplicationName" varchar(256)
+);
+INSERT INTO "SyslogConfiguration" ("x_ID", "Enabled", "Port", "Protocol", "PayloadFormat", "Facility", "Severity", "ApplicationName")
+VALUES (1, false, 514, 0, 0, 1, 6, 'DALRITRO');
+
+-- #10 agents
+-- What the agents report on the client row: Status is a StatusEnum; IsOnline and x_LastCommunicationTime are the
+-- server's judgement of contact (ClientCache.JudgeClientStatus).
+ALTER TABLE "ClientInfo"
+    ADD COLUMN "Status" integer NOT NULL DEFAULT 0,
+    ADD COLUMN "LogonUser" varchar(256),
+    ADD COLUMN "MBAEVersion" varchar(64),
+    ADD COLUMN "MELRETROVersion" varchar(64),
+    ADD COLUMN "SignatureVersion" varchar(64),
+    ADD COLUMN "SignatureUpdateDate" timestamp,
+    ADD COLUMN "IsOnline" boolean NOT NULL DEFAULT false,
+    ADD COLUMN "x_LastCommunicationTime" timestamp;
+
+-- ClientCommandInfo: commands queued for agents (CommandType is a CommandTypeEnum); StartTime, FinishTime, ErrorCode
+-- and ErrorMessage are what the agent reports (ErrorCode 0 = success). GroupFullPath is set for a group command.
+CREATE TABLE "ClientCommandInfo" (
+    "x_ID" bigserial PRIMARY KEY,
+    "ClientID" uuid NOT NULL REFERENCES "ClientInfo" ("x_ID") ON DELETE CASCADE,
+    "CommandType" integer NOT NULL,
+    "CommandData" text,
+    "IsRemoveThreats" boolean NOT NULL DEFAULT false,
+    "GroupFullPath" varchar(1024),
+    "x_CreateTime" timestamp NOT NULL,
+    "x_CreatePerson" varchar(256),
+    "StartTime" timestamp,
+    "FinishTime" timestamp,
+    "ErrorCode" integer,
+    "ErrorMessage" text
+);
+CREATE INDEX "IX_ClientCommandInfo_ClientID" ON "ClientCommandInfo" ("ClientID");
+
+-- ClientSystemLogInfo: operational events sent by agents.
+CREATE TABLE "ClientSystemLogInfo" (
+    "x_ID" bigserial PRIMARY KEY,
+    "ClientID" uuid NOT NULL,
+    "HostName" varchar(256),
+    "IPAddress" varchar(64),
+    "Source" varchar(64),
+    "Time" timestamp NOT NULL,
+    "LogType" varchar(64),
+    "Message" text
+);
+CREATE INDEX "IX_ClientSystemLogInfo_ClientID" ON "ClientSystemLogInfo" ("ClientID", "Time");
+
+-- ClientSecurityLogInfo: threat detections sent by agents.
+CREATE TABLE "ClientSecurityLogInfo" (
+    "x_ID" bigserial PRIMARY KEY,
+    "ClientID" uuid NOT NULL,
+    "HostName" varchar(256),
+    "IPAddress" varchar(64),
+    "Source" varchar(64),
+    "Time" timestamp NOT NULL,
+    "ThreatName" varchar(1024),
+    "Operation" varchar(256),
+    "ObjectScanned" text,
+    "Event" varchar(256),
+    "LogonUser" varchar(256),
+    "Application" varchar(1024),
+    "ApplicationFullPath" text,
+    "Description" text
+);
+CREATE INDEX "IX_ClientSecurityLogInfo_ClientID" ON "ClientSecurityLogInfo" ("ClientID", "Time");
+CREATE INDEX "IX_ClientSecurityLogInfo_Time" ON "ClientSecurityLogInfo" ("Time");
+
+-- #11 Client groups, clients and policies
+-- PolicyDeploymentInfo.IsAllClients of each policy (SetPolicyDeployment).
+ALTER TABLE "PolicyInfo" ADD COLUMN "IsAllClients" boolean NOT NULL DEFAULT false;
+
+-- #12 statistics
+-- ClientStatistics: the snapshot of the clients DoClientStatistic stores each night for the dated statistics: per day
+-- and client group, the number of clients of each "Kind" and "Name" (policy statistics: name and "Version"). Kinds:
+-- Total (Name: the group's name), SOLSALIX, MBAE, Online, DatabaseVersion, PolicyVersion, PM, MBAEState, Deployment.
+CREATE TABLE "ClientStatistics" (
+    "Day" date NOT NULL,
+    "GroupID" uuid NOT NULL,
+    "Kind" varchar(32) NOT NULL,
+    "Name" varchar(256) NOT NULL,
+    "Version" integer NOT NULL DEFAULT 0,
+    "Number" integer NOT NULL,
+    PRIMARY KEY ("Day", "GroupID", "Kind", "Name", "Version")
+);
+
+-- ClientStatusStatistics: clients and online clients per client group at each whole hour (UpdateClientStatusStatistics).
+CREATE TABLE "ClientStatusStatistics" (
+    "Time" timestamp NOT NULL,
+    "GroupID" uuid NOT NULL,
+    "TotalClient" integer NOT NULL,
+    "OnlineClient" integer NOT NULL,
+    PRIMARY KEY ("Time", "GroupID")
+);
+
+-- ThreatStatistics: security logs per day, client group and "Kind" (0 threats, 1 exploits = Source MBAE); "Corrected"
+-- counts the quarantined ones. The row with the empty GroupID holds the logs of removed clients and marks the day as
+-- stored.
+CREATE TABLE "ThreatStatistics" (
+    "Day" date NOT NULL,
+    "GroupID" uuid NOT NULL,
+    "Kind" smallint NOT NULL,
+    "Detected" integer NOT NULL,
+    "Corrected" integer NOT NULL,
+    PRIMARY KEY ("Day", "GroupID", "Kind")
+);
+
+-- #16 licensing
+-- ProductLicense: the licence key of each product (ProductSettings' product code) and its state with the licence server:
+-- Unredeemed (saved, the licence server has not answered yet), Invalid or NotFound (refused by the licence server).
+CREATE TABLE "ProductLicense" (
+    "ProductCode" varchar(64) PRIMARY KEY,
+    "LicenseKey" varchar(512) NOT NULL,
+    "State" varchar(16) NOT NULL,
+    "Updated" timestamp NOT NULL
+);
+
+-- #15 updates
+-- SignatureConfigInfo: the signature update settings, one row: the version, date ("Timestamp", ticks of the meta file's
+-- date:) and time of the last download from the update server; the schedule ("AutoDownloadInterval", an
+-- UpdateIntervalEnum; NULL: manual downloads only) and the proxy (ProxyServerInfo; "Password" encrypted with
+-- AESEncryption's own key). Start data: no download yet, a check every day, no proxy.
+CREATE TABLE "SignatureConfigInfo" (
+    "x_ID" integer PRIMARY KEY CHECK ("x_ID" = 1),
+    "Version" varchar(64),
+    "Timestamp" bigint NOT NULL,
+    "LastUpdateTime" timestamp NOT NULL,
+    "AutoDownloadInterval" integer,
+    "IsUseProxyServer" boolean NOT NULL,
+    "Address" varchar(256),
+    "Port" varchar(16),
+    "IsNeedAuthentication" boolean NOT NULL,
+    "UserName" varchar(256),
+    "Password" text
+);
+INSERT INTO "SignatureConfigInfo" ("x_ID", "Timestamp", "LastUpdateTime", "AutoDownloadInterval", "IsUseProxyServer", "IsNeedAuthentication")
+VALUES (1, 0, '0001-01-01', 9, false, false);

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace DALRITRO.Server.Model
 {
     /// <summary>
@@ -5,11 +8,14 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public class OrganizationUnit
     {
-        /// <summary>Name.</summary>
+        /// <summary>Name (the DNS name for a domain root).</summary>
         public string Name { get; set; }
 
         /// <summary>LDAP path; null for a domain root.</summary>
         public string FullPath { get; set; }
+
+        /// <summary>The OUs below it (and, under the tree's root, the trusted domains).</summary>
+        public List<OrganizationUnit> Children { get; set; }
     }
 
     /// <summary>
@@ -17,11 +23,17 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public class ADUser
     {
-        /// <summary>Account name.</summary>
+        /// <summary>Account name ("DOMAIN\name").</summary>
         public string Name { get; set; }
 
         /// <summary>Display name.</summary>
         public string DisplayName { get; set; }
+
+        /// <summary>The object's objectGUID.</summary>
+        public Guid ObjectID { get; set; }
+
+        /// <summary>True for a group.</summary>
+        public bool IsGroup { get; set; }
     }
 
     /// <summary>

@@ -77,6 +77,11 @@ namespace DALRITRO.Server.Model
         ExecuteUninstallAction,
         IgnoreDevices,
         DoNotIgnoreDevices,
-        DownloadClientPackageFromInternet
+        DownloadClientPackageFromInternet,
+        Admin_Logon,
+        Admin_Add,
+        Admin_Edit,
+        Admin_Remove,
+        Admin_DomainAccount
     }
 }

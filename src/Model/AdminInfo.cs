@@ -44,6 +44,26 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public class AdminLogInfo
     {
+        /// <summary>Row ID.</summary>
+        public long x_ID { get; set; }
+
+        /// <summary>The operator.</summary>
+        public string UserName { get; set; }
+
+        /// <summary>The operator's address.</summary>
+        public string IPAddress { get; set; }
+
+        /// <summary>When it happened.</summary>
+        public DateTime LogTime { get; set; }
+
+        /// <summary>Category.</summary>
+        public AdminEventCategoryEnum Category { get; set; }
+
+        /// <summary>Event.</summary>
+        public AdminEventEnum Event { get; set; }
+
+        /// <summary>Description.</summary>
+        public string Description { get; set; }
     }
 
     /// <summary>
@@ -51,5 +71,16 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public class AdminLogSearchFilter
     {
+        /// <summary>Rows from (null: no limit).</summary>
+        public DateTime? StartTime { get; set; }
+
+        /// <summary>Rows until (null: no limit).</summary>
+        public DateTime? EndTime { get; set; }
+
+        /// <summary>Only this category (null: all).</summary>
+        public AdminEventCategoryEnum? Category { get; set; }
+
+        /// <summary>Operators whose name contains this (null or empty: all).</summary>
+        public string UserName { get; set; }
     }
 }

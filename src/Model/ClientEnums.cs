@@ -16,7 +16,9 @@ namespace DALRITRO.Server.Model
     public enum CommandTypeEnum
     {
         Scan = 0,
-        DatabaseForceUpdate = 1
+        DatabaseForceUpdate = 1,
+        /// <summary>Restore quarantined files; CommandData holds their paths, separated by "|".</summary>
+        Restore = 2
     }
 
     /// <summary>
@@ -83,7 +85,9 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public enum GroupRoleEnum
     {
-        All = 0
+        All = 0,
+        /// <summary>The groups in ManagedClientGroups and their child groups.</summary>
+        Specified = 1
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace DALRITRO.Server.Model
 {
@@ -18,6 +19,9 @@ namespace DALRITRO.Server.Model
 
         /// <summary>What a synchronisation did to the group.</summary>
         public OperationEnum Operation { get; set; }
+
+        /// <summary>The groups below this one, in the tree GetClientGroupInfo returns.</summary>
+        public List<ClientGroupInfo> ChildGroups { get; set; }
     }
 
     /// <summary>

@@ -82,6 +82,30 @@ namespace DALRITRO.Server.Model
         /// <summary>Result of the last scan.</summary>
         public string x_LastScanResult { get; set; }
 
+        /// <summary>Status the agent last reported.</summary>
+        public StatusEnum Status { get; set; }
+
+        /// <summary>User logged on at the client.</summary>
+        public string LogonUser { get; set; }
+
+        /// <summary>MBAE component version.</summary>
+        public string MBAEVersion { get; set; }
+
+        /// <summary>MELRETRO component version.</summary>
+        public string MELRETROVersion { get; set; }
+
+        /// <summary>Signature database version of the client.</summary>
+        public string SignatureVersion { get; set; }
+
+        /// <summary>When the client's signatures were updated.</summary>
+        public DateTime? SignatureUpdateDate { get; set; }
+
+        /// <summary>Whether the agent is calling the server (judged by the server).</summary>
+        public bool IsOnline { get; set; }
+
+        /// <summary>When the agent last called the server.</summary>
+        public DateTime? x_LastCommunicationTime { get; set; }
+
         /// <summary>What a synchronisation did to the client.</summary>
         public OperationEnum Operation { get; set; }
     }

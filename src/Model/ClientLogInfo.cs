@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace DALRITRO.Server.Model
 {
@@ -7,6 +8,9 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public class ClientSecurityLogInfo
     {
+        /// <summary>The log ID (set by the server).</summary>
+        public long x_ID { get; set; }
+
         /// <summary>The sending client.</summary>
         public Guid ClientID { get; set; }
 
@@ -63,6 +67,18 @@ namespace DALRITRO.Server.Model
 
         /// <summary>The product that wrote the log ("MBAE" marks Anti-Exploit entries).</summary>
         public string Source { get; set; }
+
+        /// <summary>The log ID (set by the server).</summary>
+        public long x_ID { get; set; }
+
+        /// <summary>When it happened.</summary>
+        public DateTime Time { get; set; }
+
+        /// <summary>Kind of event.</summary>
+        public string LogType { get; set; }
+
+        /// <summary>The message.</summary>
+        public string Message { get; set; }
     }
 
     /// <summary>
@@ -70,6 +86,27 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public class ClientSecurityLogSearchFilter
     {
+        /// <summary>Logs from (null: no limit).</summary>
+        public DateTime? StartTime { get; set; }
+
+        /// <summary>Logs until (null: no limit).</summary>
+        public DateTime? EndTime { get; set; }
+
+        /// <summary>Only the logs of this client (null: all).</summary>
+        public Guid? ClientID { get; set; }
+
+        /// <summary>Host names that contain this (null or empty: all).</summary>
+        public string HostName { get; set; }
+
+        /// <summary>Threat names that contain this (null or empty: all).</summary>
+        public string ThreatName { get; set; }
+
+        /// <summary>Only this product (an AlertProducts name; null or empty: all).</summary>
+        public string Source { get; set; }
+
+        /// <summary>Only the logs of clients in these client groups; an admin limited to some groups sees
+        /// nothing without them.</summary>
+        public List<Guid> GroupIDs { get; set; }
     }
 
     /// <summary>
@@ -77,13 +114,32 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public class ClientSystemLogSearchFilter
     {
+        /// <summary>Logs from (null: no limit).</summary>
+        public DateTime? StartTime { get; set; }
+
+        /// <summary>Logs until (null: no limit).</summary>
+        public DateTime? EndTime { get; set; }
+
+        /// <summary>Only this log type (null or empty: all).</summary>
+        public string LogType { get; set; }
     }
 
     /// <summary>
-    /// Search conditions for clients.
+    /// Search conditions for clients; a condition left null is not applied.
     /// </summary>
     public class ClientSearchFilter
     {
+        /// <summary>Part of the host name (any case).</summary>
+        public string HostName { get; set; }
+
+        /// <summary>Part of the IP address.</summary>
+        public string IPAddress { get; set; }
+
+        /// <summary>The groups whose clients are listed; none: every group (only for an admin of all groups).</summary>
+        public List<Guid> GroupIDs { get; set; }
+
+        /// <summary>The policy of the clients.</summary>
+        public Guid? PolicyID { get; set; }
     }
 
     /// <summary>
@@ -91,6 +147,12 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public class ClientCommandInfo
     {
+        /// <summary>The command ID the agent names in StartCommand and FinishCommand.</summary>
+        public long x_ID { get; set; }
+
+        /// <summary>For a scan: remove the threats found.</summary>
+        public bool IsRemoveThreats { get; set; }
+
         /// <summary>The command.</summary>
         public CommandTypeEnum CommandType { get; set; }
 

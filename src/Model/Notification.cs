@@ -116,6 +116,14 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public class Alert
     {
+        /// <summary>
+        /// An alert with no parameters (the senders read the list without a null check).
+        /// </summary>
+        public Alert()
+        {
+            Parameters = new List<Parameter>();
+        }
+
         /// <summary>The alert kind: the number of an AlertTypeEnum value.</summary>
         public long AlertType { get; set; }
 

@@ -10,6 +10,12 @@ namespace DALRITRO.Server.Model
     {
         /// <summary>The policy's settings.</summary>
         public PolicyContentInfo PolicyContent { get; set; }
+
+        /// <summary>Whether it is the default policy.</summary>
+        public bool IsDefault { get; set; }
+
+        /// <summary>Which clients it is deployed to.</summary>
+        public PolicyDeploymentInfo Deployment { get; set; }
     }
 
     /// <summary>

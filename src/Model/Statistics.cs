@@ -1,3 +1,5 @@
+using System;
+
 namespace DALRITRO.Server.Model
 {
     /// <summary>
@@ -40,6 +42,9 @@ namespace DALRITRO.Server.Model
 
         /// <summary>Online clients.</summary>
         public int OnlineClient { get; set; }
+
+        /// <summary>Clients with the server's signature version.</summary>
+        public int UpToDateClient { get; set; }
     }
 
     /// <summary>
@@ -47,6 +52,11 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public class ThreatStatisticInfo
     {
+        /// <summary>Threat, host or user name.</summary>
+        public string Name { get; set; }
+
+        /// <summary>Detections.</summary>
+        public int Number { get; set; }
     }
 
     /// <summary>
@@ -54,6 +64,11 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public class SimpleThreatStatisticInfo
     {
+        /// <summary>Detections.</summary>
+        public int Number { get; set; }
+
+        /// <summary>Clients with detections.</summary>
+        public int ClientNumber { get; set; }
     }
 
     /// <summary>
@@ -61,6 +76,20 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public class ThreatOnMachineStatisticsInfo
     {
+        /// <summary>The client.</summary>
+        public Guid ClientID { get; set; }
+
+        /// <summary>Host name.</summary>
+        public string HostName { get; set; }
+
+        /// <summary>IP address.</summary>
+        public string IPAddress { get; set; }
+
+        /// <summary>Detections of the threat on it.</summary>
+        public int Number { get; set; }
+
+        /// <summary>The last detection.</summary>
+        public DateTime LastTime { get; set; }
     }
 
     /// <summary>
@@ -70,6 +99,12 @@ namespace DALRITRO.Server.Model
     {
         /// <summary>The threat.</summary>
         public string ThreatName { get; set; }
+
+        /// <summary>Detections from (null: no limit).</summary>
+        public DateTime? StartTime { get; set; }
+
+        /// <summary>Detections until (null: no limit).</summary>
+        public DateTime? EndTime { get; set; }
     }
 
     /// <summary>
@@ -77,6 +112,17 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public class ServerSystemStatusInfo
     {
+        /// <summary>Clients of the group.</summary>
+        public int TotalClient { get; set; }
+
+        /// <summary>Online clients.</summary>
+        public int OnlineClient { get; set; }
+
+        /// <summary>Threats detected that day.</summary>
+        public int ThreatNumber { get; set; }
+
+        /// <summary>Exploits detected that day.</summary>
+        public int ExploitNumber { get; set; }
     }
 
     /// <summary>
@@ -84,6 +130,17 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public class CommandStatisticInfo
     {
+        /// <summary>The command.</summary>
+        public CommandTypeEnum CommandType { get; set; }
+
+        /// <summary>Commands sent.</summary>
+        public int Number { get; set; }
+
+        /// <summary>Commands finished without error.</summary>
+        public int CompletedNumber { get; set; }
+
+        /// <summary>Commands finished with an error.</summary>
+        public int FailedNumber { get; set; }
     }
 
     /// <summary>
@@ -91,6 +148,11 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public class ClientStatusStatisticInfo
     {
+        /// <summary>Number of clients.</summary>
+        public int TotalCount { get; set; }
+
+        /// <summary>Number of them online.</summary>
+        public int OnlineCount { get; set; }
     }
 
     /// <summary>
@@ -98,6 +160,11 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public class OnlineClientStatisticInfo
     {
+        /// <summary>End of the interval.</summary>
+        public DateTime Time { get; set; }
+
+        /// <summary>Online clients.</summary>
+        public int Number { get; set; }
     }
 
     /// <summary>
@@ -105,6 +172,14 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public class ClientCommandStatisticInfo
     {
+        /// <summary>The client.</summary>
+        public Guid ClientID { get; set; }
+
+        /// <summary>Host name.</summary>
+        public string HostName { get; set; }
+
+        /// <summary>Commands not completed.</summary>
+        public int Number { get; set; }
     }
 
     /// <summary>
@@ -112,5 +187,13 @@ namespace DALRITRO.Server.Model
     /// </summary>
     public class ClientPolicyStatisticInfo
     {
+        /// <summary>Policy name.</summary>
+        public string PolicyName { get; set; }
+
+        /// <summary>Policy version.</summary>
+        public int PolicyVersion { get; set; }
+
+        /// <summary>Clients.</summary>
+        public int Number { get; set; }
     }
 }

@@ -110,7 +110,7 @@ namespace DALRITRO.Server.WindowsService.Notification_
             SCHelper.AlertTypeEnum alertType = SCHelper.AlertTypeEnum.MELRETRO_Threat_detected;
             // When alerts are disabled, the timer is disposed; the next SendMail creates a new
             // one.
-            if (!_notificationSetting.IsEnabled || !_enabledAlertList.Contains(alertType))
+            if (_notificationSetting == null || !_notificationSetting.IsEnabled || !_enabledAlertList.Contains(alertType))
             {
                 _sendMailTimer.Elapsed -= new ElapsedEventHandler(_sendMailTimer_Elapsed);
                 _sendMailTimer.Dispose();
