@@ -451,9 +451,9 @@ namespace DALRITRO.Server.WindowsService
                     fileName = "ClientVersion.txt";
                 }
 
-                // Joined with a literal backslash, not Path.Combine, so a rooted setting is still
-                // placed under the package folder.
-                return PackageTemplatePath + "\\" + fileName;
+                // Joined with the folder separator (a backslash on Windows), not Path.Combine, so a rooted
+                // setting is still placed under the package folder.
+                return PackageTemplatePath + System.IO.Path.DirectorySeparatorChar + fileName;
             }
         }
 

@@ -98,12 +98,12 @@ namespace DALRITRO.Server.WindowsService
                 LicenseManager licenseManager = LicenseManager.CreateObject();
                 if (!licenseManager.GetIsProductRegistered(ProductSettings.GetProductCode(SCHelper.LicenseTypeEnum.DrabeRia3)))
                 {
-                    result = result.Where(it => !String.Equals(it.Source, "MBAE", StringComparison.InvariantCultureIgnoreCase));
+                    result = result.Where(it => String.Equals(it.Source, "MBAE", StringComparison.InvariantCultureIgnoreCase));
                 }
 
                 if (!licenseManager.GetIsProductRegistered(ProductSettings.GetProductCode(SCHelper.LicenseTypeEnum.DrabeRiaAntiExploit)))
                 {
-                    result = result.Where(it => String.Equals(it.Source, "MBAE", StringComparison.InvariantCultureIgnoreCase));
+                    result = result.Where(it => !String.Equals(it.Source, "MBAE", StringComparison.InvariantCultureIgnoreCase));
                 }
 
                 return result.ToList();
@@ -632,7 +632,8 @@ namespace DALRITRO.Server.WindowsService
             {
                 rndNum = randomNum.Next(10000, 99999);
 
-                directoryName = tempPath + @"\tmp" + rndNum.ToString();
+                // Path.Combine: under Mono no program can run in a folder whose name holds a '\' (msi2xml runs here).
+                directoryName = Path.Combine(tempPath, "tmp" + rndNum.ToString());
             } while (Directory.Exists(directoryName));
 
             return directoryName;

@@ -135,12 +135,12 @@ namespace DALRITRO.Server.WindowsService
                 var newInstallFiles = allInstallFiles.ToList();
                 if (policy != null)
                 {
-                    // "Policy.xml" and "Coreinst.xml" differ in case from the files written above.
-                    // They are still found because Windows file names ignore case.
-                    newInstallFiles.Add("Policy.xml");
+                    // Named as the files written above (file names are case-sensitive here); the
+                    // resource names are upper-cased below either way.
+                    newInstallFiles.Add("policy.xml");
                 }
                 newInstallFiles.Add("SCComm.xml");
-                newInstallFiles.Add("Coreinst.xml");
+                newInstallFiles.Add("coreinst.xml");
                 newInstallFiles.Add("solsalix.check.database");
                 // The count is taken again so the loop covers the generated files as well. For
                 // example, 12 template files plus 4 generated files gives 16 with a policy, or 15

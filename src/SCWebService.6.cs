@@ -88,7 +88,7 @@ namespace DALRITRO.Server.WindowsService
                 catch (InvalidDataException e)
                 {
                     var logBusiness = new BusinessFacade(userName, userIP);
-                    logBusiness.LogAdminEvent(AdminEventCategoryEnum.Database, AdminEventEnum.DownloadedUpdatedDefinitionsFromInternet, e.Message);
+                    logBusiness.LogAdminEvent(AdminEventCategoryEnum.Database, AdminEventEnum.SignatureDownloadFailed, e.Message);
 
                     throw;
                 }

@@ -1290,7 +1290,7 @@ namespace DALRITRO.Server.WindowsService
                     }
                     catch (InvalidDataException idex)
                     {
-                        bf.LogAdminEvent(AdminEventCategoryEnum.SignatureUpdate, AdminEventEnum.DownloadedUpdatedDefinitionsFromInternet, idex.Message);
+                        bf.LogAdminEvent(AdminEventCategoryEnum.SignatureUpdate, AdminEventEnum.SignatureDownloadFailed, idex.Message);
                         throw;
                     }
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.IO;
 using System.Linq;
 using System.Xml;
 
@@ -23,7 +24,11 @@ namespace SC.Common
         {
             _filePath = filePath;
             _autoSave = autoSave;
-            _document.Load(filePath);
+            // Read through a stream: Load(path) goes through a file URI, which turns a '\' in the path into a '/'.
+            using (var stream = File.OpenRead(filePath))
+            {
+                _document.Load(stream);
+            }
         }
 
         /// <summary>

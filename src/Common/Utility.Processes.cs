@@ -131,6 +131,13 @@ namespace SC.Common
             if (Environment.OSVersion.Platform == PlatformID.Unix && (extension == ".bat" || extension == ".cmd"))
             {
                 // A Windows batch file runs through the shell here: its one-line commands read the same.
+                // Encoding.Default (UTF-8 here) starts a written batch file with a byte-order mark, which the
+                // shell would read as part of the first command: it is dropped.
+                byte[] script = File.ReadAllBytes(fileName);
+                if (script.Length >= 3 && script[0] == 0xEF && script[1] == 0xBB && script[2] == 0xBF)
+                {
+                    File.WriteAllBytes(fileName, script.Skip(3).ToArray());
+                }
                 info.FileName = "/bin/sh";
                 info.Arguments = "\"" + Path.GetFullPath(fileName) + "\" " + info.Arguments;
             }

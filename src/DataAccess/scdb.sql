@@ -289,3 +289,38 @@ CREATE TABLE "SignatureConfigInfo" (
 );
 INSERT INTO "SignatureConfigInfo" ("x_ID", "Timestamp", "LastUpdateTime", "AutoDownloadInterval", "IsUseProxyServer", "IsNeedAuthentication")
 VALUES (1, 0, '0001-01-01', 9, false, false);
+
+-- #19 remote computers
+-- RemoteInstallClientInfo: the computers found by network scans ("Status": a RemoteComputerStatusEnum value, 99 more
+-- when ignored); "Action" and "ActionTime": the last remote action (RemoteComputerActionEnum) started on it.
+CREATE TABLE "RemoteInstallClientInfo" (
+    "ID" uuid PRIMARY KEY,
+    "MacAddress" varchar(64) NOT NULL UNIQUE,
+    "HostName" varchar(256),
+    "IPAddress" varchar(64),
+    "Domain" varchar(256),
+    "LastDetectionTime" timestamp NOT NULL,
+    "IsManagedClient" boolean NOT NULL,
+    "ServerAddress" varchar(256),
+    "ManagedClientVersion" varchar(64),
+    "SolsalixVersion" varchar(64),
+    "MbaeVersion" varchar(64),
+    "CoreClientVersion" varchar(64),
+    "Status" smallint NOT NULL,
+    "ExecutionResult" varchar(256),
+    "Action" smallint,
+    "ActionTime" timestamp
+);
+-- ComputerScanTaskInfo: the last network scan, one row.
+CREATE TABLE "ComputerScanTaskInfo" (
+    "x_ID" integer PRIMARY KEY CHECK ("x_ID" = 1),
+    "StartTaskTime" timestamp NOT NULL,
+    "FinishTaskTime" timestamp NOT NULL,
+    "ScanMode" integer NOT NULL,
+    "IPCount" integer NOT NULL,
+    "StartIP" varchar(64),
+    "EndIP" varchar(64),
+    "OrganizationUnit" text,
+    "FileName" text,
+    "Description" text
+);

@@ -82,6 +82,7 @@ namespace DALRITRO.Server.Model
         Admin_Add,
         Admin_Edit,
         Admin_Remove,
-        Admin_DomainAccount
+        Admin_DomainAccount,
+        SignatureDownloadFailed
     }
 }

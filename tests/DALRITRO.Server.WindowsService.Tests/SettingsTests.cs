@@ -135,12 +135,6 @@ namespace DALRITRO.Server.WindowsService.Tests
             {
                 File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
             }
-            string root = bin;
-            while (!File.Exists(Path.Combine(root, "stubs/IPManagement/IPManagement.exe")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            }
-            File.Copy(Path.Combine(root, "stubs/IPManagement/IPManagement.exe"), Path.Combine(Folder, "IPManagement.exe"));
             XDocument config = XDocument.Load(ConfigFile);
             config.Root.Element("connectionStrings").Element("add").SetAttributeValue("connectionString",
                 ConfigurationManager.ConnectionStrings["ScConnectionString"].ConnectionString);

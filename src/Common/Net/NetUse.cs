@@ -1,5 +1,3 @@
-using System;
-
 namespace SC.Common.Net
 {
     /// <summary>
@@ -13,9 +11,15 @@ namespace SC.Common.Net
         /// </summary>
         public static string ConnectToShare(string host, string password, string userName, out int exitCode)
         {
-            // Stands in for "net.exe use" (an SMB session to a remote Windows computer's admin
-            // share).
-            throw new NotImplementedException("#19");
+            // Runs Windows' "net.exe" found through the PATH as on Windows; on this machine that is the stand-in
+            // stubs/RemoteComputer/net.exe, which opens the session with a stand-in remote computer.
+            string arguments = string.Format("use \\\\{0}\\C$ {1} /user:{2}", host, Quote(password), Quote(userName));
+            return Utility.GetProgramExecuteResult("net.exe", arguments, out exitCode) ?? string.Empty;
+        }
+
+        private static string Quote(string value)
+        {
+            return "\"" + (value ?? string.Empty).Replace("\"", "\\\"") + "\"";
         }
     }
 }
