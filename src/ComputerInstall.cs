@@ -632,7 +632,7 @@ namespace DALRITRO.Server.WindowsService
                             // A non-empty server address means the client registered with a
                             // server. Otherwise, any registration error text is appended to the
                             // result.
-                            clientInfo.Status = (byte)RemoteComputerStatusEnum.Installed;
+                            clientInfo.Status = (byte)RemoteComputerStatusEnum.InstallSucceeded;
                             clientInfo.IsManagedClient = true;
                             clientInfo.SolsalixVersion = solsalixVersion;
                             clientInfo.MbaeVersion = mbaeVersionString;

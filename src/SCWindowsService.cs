@@ -424,6 +424,7 @@ namespace DALRITRO.Server.WindowsService
                     else
                     {
                         Stop();
+                        return;
                     }
                 }
             }

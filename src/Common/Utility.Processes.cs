@@ -374,27 +374,94 @@ namespace SC.Common
         }
 
         /// <summary>
-        /// The user logged on at this computer (remote-computer jobs).
+        /// The user logged on at this computer (remote-computer jobs). Stands in for the Windows console session's
+        /// user: the first user "who" lists here; null when nobody is logged on.
         /// </summary>
         public static LogonUser GetLogonUser()
         {
-            throw new NotImplementedException("#19");
+            string name = GetProgramExecuteResult("who", string.Empty).Split('\n')
+                .Select(line => line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries))
+                .Where(fields => fields.Length > 0).Select(fields => fields[0]).FirstOrDefault();
+            return name == null ? null : new LogonUser { UserName = name };
         }
 
         /// <summary>
-        /// Runs a program under the logged-on user's logon and returns its exit code (remote-computer jobs).
+        /// Runs a program under the logged-on user's logon and returns its exit code (remote-computer jobs); a
+        /// batch file gets <paramref name="arguments"/> as %1. Waits up to <paramref name="timeout"/> minutes (-1
+        /// when it runs longer or nobody is logged on).
         /// </summary>
         public static int ExecuteProgramUnderLogonUser(string fileName, string arguments, int timeout)
         {
-            throw new NotImplementedException("#19");
+            LogonUser logonUser = GetLogonUser();
+            return logonUser == null ? -1 : ExecuteProgramAs(logonUser.UserName, fileName, arguments, timeout);
         }
 
         /// <summary>
-        /// Runs a program as another user (a new logon) and returns its exit code (remote-computer jobs).
+        /// Runs a program as another user (a new logon) and returns its exit code (remote-computer jobs); a batch
+        /// file gets <paramref name="arguments"/> as %1. Stands in for LogonUser and CreateProcessAsUser: only an
+        /// account of this machine (domain "", "." or this machine's name) whose password matches its /etc/shadow
+        /// hash logs on; any other gives 1326 (ERROR_LOGON_FAILURE). Waits up to <paramref name="timeout"/> minutes.
         /// </summary>
         public static int ExecuteProgramUnderUser(string fileName, string arguments, string domain, string userName, string password, int timeout)
         {
-            throw new NotImplementedException("#19");
+            bool isLocal = string.IsNullOrEmpty(domain) || domain == "." || string.Compare(domain, Environment.MachineName, true) == 0;
+            string shadow = isLocal && File.Exists("/etc/shadow") ? File.ReadAllLines("/etc/shadow")
+                .Select(line => line.Split(':')).Where(f => f.Length > 1 && f[0] == userName).Select(f => f[1]).FirstOrDefault() : null;
+            if (shadow == null || !shadow.StartsWith("$") || password == null || Marshal.PtrToStringAnsi(crypt(password, shadow)) != shadow)
+            {
+                Logger.Instance.Info("Logon of {0}\\{1} failed: the user name or password is incorrect.", domain, userName);
+                return 1326;
+            }
+            return ExecuteProgramAs(userName, fileName, arguments, timeout);
+        }
+
+        [DllImport("libcrypt.so.1")]
+        private static extern IntPtr crypt(string key, string setting);
+
+        private static int ExecuteProgramAs(string userName, string fileName, string arguments, int timeoutMinutes)
+        {
+            string program = fileName;
+            string programArguments = arguments;
+            string extension = Path.GetExtension(fileName).ToLowerInvariant();
+            if (extension == ".bat" || extension == ".cmd")
+            {
+                // The callers' batch files hold one command line with %1 in place of the argument.
+                string line = File.ReadAllText(fileName, Encoding.Default).Replace("%1", arguments).Trim();
+                int end = line.StartsWith("\"") ? line.IndexOf('"', 1) : line.IndexOf(' ');
+                program = end < 0 ? line.Trim('"') : line.Substring(0, end).Trim('"');
+                programArguments = end < 0 ? string.Empty : line.Substring(end + 1).Trim();
+            }
+            try
+            {
+                Process process;
+                if (string.Compare(userName, Environment.UserName, true) == 0)
+                {
+                    process = StartHidden(program, programArguments, null, false);
+                }
+                else
+                {
+                    // runuser (as root) starts it as that user.
+                    process = Process.Start(new ProcessStartInfo("runuser", string.Format("-u {0} -- \"{1}\" {2}", userName, program, programArguments))
+                    {
+                        UseShellExecute = false,
+                        CreateNoWindow = true
+                    });
+                }
+                using (process)
+                {
+                    if (!process.WaitForExit(timeoutMinutes * 60000))
+                    {
+                        process.Kill();
+                        return -1;
+                    }
+                    return process.ExitCode;
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Error(ex, "Error running {0} as {1}: {2}", fileName, userName, ex);
+                return -1;
+            }
         }
     }
 }

@@ -43,7 +43,12 @@ namespace DALRITRO.Server.Model
         FinishedWaitingForReboot = 13,
 
         /// <summary>
-        /// The agent was installed (pushed) on the computer.
+        /// The push install succeeded; the computer may still be uninstalled or installed again (an upgrade).
+        /// </summary>
+        InstallSucceeded = 14,
+
+        /// <summary>
+        /// The bound of the actions: a computer at this value or above is not queued for one (no worker sets it).
         /// </summary>
         Installed = 20
     }

@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Web.Services.Protocols;
 using System.Xml.Linq;
 using DALRITRO.Server.Business;
 using DALRITRO.Server.Model;
+using SC.Common;
 using SC.Common.SCHelper;
 using Xunit;
 
@@ -50,27 +50,32 @@ namespace DALRITRO.Server.WindowsService.Tests
             return _service.CreateClientInstallPackage(sessionID, isSingleExeFile, isSingleMsiFile, _policy, _group, true, true, false, false);
         }
 
-        private static string Setting(ZipArchiveEntry file, string key)
+        /// <summary>
+        /// Unzips the package into a new folder and returns it.
+        /// </summary>
+        private static string Unzip(byte[] package)
         {
-            using (Stream stream = file.Open())
-            {
-                return XDocument.Load(stream).Descendants("add").Single(e => (string)e.Attribute("key") == key).Attribute("value").Value;
-            }
+            string folder = Path.Combine(AppHelper.TempPath, Guid.NewGuid().ToString("N"));
+            WinZip.Decompress(package, folder);
+            return folder;
+        }
+
+        private static string Setting(string file, string key)
+        {
+            return XDocument.Load(file).Descendants("add").Single(e => (string)e.Attribute("key") == key).Attribute("value").Value;
         }
 
         [Fact]
         public void LooseFiles_ZipHoldsThePolicyAndTheSettingsAsked()
         {
-            using (var zip = new ZipArchive(new MemoryStream(Create(_admin, false, false))))
-            {
-                Assert.Equal(16, zip.Entries.Count);
-                ZipArchiveEntry coreinst = zip.GetEntry("coreinst.xml"), scComm = zip.GetEntry("SCComm.xml");
-                Assert.Equal(new[] { "1", "1", "0", "0" }, new[] { "NoStartMenuIcon", "EnableSOLSALIX", "EnableMBAE", "EnableMELRETRO" }.Select(key => Setting(coreinst, key)));
-                Assert.Equal(_group.ID.ToString(), Setting(scComm, "Group"));
-                Assert.Equal(_policy.PolicyContent.x_ID.ToString(), Setting(scComm, "Policy"));
-                Assert.Contains(_policy.PolicyContent.x_ID.ToString(), new StreamReader(zip.GetEntry("policy.xml").Open()).ReadToEnd());
-                Assert.NotNull(zip.GetEntry("solsalix.check.database"));
-            }
+            string folder = Unzip(Create(_admin, false, false));
+            Assert.Equal(16, Directory.GetFiles(folder).Length);
+            string coreinst = Path.Combine(folder, "coreinst.xml"), scComm = Path.Combine(folder, "SCComm.xml");
+            Assert.Equal(new[] { "1", "1", "0", "0" }, new[] { "NoStartMenuIcon", "EnableSOLSALIX", "EnableMBAE", "EnableMELRETRO" }.Select(key => Setting(coreinst, key)));
+            Assert.Equal(_group.ID.ToString(), Setting(scComm, "Group"));
+            Assert.Equal(_policy.PolicyContent.x_ID.ToString(), Setting(scComm, "Policy"));
+            Assert.Contains(_policy.PolicyContent.x_ID.ToString(), File.ReadAllText(Path.Combine(folder, "policy.xml")));
+            Assert.True(File.Exists(Path.Combine(folder, "solsalix.check.database")));
         }
 
         [Fact]
@@ -83,12 +88,10 @@ namespace DALRITRO.Server.WindowsService.Tests
         [Fact]
         public void SingleExe_EmbedsEveryFileAsAResource()
         {
-            using (var zip = new ZipArchive(new MemoryStream(Create(_admin, true, false))))
-            using (var exe = new ZipArchive(zip.GetEntry("ClientSetup.exe").Open()))
-            {
-                Assert.Equal(16, exe.Entries.Count);
-                Assert.Equal(_group.ID.ToString(), Setting(exe.GetEntry("CUSTOM/SCCOMM.XML"), "Group"));
-            }
+            string folder = Unzip(Create(_admin, true, false));
+            WinZip.Decompress(Path.Combine(folder, "ClientSetup.exe"), Path.Combine(folder, "resources"));
+            Assert.Equal(16, Directory.GetFiles(Path.Combine(folder, "resources/CUSTOM")).Length);
+            Assert.Equal(_group.ID.ToString(), Setting(Path.Combine(folder, "resources/CUSTOM/SCCOMM.XML"), "Group"));
         }
 
         [Fact]

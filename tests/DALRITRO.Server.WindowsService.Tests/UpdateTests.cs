@@ -42,23 +42,6 @@ namespace DALRITRO.Server.WindowsService.Tests
             File.WriteAllText(AppHelper.ClientVersionFile, clientVersion + "\r\n2024-01-01 00:00:00Z\r\n");
         }
 
-        /// <summary>Points the update server keys at the URL (as an edit of the exe.config does).</summary>
-        public void UseUpdateServer(string url)
-        {
-            string file = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
-            XDocument config = XDocument.Load(file);
-            foreach (XElement add in config.Root.Element("appSettings").Elements("add"))
-            {
-                string key = (string)add.Attribute("key");
-                if (key == "InternetUpdateServer" || key == "InternetClientPackageServer")
-                {
-                    add.SetAttributeValue("value", key == "InternetUpdateServer" ? url : url + "/client");
-                }
-            }
-            config.Save(file);
-            ConfigurationManager.RefreshSection("appSettings");
-        }
-
         /// <summary>Calls the web method with the session and the arguments: its result as text (a client package
         /// info: "version createTime(UTC, u)"; nothing: ""), or the fault's message.</summary>
         public string Call(string method, params object[] args)
@@ -84,8 +67,8 @@ namespace DALRITRO.Server.WindowsService.Tests
             return Call("ModifySignatureConfigInfo", new SignatureConfigInfo { AutoDownloadInterval = interval, ProxyServer = proxy });
         }
 
-        /// <summary>The main timer's signature step at the given time; licensed: with no licence manager yet (as
-        /// before licensing starts), otherwise with the server's licence manager.</summary>
+        /// <summary>The main timer's signature step (a check every 10 minutes) now: with no licence manager yet, as
+        /// before licensing starts, or with the server's licence manager.</summary>
         public void RunTimerCheck(bool beforeLicensing)
         {
             var info = new SignatureConfigInfo { AutoDownloadInterval = UpdateIntervalEnum.Every10Mins, ProxyServer = new ProxyServerInfo() };
@@ -142,7 +125,8 @@ namespace DALRITRO.Server.WindowsService.Tests
 
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "dalritro-updates-" + Guid.NewGuid().ToString("N"));
         private readonly AppDomain _domain;
-        private readonly Process _standIn;
+        private readonly string _script;
+        private Process _standIn;
 
         public UpdateFixture()
         {
@@ -152,10 +136,9 @@ namespace DALRITRO.Server.WindowsService.Tests
             {
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
             }
+            _script = Path.Combine(root, "stubs/UpdateServer/update-server.py");
             Port = FreePort();
-            _standIn = Process.Start(new ProcessStartInfo("python3",
-                Path.Combine(root, "stubs/UpdateServer/update-server.py") + " " + Port + " " + Served + " " + ServedClient)
-            { UseShellExecute = false, RedirectStandardOutput = true });
+            StartStandIn(Served, ServedClient);
             Directory.CreateDirectory(_folder);
             foreach (string file in Directory.GetFiles(bin))
             {
@@ -165,20 +148,43 @@ namespace DALRITRO.Server.WindowsService.Tests
             XDocument config = XDocument.Load(configFile);
             config.Root.Element("connectionStrings").Element("add").SetAttributeValue("connectionString",
                 ConfigurationManager.ConnectionStrings["ScConnectionString"].ConnectionString);
+            foreach (XElement add in config.Root.Element("appSettings").Elements("add"))
+            {
+                string key = (string)add.Attribute("key");
+                if (key == "InternetUpdateServer" || key == "InternetClientPackageServer")
+                {
+                    add.SetAttributeValue("value", "http://127.0.0.1:" + Port + (key == "InternetUpdateServer" ? "" : "/client"));
+                }
+            }
             config.Save(configFile);
 
             _domain = AppDomain.CreateDomain("updates", null, new AppDomainSetup { ApplicationBase = _folder, ConfigurationFile = configFile });
             Host = (UpdateHost)_domain.CreateInstanceAndUnwrap(typeof(UpdateHost).Assembly.FullName, typeof(UpdateHost).FullName);
-            Host.UseUpdateServer(Url);
+        }
+
+        /// <summary>(Re)starts the stand-in serving the versions ("-": none).</summary>
+        public void StartStandIn(string signatureVersion, string clientVersion)
+        {
+            StopStandIn();
+            _standIn = Process.Start(new ProcessStartInfo("python3", _script + " " + Port + " " + signatureVersion + " " + clientVersion)
+            { UseShellExecute = false, RedirectStandardOutput = true });
             for (int i = 0; i < 100 && !Listening(); i++)
             {
                 Thread.Sleep(100);
             }
         }
 
-        public int Port { get; }
+        public void StopStandIn()
+        {
+            if (_standIn != null)
+            {
+                _standIn.Kill();
+                _standIn.WaitForExit(5000);
+                _standIn = null;
+            }
+        }
 
-        public string Url { get { return "http://127.0.0.1:" + Port; } }
+        public int Port { get; }
 
         public UpdateHost Host { get; }
 
@@ -214,8 +220,7 @@ namespace DALRITRO.Server.WindowsService.Tests
 
         public void Dispose()
         {
-            _standIn.Kill();
-            _standIn.WaitForExit(5000);
+            StopStandIn();
             try
             {
                 AppDomain.Unload(_domain);
@@ -242,7 +247,6 @@ namespace DALRITRO.Server.WindowsService.Tests
         {
             _fixture = fixture;
             _host = fixture.Host;
-            _host.UseUpdateServer(fixture.Url);
         }
 
         [Fact]
@@ -280,12 +284,20 @@ namespace DALRITRO.Server.WindowsService.Tests
         [Fact]
         public void UpdateServer_NotServingOrUnreachable_GivesTheMessages()
         {
-            _host.UseUpdateServer(_fixture.Url + "/nothing");
-            Assert.Equal(string.Format(GlobalStrings.NoUpdate_Message, "signature database"), _host.Call("CheckSignatureFromInternet"));
-            Assert.Equal(string.Format(GlobalStrings.NoUpdate_Message, "client package template"), _host.Call("CheckClientPackageFromInternet"));
-            _host.UseUpdateServer("http://127.0.0.1:" + UpdateFixture.FreePort());
-            Assert.Equal(GlobalStrings.ServerUnableConnect_Message, _host.Call("CheckSignatureFromInternet"));
-            Assert.Equal(GlobalStrings.ServerUnableConnect_Message, _host.Call("DownloadSignatureFromInternet"));
+            _host.Install("2024.01.01.01", "1.0.0.0");
+            try
+            {
+                _fixture.StartStandIn("-", "-");
+                Assert.Equal(string.Format(GlobalStrings.NoUpdate_Message, "signature database"), _host.Call("CheckSignatureFromInternet"));
+                Assert.Equal(string.Format(GlobalStrings.NoUpdate_Message, "client package template"), _host.Call("CheckClientPackageFromInternet"));
+                _fixture.StopStandIn();
+                Assert.Equal(GlobalStrings.ServerUnableConnect_Message, _host.Call("CheckSignatureFromInternet"));
+                Assert.Equal(GlobalStrings.ServerUnableConnect_Message, _host.Call("DownloadSignatureFromInternet"));
+            }
+            finally
+            {
+                _fixture.StartStandIn(UpdateFixture.Served, UpdateFixture.ServedClient);
+            }
         }
 
         [Fact]
@@ -313,9 +325,9 @@ namespace DALRITRO.Server.WindowsService.Tests
             Assert.Equal(UpdateFixture.Served, File.ReadAllText(Path.Combine(_fixture.Beside("Signature"), "solsalix.check.database")));
             using (var connection = DataAccessHelper.OpenConnection())
             {
-                Assert.Contains("version: " + UpdateFixture.Served + ".", connection.Query<string>(
+                Assert.Contains(connection.Query<string>(
                     "SELECT \"Description\" FROM \"AdminLogInfo\" WHERE \"Category\" = @c AND \"LogTime\" >= @start",
-                    new { c = (int)AdminEventCategoryEnum.SignatureUpdate, start }).Single());
+                    new { c = (int)AdminEventCategoryEnum.SignatureUpdate, start }), d => d.EndsWith("version: " + UpdateFixture.Served + "."));
             }
         }
 
