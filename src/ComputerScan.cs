@@ -181,6 +181,12 @@ namespace DALRITRO.Server.WindowsService
                 sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 3000);
                 sock.SendTo(bytes, bytes.Length, SocketFlags.None, iep1);
                 EndPoint tempRemoteEP = new IPEndPoint(IPAddress.Any, 0);
+                // Mono restarts a blocking receive with the whole ReceiveTimeout after each interruption (e.g. a
+                // garbage collection), so a silent host could be waited for forever: the 3 s are waited for with Poll.
+                if (!sock.Poll(3000000, SelectMode.SelectRead))
+                {
+                    throw new SocketException((int)SocketError.TimedOut);
+                }
                 bytesRead = sock.ReceiveFrom(RecvBytes, ref tempRemoteEP);
             }
             catch (SocketException ex)

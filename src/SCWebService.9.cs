@@ -328,16 +328,22 @@ namespace DALRITRO.Server.WindowsService
 			((ComputerAction)sender).ComputerActionFinishedEvent -= ComputerScanFinishedEventHandler;
 			((ComputerAction)sender).ComputerActionExceptionEvent -= ComputerScanExceptionEventHandler;
 
-			// The decrement is locked, but the zero test below is not. When two threads finish
-			// together, both can see zero and run the completion block twice.
+			// The last thread is told under the lock, and it keeps the count at 1 until it has reset
+			// the action state, so the block runs once and no new action starts meanwhile.
+			bool isLastThread;
 			lock (_syncObject)
 			{
 				_computerActionThreadCount--;
+				isLastThread = _computerActionThreadCount == 0;
+				if (isLastThread)
+				{
+					_computerActionThreadCount = 1;
+				}
 			}
 
 			// Only the thread that brings the count to zero reaches this block. It writes the task
 			// summary, logs the finish and resets the shared action state.
-			if (_computerActionThreadCount == 0)
+			if (isLastThread)
 			{
 				if (_computerAction == ComputerActionEnum.ScanComputer
 					|| _computerAction == ComputerActionEnum.ScanAndTest
@@ -423,6 +429,7 @@ namespace DALRITRO.Server.WindowsService
 				// ExecuteComputerScan see the service as idle.
 				_computerAction = ComputerActionEnum.NoAction;
 				_installingPolicyID = null;
+				_computerActionThreadCount = 0;
 			}
 		}
 

@@ -162,6 +162,7 @@ namespace DALRITRO.Server.WindowsService.Tests
             int port = FreePort();
             string posts = Path.Combine(Path.GetTempPath(), "analytics-" + Guid.NewGuid().ToString("N"));
             _cleanup.Add(StandIn.Start("Analytics/analytics.py", port, posts));
+            _cleanup.Add(new StandIn(() => File.Delete(posts)));
             string folder = CopyServer(new XElement("appSettings",
                 new XElement("add", new XAttribute("key", "ClientRequestUrl"), new XAttribute("value", "http://127.0.0.1:" + port + "/v1/collection/client")),
                 new XElement("add", new XAttribute("key", "MEEId"), new XAttribute("value", ""))));

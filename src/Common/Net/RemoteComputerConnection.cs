@@ -34,10 +34,14 @@ namespace SC.Common.Net
                 {
                     throw ex.InnerException;
                 }
-                client.ReceiveTimeout = 60000;
                 NetworkStream stream = client.GetStream();
                 byte[] request = Encoding.UTF8.GetBytes(string.Join("\t", fields.Select(f => Uri.EscapeDataString(f ?? string.Empty))) + "\n");
                 stream.Write(request, 0, request.Length);
+                // Poll, not ReceiveTimeout: Mono restarts a blocking receive's timeout after each interruption.
+                if (!client.Client.Poll(60000000, SelectMode.SelectRead))
+                {
+                    throw new IOException("The remote computer did not answer.");
+                }
                 string line = new StreamReader(stream, Encoding.UTF8).ReadLine();
                 if (line == null)
                 {
