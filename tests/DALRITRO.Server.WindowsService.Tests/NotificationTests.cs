@@ -74,7 +74,7 @@ namespace DALRITRO.Server.WindowsService.Tests
         [Fact]
         public void ThreatsReportedByAnAgent_ArriveBatchedInOneMail()
         {
-            var threshold = new ThreatDetectedThreshold { MinAlertInterval = 1, MaxEventDisplayedPerAlert = 2, TrunkPeriod = 3600, MaxAlertPerTrunk = 10 };
+            var threshold = new ThreatDetectedThreshold { MinAlertInterval = 1, MaxEventDisplayedPerAlert = 100, TrunkPeriod = 3600, MaxAlertPerTrunk = 10 };
             _service.SetThreatDetectedThreshold(_sessionID, threshold, AlertProducts.SOLSALIX);
             Assert.Equal(1, _service.GetThreatDetectedThreshold(_sessionID, AlertProducts.SOLSALIX).MinAlertInterval);
             _service.SetNotificationInfo(_sessionID, Settings("ops@example.com", SC.Common.SCHelper.AlertTypeEnum.SOLSALIX_Threat_detected));
@@ -104,9 +104,10 @@ namespace DALRITRO.Server.WindowsService.Tests
                 }
             }
 
-            // One mail lists the batch; with at most 2 shown it is the first, "..." and the last.
+            // One mail lists the whole batch (other tests' threats may share it, so all are shown).
             string mail = _smtp.WaitForMail(threat, TimeSpan.FromSeconds(90));
             Assert.Contains(threat + ".1", mail);
+            Assert.Contains(threat + ".2", mail);
             Assert.Contains(threat + ".3", mail);
             Assert.Equal(1, _smtp.CountMails(threat));
         }
