@@ -22,11 +22,6 @@ namespace DALRITRO.Server.WindowsService.Tests
         private readonly SCWebService _service = new SCWebService();
         private readonly string _adminSession = Session.Current.CreateSession("Admin", new Guid("77070BBE-A6C4-47B3-A61E-DEC2156F298A"), -1, new List<Guid>(), "127.0.0.1");
 
-        private static int ErrorNumber(SoapException ex)
-        {
-            return int.Parse(ex.Detail.SelectSingleNode("//ErrorNumber").InnerText);
-        }
-
         /// <summary>
         /// Makes a local admin with the rights and password given, as the console does (CreateAdmin, then
         /// ModifyAdminPassword from the empty password).
@@ -58,7 +53,7 @@ namespace DALRITRO.Server.WindowsService.Tests
             AdminInfo admin = CreateLocalAdmin(0, "Pass#1");
 
             var ex = Assert.Throws<SoapException>(() => Logon(admin, "wrong"));
-            Assert.Equal(1000, ErrorNumber(ex));
+            Assert.Equal(1000, TestSupport.ErrorNumber(ex));
             AdminLoginResponse response = _service.AdminLogon(admin.UserName.ToUpperInvariant(), "Pass#1", null, "10.0.0.9");
             Assert.Equal(admin.x_ID, response.Admin.x_ID);
             Assert.True(_service.TestService(response.SessionID));
@@ -77,7 +72,7 @@ namespace DALRITRO.Server.WindowsService.Tests
         public void AdminLogon_TheVersionGateRefusesAnotherConsoleVersion()
         {
             var ex = Assert.Throws<SoapException>(() => _service.AdminLogon("Admin", "x", "0.0.0.1", "10.0.0.9"));
-            Assert.Equal(1007, ErrorNumber(ex));
+            Assert.Equal(1007, TestSupport.ErrorNumber(ex));
         }
 
         [Fact]
@@ -88,7 +83,7 @@ namespace DALRITRO.Server.WindowsService.Tests
 
             var ex = Assert.Throws<SoapException>(() => _service.SetDomainAdmin(session, "CORP\\x", "", true));
             Assert.Equal(GlobalStrings.UnauthorizedAccess_Message, ex.Message);
-            Assert.Equal(1000, ErrorNumber(ex));
+            Assert.Equal(1000, TestSupport.ErrorNumber(ex));
         }
 
         [Fact]

@@ -65,11 +65,6 @@ namespace DALRITRO.Server.WindowsService.Tests
             }
         }
 
-        private static int ErrorNumber(SoapException ex)
-        {
-            return int.Parse(ex.Detail.SelectSingleNode("//ErrorNumber").InnerText);
-        }
-
         [Fact]
         public void RegisterClient_StoresAndCachesANewClientAndUpdatesAKnownOne()
         {
@@ -117,7 +112,7 @@ namespace DALRITRO.Server.WindowsService.Tests
         public void SendClientStatus_UnknownClientGetsTheClientNoExistsFault()
         {
             var ex = Assert.Throws<SoapException>(() => service.SendClientStatus(Guid.NewGuid(), new MessageRequest { ClientStatus = StatusEnum.Working }));
-            Assert.Equal((int)ErrorCode.ClientNoExists, ErrorNumber(ex));
+            Assert.Equal((int)ErrorCode.ClientNoExists, TestSupport.ErrorNumber(ex));
         }
 
         [Fact]
@@ -222,7 +217,7 @@ namespace DALRITRO.Server.WindowsService.Tests
             Assert.Equal(hostName, Column<string>("ClientSecurityLogInfo", "HostName", "\"ClientID\" = @clientID", new { clientID }));
             Assert.Equal("10.0.0.5", Column<string>("ClientSecurityLogInfo", "IPAddress", "\"ClientID\" = @clientID", new { clientID }));
             var ex = Assert.Throws<SoapException>(() => service.AddSystemLog(clientID, new ClientSystemLogInfo { ClientID = Guid.NewGuid(), Time = DateTime.Now }));
-            Assert.Equal((int)ErrorCode.ClientNoExists, ErrorNumber(ex));
+            Assert.Equal((int)ErrorCode.ClientNoExists, TestSupport.ErrorNumber(ex));
         }
 
         [Fact]
@@ -266,7 +261,7 @@ namespace DALRITRO.Server.WindowsService.Tests
             string sessionID = Session.Current.CreateSession("Admin", AdminID, -1, new List<Guid> { RootGroupID }, "127.0.0.1");
             Assert.Equal(ClientCache.GetHeartbeatByClientNumber(ClientCache.Current.OnlineClientCount), new SCWebService().GetHeartbeatByClientNumber(sessionID, DefaultPolicyID));
             var ex = Assert.Throws<SoapException>(() => new SCWebService().GetHeartbeatByClientNumber(sessionID, Guid.NewGuid()));
-            Assert.Equal(100, ErrorNumber(ex));
+            Assert.Equal(100, TestSupport.ErrorNumber(ex));
         }
 
         [Fact]

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -32,7 +30,7 @@ namespace DALRITRO.Server.WindowsService.Tests
 
         public void Start()
         {
-            Url = "http://127.0.0.1:" + DirectoryFixture.FreePort() + "/SCWebService/";
+            Url = "http://127.0.0.1:" + TestSupport.FreePort() + "/SCWebService/";
             SoapReceivers.Add(new Uri(Url), new WsdlEnabledReceiver(typeof(SCWebService)));
             AppHelper.DomainAdminName = @"CORP\Administrator";
             AppHelper.DomainAdminPassword = "Query#Pass1";
@@ -83,15 +81,10 @@ namespace DALRITRO.Server.WindowsService.Tests
 
         public DirectoryFixture()
         {
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "stubs/ActiveDirectory/start-directory.sh")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            }
-            Port = FreePort();
+            Port = TestSupport.FreePort();
             try
             {
-                Run("bash", Path.Combine(root, "stubs/ActiveDirectory/start-directory.sh") + " " + Port + " " + _dir, null);
+                Run("bash", TestSupport.Stub("ActiveDirectory/start-directory.sh") + " " + Port + " " + _dir, null);
                 InDomain = CreateHost("in-domain", "corp.example.com", "CORP");
                 NoDomain = CreateHost("no-domain", "", "");
             }
@@ -100,15 +93,6 @@ namespace DALRITRO.Server.WindowsService.Tests
                 Dispose();
                 throw;
             }
-        }
-
-        public static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         /// <summary>
@@ -146,14 +130,13 @@ namespace DALRITRO.Server.WindowsService.Tests
                 appSettings.Elements("add").Where(e => (string)e.Attribute("key") == setting.Key).Remove();
                 appSettings.Add(new XElement("add", new XAttribute("key", setting.Key), new XAttribute("value", setting.Value)));
             }
-            config.Root.Element("connectionStrings").Element("add").SetAttributeValue("connectionString",
-                ConfigurationManager.ConnectionStrings["ScConnectionString"].ConnectionString);
+            TestSupport.UseTestDatabase(config);
             string file = Path.Combine(_dir, name + ".config");
             config.Save(file);
 
-            AppDomain appDomain = AppDomain.CreateDomain(name, null, new AppDomainSetup { ApplicationBase = baseDir, ConfigurationFile = file });
+            AppDomain appDomain = TestSupport.NewDomain(name, baseDir, file);
             _domains.Add(appDomain);
-            var host = (DirectoryHost)appDomain.CreateInstanceAndUnwrap(typeof(DirectoryHost).Assembly.FullName, typeof(DirectoryHost).FullName);
+            var host = TestSupport.CreateHost<DirectoryHost>(appDomain);
             host.Start();
             return host;
         }
@@ -166,13 +149,7 @@ namespace DALRITRO.Server.WindowsService.Tests
             }
             foreach (AppDomain appDomain in _domains)
             {
-                try
-                {
-                    AppDomain.Unload(appDomain);
-                }
-                catch (CannotUnloadAppDomainException)
-                {
-                }
+                TestSupport.Unload(appDomain);
             }
             string pidFile = Path.Combine(_dir, "slapd.pid");
             if (File.Exists(pidFile))

@@ -284,14 +284,9 @@ namespace DALRITRO.Server.WindowsService.Tests
         /// </summary>
         private static void InstallIlenc()
         {
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "stubs/ilenc/ilenc.exe")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            }
             string target = Path.Combine(AppHelper.Path, "Tools/ilenc.exe");
             Directory.CreateDirectory(Path.GetDirectoryName(target));
-            File.Copy(Path.Combine(root, "stubs/ilenc/ilenc.exe"), target, true);
+            File.Copy(TestSupport.Stub("ilenc/ilenc.exe"), target, true);
             using (Process chmod = Process.Start("chmod", "755 \"" + target + "\""))
             {
                 chmod.WaitForExit();

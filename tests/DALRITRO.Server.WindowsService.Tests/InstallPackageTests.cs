@@ -26,11 +26,7 @@ namespace DALRITRO.Server.WindowsService.Tests
 
         public InstallPackageTests()
         {
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "src/PackageTemplate")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            }
+            string root = TestSupport.RepositoryRoot();
             Directory.CreateDirectory(AppHelper.PackageTemplatePath);
             foreach (string file in Directory.GetFiles(Path.Combine(root, "src/PackageTemplate")))
             {

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Web.Services.Protocols;
 using System.Xml.Linq;
@@ -35,7 +34,6 @@ namespace DALRITRO.Server.WindowsService.Tests
     [Collection("Licensing")]
     public class LicensingTests : IDisposable
     {
-        private static readonly string Stubs = FindStubs();
         private const string AntiMalware = "draberia-am";
         private readonly SCWebService _service = new SCWebService();
         private readonly string _sessionID = Session.Current.CreateSession("Admin", new Guid("77070BBE-A6C4-47B3-A61E-DEC2156F298A"), -1, new List<Guid>(), "127.0.0.1");
@@ -159,7 +157,7 @@ namespace DALRITRO.Server.WindowsService.Tests
         [Fact]
         public void PostToClientURL_RegistersOnceWithTheAnalyticsStandInAndSavesTheIdAsMEEId()
         {
-            int port = FreePort();
+            int port = TestSupport.FreePort();
             string posts = Path.Combine(Path.GetTempPath(), "analytics-" + Guid.NewGuid().ToString("N"));
             _cleanup.Add(StandIn.Start("Analytics/analytics.py", port, posts));
             _cleanup.Add(new StandIn(() => File.Delete(posts)));
@@ -167,10 +165,10 @@ namespace DALRITRO.Server.WindowsService.Tests
                 new XElement("add", new XAttribute("key", "ClientRequestUrl"), new XAttribute("value", "http://127.0.0.1:" + port + "/v1/collection/client")),
                 new XElement("add", new XAttribute("key", "MEEId"), new XAttribute("value", ""))));
             string config = Path.Combine(folder, "DALRITRO.Server.WindowsService.exe.config");
-            AppDomain domain = AppDomain.CreateDomain("analytics", null, new AppDomainSetup { ApplicationBase = folder, ConfigurationFile = config });
+            AppDomain domain = TestSupport.NewDomain("analytics", folder, config);
             try
             {
-                var host = (AnalyticsHost)domain.CreateInstanceAndUnwrap(typeof(AnalyticsHost).Assembly.FullName, typeof(AnalyticsHost).FullName);
+                var host = TestSupport.CreateHost<AnalyticsHost>(domain);
                 host.Post();
                 host.Post();
             }
@@ -211,15 +209,11 @@ namespace DALRITRO.Server.WindowsService.Tests
         private string CopyServer(XElement appSettings)
         {
             string folder = Path.Combine(Path.GetTempPath(), "licensing-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
-            {
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-            }
+            string config = TestSupport.CopyServer(folder);
             new XDocument(new XElement("configuration",
                 new XElement("connectionStrings", new XElement("add", new XAttribute("name", "ScConnectionString"),
-                    new XAttribute("connectionString", ConfigurationManager.ConnectionStrings["ScConnectionString"].ConnectionString))),
-                appSettings)).Save(Path.Combine(folder, "DALRITRO.Server.WindowsService.exe.config"));
+                    new XAttribute("connectionString", TestSupport.TestConnectionString))),
+                appSettings)).Save(config);
             _cleanup.Add(new StandIn(() => Directory.Delete(folder, true)));
             return folder;
         }
@@ -232,25 +226,6 @@ namespace DALRITRO.Server.WindowsService.Tests
                 Assert.True(process.WaitForExit(60000));
                 return process.ExitCode;
             }
-        }
-
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
-        private static string FindStubs()
-        {
-            var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(directory.FullName, "stubs")))
-            {
-                directory = directory.Parent;
-            }
-            return Path.Combine(directory.FullName, "stubs");
         }
 
         /// <summary>
@@ -271,36 +246,17 @@ namespace DALRITRO.Server.WindowsService.Tests
             /// </summary>
             public static StandIn Start(string script, int port, string output)
             {
-                if (Listening(port))
+                if (TestSupport.Listening("127.0.0.1", port))
                 {
                     return new StandIn(() => { });
                 }
-                string command = string.Format("exec python3 '{0}' {1}{2}", Path.Combine(Stubs, script), port, output == null ? "" : " > '" + output + "'");
-                Process process = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"" + command + "\"") { UseShellExecute = false });
-                for (int i = 0; i < 100 && !Listening(port); i++)
-                {
-                    Thread.Sleep(100);
-                }
+                string command = string.Format("exec python3 '{0}' {1}{2}", TestSupport.Stub(script), port, output == null ? "" : " > '" + output + "'");
+                Process process = TestSupport.StartStandIn(new ProcessStartInfo("/bin/sh", "-c \"" + command + "\"") { UseShellExecute = false }, "127.0.0.1", port);
                 return new StandIn(() =>
                 {
                     process.Kill();
                     process.WaitForExit();
                 });
-            }
-
-            private static bool Listening(int port)
-            {
-                try
-                {
-                    using (new TcpClient("127.0.0.1", port))
-                    {
-                        return true;
-                    }
-                }
-                catch (SocketException)
-                {
-                    return false;
-                }
             }
 
             public void Dispose()

@@ -206,16 +206,9 @@ namespace DALRITRO.Server.WindowsService.Tests
 
             public SmtpStandIn()
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                _process = Process.Start(new ProcessStartInfo("/usr/bin/python3",
-                    $"-m aiosmtpd -n -l 127.0.0.1:{Port} -c aiosmtpd.handlers.Mailbox {_maildir}") { UseShellExecute = false });
-                for (int i = 0; i < 100 && !Listening(); i++)
-                {
-                    Thread.Sleep(100);
-                }
+                Port = TestSupport.FreePort();
+                _process = TestSupport.StartStandIn(new ProcessStartInfo("/usr/bin/python3",
+                    $"-m aiosmtpd -n -l 127.0.0.1:{Port} -c aiosmtpd.handlers.Mailbox {_maildir}") { UseShellExecute = false }, "127.0.0.1", Port);
             }
 
             public int Port { get; }
@@ -244,21 +237,6 @@ namespace DALRITRO.Server.WindowsService.Tests
             {
                 _process.Kill();
                 _process.WaitForExit();
-            }
-
-            private bool Listening()
-            {
-                try
-                {
-                    using (new TcpClient("127.0.0.1", Port))
-                    {
-                        return true;
-                    }
-                }
-                catch (SocketException)
-                {
-                    return false;
-                }
             }
 
             /// <summary>

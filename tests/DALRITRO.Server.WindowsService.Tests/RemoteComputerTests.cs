@@ -1,15 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Web.Services.Protocols;
-using System.Xml.Linq;
 using DALRITRO.Server.Business;
 using DALRITRO.Server.Model;
 using Xunit;
@@ -37,27 +32,27 @@ namespace DALRITRO.Server.WindowsService.Tests
 
         public string ScanRange(string startIP, string endIP)
         {
-            return Fault(() => _service.ExecuteComputerScan(_session, startIP, endIP, false, "Administrator", Password, false, false));
+            return TestSupport.Fault(() => _service.ExecuteComputerScan(_session, startIP, endIP, false, "Administrator", Password, false, false));
         }
 
         public string ScanList(string[] entries, bool isDeepScan, bool useWMI, bool skipScan)
         {
-            return Fault(() => _service.ExecuteComputerScanByList(_session, "list.txt", entries.ToList(), isDeepScan, "Administrator", Password, useWMI, skipScan));
+            return TestSupport.Fault(() => _service.ExecuteComputerScanByList(_session, "list.txt", entries.ToList(), isDeepScan, "Administrator", Password, useWMI, skipScan));
         }
 
         public string Simulate(params string[] hosts)
         {
-            return Fault(() => _service.ExecuteComputerInstallationTest(_session, Clients(hosts), "Administrator", Password, false));
+            return TestSupport.Fault(() => _service.ExecuteComputerInstallationTest(_session, Clients(hosts), "Administrator", Password, false));
         }
 
         public string Install(bool useWMI, params string[] hosts)
         {
-            return Fault(() => _service.ExecuteComputerInstall(_session, Clients(hosts), "Administrator", Password, null, null, false, true, true, false, useWMI));
+            return TestSupport.Fault(() => _service.ExecuteComputerInstall(_session, Clients(hosts), "Administrator", Password, null, null, false, true, true, false, useWMI));
         }
 
         public string Uninstall(params string[] hosts)
         {
-            return Fault(() => _service.ExecuteComputerUninstall(_session, Clients(hosts), "Administrator", Password, false, false));
+            return TestSupport.Fault(() => _service.ExecuteComputerUninstall(_session, Clients(hosts), "Administrator", Password, false, false));
         }
 
         public void Cancel(string action, params string[] hosts)
@@ -184,19 +179,6 @@ namespace DALRITRO.Server.WindowsService.Tests
             }).ToList();
         }
 
-        private static string Fault(Action call)
-        {
-            try
-            {
-                call();
-                return "";
-            }
-            catch (SoapException ex)
-            {
-                return ex.Message;
-            }
-        }
-
         public override object InitializeLifetimeService()
         {
             return null;
@@ -226,25 +208,13 @@ namespace DALRITRO.Server.WindowsService.Tests
             Net = "127.19." + net + ".";
             A = "PCA" + net;
             B = "PCB" + net;
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs/RemoteComputer")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            }
+            string root = TestSupport.RepositoryRoot();
             string stubs = Path.Combine(root, "stubs/RemoteComputer");
             // net.exe is found through the PATH, as on Windows.
             Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
 
             Directory.CreateDirectory(Path.Combine(Folder, "Tools"));
-            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
-            {
-                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
-            }
-            string config = Path.Combine(Folder, "DALRITRO.Server.WindowsService.exe.config");
-            XDocument document = XDocument.Load(config);
-            document.Root.Element("connectionStrings").Element("add").SetAttributeValue("connectionString",
-                ConfigurationManager.ConnectionStrings["ScConnectionString"].ConnectionString);
-            document.Save(config);
+            string config = TestSupport.CopyServer(Folder);
             // The server runs Tools\remoteserviceinstall.exe (Mono starts it as Tools/...) and copies the other tools by
             // their names "Tools\x.exe"; the client package is "<folder>\PackageTemplate".
             Run("cp", "-p " + stubs + "/Tools/remoteserviceinstall.exe " + Folder + "/Tools/");
@@ -257,8 +227,8 @@ namespace DALRITRO.Server.WindowsService.Tests
 
             StartComputer(A, Net + "11", "3");
             StartComputer(B, Net + "12", "0");
-            _domain = AppDomain.CreateDomain("remote", null, new AppDomainSetup { ApplicationBase = Folder, ConfigurationFile = config });
-            Host = (RemoteComputerHost)_domain.CreateInstanceAndUnwrap(typeof(RemoteComputerHost).Assembly.FullName, typeof(RemoteComputerHost).FullName);
+            _domain = TestSupport.NewDomain("remote", Folder, config);
+            Host = TestSupport.CreateHost<RemoteComputerHost>(_domain);
             Host.Start();
         }
 
@@ -303,23 +273,9 @@ namespace DALRITRO.Server.WindowsService.Tests
         {
             string mac = "02-19-" + string.Join("-", Guid.NewGuid().ToByteArray().Take(4).Select(b => b.ToString("X2")));
             string stubs = Environment.GetEnvironmentVariable("PATH").Split(':')[0];
-            _computers.Add(Process.Start(new ProcessStartInfo("/usr/bin/python3", string.Format(
+            _computers.Add(TestSupport.StartStandIn(new ProcessStartInfo("/usr/bin/python3", string.Format(
                 "{0}/remote-computer.py --ip {1} --name {2} --domain WORKGROUP --mac {3} --user Administrator --password {4} --share {5} --state {6} --work-seconds {7}",
-                stubs, ip, name, mac, Password, Environment.CurrentDirectory, Path.Combine(Folder, name), workSeconds)) { UseShellExecute = false }));
-            for (int i = 0; i < 100; i++)
-            {
-                try
-                {
-                    using (new TcpClient(ip, 445))
-                    {
-                        return;
-                    }
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(100);
-                }
-            }
+                stubs, ip, name, mac, Password, Environment.CurrentDirectory, Path.Combine(Folder, name), workSeconds)) { UseShellExecute = false }, ip, 445));
         }
 
         private static void Run(string program, string arguments)
@@ -416,10 +372,7 @@ namespace DALRITRO.Server.WindowsService.Tests
         public void PushInstallThenUninstall_ReportInstalledThenUninstalled_AndTheInstallIsAlerted()
         {
             // The SMTP stand-in (python3-aiosmtpd) keeps the mails in a maildir.
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = TestSupport.FreePort();
             string maildir = Path.Combine(_fixture.Folder, "mail");
             Process smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-m aiosmtpd -n -l 127.0.0.1:{port} -c aiosmtpd.handlers.Mailbox {maildir}") { UseShellExecute = false });
             try

@@ -13,7 +13,6 @@ namespace DALRITRO.Server.WindowsService.Tests
 {
     public class ServiceHostTests : IDisposable
     {
-        private static readonly string Stubs = FindStubs();
         private readonly string folder = Path.Combine(Path.GetTempPath(), "servicehost-" + Guid.NewGuid().ToString("N"));
 
         public ServiceHostTests()
@@ -34,7 +33,7 @@ namespace DALRITRO.Server.WindowsService.Tests
             try
             {
                 int port = ((IPEndPoint)holder.LocalEndpoint).Port;
-                string output = RunServer("ServiceHost", "127.0.0.1", "Port", port.ToString(), "AdminPort", FreePort().ToString());
+                string output = RunServer("ServiceHost", "127.0.0.1", "Port", port.ToString(), "AdminPort", TestSupport.FreePort().ToString());
 
                 string message = string.Format("TCP port {0} has been occupied by [", port);
                 Assert.Equal(4, output.Split('\n').Count(line => line.StartsWith(message)));
@@ -53,8 +52,8 @@ namespace DALRITRO.Server.WindowsService.Tests
             Run("makecert", "-r -n CN=localhost -p12 \"" + pfx + "\" pw \"" + Path.Combine(folder, "localhost.cer") + "\"");
             Run("certmgr", "-add -c -p pw My \"" + pfx + "\"");
             string thumbprint = new X509Certificate2(pfx, "pw").Thumbprint;
-            int port = FreePort();
-            string[] settings = { "ServiceHost", "127.0.0.1", "Port", port.ToString(), "AdminPort", FreePort().ToString(), "Protocol", "https", "DigitalSignature", thumbprint };
+            int port = TestSupport.FreePort();
+            string[] settings = { "ServiceHost", "127.0.0.1", "Port", port.ToString(), "AdminPort", TestSupport.FreePort().ToString(), "Protocol", "https", "DigitalSignature", thumbprint };
 
             RunServer(settings);
             RunServer(settings);
@@ -68,11 +67,11 @@ namespace DALRITRO.Server.WindowsService.Tests
         [Fact]
         public void IISExpress_StartsServesTheWebRootAndStops()
         {
-            Environment.SetEnvironmentVariable("ProgramFiles(x86)", Path.Combine(Stubs, "IISExpress"));
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "IISExpress") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("ProgramFiles(x86)", TestSupport.Stub("IISExpress"));
+            Environment.SetEnvironmentVariable("PATH", TestSupport.Stub("IISExpress") + ":" + Environment.GetEnvironmentVariable("PATH"));
             Directory.CreateDirectory(Path.Combine(folder, "WebApp"));
             File.WriteAllText(Path.Combine(folder, "WebApp", "index.html"), "web console");
-            int port = FreePort();
+            int port = TestSupport.FreePort();
 
             IISExpressHelper.StartIISExpress(folder, port, "http");
             string page = null;
@@ -146,32 +145,13 @@ namespace DALRITRO.Server.WindowsService.Tests
             };
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = folder;
             info.EnvironmentVariables["TMPDIR"] = folder;
-            info.EnvironmentVariables["PATH"] = Path.Combine(Stubs, "netsh") + ":" + info.EnvironmentVariables["PATH"];
+            info.EnvironmentVariables["PATH"] = TestSupport.Stub("netsh") + ":" + info.EnvironmentVariables["PATH"];
             using (var process = Process.Start(info))
             {
                 string output = process.StandardOutput.ReadToEnd();
                 Assert.True(process.WaitForExit(30000));
                 return output;
             }
-        }
-
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
-        private static string FindStubs()
-        {
-            var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(directory.FullName, "stubs")))
-            {
-                directory = directory.Parent;
-            }
-            return Path.Combine(directory.FullName, "stubs");
         }
     }
 }

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using System.Web.Services.Protocols;
 using System.Xml.Linq;
 using Dapper;
 using DALRITRO.Server.Business;
@@ -41,7 +39,7 @@ namespace DALRITRO.Server.WindowsService.Tests
             settings.SystemLogsKeptDays = systemLogsKeptDays;
             settings.ClientsKeptDays = clientsKeptDays;
             settings.ClearTime = clearTime;
-            return Fault(() => _service.SetHistoryRecordSettings(_sid, settings));
+            return TestSupport.Fault(() => _service.SetHistoryRecordSettings(_sid, settings));
         }
 
         public int[] GetHistoryRecordSettings()
@@ -68,7 +66,7 @@ namespace DALRITRO.Server.WindowsService.Tests
 
         public string StartCleanUp(int logsDays, int systemLogsDays)
         {
-            return Fault(() => _service.StartCleanUp(_sid, logsDays, systemLogsDays));
+            return TestSupport.Fault(() => _service.StartCleanUp(_sid, logsDays, systemLogsDays));
         }
 
         public string SetDatabaseSettingInfo(bool embedded, string server, string user, string password)
@@ -78,13 +76,13 @@ namespace DALRITRO.Server.WindowsService.Tests
             {
                 setting.SAPassword = new AESEncryption().Encrypt(password, new Hash().SHA1AlgorithmWithSalt(_sid));
             }
-            return Fault(() => _service.SetDatabaseSettingInfo(_sid, setting));
+            return TestSupport.Fault(() => _service.SetDatabaseSettingInfo(_sid, setting));
         }
 
         public string SetNetworkSettingInfo(string address, int port, int webPort)
         {
             var setting = new NetworkSettingInfo { ServerAddress = address, ServerPort = port.ToString(), WebPort = webPort.ToString(), ForceClients = true };
-            return Fault(() => _service.SetNetworkSettingInfo(_sid, setting));
+            return TestSupport.Fault(() => _service.SetNetworkSettingInfo(_sid, setting));
         }
 
         public long GetDatabaseSize()
@@ -95,19 +93,6 @@ namespace DALRITRO.Server.WindowsService.Tests
         public bool IsExpressEdition()
         {
             return _service.IsExpressEdition(_sid);
-        }
-
-        private static string Fault(Action call)
-        {
-            try
-            {
-                call();
-                return "";
-            }
-            catch (SoapException ex)
-            {
-                return ex.Message;
-            }
         }
 
         public override object InitializeLifetimeService()
@@ -129,19 +114,9 @@ namespace DALRITRO.Server.WindowsService.Tests
 
         public SettingsFixture()
         {
-            string bin = AppDomain.CurrentDomain.BaseDirectory;
-            Directory.CreateDirectory(Folder);
-            foreach (string file in Directory.GetFiles(bin))
-            {
-                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
-            }
-            XDocument config = XDocument.Load(ConfigFile);
-            config.Root.Element("connectionStrings").Element("add").SetAttributeValue("connectionString",
-                ConfigurationManager.ConnectionStrings["ScConnectionString"].ConnectionString);
-            config.Save(ConfigFile);
-
-            _domain = AppDomain.CreateDomain("settings", null, new AppDomainSetup { ApplicationBase = Folder, ConfigurationFile = ConfigFile });
-            Host = (SettingsHost)_domain.CreateInstanceAndUnwrap(typeof(SettingsHost).Assembly.FullName, typeof(SettingsHost).FullName);
+            TestSupport.CopyServer(Folder);
+            _domain = TestSupport.NewDomain("settings", Folder, ConfigFile);
+            Host = TestSupport.CreateHost<SettingsHost>(_domain);
         }
 
         public string AppSetting(string key)
@@ -152,13 +127,7 @@ namespace DALRITRO.Server.WindowsService.Tests
 
         public void Dispose()
         {
-            try
-            {
-                AppDomain.Unload(_domain);
-            }
-            catch (CannotUnloadAppDomainException)
-            {
-            }
+            TestSupport.Unload(_domain);
             Directory.Delete(Folder, true);
         }
     }
@@ -259,7 +228,7 @@ namespace DALRITRO.Server.WindowsService.Tests
         public void SetDatabaseSettingInfo_ToAServerThatDoesNotAnswerOrTheMissingEmbeddedOne_IsRefusedAndTheConfigKept()
         {
             string before = File.ReadAllText(_fixture.ConfigFile);
-            Assert.NotEqual("", _fixture.Host.SetDatabaseSettingInfo(false, "127.0.0.1," + SettingsTests.FreePort(), "someone", "secret"));
+            Assert.NotEqual("", _fixture.Host.SetDatabaseSettingInfo(false, "127.0.0.1," + TestSupport.FreePort(), "someone", "secret"));
             Assert.Equal(GlobalStrings.EmbeddeDatabaseNotFound_Message, _fixture.Host.SetDatabaseSettingInfo(true, null, null, null));
             Assert.Equal(before, File.ReadAllText(_fixture.ConfigFile));
         }
@@ -268,7 +237,7 @@ namespace DALRITRO.Server.WindowsService.Tests
         public void SetNetworkSettingInfo_RunsIPManagement_WhichWritesTheAddressAndPortsIntoTheConfig()
         {
             string address = System.Net.Dns.GetHostName();
-            int port = FreePort(), webPort = FreePort();
+            int port = TestSupport.FreePort(), webPort = TestSupport.FreePort();
             Assert.Equal("", _fixture.Host.SetNetworkSettingInfo(address, port, webPort));
             for (int i = 0; i < 100 && _fixture.AppSetting("Port") != port.ToString(); i++)
             {
@@ -307,15 +276,6 @@ namespace DALRITRO.Server.WindowsService.Tests
             _fixture.Host.DeleteTempFile();
 
             Assert.Equal(new[] { "new.tmp" }, Directory.GetFileSystemEntries(temp).Select(Path.GetFileName));
-        }
-
-        internal static int FreePort()
-        {
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         private static void InsertClient(System.Data.IDbConnection connection, Guid id, DateTime lastCommunication)

@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Web.Services;
 using System.Web.Services.Protocols;
@@ -36,10 +35,7 @@ namespace DALRITRO.Server.WindowsService.Tests
 
         public SoapTransportTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/Echo/";
-            probe.Stop();
+            url = "http://127.0.0.1:" + TestSupport.FreePort() + "/Echo/";
             SoapReceivers.Add(new Uri(url), new WsdlEnabledReceiver(typeof(EchoService)));
         }
 

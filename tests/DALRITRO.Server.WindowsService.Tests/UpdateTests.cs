@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Threading;
 using System.Web.Services.Protocols;
 using System.Xml.Linq;
 using Dapper;
@@ -130,48 +127,31 @@ namespace DALRITRO.Server.WindowsService.Tests
 
         public UpdateFixture()
         {
-            string bin = AppDomain.CurrentDomain.BaseDirectory;
-            string root = bin;
-            while (!File.Exists(Path.Combine(root, "stubs/UpdateServer/update-server.py")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            }
-            _script = Path.Combine(root, "stubs/UpdateServer/update-server.py");
-            Port = FreePort();
+            _script = TestSupport.Stub("UpdateServer/update-server.py");
+            Port = TestSupport.FreePort();
             StartStandIn(Served, ServedClient);
-            Directory.CreateDirectory(_folder);
-            foreach (string file in Directory.GetFiles(bin))
+            string configFile = TestSupport.CopyServer(_folder, config =>
             {
-                File.Copy(file, Path.Combine(_folder, Path.GetFileName(file)));
-            }
-            string configFile = Path.Combine(_folder, "DALRITRO.Server.WindowsService.exe.config");
-            XDocument config = XDocument.Load(configFile);
-            config.Root.Element("connectionStrings").Element("add").SetAttributeValue("connectionString",
-                ConfigurationManager.ConnectionStrings["ScConnectionString"].ConnectionString);
-            foreach (XElement add in config.Root.Element("appSettings").Elements("add"))
-            {
-                string key = (string)add.Attribute("key");
-                if (key == "InternetUpdateServer" || key == "InternetClientPackageServer")
+                foreach (XElement add in config.Root.Element("appSettings").Elements("add"))
                 {
-                    add.SetAttributeValue("value", "http://127.0.0.1:" + Port + (key == "InternetUpdateServer" ? "" : "/client"));
+                    string key = (string)add.Attribute("key");
+                    if (key == "InternetUpdateServer" || key == "InternetClientPackageServer")
+                    {
+                        add.SetAttributeValue("value", "http://127.0.0.1:" + Port + (key == "InternetUpdateServer" ? "" : "/client"));
+                    }
                 }
-            }
-            config.Save(configFile);
+            });
 
-            _domain = AppDomain.CreateDomain("updates", null, new AppDomainSetup { ApplicationBase = _folder, ConfigurationFile = configFile });
-            Host = (UpdateHost)_domain.CreateInstanceAndUnwrap(typeof(UpdateHost).Assembly.FullName, typeof(UpdateHost).FullName);
+            _domain = TestSupport.NewDomain("updates", _folder, configFile);
+            Host = TestSupport.CreateHost<UpdateHost>(_domain);
         }
 
         /// <summary>(Re)starts the stand-in serving the versions ("-": none).</summary>
         public void StartStandIn(string signatureVersion, string clientVersion)
         {
             StopStandIn();
-            _standIn = Process.Start(new ProcessStartInfo("python3", _script + " " + Port + " " + signatureVersion + " " + clientVersion)
-            { UseShellExecute = false, RedirectStandardOutput = true });
-            for (int i = 0; i < 100 && !Listening(); i++)
-            {
-                Thread.Sleep(100);
-            }
+            _standIn = TestSupport.StartStandIn(new ProcessStartInfo("python3", _script + " " + Port + " " + signatureVersion + " " + clientVersion)
+            { UseShellExecute = false, RedirectStandardOutput = true }, "127.0.0.1", Port);
         }
 
         public void StopStandIn()
@@ -194,40 +174,10 @@ namespace DALRITRO.Server.WindowsService.Tests
             return _folder + "\\" + name;
         }
 
-        public static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
-        private bool Listening()
-        {
-            try
-            {
-                using (new TcpClient("127.0.0.1", Port))
-                {
-                    return true;
-                }
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
-        }
-
         public void Dispose()
         {
             StopStandIn();
-            try
-            {
-                AppDomain.Unload(_domain);
-            }
-            catch (CannotUnloadAppDomainException)
-            {
-            }
+            TestSupport.Unload(_domain);
             foreach (string folder in new[] { _folder, Beside("Signature"), Beside("PackageTemplate") })
             {
                 Directory.Delete(folder, true);
@@ -310,7 +260,7 @@ namespace DALRITRO.Server.WindowsService.Tests
             Assert.Equal(512 * 1024, new FileInfo(Path.Combine(_fixture.Beside("Signature"), "rules.ref")).Length);
             Assert.Contains(UpdateFixture.Served, File.ReadAllText(Path.Combine(_fixture.Beside("PackageTemplate"), "rules.ref.yaml")));
             Assert.Equal(UpdateFixture.Served, new BusinessFacade().GetSignatureConfigInfo().Version);
-            Assert.Equal(UpdateFixture.Served + " 524288 524288", _host.AgentUpdate(UpdateFixture.FreePort()));
+            Assert.Equal(UpdateFixture.Served + " 524288 524288", _host.AgentUpdate(TestSupport.FreePort()));
         }
 
         [Fact]
