@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 using DALRITRO.Server.Model;
 using Novell.Directory.Ldap;
 
@@ -286,6 +287,14 @@ namespace SC.Common
             {
                 try
                 {
+                    // The LDAP library's reader thread ends the process when the stream is closed under it (it
+                    // catches only IOException). An unbind makes the server close the connection, so the reader
+                    // ends by itself; the connection is then no longer open and Disconnect closes nothing under it.
+                    _connection.SendRequest(new LdapUnbindRequest(null), null);
+                    for (int wait = 0; wait < 400 && _connection.Connected; wait++)
+                    {
+                        Thread.Sleep(5);
+                    }
                     _connection.Disconnect();
                 }
                 catch (LdapException)

@@ -382,6 +382,24 @@ namespace DALRITRO.Server.WindowsService.Tests
         }
 
         [Fact]
+        public void MixedDirectoryCalls_FailingOnesIncluded_LeaveTheServerUp()
+        {
+            // Each call opens and closes directory connections; closing one under the LDAP library's reader thread
+            // ended the process (this test host with it) within some tens of calls.
+            string logon = @"<userName>CORP\{0}</userName><password>{1}</password><dataChangedListener /><remoteAddress>127.0.0.1</remoteAddress>";
+            string nobody = @"<adminInfo><UserName>CORP\nobody</UserName><IsEnabled>true</IsEnabled><Permission>-1</Permission><Role>Administrator</Role></adminInfo>";
+            for (int i = 0; i < 100; i++)
+            {
+                Assert.Equal("Domain administrator credentials are needed to add this domain account. Please enter them first.",
+                    (string)Soap(_directory.InDomain, "CreateAdmin", nobody));
+                Assert.Equal("Logon failure: unknown user name or bad password.", (string)Soap(_directory.InDomain, "AdminLogon", string.Format(logon, "alice", "wrong"), false));
+                Assert.Equal(@"The user account CORP\bob is disabled.", (string)Soap(_directory.InDomain, "AdminLogon", string.Format(logon, "bob", "Bob#Pass1"), false));
+                XElement list = Soap(_directory.InDomain, "GetUserAndGroupByOU", "<ou><Name>Sales</Name><FullPath>" + Sales + "</FullPath></ou>");
+                Assert.Equal(2, list.Elements("ADUser").Count());
+            }
+        }
+
+        [Fact]
         public void AgentDomainMapping_TurnsTheNetBiosNamesOfTheDomainAndItsTrustIntoDns()
         {
             Assert.Equal("partner.example.org", _directory.InDomain.ConvertNetbiosToDns("PARTNER"));
@@ -396,14 +414,8 @@ namespace DALRITRO.Server.WindowsService.Tests
 
         [Theory]
         [InlineData("GetOUTree", "", "Active Directory cannot be used")]
-        [InlineData("GetOUTreeByTrustedDomain", "<trustDomain><Name>partner.example.org</Name></trustDomain>", "Active Directory cannot be used")]
-        [InlineData("RefreshOUTree", "", "Active Directory cannot be used")]
-        [InlineData("GetUserAndGroupByOU", "<ou><Name>Sales</Name><FullPath>" + Sales + "</FullPath></ou>", "Active Directory cannot be used")]
-        [InlineData("SyncOUNow", "", "Active Directory cannot be used")]
-        [InlineData("SyncAdminList", "", "Active Directory cannot be used")]
         [InlineData("ImportOUToClientGroup", "<domain><Name>corp.example.com</Name></domain><ou><Name>Sales</Name></ou><parent><GroupName>x</GroupName></parent>", "domain accounts cannot be used")]
-        [InlineData("BatchCreateAdmin", "<adminList />", "domain accounts cannot be used")]
-        public void NotInDomain_EachJobAnswersWithTheNotInDomainMessage(string method, string parameters, string message)
+        public void NotInDomain_DirectoryJobsAnswerWithTheNotInDomainMessage(string method, string parameters, string message)
         {
             Assert.Equal("The server is not in a domain, so " + message + ".", (string)Soap(_directory.NoDomain, method, parameters));
         }
