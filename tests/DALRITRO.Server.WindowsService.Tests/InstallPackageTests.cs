@@ -91,11 +91,17 @@ namespace DALRITRO.Server.WindowsService.Tests
         }
 
         [Fact]
-        public void SingleMsi_RunsMsi2xmlInTheTempFolder()
+        public void SingleMsi_TheRebuiltMsiHoldsThePolicyAndTheSettingsAsked()
         {
-            string msi = _service.CreateClientInstallPackage(false, true, _policy, _group.ID, true, true, false, false).Single();
-            Assert.Equal("ClientSetup.msi", Path.GetFileName(msi));
-            Assert.True(File.Exists(Path.ChangeExtension(msi, ".xml")));
+            string folder = Unzip(Create(_admin, false, true));
+            string msi = Path.Combine(folder, "msi");
+            WinZip.Decompress(Path.Combine(folder, "ClientSetup.msi"), msi);
+            string coreinst = Path.Combine(msi, "_DD152D40409E4F99B820C50FB39945D9"), scComm = Path.Combine(msi, "_D3FC1778667340D8BE3DE31EE267767B");
+            Assert.Equal(new[] { "1", "1", "0", "0" }, new[] { "NoStartMenuIcon", "EnableSOLSALIX", "EnableMBAE", "EnableMELRETRO" }.Select(key => Setting(coreinst, key)));
+            Assert.Equal(_group.ID.ToString(), Setting(scComm, "Group"));
+            Assert.Equal(_policy.PolicyContent.x_ID.ToString(), Setting(scComm, "Policy"));
+            Assert.Contains(_policy.PolicyContent.x_ID.ToString(), File.ReadAllText(Path.Combine(msi, "_AC60DE5211F24CDCBF74827E68EB4672")));
+            Assert.Equal(SCHelper.GetSignatureDisplayVersion(AppHelper.DatabaseVersion), File.ReadAllText(Path.Combine(msi, "_8E735250C5EB498196FF19529F7BF3F2")));
         }
     }
 }
