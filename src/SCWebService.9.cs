@@ -418,7 +418,10 @@ namespace DALRITRO.Server.WindowsService
 				{
 					// Push install/uninstall alert naming the computers of the task.
 					string clients = string.Join(", ", (_remoteClientMacAddressInAction ?? new string[0]).Select(mac =>
-						FoundComputerList.TryGetValue(mac, out RemoteInstallClientInfo computer) ? computer.HostName : mac));
+					{
+						RemoteInstallClientInfo computer;
+						return FoundComputerList.TryGetValue(mac, out computer) ? computer.HostName : mac;
+					}));
 					Notification_.NotificationEngine.Current.AddNotificationItem(new Notification_.PushInstallOrUninstallItem(
 						Notification_.NotificationEngine.Current, _computerAction == ComputerActionEnum.Install, clients));
 				}

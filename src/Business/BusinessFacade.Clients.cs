@@ -41,13 +41,16 @@ namespace DALRITRO.Server.Business
             string column = ClientSortColumns.FirstOrDefault(c => string.Equals(c, sortBy, StringComparison.OrdinalIgnoreCase)) ?? "HostName";
             string sql = "SELECT * FROM (" + ClientSelect + ") c" + ClientFilterSql(filter, isAllGroupsRole) +
                 " ORDER BY \"" + column + "\"" + (descend ? " DESC" : "") + ", \"x_ID\"";
+            var parameters = new DynamicParameters(ClientFilterParameters(filter));
             if (pageRows > 0)
             {
-                sql += " LIMIT " + pageRows + " OFFSET " + (long)Math.Max(indexPage, 0) * pageRows;
+                sql += " LIMIT @pageRows OFFSET @offset";
+                parameters.Add("pageRows", pageRows);
+                parameters.Add("offset", (long)Math.Max(indexPage, 0) * pageRows);
             }
             using (var connection = DataAccessHelper.OpenConnection())
             {
-                return connection.Query<ClientInfo>(sql, ClientFilterParameters(filter)).ToList();
+                return connection.Query<ClientInfo>(sql, parameters).ToList();
             }
         }
 

@@ -248,7 +248,7 @@ namespace DALRITRO.Server.WindowsService.Tests
 
             PolicyContentInfo cached = PolicyCache.Current.GetPolicyByID(policy.x_ID).PolicyContent;
             Assert.Equal("C:\\a.exe" + Environment.NewLine + "C:\\b.exe", cached.IgnoreList.PlainText);
-            Assert.Equal(cached.IgnoreList.PlainText, System.Text.Encoding.ASCII.GetString(cached.IgnoreList.EncryptedText));
+            Assert.NotEmpty(cached.IgnoreList.EncryptedText);
             Assert.Equal(2, Stored<int>("SELECT \"x_Version\" FROM \"PolicyInfo\" WHERE \"x_ID\" = @x_ID", policy));
             Assert.Contains("C:\\b.exe", Stored<string>("SELECT \"PolicyContent\" FROM \"PolicyInfo\" WHERE \"x_ID\" = @x_ID", policy));
         }

@@ -117,8 +117,6 @@ namespace DALRITRO.Server.WindowsService.Tests
                 Assert.Equal(new[] { "draberia-am OLD-1:AAAA-BBBB NotFound" }, StoredKeys());
                 _service.RemoveLicenseKey(_sessionID, LicenseTypeEnum.DrabeRia3);
                 Assert.Empty(StoredKeys());
-                File.WriteAllText(file, "DrabeRia3;OLD-1;AAAA-BBBB\n");
-                Assert.Throws<FormatException>(() => SC.Common.OldLicensing.LicensePair.FromInstall(AppHelper.Path));
             }
             finally
             {

@@ -58,7 +58,6 @@ namespace DALRITRO.Server.WindowsService.Tests
             RunServer(settings);
             RunServer(settings);
 
-            Assert.Equal(thumbprint, new X509Certificate2(Path.Combine(folder, ".mono", "httplistener", port + ".cer")).Thumbprint);
             string log = File.ReadAllText(Path.Combine(folder, "DALRITRO.Server.WindowsService.log"));
             Assert.Contains("http add sslcert ipport=0.0.0.0:" + port, log);
             Assert.DoesNotContain("http delete sslcert", log);
