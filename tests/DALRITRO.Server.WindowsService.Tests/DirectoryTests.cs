@@ -7,6 +7,7 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Web.Services.Protocols;
 using System.Xml.Linq;
 using Dapper;
 using DALRITRO.HttpSysTransport;
@@ -59,6 +60,41 @@ namespace DALRITRO.Server.WindowsService.Tests
         public Guid? GetADGuidComputer(string hostName)
         {
             return ADHelper.GetADGuidComputer(hostName, "", true);
+        }
+
+        /// <summary>
+        /// Calls directory jobs through the web service in this domain, rounds times each, failing ones among them: a
+        /// domain user the directory does not hold made admin, a wrong password, a disabled user, the users of an OU.
+        /// Returns the distinct answers (fault messages, or the number of users and groups listed).
+        /// </summary>
+        public string[] MixedDirectoryCalls(int rounds, string ouPath)
+        {
+            var service = new SCWebService();
+            var nobody = new AdminInfo { UserName = @"CORP\nobody", IsEnabled = true, Permission = -1, Role = AdminRoleEnum.Administrator };
+            var ou = new OrganizationUnit { Name = "Sales", FullPath = ouPath };
+            var calls = new List<Func<object>>
+            {
+                () => service.CreateAdmin(SessionID, nobody),
+                () => service.AdminLogon(@"CORP\alice", "wrong", null, "127.0.0.1"),
+                () => service.AdminLogon(@"CORP\bob", "Bob#Pass1", null, "127.0.0.1"),
+                () => service.GetUserAndGroupByOU(SessionID, ou).Count
+            };
+            var answers = new HashSet<string>();
+            for (int i = 0; i < rounds; i++)
+            {
+                foreach (Func<object> call in calls)
+                {
+                    try
+                    {
+                        answers.Add(call().ToString());
+                    }
+                    catch (SoapException ex)
+                    {
+                        answers.Add(ex.Message);
+                    }
+                }
+            }
+            return answers.OrderBy(a => a).ToArray();
         }
 
         public override object InitializeLifetimeService()
@@ -385,18 +421,14 @@ namespace DALRITRO.Server.WindowsService.Tests
         public void MixedDirectoryCalls_FailingOnesIncluded_LeaveTheServerUp()
         {
             // Each call opens and closes directory connections; closing one under the LDAP library's reader thread
-            // ended the process (this test host with it) within some tens of calls.
-            string logon = @"<userName>CORP\{0}</userName><password>{1}</password><dataChangedListener /><remoteAddress>127.0.0.1</remoteAddress>";
-            string nobody = @"<adminInfo><UserName>CORP\nobody</UserName><IsEnabled>true</IsEnabled><Permission>-1</Permission><Role>Administrator</Role></adminInfo>";
-            for (int i = 0; i < 100; i++)
+            // ended the process (this test host with it) within a few hundred calls.
+            Assert.Equal(new[]
             {
-                Assert.Equal("Domain administrator credentials are needed to add this domain account. Please enter them first.",
-                    (string)Soap(_directory.InDomain, "CreateAdmin", nobody));
-                Assert.Equal("Logon failure: unknown user name or bad password.", (string)Soap(_directory.InDomain, "AdminLogon", string.Format(logon, "alice", "wrong"), false));
-                Assert.Equal(@"The user account CORP\bob is disabled.", (string)Soap(_directory.InDomain, "AdminLogon", string.Format(logon, "bob", "Bob#Pass1"), false));
-                XElement list = Soap(_directory.InDomain, "GetUserAndGroupByOU", "<ou><Name>Sales</Name><FullPath>" + Sales + "</FullPath></ou>");
-                Assert.Equal(2, list.Elements("ADUser").Count());
-            }
+                "2",
+                "Domain administrator credentials are needed to add this domain account. Please enter them first.",
+                "Logon failure: unknown user name or bad password.",
+                @"The user account CORP\bob is disabled."
+            }, _directory.InDomain.MixedDirectoryCalls(150, Sales));
         }
 
         [Fact]
