@@ -727,7 +727,7 @@ namespace DALRITRO.Server.WindowsService
 				var businessFacade = new BusinessFacade(userType, userName);
 				businessFacade.MoveClientsToGroup(clientInfo.ToList(), clientGroupInfo);
 
-				ClientCache.Current.MoveClientsToGroup(clientInfo.ToList(), clientGroupInfo.ID);
+				ClientCache.Current.MoveClientsToGroup(clientInfo.ToList(), clientGroupInfo == null ? (Guid?)null : clientGroupInfo.ID);
 			}
 			catch (MyException ex)
 			{

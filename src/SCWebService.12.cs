@@ -460,10 +460,14 @@ namespace DALRITRO.Server.WindowsService
 
         public static void SyncOUNow()
         {
-            if (_isSynchronizingOU)
+            lock (_syncObject)
             {
-                Logger.Instance.Info("OU is synchronizing.");
-                return;
+                if (_isSynchronizingOU)
+                {
+                    Logger.Instance.Info("OU is synchronizing.");
+                    return;
+                }
+                _isSynchronizingOU = true;
             }
 
             int createdComputerCount = 0;
@@ -669,6 +673,13 @@ namespace DALRITRO.Server.WindowsService
 
                 AppHelper.ConsoleSessionTimeout = timeout;
             }
+            catch (MyException ex)
+            {
+                Logger.Instance.Error("There was an error setting ConsoleSessionTimeout: {0}", ex);
+
+                throw WebServiceHelper.RaiseException("SetConsoleSessionTimeout", ex.Message, ex.Number, ex.Source,
+                    WebServiceHelper.FaultCode.ServerFault);
+            }
             catch (Exception ex)
             {
                 Logger.Instance.Error("There was an error setting ConsoleSessionTimeout: {0}", ex);
@@ -694,6 +705,13 @@ namespace DALRITRO.Server.WindowsService
                 }
 
                 return AppHelper.ConsoleSessionTimeout;
+            }
+            catch (MyException ex)
+            {
+                Logger.Instance.Error("There was an error getting Console Session Timeout: {0}", ex);
+
+                throw WebServiceHelper.RaiseException("GetConsoleSessionTimeout", ex.Message, ex.Number, ex.Source,
+                    WebServiceHelper.FaultCode.ServerFault);
             }
             catch (Exception ex)
             {

@@ -511,9 +511,10 @@ namespace DALRITRO.Server.WindowsService
                 string serverVersion = Assembly.GetAssembly(typeof(Utility)).GetName().Version.ToString();
                 Logger.Instance.Debug("Version loaded: {0}", serverVersion);
                 // An empty listener address comes from older clients and skips the version check.
-                // Otherwise the client must send exactly the version string of the assembly that
-                // holds Utility, or the logon fails with 1007.
-                if (!String.IsNullOrEmpty(dataChangedListener) &&
+                // A client that sends a version string instead of its listener address must send
+                // exactly the version of the assembly that holds Utility, or the logon fails with 1007.
+                Version listenerVersion;
+                if (Version.TryParse(dataChangedListener, out listenerVersion) &&
                     serverVersion != dataChangedListener)
                 {
                     throw new MyException(String.Format(GlobalStrings.ServerVersionDifferent_Message, AppHelper.GetWebPort()), 1007);

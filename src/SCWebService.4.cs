@@ -269,10 +269,12 @@ namespace DALRITRO.Server.WindowsService
                         if (line.StartsWith("date:", StringComparison.InvariantCultureIgnoreCase))
                         {
                             line = line.Substring("date:".Length);
-                            // Only the first "date:" line is used. If parsing fails, TryParse sets
-                            // the value to DateTime.MinValue, so Timestamp becomes 0 and does not
-                            // fall back to the file time.
-                            DateTime.TryParse(line, out lastUpdateTime);
+                            // Only the first "date:" line is used. If it does not parse, the file
+                            // time stays.
+                            if (!DateTime.TryParse(line, out lastUpdateTime))
+                            {
+                                lastUpdateTime = result.LastUpdateTime;
+                            }
                             break;
                         }
                     }
@@ -372,7 +374,7 @@ namespace DALRITRO.Server.WindowsService
 
                 // The port is only checked when a proxy is used and a port is given. An empty port
                 // is accepted.
-                if (signatureConfigInfo.ProxyServer.IsUseProxyServer && !string.IsNullOrEmpty(signatureConfigInfo.ProxyServer.Port) && !SC.Common.Utility.IsInteger(signatureConfigInfo.ProxyServer.Port))
+                if (containsProxyConfig && signatureConfigInfo.ProxyServer.IsUseProxyServer && !string.IsNullOrEmpty(signatureConfigInfo.ProxyServer.Port) && !SC.Common.Utility.IsInteger(signatureConfigInfo.ProxyServer.Port))
                 {
                     throw new Exception(GlobalStrings.ServerPortInvalid_Message);
                 }
@@ -380,7 +382,7 @@ namespace DALRITRO.Server.WindowsService
                 // The settings are saved to the database first. The cache update and the restart
                 // below only happen when the save succeeds.
                 new BusinessFacade(userType, username).ModifySignatureConfigInfo(signatureConfigInfo);
-                if (signatureConfigInfo.ProxyServer.IsUseProxyServer)
+                if (containsProxyConfig && signatureConfigInfo.ProxyServer.IsUseProxyServer)
                 {
                     // A change is only written to the admin event log when a proxy is in use.
                     // Turning the proxy off is not logged.
@@ -400,6 +402,7 @@ namespace DALRITRO.Server.WindowsService
                 var process = new Process();
                 process.StartInfo = psi;
                 process.Start();
+                process.Dispose();
             }
             catch (MyException e)
             {

@@ -175,9 +175,13 @@ namespace DALRITRO.Server.WindowsService
 
         public static void DownloadSignatureFromInternet(SignatureConfigInfo setting)
         {
-            if (_isDownloadingSignature)
+            lock (_syncObject)
             {
-                throw new Exception(GlobalStrings.DownloadingSignature_Message);
+                if (_isDownloadingSignature)
+                {
+                    throw new Exception(GlobalStrings.DownloadingSignature_Message);
+                }
+                _isDownloadingSignature = true;
             }
             try
             {
@@ -221,10 +225,9 @@ namespace DALRITRO.Server.WindowsService
                             throw new InvalidDataException(string.Format("Failed to download the signature database. The signature file is invalid, file size: {0}.", fileSize));
                         }
 
-                        File.Copy(tempFile, AppHelper.DatabaseFile, true);
-
                         string tempMetaFile = GetTempFileName("yaml");
                         client.DownloadFile(AppHelper.DatabaseMetaUrl(newVersion), tempMetaFile);
+                        File.Copy(tempFile, AppHelper.DatabaseFile, true);
                         File.Copy(tempMetaFile, AppHelper.MetaFile, true);
 
                         string metaData = File.ReadAllText(AppHelper.MetaFile);

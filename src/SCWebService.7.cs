@@ -326,7 +326,10 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID)) //sessionid timeout,have to go back to login page.
+                string username;
+                string password;
+                AdminPermission perm;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out password, out username, out perm)) //sessionid timeout,have to go back to login page.
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -354,15 +357,19 @@ namespace DALRITRO.Server.WindowsService
                 {
                     ssi.DatabaseSetting.SAUserName = scnsb.UserID;
 
-                    scnsb = ConfigFileHelper.DecryptConnectionString(scnsb);
+                    // The database password goes only to an admin who may change the database settings.
+                    if (string.Compare(username, "Admin", true) == 0 || perm.HasPermission(FunctionEnum.DatabaseSettings))
+                    {
+                        scnsb = ConfigFileHelper.DecryptConnectionString(scnsb);
 
 
-                    Hash hash = new Hash();
+                        Hash hash = new Hash();
 
-                    byte[] salt = hash.SHA1AlgorithmWithSalt(sessionID);
-                    AESEncryption encrypt = new AESEncryption();
-                    string encPwd = encrypt.Encrypt(scnsb.Password, salt);
-                    ssi.DatabaseSetting.SAPassword = encPwd;
+                        byte[] salt = hash.SHA1AlgorithmWithSalt(sessionID);
+                        AESEncryption encrypt = new AESEncryption();
+                        string encPwd = encrypt.Encrypt(scnsb.Password, salt);
+                        ssi.DatabaseSetting.SAPassword = encPwd;
+                    }
                 }
                 #endregion Database Setting
                 return ssi;
@@ -568,6 +575,7 @@ namespace DALRITRO.Server.WindowsService
                 Process p = new Process();
                 p.StartInfo = psi;
                 p.Start();
+                p.Dispose();
             }
             catch (MyException ex)
             {
@@ -734,6 +742,7 @@ namespace DALRITRO.Server.WindowsService
                 Process p = new Process();
                 p.StartInfo = psi;
                 p.Start();
+                p.Dispose();
                 #endregion Verify connection string
             }
             catch (MyException ex)

@@ -68,7 +68,7 @@ namespace DALRITRO.Server.WindowsService
 					throw WebServiceHelper.RaiseException("CheckClientPackageFromInternet", string.Format(GlobalStrings.NoUpdate_Message, "client package template"), we.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 
-				if(setting.ProxyServer.IsUseProxyServer && setting.ProxyServer.Address != null) Logger.Instance.Info("Use proxy server: {0}", setting.ProxyServer.Address);
+				if(setting.ProxyServer != null && setting.ProxyServer.IsUseProxyServer && setting.ProxyServer.Address != null) Logger.Instance.Info("Use proxy server: {0}", setting.ProxyServer.Address);
 				Logger.Instance.Error(we, "Error checking client package from internet: {0}", we);
 				throw WebServiceHelper.RaiseException("CheckClientPackageFromInternet", GlobalStrings.ServerUnableConnect_Message, we.Source, WebServiceHelper.FaultCode.ServerFault);
 			}
@@ -229,7 +229,7 @@ namespace DALRITRO.Server.WindowsService
 					throw WebServiceHelper.RaiseException("DownloadClientPackageFromInternet", string.Format(GlobalStrings.NoUpdate_Message, "client package template"), we.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 
-				if(setting.ProxyServer.IsUseProxyServer && setting.ProxyServer.Address != null) Logger.Instance.Info("Use proxy server: {0}", setting.ProxyServer.Address);
+				if(setting.ProxyServer != null && setting.ProxyServer.IsUseProxyServer && setting.ProxyServer.Address != null) Logger.Instance.Info("Use proxy server: {0}", setting.ProxyServer.Address);
 				Logger.Instance.Error(we, "Error downloading client package from internet: {0}", we);
 				throw WebServiceHelper.RaiseException("DownloadClientPackageFromInternet", GlobalStrings.ServerUnableConnect_Message, we.Source, WebServiceHelper.FaultCode.ServerFault);
 			}
@@ -259,9 +259,13 @@ namespace DALRITRO.Server.WindowsService
 		/// <returns>Client version info.</returns>
 		public ClientPackageInfo DownloadClientPackageFromInternet(SignatureConfigInfo setting)
 		{
-			if(_isDownloadingClientPackage)
+			lock(_syncObject)
 			{
-				throw new Exception(GlobalStrings.DownloadingClient_Message);
+				if(_isDownloadingClientPackage)
+				{
+					throw new Exception(GlobalStrings.DownloadingClient_Message);
+				}
+				_isDownloadingClientPackage = true;
 			}
 
 			try
@@ -630,6 +634,8 @@ namespace DALRITRO.Server.WindowsService
 					ComputerScanTaskInfo.FileName = file;
 					ComputerScanTaskInfo.IPCount = ipList.Count;
 					ComputerScanTaskInfo.ScanMode = ComputerScanModeEnum.IPList;
+					BusinessFacade businessFacade = new BusinessFacade(applicatorType, applicator);
+					businessFacade.UpdateComputerScanTask(ComputerScanTaskInfo);
 				}
 			}
 			catch(MyException me)

@@ -455,6 +455,7 @@ namespace DALRITRO.Server.WindowsService
                     if (CancelBatchImportDomainUserEvent.TryRemove(sessionID, out cancelBatchImportDomainUserEvent))
                     {
                         Logger.Instance.Info("Successfully removed cancel event.");
+                        cancelBatchImportDomainUserEvent.Dispose();
                     }
                     else
                     {

@@ -364,12 +364,12 @@ namespace DALRITRO.Server.WindowsService
 				// or removed policy therefore changes neither.
 				ValidatePolicyDeployment(policyInfo.x_ID);
 
-				// The cache is updated before the database. If the database call then throws, the
-				// cached deployment has already been changed.
-				PolicyCache.Current.SetPolicyDeployment(
-					policyInfo.x_ID, policyInfo.x_Version, deploymentInfo);
+				// The database is updated before the cache, so a failed database call leaves the
+				// cached deployment unchanged.
 				BusinessFacade businessFacade = new BusinessFacade(loginName, hostName);
 				businessFacade.SetPolicyDeployment(policyInfo, deploymentInfo);
+				PolicyCache.Current.SetPolicyDeployment(
+					policyInfo.x_ID, policyInfo.x_Version, deploymentInfo);
 				DALRITRO.Server.WindowsService.Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshPolicy);
 			}
 			catch (MyException ex)

@@ -289,14 +289,15 @@ namespace DALRITRO.Server.WindowsService
 
         /// <summary>
         /// Sets the change flags with OR on every session except the one that made the change. The
-        /// flags pile up until that session reads them.
+        /// flags pile up until that session reads them; the OR and the read-and-clear lock the session.
         /// </summary>
         public void SetNotifyDataType(string sessionIdExcluded, NotifyDataTypeEnum dataType)
         {
-            foreach (string sessionId in this.userSessionList.Keys)
+            foreach (KeyValuePair<string, UserSession> session in this.userSessionList)
             {
-                if (sessionId != sessionIdExcluded)
-                    userSessionList[sessionId].NotifyDataType |= dataType;
+                if (session.Key != sessionIdExcluded)
+                    lock (session.Value)
+                        session.Value.NotifyDataType |= dataType;
             }
         }
 
@@ -308,9 +309,12 @@ namespace DALRITRO.Server.WindowsService
             UserSession userSession;
             if (this.userSessionList.TryGetValue(sessionID, out userSession))
             {
-                NotifyDataTypeEnum dataType = userSession.NotifyDataType;
-                userSession.NotifyDataType = NotifyDataTypeEnum.None;
-                return dataType;
+                lock (userSession)
+                {
+                    NotifyDataTypeEnum dataType = userSession.NotifyDataType;
+                    userSession.NotifyDataType = NotifyDataTypeEnum.None;
+                    return dataType;
+                }
             }
             else
                 return NotifyDataTypeEnum.None;

@@ -27,9 +27,14 @@ namespace DALRITRO.Server.WindowsService{
 
                 string userName;
                 string ip;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip))
+                SCHelper.AdminPermission adminPermission;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                }
+                if (String.Compare(ip, "Admin",true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ADD_EXCLUSION_ITEM))
+                {
+                    throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
                 }
                 #endregion
 
@@ -207,9 +212,14 @@ namespace DALRITRO.Server.WindowsService{
 
                 string userName;
                 string ip;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip))
+                SCHelper.AdminPermission adminPermission;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                }
+                if (String.Compare(ip, "Admin",true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ADD_EXCLUSION_ITEM))
+                {
+                    throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
                 }
                 #endregion
 
@@ -263,9 +273,14 @@ namespace DALRITRO.Server.WindowsService{
 
                 string userName;
                 string ip;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip))
+                SCHelper.AdminPermission adminPermission;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                }
+                if (String.Compare(ip, "Admin",true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ADD_EXCLUSION_ITEM))
+                {
+                    throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
                 }
                 #endregion
 

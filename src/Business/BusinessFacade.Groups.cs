@@ -149,14 +149,14 @@ namespace DALRITRO.Server.Business
         }
 
         /// <summary>
-        /// Moves the clients into the group.
+        /// Moves the clients into the group, or out of every group for a null group.
         /// </summary>
         public void MoveClientsToGroup(List<ClientInfo> clients, ClientGroupInfo clientGroupInfo)
         {
             using (var connection = DataAccessHelper.OpenConnection())
             {
                 connection.Execute("UPDATE \"ClientInfo\" SET \"GroupID\" = @groupID WHERE \"x_ID\" = ANY(@clientIDs)",
-                    new { groupID = clientGroupInfo.ID, clientIDs = clients.Where(c => c != null).Select(c => c.x_ID).ToArray() });
+                    new { groupID = clientGroupInfo == null ? (Guid?)null : clientGroupInfo.ID, clientIDs = clients.Where(c => c != null).Select(c => c.x_ID).ToArray() });
             }
         }
 

@@ -407,9 +407,9 @@ namespace DALRITRO.Server.Business
         }
 
         /// <summary>
-        /// Moves the cached clients into the group.
+        /// Moves the cached clients into the group, or out of every group for null.
         /// </summary>
-        public void MoveClientsToGroup(List<ClientInfo> clients, Guid groupID)
+        public void MoveClientsToGroup(List<ClientInfo> clients, Guid? groupID)
         {
             lock (_syncRoot)
             {

@@ -69,10 +69,13 @@ namespace DALRITRO.Server.WindowsService.Tests
         }
 
         [Fact]
-        public void AdminLogon_TheVersionGateRefusesAnotherConsoleVersion()
+        public void AdminLogon_TheVersionGateRefusesAnotherConsoleVersion_AndTakesAListenerAddress()
         {
             var ex = Assert.Throws<SoapException>(() => _service.AdminLogon("Admin", "x", "0.0.0.1", "10.0.0.9"));
             Assert.Equal(1007, TestSupport.ErrorNumber(ex));
+
+            AdminInfo admin = CreateLocalAdmin(0, "Pass#1");
+            Assert.Equal("http://10.0.0.9:8733/Listener/", _service.AdminLogon(admin.UserName, "Pass#1", "http://{0}:8733/Listener/", "10.0.0.9").ListenerAddress);
         }
 
         [Fact]
@@ -84,6 +87,16 @@ namespace DALRITRO.Server.WindowsService.Tests
             var ex = Assert.Throws<SoapException>(() => _service.SetDomainAdmin(session, "CORP\\x", "", true));
             Assert.Equal(GlobalStrings.UnauthorizedAccess_Message, ex.Message);
             Assert.Equal(1000, TestSupport.ErrorNumber(ex));
+            string[] path = { @"C:\x.exe" };
+            foreach (Action call in new Action[] { () => _service.AddIgnoreObjectToAllPolicy(session, path),
+                () => _service.AddExclusionObjectToAllPolicy(session, path), () => _service.AddMELRETROExclusionToAllPolicy(session, path) })
+            {
+                Assert.Equal(GlobalStrings.UnauthorizedAccess_Message, Assert.Throws<SoapException>(call).Message);
+            }
+
+            // The database password goes only to an admin who may change the database settings.
+            Assert.Null(_service.GetSystemSettingInfo(session).DatabaseSetting.SAPassword);
+            Assert.NotNull(_service.GetSystemSettingInfo(_adminSession).DatabaseSetting.SAPassword);
         }
 
         [Fact]
@@ -186,6 +199,21 @@ namespace DALRITRO.Server.WindowsService.Tests
             }
             Assert.Equal("", _service.GetDomainAdminName(_adminSession));
         }
+    }
+
+    /// <summary>
+    /// Writes the exe.config that every session check reads (the console session timeout), so it runs alone.
+    /// </summary>
+    [CollectionDefinition("ConsoleSessionTimeout", DisableParallelization = true)]
+    public class ConsoleSessionTimeoutCollection
+    {
+    }
+
+    [Collection("ConsoleSessionTimeout")]
+    public class ConsoleSessionTimeoutTests
+    {
+        private readonly SCWebService _service = new SCWebService();
+        private readonly string _adminSession = Session.Current.CreateSession("Admin", new Guid("77070BBE-A6C4-47B3-A61E-DEC2156F298A"), -1, new List<Guid>(), "127.0.0.1");
 
         [Fact]
         public void ConsoleSessionTimeout_IsStoredAndAnIdleSessionExpires()

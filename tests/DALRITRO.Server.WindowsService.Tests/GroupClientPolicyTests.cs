@@ -152,6 +152,11 @@ namespace DALRITRO.Server.WindowsService.Tests
 
             Assert.Equal(to.ID, _service.GetClientInfoByID(_admin, client.x_ID).GroupID);
             Assert.Equal(to.ID, ClientCache.Current.GetClientByID(client.x_ID).GroupID);
+
+            // No destination group: out of every group, in the database and the cache alike.
+            _service.MoveClientsToGroup(_admin, new[] { client }, null);
+            Assert.Null(_service.GetClientInfoByID(_admin, client.x_ID).GroupID);
+            Assert.Null(ClientCache.Current.GetClientByID(client.x_ID).GroupID);
         }
 
         [Fact]

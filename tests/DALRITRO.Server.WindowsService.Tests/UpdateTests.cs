@@ -57,11 +57,12 @@ namespace DALRITRO.Server.WindowsService.Tests
             }
         }
 
-        /// <summary>Saves the schedule and a proxy (none when address is null) over the web method.</summary>
-        public string ModifySignatureConfigInfo(UpdateIntervalEnum? interval, string address, string port, string password)
+        /// <summary>Saves the schedule and a proxy (none when address is null; no proxy object without withProxy) over the
+        /// web method.</summary>
+        public string ModifySignatureConfigInfo(UpdateIntervalEnum? interval, string address, string port, string password, bool withProxy = true)
         {
             var proxy = new ProxyServerInfo { IsUseProxyServer = address != null, Address = address, Port = port, IsNeedAuthentication = password != null, UserName = "px", Password = password };
-            return Call("ModifySignatureConfigInfo", new SignatureConfigInfo { AutoDownloadInterval = interval, ProxyServer = proxy });
+            return Call("ModifySignatureConfigInfo", new SignatureConfigInfo { AutoDownloadInterval = interval, ProxyServer = withProxy ? proxy : null });
         }
 
         /// <summary>The main timer's signature step (a check every 10 minutes) now: with no licence manager yet, as
@@ -214,6 +215,9 @@ namespace DALRITRO.Server.WindowsService.Tests
                     Assert.NotEqual("Proxy#1", connection.ExecuteScalar<string>("SELECT \"Password\" FROM \"SignatureConfigInfo\""));
                 }
                 Assert.Equal(GlobalStrings.ServerPortInvalid_Message, _host.ModifySignatureConfigInfo(null, "10.1.2.3", "x", null));
+                // Without a proxy object the settings are saved too.
+                Assert.Equal("", _host.ModifySignatureConfigInfo(UpdateIntervalEnum.Every4Hours, null, null, null, false));
+                Assert.False(new BusinessFacade().GetSignatureConfigInfo().ProxyServer.IsUseProxyServer);
             }
             finally
             {
