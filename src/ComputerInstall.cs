@@ -132,7 +132,7 @@ namespace DALRITRO.Server.WindowsService
                     if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                         continue;
 
-                    // When an earlier entry in this batch has the same host name and has already
+                    // When an earlier entry in this batch has the same (non-empty) host name and has already
                     // been given a result, that result is copied instead of installing twice. An
                     // entry still at InstallQueue has no result yet and is
                     // ignored.
@@ -140,7 +140,7 @@ namespace DALRITRO.Server.WindowsService
                     for (int j = 0; j < i; j++)
                     {
                         RemoteInstallClientInfo client;
-                        if (this._clients[j].HostName == clientInfo.HostName && SCWebService.FoundComputerList.TryGetValue(this._clients[j].MacAddress, out client))
+                        if (!string.IsNullOrEmpty(clientInfo.HostName) && this._clients[j].HostName == clientInfo.HostName && SCWebService.FoundComputerList.TryGetValue(this._clients[j].MacAddress, out client))
                         {
                             if (client.Status != (byte)RemoteComputerStatusEnum.InstallQueue)
                             {
@@ -493,7 +493,7 @@ namespace DALRITRO.Server.WindowsService
                                             // A COM error with this code is rethrown with a
                                             // firewall hint. Any other COM error is rethrown
                                             // unchanged, with no retry.
-                                            if (comException.ErrorCode == -2147023170)
+                                            if (comException.ErrorCode == -2147023174)
                                             {
                                                 throw new COMException("The RPC server is unavailable. Please allow WMI through Windows Firewall.", comException);
                                             }
@@ -725,10 +725,10 @@ namespace DALRITRO.Server.WindowsService
                     {
                         if (isRemoteDirCreated)
                         {
-                            // When a computer was cancelled after the installer started, the
-                            // remote folder is left, since the installer may still be using it. In
-                            // every other case it is removed. A failed delete is only logged.
-                            if (clientInfo.Status != (byte)RemoteComputerStatusEnum.InstallCancelling || !hasInvokeAnother)
+                            // When a computer, or the whole task, was cancelled after the installer
+                            // started, the remote folder is left, since the installer may still be
+                            // using it. In every other case it is removed. A failed delete is only logged.
+                            if ((clientInfo.Status != (byte)RemoteComputerStatusEnum.InstallCancelling && !isCancelled) || !hasInvokeAnother)
                             {
                                 string remoteDir = string.Format("\\\\{0}\\C$\\{1}", clientInfo.IPAddress, temporaryRemoteServiceDirectory);
                                 Logger.Instance.Info("Delete folder: " + remoteDir);

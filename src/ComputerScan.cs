@@ -252,16 +252,18 @@ namespace DALRITRO.Server.WindowsService
                 // has neither client info nor an exception.
                 if (bytesRead > 0)
                 {
+                    // The count byte gives the names; the row after them starts with the MAC address.
+                    int rowCount = RecvBytes[56] + 1;
                     for (int j = 0; j < 18; j++)
                     {
-                        rb[j] = new byte[(bytesRead - 56) % 18];
-                        for (int n = 0; n < (bytesRead - 56) % 18; n++)
+                        rb[j] = new byte[rowCount];
+                        for (int n = 0; n < rowCount; n++)
                         {
                             rb[j][n] = RecvBytes[57 + (18 * n) + j];
                         }
                     }
 
-                    for (int n = 0; n < (bytesRead - 56) % 18; n++)
+                    for (int n = 0; n < rowCount; n++)
                     {
                         if (Convert.ToString(rb[15][n], 16) == "0")
                         {
@@ -309,7 +311,7 @@ namespace DALRITRO.Server.WindowsService
 
                             // Setting n to its loop bound ends the loop after the first entry that
                             // matches.
-                            n = (bytesRead - 56) % 18;
+                            n = rowCount;
                         }
                     }
                 }

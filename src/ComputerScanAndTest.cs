@@ -287,7 +287,7 @@ namespace DALRITRO.Server.WindowsService
                                         Logger.Instance.Info(string.Format("IP {0} simulation result: {1}", newIPAddress, simulation_result));
                                     }
 
-                                    if (simulation_result != null && simulation_result != remoteInstallClientInfo.ExecutionResult)
+                                    if (simulation_result != null && string.Format("Detection failed. {0}", simulation_result) != remoteInstallClientInfo.ExecutionResult)
                                     {
                                         Logger.Instance.Info(string.Format("IP {0} simulation result: {1}", newIPAddress, remoteInstallClientInfo.ExecutionResult));
                                     }

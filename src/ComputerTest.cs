@@ -117,7 +117,9 @@ namespace DALRITRO.Server.WindowsService
                         {
                             RemoteInstallClientInfo info;
 
-                            if (_clients[j].HostName == clientInfo.HostName
+                            if (!string.IsNullOrEmpty(clientInfo.HostName)
+                                &&
+                                _clients[j].HostName == clientInfo.HostName
                                 &&
                                 DALRITRO.Server.WindowsService.SCWebService.FoundComputerList.TryGetValue(_clients[j].MacAddress, out info)
                                 &&
@@ -773,7 +775,7 @@ namespace DALRITRO.Server.WindowsService
                                 }
                                 catch (System.Runtime.InteropServices.COMException ex)
                                 {
-                                    if (ex.ErrorCode == -2147023170)
+                                    if (ex.ErrorCode == -2147023174)
                                     {
                                         throw new System.Runtime.InteropServices.COMException("The RPC server is unavailable. Please allow WMI through Windows Firewall.", ex);
                                     }

@@ -519,7 +519,7 @@ namespace DALRITRO.Server.WindowsService
                                             }
                                             catch (System.Runtime.InteropServices.COMException comException)
                                             {
-                                                if (comException.ErrorCode == -2147023170)
+                                                if (comException.ErrorCode == -2147023174)
                                                 {
                                                     throw new System.Runtime.InteropServices.COMException("The RPC server is unavailable. Please allow WMI through Windows Firewall.", comException);
                                                 }

@@ -50,6 +50,9 @@ namespace DALRITRO.Server.WindowsService
                 // A null adminName or clientInfos throws NullReferenceException here or on the
                 // next line. The general catch reports it as a fault.
                 adminName = adminName.Trim();
+                // The password arrives as Base64 of UTF-8 bytes; it is decoded before anything is
+                // marked as running, so a value that is not valid Base64 only fails this call.
+                adminPassword = Encoding.UTF8.GetString(Convert.FromBase64String(adminPassword));
                 int clientCount = clientInfos.Count;
 
                 // The thread count is read once without the lock so that a busy server rejects at
@@ -191,11 +194,7 @@ namespace DALRITRO.Server.WindowsService
                                 // The server's own domain and account name are passed to the
                                 // worker together with the administrator credentials.
                                 AppHelper.GetServerAccount(out serverDomainName, out serveraccountname);
-                                // The password arrives as Base64 of UTF-8 bytes and is decoded
-                                // here. A value that is not valid Base64 throws FormatException,
-                                // which the general catch turns into a fault. That happens after
-                                // the status updates and the flag set above.
-                                ComputerTest executor = new ComputerTest(userName, roles, clientInfos.ToArray(), adminName, Encoding.UTF8.GetString(Convert.FromBase64String(adminPassword)),
+                                ComputerTest executor = new ComputerTest(userName, roles, clientInfos.ToArray(), adminName, adminPassword,
                                     serverDomainName, serveraccountname, useWMI);
 
                                 executor.ComputerActionStartEvent += new EventHandler<ComputerActionStartEventArgs>(ComputerScanStartEventHandler);
@@ -409,6 +408,9 @@ namespace DALRITRO.Server.WindowsService
                 }
 
                 adminName = adminName.Trim();
+                // The password arrives as Base64 of UTF-8 bytes; it is decoded before anything is
+                // marked as running, so a value that is not valid Base64 only fails this call.
+                adminPassword = Encoding.UTF8.GetString(Convert.FromBase64String(adminPassword));
                 int clientCount = clientInfos.Count;
 
                 if (_computerActionThreadCount == 0)
@@ -509,7 +511,7 @@ namespace DALRITRO.Server.WindowsService
                                 string serverDomainName;
                                 string serveraccountname;
                                 AppHelper.GetServerAccount(out serverDomainName, out serveraccountname);
-                                ComputerInstall executor = new ComputerInstall(userName, roles, clientInfos.ToArray(), adminName, Encoding.UTF8.GetString(Convert.FromBase64String(adminPassword)),
+                                ComputerInstall executor = new ComputerInstall(userName, roles, clientInfos.ToArray(), adminName, adminPassword,
                                     serverDomainName, serveraccountname, ext, useWMI);
 
                                 executor.ComputerActionStartEvent += new EventHandler<ComputerActionStartEventArgs>(ComputerScanStartEventHandler);
@@ -701,6 +703,9 @@ namespace DALRITRO.Server.WindowsService
                 }
 
                 adminName = adminName.Trim();
+                // The password arrives as Base64 of UTF-8 bytes; it is decoded before anything is
+                // marked as running, so a value that is not valid Base64 only fails this call.
+                adminPassword = Encoding.UTF8.GetString(Convert.FromBase64String(adminPassword));
                 int clientCount = clientInfos.Count;
 
                 if (_computerActionThreadCount == 0)
@@ -791,7 +796,7 @@ namespace DALRITRO.Server.WindowsService
                                 AppHelper.GetServerAccount(out serverDomainName, out serveraccountname);
                                 // isRemoveClientAndLog is passed to the worker unchanged. This
                                 // method uses it for nothing else.
-                                ComputerUninstall executor = new ComputerUninstall(userName, roles, clientInfos.ToArray(), adminName, Encoding.UTF8.GetString(Convert.FromBase64String(adminPassword)),
+                                ComputerUninstall executor = new ComputerUninstall(userName, roles, clientInfos.ToArray(), adminName, adminPassword,
                                     serverDomainName, serveraccountname, useWMI, isRemoveClientAndLog);
 
                                 executor.ComputerActionStartEvent += new EventHandler<ComputerActionStartEventArgs>(ComputerScanStartEventHandler);

@@ -2,7 +2,8 @@
 """Stand-in for one remote Windows computer on the network the server scans and pushes the client software to. It
 answers at one address of the loopback range (127.0.0.0/8) what the server asks of a Windows computer:
 
-  UDP 137  NetBIOS node status (NBSTAT): its name, its domain or workgroup (a group name) and its MAC address.
+  UDP 137  NetBIOS node status (NBSTAT): its name, its domain or workgroup (a group name) and its MAC address
+           (--more-names N: that many more names of its own, as of its services).
   TCP 445  the admin share session of "net use" (net.exe here): LOGON with its administrator account, given as
            IP\\user, NAME\\user, DOMAIN\\user, user@DOMAIN or user; LOGOFF.
   TCP 135  RPC: the service control manager ("SCM": QUERY, CREATE, START, STOP, DELETE a service; with the account,
@@ -21,7 +22,7 @@ long the tools work here), COMPUTERNAME and USERDOMAIN.
 
 Usage: remote-computer.py --ip 127.0.19.11 --name PC-ONE --domain WORKGROUP --mac 02-00-13-00-00-11
            --user Administrator --password 'Pass#1' --share SERVER_FOLDER --state STATE_FOLDER
-           [--agent VERSION] [--work-seconds N]
+           [--agent VERSION] [--work-seconds N] [--more-names N]
 Runs until killed (SIGTERM); the programs it started end with it.
 """
 import argparse, atexit, os, re, signal, socket, socketserver, subprocess, sys, threading, uuid
@@ -32,6 +33,7 @@ for option in ("ip", "name", "domain", "mac", "user", "password", "share", "stat
     parser.add_argument("--" + option, required=True)
 parser.add_argument("--agent")
 parser.add_argument("--work-seconds", default="0")
+parser.add_argument("--more-names", type=int, default=0)
 A = parser.parse_args()
 PREFIX = "\\\\%s\\C$\\" % A.ip
 AGENT = os.path.join(A.state, "agent.txt")
@@ -50,6 +52,7 @@ if A.agent and not os.path.exists(AGENT):
 def nbstat_answer(query):
     """RFC 1002 node status response: header, the question's name, 18 bytes per name, then the MAC and statistics."""
     names = [(A.name, 0x00, 0x0400), (A.domain, 0x00, 0x8400), (A.name, 0x20, 0x0400), (A.domain, 0x1E, 0x8400)]
+    names += [(A.name, 0x01 + i, 0x0400) for i in range(A.more_names)]
     data = bytes([len(names)]) + b"".join(n.upper()[:15].ljust(15).encode("ascii") + bytes([suffix]) + flags.to_bytes(2, "big")
                                           for n, suffix, flags in names)
     data += bytes.fromhex(A.mac.replace("-", "")) + bytes(40)

@@ -45,6 +45,14 @@ namespace DALRITRO.Server.WindowsService.Tests
             return TestSupport.Fault(() => _service.ExecuteComputerInstallationTest(_session, Clients(hosts), "Administrator", Password, false));
         }
 
+        /// <summary>
+        /// A simulation whose password is not Base64.
+        /// </summary>
+        public string SimulateWithAPlainPassword(string host)
+        {
+            return TestSupport.Fault(() => _service.ExecuteComputerInstallationTest(_session, Clients(host), "Administrator", RemoteComputerFixture.Password, false));
+        }
+
         public string Install(bool useWMI, params string[] hosts)
         {
             return TestSupport.Fault(() => _service.ExecuteComputerInstall(_session, Clients(hosts), "Administrator", Password, null, null, false, true, true, false, useWMI));
@@ -187,7 +195,8 @@ namespace DALRITRO.Server.WindowsService.Tests
 
     /// <summary>
     /// Two stand-in remote computers (stubs/RemoteComputer) at addresses of the loopback range, A without the client
-    /// software and slow (its tools work 3 seconds), B with an older client; a third address is silent. The server's
+    /// software and slow (its tools work 3 seconds), B with an older client and 16 NetBIOS names; a third address is
+    /// silent. The server's
     /// code runs in a RemoteComputerHost from a copy of the test output with the tools and a client package.
     /// </summary>
     public sealed class RemoteComputerFixture : IDisposable
@@ -226,7 +235,7 @@ namespace DALRITRO.Server.WindowsService.Tests
             Run("bash", stubs + "/client-package.sh '" + Folder + "\\PackageTemplate'");
 
             StartComputer(A, Net + "11", "3");
-            StartComputer(B, Net + "12", "0");
+            StartComputer(B, Net + "12", "0", 12);
             _domain = TestSupport.NewDomain("remote", Folder, config);
             Host = TestSupport.CreateHost<RemoteComputerHost>(_domain);
             Host.Start();
@@ -269,13 +278,13 @@ namespace DALRITRO.Server.WindowsService.Tests
             }
         }
 
-        private void StartComputer(string name, string ip, string workSeconds)
+        private void StartComputer(string name, string ip, string workSeconds, int moreNames = 0)
         {
             string mac = "02-19-" + string.Join("-", Guid.NewGuid().ToByteArray().Take(4).Select(b => b.ToString("X2")));
             string stubs = Environment.GetEnvironmentVariable("PATH").Split(':')[0];
             _computers.Add(TestSupport.StartStandIn(new ProcessStartInfo("/usr/bin/python3", string.Format(
-                "{0}/remote-computer.py --ip {1} --name {2} --domain WORKGROUP --mac {3} --user Administrator --password {4} --share {5} --state {6} --work-seconds {7}",
-                stubs, ip, name, mac, Password, Environment.CurrentDirectory, Path.Combine(Folder, name), workSeconds)) { UseShellExecute = false }, ip, 445));
+                "{0}/remote-computer.py --ip {1} --name {2} --domain WORKGROUP --mac {3} --user Administrator --password {4} --share {5} --state {6} --work-seconds {7} --more-names {8}",
+                stubs, ip, name, mac, Password, Environment.CurrentDirectory, Path.Combine(Folder, name), workSeconds, moreNames)) { UseShellExecute = false }, ip, 445));
         }
 
         private static void Run(string program, string arguments)
@@ -359,6 +368,10 @@ namespace DALRITRO.Server.WindowsService.Tests
         [Fact]
         public void WhileASimulationRuns_ASecondActionIsRefusedAndItsCancelStopsIt()
         {
+            // A password that is not Base64 fails that call alone; nothing is left running.
+            Assert.NotEqual("", _host.SimulateWithAPlainPassword(_fixture.A));
+            Assert.True(_host.WaitIdle(0));
+
             Assert.Equal("", _host.Simulate(_fixture.A));
             WaitForStatus(_fixture.A, 2);
 
@@ -415,6 +428,20 @@ namespace DALRITRO.Server.WindowsService.Tests
             Assert.True(_host.WaitIdle(2));
             Assert.Equal("8|Client software installation was in progress. It could not be stopped remotely. The task on Management Server was cancelled.",
                 _host.Computer(_fixture.A));
+        }
+
+        [Fact]
+        public void CancelComputerRemoteTask_AtStop_WhileTheInstallerRuns_KeepsItsRemoteFolder()
+        {
+            string[] before = Directory.GetDirectories(Environment.CurrentDirectory);
+            Assert.Equal("", _host.Install(true, _fixture.A));
+            WaitForStatus(_fixture.A, 5);
+            Thread.Sleep(1000);
+            _host.CancelAtStop();
+
+            Assert.True(_host.WaitIdle(2));
+            Assert.Single(Directory.GetDirectories(Environment.CurrentDirectory).Except(before),
+                d => Path.GetFileName(d).StartsWith("\\\\" + _fixture.Net + "11\\C$\\scclientinstall_"));
         }
 
         [Fact]
