@@ -127,12 +127,11 @@ namespace DALRITRO.Server.WindowsService
             }
             set
             {
-                // The file gets the value after GetSignatureRealVersion, but the cache keeps the
-                // raw value. The two can differ until the cache is cleared and the file is read
-                // again. The file is written first, so a failed write throws and leaves the cache
-                // unchanged.
-                File.WriteAllText(DatabaseVersionFile, SC.Common.SCHelper.SCHelper.GetSignatureRealVersion(value), Encoding.ASCII);
-                _databaseVersion = value;
+                // The file and the cache both get the value after GetSignatureRealVersion. The
+                // file is written first, so a failed write throws and leaves the cache unchanged.
+                string realVersion = SC.Common.SCHelper.SCHelper.GetSignatureRealVersion(value);
+                File.WriteAllText(DatabaseVersionFile, realVersion, Encoding.ASCII);
+                _databaseVersion = realVersion;
             }
         }
 

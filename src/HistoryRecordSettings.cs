@@ -121,9 +121,8 @@ namespace DALRITRO.Server.WindowsService
             if (!String.IsNullOrEmpty(check))
             {
                 int result;
-                // No range check on read, so 0 or a negative value is taken as is, while
-                // SaveSettings only accepts 1 to 365.
-                if (int.TryParse(check, out result))
+                // 0 or a negative value keeps the default; SaveSettings only accepts 1 to 365.
+                if (int.TryParse(check, out result) && result > 0)
                 {
                     settings.ClientsKeptDays = result;
                 }

@@ -208,6 +208,8 @@ namespace DALRITRO.Server.WindowsService
                 catch (Exception ex)
                 {
                     Logger.Instance.Error(ex.ToString());
+                    // A request that failed midway still gives its connection back.
+                    context.Response.Abort();
                 }
             }
         }
@@ -229,7 +231,8 @@ namespace DALRITRO.Server.WindowsService
                 return;
             }
 
-            String rawUrl = HttpUtility.UrlDecode(request.RawUrl);
+            // The path without the query string.
+            String rawUrl = HttpUtility.UrlDecode(request.Url.AbsolutePath);
             // Drops the virtual directory and its following slash, for example "/files/a/b.yaml"
             // becomes "a/b.yaml".
             rawUrl = rawUrl.Substring(_virtualDir.Length + 1);

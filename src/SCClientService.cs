@@ -1415,8 +1415,9 @@ namespace DALRITRO.Server.WindowsService
                 DateTime now = DateTime.Now;
                 if (now > domainMapTimestamp.AddDays(1))
                 {
-                    RefreshDomainMappingCache();
+                    // Stamped first: a refresh that fails is not tried again by every call that day.
                     domainMapTimestamp = now;
+                    RefreshDomainMappingCache();
                 }
 
                 exists = domainFlatToDnsMap.TryGetValue(domain, out result);

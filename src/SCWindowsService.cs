@@ -875,8 +875,16 @@ namespace DALRITRO.Server.WindowsService
                 isWholePoint = true;
             }
             // The signature settings are read once per run and shared by the update and
-            // outdated-alert steps.
-            SignatureConfigInfo info = SCWebService.GetSignatureConfigInfo();
+            // outdated-alert steps. A failed read fails those steps only, so the timer is re-enabled.
+            SignatureConfigInfo info = null;
+            try
+            {
+                info = SCWebService.GetSignatureConfigInfo();
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Error("{0}", ex);
+            }
 
             #region Fix the time problem of client
             try

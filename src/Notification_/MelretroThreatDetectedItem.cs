@@ -14,8 +14,8 @@ namespace DALRITRO.Server.WindowsService.Notification_
         public MelretroThreatDetectedItem(NotificationEngine engine, List<ClientSecurityLogInfo> clientSecurityLogList)
             : base(engine)
         {
-            // A header row is added for every item, so each batch contributes its own header line
-            // to the shared list and the total count.
+            // Each batch starts with a header row; the sender keeps the first batch's only and
+            // leaves it out of the total count.
             List<string> melretroLogList = new List<string>();
             StringBuilder title = new StringBuilder();
             title.Append("Time");

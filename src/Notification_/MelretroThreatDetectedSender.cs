@@ -60,7 +60,8 @@ namespace DALRITRO.Server.WindowsService.Notification_
         {
             lock (_syncRoot)
             {
-                this._melretroLogList.AddRange(melretroLogList);
+                // Each batch starts with its header row; the list keeps the first batch's only.
+                this._melretroLogList.AddRange(this._melretroLogList.Count == 0 ? melretroLogList : melretroLogList.Skip(1));
             }
         }
 
@@ -77,9 +78,9 @@ namespace DALRITRO.Server.WindowsService.Notification_
         /// </summary>
         public override void SendMail(Notification notificationSetting)
         {
-            // The base method sends immediately when notifications are enabled; the timer below
-            // sends the accumulated list again later.
-            base.SendMail(notificationSetting);
+            // Only the settings are taken here; the timer below sends the accumulated list, so
+            // mail goes out per timer tick and never per item.
+            PrepareSendMail(notificationSetting);
             if (_sendMailTimer == null)
             {
                 _sendMailTimer = new Timer();
@@ -97,7 +98,7 @@ namespace DALRITRO.Server.WindowsService.Notification_
         protected override string CreateDescription()
         {
             int maxDisplayCount = _threshold.MaxEventDisplayedPerAlert;
-            return GetAlertContent().Replace(MarcoConsts.ThreatDetails_Marco, CreateThreatDetailDescription(maxDisplayCount, _melretroLogList)).Replace(MarcoConsts.TotalCount_Marco, _melretroLogList.Count.ToString());
+            return GetAlertContent().Replace(MarcoConsts.ThreatDetails_Marco, CreateThreatDetailDescription(maxDisplayCount, _melretroLogList)).Replace(MarcoConsts.TotalCount_Marco, (_melretroLogList.Count - 1).ToString());
         }
 
         /// <summary>

@@ -72,9 +72,8 @@ namespace DALRITRO.Server.WindowsService.Notification_
                     {
                         foreach (string action in actionFilter)
                         {
-                            // Compared against the raw Operation, while the displayed text uses
-                            // the trimmed, translated value.
-                            if (string.Compare(action, item.Operation, true) == 0)
+                            // Compared against the trimmed Operation, as the displayed text uses.
+                            if (string.Compare(action, item.Operation.Trim(), true) == 0)
                             {
                                 needSend = true;
                                 break;

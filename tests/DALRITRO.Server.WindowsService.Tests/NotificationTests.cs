@@ -77,8 +77,45 @@ namespace DALRITRO.Server.WindowsService.Tests
             var threshold = new ThreatDetectedThreshold { MinAlertInterval = 1, MaxEventDisplayedPerAlert = 100, TrunkPeriod = 3600, MaxAlertPerTrunk = 10 };
             _service.SetThreatDetectedThreshold(_sessionID, threshold, AlertProducts.SOLSALIX);
             Assert.Equal(1, _service.GetThreatDetectedThreshold(_sessionID, AlertProducts.SOLSALIX).MinAlertInterval);
-            _service.SetNotificationInfo(_sessionID, Settings("ops@example.com", SC.Common.SCHelper.AlertTypeEnum.SOLSALIX_Threat_detected));
+            // Quarantined threats only: the agent's operation text may carry spaces.
+            Notification info = Settings("ops@example.com", SC.Common.SCHelper.AlertTypeEnum.SOLSALIX_Threat_detected);
+            info.AlertList[0].Parameters.Add(new Parameter { Name = "Quarantine", Value = "True" });
+            _service.SetNotificationInfo(_sessionID, info);
 
+            string threat = AddThreats("SOLSALIX", " Success ", 3);
+
+            // One mail lists the whole batch (other tests' threats may share it, so all are shown).
+            string mail = _smtp.WaitForMail(threat, TimeSpan.FromSeconds(90));
+            Assert.Contains(threat + ".1", mail);
+            Assert.Contains(threat + ".2", mail);
+            Assert.Contains(threat + ".3", mail);
+            Assert.Equal(1, _smtp.CountMails(threat));
+        }
+
+        [Fact]
+        public void MelretroThreatsOfTwoBatches_ArriveInOneMailWithOneHeaderAndTheirCount()
+        {
+            var threshold = new ThreatDetectedThreshold { MinAlertInterval = 1, MaxEventDisplayedPerAlert = 100, TrunkPeriod = 3600, MaxAlertPerTrunk = 10 };
+            _service.SetThreatDetectedThreshold(_sessionID, threshold, AlertProducts.MELRETRO);
+            _service.SetNotificationInfo(_sessionID, Settings("ops@example.com", SC.Common.SCHelper.AlertTypeEnum.MELRETRO_Threat_detected));
+
+            string first = AddThreats("MELRETRO", "Blocked", 2);
+            string second = AddThreats("MELRETRO", "Blocked", 2);
+
+            string mail = _smtp.WaitForMail(second, TimeSpan.FromSeconds(90));
+            Assert.Contains(first + ".1", mail);
+            string[] rows = mail.Split('\n').Where(line => line.Contains("\t")).ToArray();
+            Assert.Single(rows, row => row.StartsWith("Time\tHostName"));
+            Assert.Contains("MELRETRO detected " + (rows.Length - 1) + " threat(s)", mail);
+            Thread.Sleep(3000);
+            Assert.Equal(1, _smtp.CountMails(first));
+        }
+
+        /// <summary>
+        /// An agent's batch of threats of the product (threat names "name.1" and on); returns the name.
+        /// </summary>
+        private static string AddThreats(string product, string operation, int count)
+        {
             Guid clientID = Guid.NewGuid();
             string threat = "Trojan." + clientID.ToString("N");
             using (var connection = DataAccessHelper.OpenConnection())
@@ -89,10 +126,10 @@ namespace DALRITRO.Server.WindowsService.Tests
             try
             {
                 ClientCache.Current.Reload();
-                var logs = Enumerable.Range(1, 3).Select(i => new ClientSecurityLogInfo
+                var logs = Enumerable.Range(1, count).Select(i => new ClientSecurityLogInfo
                 {
-                    Source = "SOLSALIX", HostName = "pc-threat", IPAddress = "10.0.0." + i, Time = DateTime.Now,
-                    ThreatName = threat + "." + i, Operation = "Success", ObjectScanned = @"C:\bad" + i + ".exe"
+                    Source = product, HostName = "pc-threat", IPAddress = "10.0.0." + i, Time = DateTime.Now,
+                    ThreatName = threat + "." + i, Operation = operation, ObjectScanned = @"C:\bad" + i + ".exe"
                 }).ToList();
                 new SCClientService().BatchAddSecurityLog(clientID, logs);
             }
@@ -103,13 +140,7 @@ namespace DALRITRO.Server.WindowsService.Tests
                     connection.Execute("DELETE FROM \"ClientSecurityLogInfo\" WHERE \"ClientID\" = @clientID; DELETE FROM \"ClientInfo\" WHERE \"x_ID\" = @clientID", new { clientID });
                 }
             }
-
-            // One mail lists the whole batch (other tests' threats may share it, so all are shown).
-            string mail = _smtp.WaitForMail(threat, TimeSpan.FromSeconds(90));
-            Assert.Contains(threat + ".1", mail);
-            Assert.Contains(threat + ".2", mail);
-            Assert.Contains(threat + ".3", mail);
-            Assert.Equal(1, _smtp.CountMails(threat));
+            return threat;
         }
 
         [Fact]

@@ -78,7 +78,8 @@ namespace DALRITRO.Server.WindowsService.Tests
         }
 
         /// <summary>An agent that takes its signatures from this server: its heartbeat's signature version, and the
-        /// rules file's length as it gets it from DownloadSignatureDatabase and from the signature file server.</summary>
+        /// rules file's length as it gets it from DownloadSignatureDatabase and from the signature file server (without
+        /// and with a query string).</summary>
         public string AgentUpdate(int port)
         {
             var clientService = new SCClientService();
@@ -91,8 +92,9 @@ namespace DALRITRO.Server.WindowsService.Tests
                 server.Start();
                 using (var client = new WebClient())
                 {
+                    string url = "http://127.0.0.1:" + port + "/" + response.SignaturePath + "/rules.ref";
                     return response.SignatureVersion + " " + clientService.DownloadSignatureDatabase(clientID).Data.Length + " " +
-                        client.DownloadData("http://127.0.0.1:" + port + "/" + response.SignaturePath + "/rules.ref").Length;
+                        client.DownloadData(url).Length + " " + client.DownloadData(url + "?version=" + response.SignatureVersion).Length;
                 }
             }
             finally
@@ -264,7 +266,7 @@ namespace DALRITRO.Server.WindowsService.Tests
             Assert.Equal(512 * 1024, new FileInfo(Path.Combine(_fixture.Beside("Signature"), "rules.ref")).Length);
             Assert.Contains(UpdateFixture.Served, File.ReadAllText(Path.Combine(_fixture.Beside("PackageTemplate"), "rules.ref.yaml")));
             Assert.Equal(UpdateFixture.Served, new BusinessFacade().GetSignatureConfigInfo().Version);
-            Assert.Equal(UpdateFixture.Served + " 524288 524288", _host.AgentUpdate(TestSupport.FreePort()));
+            Assert.Equal(UpdateFixture.Served + " 524288 524288 524288", _host.AgentUpdate(TestSupport.FreePort()));
         }
 
         [Fact]
