@@ -85,11 +85,13 @@ namespace SC.Common
             {
                 using (Process process = StartHidden(fileName, arguments, null, true))
                 {
-                    var error = process.StandardError.ReadToEndAsync();
+                    // Read without the thread pool, which a stopping server no longer runs (the tools
+                    // called here write little to their error output).
                     string output = process.StandardOutput.ReadToEnd();
+                    string error = process.StandardError.ReadToEnd();
                     process.WaitForExit();
                     exitCode = process.ExitCode;
-                    return output + error.Result;
+                    return output + error;
                 }
             }
             catch (Exception ex)

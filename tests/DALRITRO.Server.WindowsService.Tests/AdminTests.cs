@@ -79,6 +79,29 @@ namespace DALRITRO.Server.WindowsService.Tests
         }
 
         [Fact]
+        public void ChangeFlags_ReachTheOtherSessionsWhileSessionsComeAndGo()
+        {
+            string other = Session.Current.CreateSession("t", Guid.NewGuid(), 0, new List<Guid>(), "10.0.0.7");
+            // Sessions end while a change is told to all of them (bounded: 20000 of each).
+            var churn = new Thread(() =>
+            {
+                for (int i = 0; i < 20000; i++)
+                {
+                    Session.Current.DestroySession(Session.Current.CreateSession("t", Guid.NewGuid(), 0, new List<Guid>(), "10.0.0.7"));
+                }
+            });
+            churn.Start();
+            for (int i = 0; i < 20000 && churn.IsAlive; i++)
+            {
+                Session.Current.SetNotifyDataType(_adminSession, NotifyDataTypeEnum.RefreshClient);
+            }
+            churn.Join();
+
+            Assert.Equal(NotifyDataTypeEnum.RefreshClient, _service.GetNotifyDataType(other) & NotifyDataTypeEnum.RefreshClient);
+            Assert.Equal(NotifyDataTypeEnum.None, _service.GetNotifyDataType(other));
+        }
+
+        [Fact]
         public void LimitedAdmin_IsRefusedACallItHasNoRightTo()
         {
             AdminInfo admin = CreateLocalAdmin(1L << (int)FunctionEnum.ViewInformation, "Pass#1");

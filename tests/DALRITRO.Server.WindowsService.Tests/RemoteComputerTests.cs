@@ -126,11 +126,11 @@ namespace DALRITRO.Server.WindowsService.Tests
         }
 
         /// <summary>
-        /// "status|result" of the listed computer, or null.
+        /// "status|result" of the listed computer (by name or address), or null.
         /// </summary>
         public string Computer(string host)
         {
-            return Result(true).ComputerList.Where(c => c.HostName == host).Select(c => c.Status + "|" + c.ExecutionResult).SingleOrDefault();
+            return Result(true).ComputerList.Where(c => c.HostName == host || c.IPAddress == host).Select(c => c.Status + "|" + c.ExecutionResult).SingleOrDefault();
         }
 
         /// <summary>
@@ -180,8 +180,8 @@ namespace DALRITRO.Server.WindowsService.Tests
 
         private static List<RemoteInstallClientInfo> Clients(params string[] hosts)
         {
-            // In the order given: the worker takes them in that order.
-            return hosts.Select(h => SCWebService.FoundComputerList.Values.Single(c => c.HostName == h)).Select(c => new RemoteInstallClientInfo
+            // In the order given (by name or address): the worker takes them in that order.
+            return hosts.Select(h => SCWebService.FoundComputerList.Values.Single(c => c.HostName == h || c.IPAddress == h)).Select(c => new RemoteInstallClientInfo
             {
                 ID = c.ID, MacAddress = c.MacAddress, HostName = c.HostName, IPAddress = c.IPAddress
             }).ToList();
@@ -194,10 +194,9 @@ namespace DALRITRO.Server.WindowsService.Tests
     }
 
     /// <summary>
-    /// Two stand-in remote computers (stubs/RemoteComputer) at addresses of the loopback range, A without the client
-    /// software and slow (its tools work 3 seconds), B with an older client and 16 NetBIOS names; a third address is
-    /// silent. The server's
-    /// code runs in a RemoteComputerHost from a copy of the test output with the tools and a client package.
+    /// Stand-in remote computers (stubs/RemoteComputer) at addresses of the loopback range: A without the client
+    /// software and slow (its tools work 3 seconds), B with an older client and 16 NetBIOS names, and at .14 and .15
+    /// two without a name, the first with an older client; the address .13 is silent. The server's code runs in a RemoteComputerHost from a copy of the test output with the tools and a client package.
     /// </summary>
     public sealed class RemoteComputerFixture : IDisposable
     {
@@ -236,6 +235,9 @@ namespace DALRITRO.Server.WindowsService.Tests
 
             StartComputer(A, Net + "11", "3");
             StartComputer(B, Net + "12", "0", 12);
+            // Two computers whose names are not known (an empty one), C with an older client.
+            StartComputer("\"\"", Net + "14", "0", 0, "C");
+            StartComputer("\"\"", Net + "15", "0", 0, "D");
             _domain = TestSupport.NewDomain("remote", Folder, config);
             Host = TestSupport.CreateHost<RemoteComputerHost>(_domain);
             Host.Start();
@@ -246,9 +248,15 @@ namespace DALRITRO.Server.WindowsService.Tests
         /// </summary>
         public void ResetComputers()
         {
-            File.Delete(Path.Combine(Folder, A, "agent.txt"));
-            File.WriteAllText(Path.Combine(Folder, B, "agent.txt"), "ManagedClientVersion=0.9.0.0\nSolsalixVersion=0.9.0.0\nMbaeVersion=0.9.0.0\n" +
-                "ServerAddress=old-server.example.com\nServerPort=18080\nClientID=" + Guid.NewGuid() + "\n");
+            foreach (string computer in new[] { A, "D" })
+            {
+                File.Delete(Path.Combine(Folder, computer, "agent.txt"));
+            }
+            foreach (string computer in new[] { B, "C" })
+            {
+                File.WriteAllText(Path.Combine(Folder, computer, "agent.txt"), "ManagedClientVersion=0.9.0.0\nSolsalixVersion=0.9.0.0\nMbaeVersion=0.9.0.0\n" +
+                    "ServerAddress=old-server.example.com\nServerPort=18080\nClientID=" + Guid.NewGuid() + "\n");
+            }
         }
 
         public void Dispose()
@@ -278,13 +286,13 @@ namespace DALRITRO.Server.WindowsService.Tests
             }
         }
 
-        private void StartComputer(string name, string ip, string workSeconds, int moreNames = 0)
+        private void StartComputer(string name, string ip, string workSeconds, int moreNames = 0, string state = null)
         {
             string mac = "02-19-" + string.Join("-", Guid.NewGuid().ToByteArray().Take(4).Select(b => b.ToString("X2")));
             string stubs = Environment.GetEnvironmentVariable("PATH").Split(':')[0];
             _computers.Add(TestSupport.StartStandIn(new ProcessStartInfo("/usr/bin/python3", string.Format(
                 "{0}/remote-computer.py --ip {1} --name {2} --domain WORKGROUP --mac {3} --user Administrator --password {4} --share {5} --state {6} --work-seconds {7} --more-names {8}",
-                stubs, ip, name, mac, Password, Environment.CurrentDirectory, Path.Combine(Folder, name), workSeconds, moreNames)) { UseShellExecute = false }, ip, 445));
+                stubs, ip, name, mac, Password, Environment.CurrentDirectory, Path.Combine(Folder, state ?? name), workSeconds, moreNames)) { UseShellExecute = false }, ip, 445));
         }
 
         private static void Run(string program, string arguments)
@@ -363,6 +371,27 @@ namespace DALRITRO.Server.WindowsService.Tests
             Assert.Equal("6|Simulation passed.", _host.Computer(_fixture.A));
             Assert.Equal("7|Simulation failed. " + OlderClient, _host.Computer(_fixture.B));
             Assert.Equal("7|Simulation failed. " + OlderClient, _host.Stored(_fixture.B));
+        }
+
+        [Fact]
+        public void Simulation_OfTwoComputersWithoutNames_TestsEachOfThem()
+        {
+            string c = _fixture.Net + "14", d = _fixture.Net + "15";
+            try
+            {
+                Assert.Equal("", _host.ScanList(new[] { c, d }, true, true, true));
+                Assert.True(_host.WaitIdle(60));
+                Assert.Equal("", _host.Simulate(c, d));
+                Assert.True(_host.WaitIdle(60));
+
+                Assert.Equal("7|Simulation failed. " + OlderClient, _host.Computer(c));
+                Assert.Equal("6|Simulation passed.", _host.Computer(d));
+            }
+            finally
+            {
+                _host.Remove(c);
+                _host.Remove(d);
+            }
         }
 
         [Fact]
