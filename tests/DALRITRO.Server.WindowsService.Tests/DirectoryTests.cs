@@ -54,7 +54,32 @@ namespace DALRITRO.Server.WindowsService.Tests
         public string ConvertNetbiosToDns(string domain)
         {
             MethodInfo convert = typeof(SCClientService).GetMethod("ConvertNetbiosToDns", BindingFlags.NonPublic | BindingFlags.Instance);
-            return (string)convert.Invoke(new SCClientService(), new object[] { "PC1", domain, (bool?)true, false });
+            try
+            {
+                return (string)convert.Invoke(new SCClientService(), new object[] { "PC1", domain, (bool?)true, false });
+            }
+            catch (TargetInvocationException ex)
+            {
+                return ex.InnerException.GetType().Name;
+            }
+        }
+
+        /// <summary>
+        /// Two agents' conversions after the daily refresh of the mapping, with a query password the directory refuses.
+        /// </summary>
+        public string[] ConvertTwiceWithARefusedQueryAccount(string domain)
+        {
+            AppHelper.DomainAdminPassword = "wrong";
+            SCClientService.ResetDomainMappingCache();
+            try
+            {
+                return new[] { ConvertNetbiosToDns(domain), ConvertNetbiosToDns(domain) };
+            }
+            finally
+            {
+                AppHelper.DomainAdminPassword = "Query#Pass1";
+                SCClientService.ResetDomainMappingCache();
+            }
         }
 
         public Guid? GetADGuidComputer(string hostName)
@@ -436,6 +461,11 @@ namespace DALRITRO.Server.WindowsService.Tests
         {
             Assert.Equal("partner.example.org", _directory.InDomain.ConvertNetbiosToDns("PARTNER"));
             Assert.Equal("corp.example.com", _directory.InDomain.ConvertNetbiosToDns("CORP"));
+
+            // A refresh that fails is not tried again by the next agent that day; that agent keeps its NetBIOS name.
+            string[] answers = _directory.InDomain.ConvertTwiceWithARefusedQueryAccount("PARTNER");
+            Assert.NotEqual("partner.example.org", answers[0]);
+            Assert.Equal("PARTNER", answers[1]);
         }
 
         [Fact]
