@@ -196,7 +196,8 @@ namespace DALRITRO.Server.WindowsService.Tests
     /// <summary>
     /// Stand-in remote computers (stubs/RemoteComputer) at addresses of the loopback range: A without the client
     /// software and slow (its tools work 3 seconds), B with an older client and 16 NetBIOS names, and at .14 and .15
-    /// two without a name, the first with an older client; the address .13 is silent. The server's code runs in a RemoteComputerHost from a copy of the test output with the tools and a client package.
+    /// two without a name, the first with an older client; the address .13 is silent. The server's code runs in a
+    /// RemoteComputerHost from a copy of the test output with the tools and a client package.
     /// </summary>
     public sealed class RemoteComputerFixture : IDisposable
     {
