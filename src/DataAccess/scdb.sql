@@ -2,7 +2,7 @@
 -- Loaded by setup-database.sh into a new, empty database as the role that owns it; psql variable
 -- admin_password holds the built-in Admin's first password.
 -- Tables and columns are named after the model classes (DALRITRO.Server.Model) and their properties, quoted to keep
--- the case. Later issues add the tables and columns their jobs store.
+-- the case. The sections after the start data add the tables and columns of each job.
 
 -- The schema version; ValidateDatabase compares it with appSettings DatabaseVersion.
 CREATE TABLE "DatabaseVersionInfo" (
@@ -123,7 +123,7 @@ VALUES ('B40FB42E-694C-46FC-B370-14AEE634654E', 1, 'System', 'Default Policy', t
   <SignatureUpdater><IsFromMEEServer>true</IsFromMEEServer></SignatureUpdater>
 </PolicyContentInfo>');
 
--- #13 Notifications and syslog
+-- Notifications and syslog
 -- Notification: the e-mail notification settings, one row (none: defaults, notifications off). "NotificationContent" is
 -- the whole Notification as XmlSerializer writes it, its SMTP password encrypted with AESEncryption's own key.
 CREATE TABLE "Notification" (
@@ -156,7 +156,7 @@ CREATE TABLE "SyslogConfiguration" (
 INSERT INTO "SyslogConfiguration" ("x_ID", "Enabled", "Port", "Protocol", "PayloadFormat", "Facility", "Severity", "ApplicationName")
 VALUES (1, false, 514, 0, 0, 1, 6, 'DALRITRO');
 
--- #10 agents
+-- Agents
 -- What the agents report on the client row: Status is a StatusEnum; IsOnline and x_LastCommunicationTime are the
 -- server's judgement of contact (ClientCache.JudgeClientStatus).
 ALTER TABLE "ClientInfo"
@@ -220,11 +220,11 @@ CREATE TABLE "ClientSecurityLogInfo" (
 CREATE INDEX "IX_ClientSecurityLogInfo_ClientID" ON "ClientSecurityLogInfo" ("ClientID", "Time");
 CREATE INDEX "IX_ClientSecurityLogInfo_Time" ON "ClientSecurityLogInfo" ("Time");
 
--- #11 Client groups, clients and policies
+-- Client groups, clients and policies
 -- PolicyDeploymentInfo.IsAllClients of each policy (SetPolicyDeployment).
 ALTER TABLE "PolicyInfo" ADD COLUMN "IsAllClients" boolean NOT NULL DEFAULT false;
 
--- #12 statistics
+-- Statistics
 -- ClientStatistics: the snapshot of the clients DoClientStatistic stores each night for the dated statistics: per day
 -- and client group, the number of clients of each "Kind" and "Name" (policy statistics: name and "Version"). Kinds:
 -- Total (Name: the group's name), SOLSALIX, MBAE, Online, DatabaseVersion, PolicyVersion, PM, MBAEState, Deployment.
@@ -259,7 +259,7 @@ CREATE TABLE "ThreatStatistics" (
     PRIMARY KEY ("Day", "GroupID", "Kind")
 );
 
--- #16 licensing
+-- Licensing
 -- ProductLicense: the licence key of each product (ProductSettings' product code) and its state with the licence server:
 -- Unredeemed (saved, the licence server has not answered yet), Invalid or NotFound (refused by the licence server).
 CREATE TABLE "ProductLicense" (
@@ -269,7 +269,7 @@ CREATE TABLE "ProductLicense" (
     "Updated" timestamp NOT NULL
 );
 
--- #15 updates
+-- Updates
 -- SignatureConfigInfo: the signature update settings, one row: the version, date ("Timestamp", ticks of the meta file's
 -- date:) and time of the last download from the update server; the schedule ("AutoDownloadInterval", an
 -- UpdateIntervalEnum; NULL: manual downloads only) and the proxy (ProxyServerInfo; "Password" encrypted with
@@ -290,7 +290,7 @@ CREATE TABLE "SignatureConfigInfo" (
 INSERT INTO "SignatureConfigInfo" ("x_ID", "Timestamp", "LastUpdateTime", "AutoDownloadInterval", "IsUseProxyServer", "IsNeedAuthentication")
 VALUES (1, 0, '0001-01-01', 9, false, false);
 
--- #19 remote computers
+-- Remote computers
 -- RemoteInstallClientInfo: the computers found by network scans ("Status": a RemoteComputerStatusEnum value, 99 more
 -- when ignored); "Action" and "ActionTime": the last remote action (RemoteComputerActionEnum) started on it.
 CREATE TABLE "RemoteInstallClientInfo" (
