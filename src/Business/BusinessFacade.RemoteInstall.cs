@@ -142,16 +142,16 @@ namespace DALRITRO.Server.Business
         {
             var resets = new[]
             {
-                new { From = new short[] { 1, 2 }, To = RemoteComputerStatusEnum.SimulateCancelling, Text = "The simulation task was cancelled." },
-                new { From = new short[] { 4, 5 }, To = RemoteComputerStatusEnum.InstallCancelling, Text = "The installation task was cancelled." },
-                new { From = new short[] { 10, 11 }, To = RemoteComputerStatusEnum.UninstallCancelling, Text = "The uninstallation task was cancelled." }
+                new { From = new[] { RemoteComputerStatusEnum.Simulating, RemoteComputerStatusEnum.InSimulation }, To = RemoteComputerStatusEnum.SimulateCancelling, Text = "The simulation task was cancelled." },
+                new { From = new[] { RemoteComputerStatusEnum.InstallQueue, RemoteComputerStatusEnum.Installing }, To = RemoteComputerStatusEnum.InstallCancelling, Text = "The installation task was cancelled." },
+                new { From = new[] { RemoteComputerStatusEnum.UninstallQueue, RemoteComputerStatusEnum.Uninstalling }, To = RemoteComputerStatusEnum.UninstallCancelling, Text = "The uninstallation task was cancelled." }
             };
             using (var connection = DataAccessHelper.OpenConnection())
             {
                 foreach (var reset in resets)
                 {
                     connection.Execute("UPDATE \"RemoteInstallClientInfo\" SET \"Status\" = @to, \"ExecutionResult\" = @text WHERE \"Status\" = ANY(@from)",
-                        new { to = (short)reset.To, text = reset.Text, from = reset.From });
+                        new { to = (short)reset.To, text = reset.Text, from = reset.From.Select(s => (short)s).ToArray() });
                 }
             }
         }
