@@ -70,7 +70,7 @@ namespace DALRITRO.Server.Business
                 catch (COMException ex)
                 {
                     Logger.Instance.Error(ex, "Error synchronizing the client group of OU {0}: {1}", ou.FullPath, ex);
-                    if (ex.ErrorCode != unchecked((int)0x80072030))
+                    if (ex.ErrorCode != ADHelper.NoSuchObject)
                     {
                         continue;
                     }

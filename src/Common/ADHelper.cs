@@ -21,7 +21,7 @@ namespace SC.Common
         // Novell.Directory.Ldap) to the directory server that appSettings "DirectoryServer" names ("host:port";
         // unset: the domain's DNS name on port 389). A domain "a.b" is the naming context "DC=a,DC=b"; an account
         // name ("DOMAIN\name", "name@domain" or "name") is found by its sAMAccountName before binding with its DN.
-        private const int NoSuchObject = unchecked((int)0x80072030);
+        internal const int NoSuchObject = unchecked((int)0x80072030);
         private const int OperationsError = unchecked((int)0x80072020);
         private const string ServerDownMessage = "The server is not operational.";
         private const string LogonFailureMessage = "Logon failure: unknown user name or bad password.";
