@@ -348,7 +348,7 @@ namespace SC.Common
                     {
                         throw new COMException(LogonFailureMessage, (int)ADErrorCode.AD_INVALIDCREDENTIAL);
                     }
-                    Call(() => { Connection.Bind(3, account.DN, _password); return true; });
+                    Call(() => { Connection.Bind(LdapConnection.Ldap_V3, account.DN, _password); return true; });
                     _bound = true;
                 }
                 return Connection;
