@@ -260,8 +260,8 @@ namespace DALRITRO.Server.Business
         {
             lock (_syncRoot)
             {
-                bool flag;
-                return !_commandFlags.TryGetValue(clientID, out flag) || flag;
+                bool commandsWait;
+                return !_commandFlags.TryGetValue(clientID, out commandsWait) || commandsWait;
             }
         }
 
