@@ -854,8 +854,8 @@ namespace DALRITRO.Server.WindowsService
             if (currentTime.Hour == 0)
             {
                 //Only once within the midnight hour
-                if (!LastMidnightTime.HasValue || (currentTime.Ticks / 36000000000 !=
-                    LastMidnightTime.Value.Ticks / 36000000000))
+                if (!LastMidnightTime.HasValue || (currentTime.Ticks / TimeSpan.TicksPerHour !=
+                    LastMidnightTime.Value.Ticks / TimeSpan.TicksPerHour))
                 {
                     LastMidnightTime = currentTime;
                     isMidnight = true;
@@ -868,8 +868,8 @@ namespace DALRITRO.Server.WindowsService
             // The same hour-bucket comparison gates the hourly client and database maintenance. A
             // null LastWholePoint, which OnStart sets, makes the first run after start count as a
             // new hour.
-            if (!LastWholePoint.HasValue || currentTime.Ticks / 36000000000 !=
-                    this.LastWholePoint.Value.Ticks / 36000000000)
+            if (!LastWholePoint.HasValue || currentTime.Ticks / TimeSpan.TicksPerHour !=
+                    this.LastWholePoint.Value.Ticks / TimeSpan.TicksPerHour)
             {
                 LastWholePoint = currentTime;
                 isWholePoint = true;
@@ -990,8 +990,8 @@ namespace DALRITRO.Server.WindowsService
             // day index. LastSendSignatureOutdateAlert only advances when a notification is
             // actually queued, so on other days with no alert, later runs that same day check
             // again.
-            if (!LastSendSignatureOutdateAlert.HasValue || currentTime.Ticks / 864000000000 !=
-                   this.LastSendSignatureOutdateAlert.Value.Ticks / 864000000000)
+            if (!LastSendSignatureOutdateAlert.HasValue || currentTime.Ticks / TimeSpan.TicksPerDay !=
+                   this.LastSendSignatureOutdateAlert.Value.Ticks / TimeSpan.TicksPerDay)
             {
                 #region Signature update notification
                 try
@@ -1149,7 +1149,7 @@ namespace DALRITRO.Server.WindowsService
             // The threshold is the outdated-day count converted to ticks. For example, 3 days adds
             // 2,592,000,000,000 ticks to the last up-to-date time. A MinValue start time is
             // therefore always past the threshold.
-            if (inspectionTime.Ticks >= thresholdDateTime.Value.Ticks + (864000000000 * outdatedDaysThreshold))
+            if (inspectionTime.Ticks >= thresholdDateTime.Value.Ticks + (TimeSpan.TicksPerDay * outdatedDaysThreshold))
             {
                 SignatureOutdatedItem item = new SignatureOutdatedItem(NotificationEngine.Current, thresholdDateTime.Value);
 
