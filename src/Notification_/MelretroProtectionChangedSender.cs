@@ -28,8 +28,8 @@ namespace DALRITRO.Server.WindowsService.Notification_
         protected override string CreateDescription()
         {
             // The status placeholder becomes "ON" or "OFF" from the new policy's flag.
-            return GetAlertContent().Replace(MarcoConsts.PolicyName_Marco, _policyName)
-                .Replace(MarcoConsts.ProtectionStatus_Marco, _newMelretroProtectionIsEnabled ? "ON" : "OFF");
+            return GetAlertContent().Replace(MacroConsts.PolicyName_Macro, _policyName)
+                .Replace(MacroConsts.ProtectionStatus_Macro, _newMelretroProtectionIsEnabled ? "ON" : "OFF");
         }
 
         /// <summary>

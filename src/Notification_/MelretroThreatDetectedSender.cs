@@ -98,7 +98,7 @@ namespace DALRITRO.Server.WindowsService.Notification_
         protected override string CreateDescription()
         {
             int maxDisplayCount = _threshold.MaxEventDisplayedPerAlert;
-            return GetAlertContent().Replace(MarcoConsts.ThreatDetails_Marco, CreateThreatDetailDescription(maxDisplayCount, _melretroLogList)).Replace(MarcoConsts.TotalCount_Marco, (_melretroLogList.Count - 1).ToString());
+            return GetAlertContent().Replace(MacroConsts.ThreatDetails_Macro, CreateThreatDetailDescription(maxDisplayCount, _melretroLogList)).Replace(MacroConsts.TotalCount_Macro, (_melretroLogList.Count - 1).ToString());
         }
 
         /// <summary>

@@ -26,8 +26,8 @@ namespace DALRITRO.Server.WindowsService.Notification_
         protected override string CreateDescription()
         {
             // "%OPERATION%" becomes "Install" or "Uninstall".
-            return GetAlertContent().Replace(MarcoConsts.Operation_Marco, _isInstall ? "Install" : "Uninstall")
-                .Replace(MarcoConsts.ClientName_Marco, _clients);
+            return GetAlertContent().Replace(MacroConsts.Operation_Macro, _isInstall ? "Install" : "Uninstall")
+                .Replace(MacroConsts.ClientName_Macro, _clients);
         }
 
         /// <summary>

@@ -31,7 +31,7 @@ namespace DALRITRO.Server.WindowsService.Notification_
                     addressArr[0],
                     addressArr[1],
                     addressArr[2]);
-            return GetAlertContent().Replace(MarcoConsts.ServerAddressDetails_Marco, addressDetails);
+            return GetAlertContent().Replace(MacroConsts.ServerAddressDetails_Macro, addressDetails);
         }
 
         /// <summary>

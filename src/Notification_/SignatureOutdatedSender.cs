@@ -32,7 +32,7 @@ namespace DALRITRO.Server.WindowsService.Notification_
             string description = GetAlertContent();
             // The days are rounded rather than truncated; for example, 2.6 days becomes 3.
             int notUpdateDays = Convert.ToInt32((DateTime.Now - _lastCheckSignatureTime).TotalDays);
-            return description.Replace(MarcoConsts.Days_Marco, notUpdateDays.ToString());
+            return description.Replace(MacroConsts.Days_Macro, notUpdateDays.ToString());
         }
     }
 }

@@ -107,7 +107,7 @@ namespace DALRITRO.Server.WindowsService.Notification_
             // Caps how many lines appear in the body; the total-count placeholder still reports
             // every batched entry.
             int maxDisplayCount = _threshold.MaxEventDisplayedPerAlert;
-            return GetAlertContent().Replace(MarcoConsts.ThreatDetails_Marco, CreateThreatDetailDescription(maxDisplayCount, _solsalixLogList)).Replace(MarcoConsts.TotalCount_Marco, _solsalixLogList.Count.ToString());
+            return GetAlertContent().Replace(MacroConsts.ThreatDetails_Macro, CreateThreatDetailDescription(maxDisplayCount, _solsalixLogList)).Replace(MacroConsts.TotalCount_Macro, _solsalixLogList.Count.ToString());
         }
 
         /// <summary>

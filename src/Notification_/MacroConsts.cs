@@ -4,101 +4,101 @@ namespace DALRITRO.Server.WindowsService.Notification_
     /// Placeholders replaced in alert templates by plain string replacement, which is
     /// case-sensitive; each sender replaces only the ones it knows about.
     /// </summary>
-    public class MarcoConsts
+    public class MacroConsts
     {
         /// <summary>
         /// %TOTAL_COUNT%
         /// </summary>
-        public const string TotalCount_Marco = "%TOTAL_COUNT%";
+        public const string TotalCount_Macro = "%TOTAL_COUNT%";
 
         /// <summary>
         /// %THREAT_DETAILS%
         /// </summary>
-        public const string ThreatDetails_Marco = "%THREAT_DETAILS%";
+        public const string ThreatDetails_Macro = "%THREAT_DETAILS%";
 
         /// <summary>
         /// %DAYS%
         /// </summary>
-        public const string Days_Marco = "%DAYS%";
+        public const string Days_Macro = "%DAYS%";
 
         /// <summary>
         /// %SIGNATURE_VERSION%
         /// </summary>
-        public const string SignatureVersion_Marco   = "%SIGNATURE_VERSION%";
+        public const string SignatureVersion_Macro   = "%SIGNATURE_VERSION%";
 
         /// <summary>
         /// %OPERATION%Regular expression substitution
         /// </summary>
-        public const string Operation_Marco = "%OPERATION%";
+        public const string Operation_Macro = "%OPERATION%";
 
         /// <summary>
         /// %USER_TYPE%
         /// </summary>
-        public const string UserType_Marco = "%USER_TYPE%";
+        public const string UserType_Macro = "%USER_TYPE%";
 
         /// <summary>
         /// %USER_NAME%
         /// </summary>
-        public const string Username_Marco = "%USER_NAME%";
+        public const string Username_Macro = "%USER_NAME%";
 
         /// <summary>
         /// %CLIENT_NAME%
         /// </summary>
-        public const string ClientName_Marco = "%CLIENT_NAME%";
+        public const string ClientName_Macro = "%CLIENT_NAME%";
 
         /// <summary>
         /// %POLICY_NAME%
         /// </summary>
-        public const string PolicyName_Marco = "%POLICY_NAME%";
+        public const string PolicyName_Macro = "%POLICY_NAME%";
 
         /// <summary>
         /// %GROUP_NAME%
         /// </summary>
-        public const string GroupName_Marco = "%GROUP_NAME%";
+        public const string GroupName_Macro = "%GROUP_NAME%";
 
         /// <summary>
         /// %UPDATED_COUNT%
         /// </summary>
-        public const string UpdatedCount_Marco = "%UPDATED_COUNT%";
+        public const string UpdatedCount_Macro = "%UPDATED_COUNT%";
 
         /// <summary>
         /// %DELETED_COUNT%
         /// </summary>
-        public const string DeletedCount_Marco = "%DELETED_COUNT%";
+        public const string DeletedCount_Macro = "%DELETED_COUNT%";
 
         /// <summary>
         /// %COMMAND_TYPE%
         /// </summary>
-        public const string CommandType_Marco = "%COMMAND_TYPE%";
+        public const string CommandType_Macro = "%COMMAND_TYPE%";
         
         /// <summary>
         /// %TARGET_TYPE%
         /// </summary>
-        public const string TargetType_Marco = "%TARGET_TYPE%";
+        public const string TargetType_Macro = "%TARGET_TYPE%";
 
         /// <summary>
         /// %TARGET%
         /// </summary>
-        public const string Target_Marco = "%TARGET%";
+        public const string Target_Macro = "%TARGET%";
 
         /// <summary>
         /// %PROTECTION_STATUS%
         /// </summary>
-        public const string ProtectionStatus_Marco = "%PROTECTION_STATUS%";
+        public const string ProtectionStatus_Macro = "%PROTECTION_STATUS%";
 
         /// <summary>
         /// %SERVER_ADDRESS_DETAILS%
         /// </summary>
-        public const string ServerAddressDetails_Marco = "%SERVER_ADDRESS_DETAILS%";
+        public const string ServerAddressDetails_Macro = "%SERVER_ADDRESS_DETAILS%";
 
         /// <summary>
         /// %DATABASE_SIZE%
         /// </summary>
-        public const string DatabaseSize_Marco = "%DATABASE_SIZE%";
+        public const string DatabaseSize_Macro = "%DATABASE_SIZE%";
 
         /// <summary>
         /// %DATABASE_MAX_SIZE%
         /// </summary>
-        public const string DatabaseMaxSize_Marco = "%DATABASE_MAX_SIZE%";
+        public const string DatabaseMaxSize_Macro = "%DATABASE_MAX_SIZE%";
     }
 }
