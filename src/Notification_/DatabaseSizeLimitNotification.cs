@@ -23,10 +23,10 @@ namespace DALRITRO.Server.WindowsService.Notification_
         {
             string contentTemplate = GetAlertContent();
             // Bytes to GB with two decimals. For example, 5368709120 bytes becomes 5.00GB.
-            string s1 = String.Format("{0}GB", ((double)_databaseSize/1024/1024/1024).ToString("0.00"));
-            string content = contentTemplate.Replace("%DATABASE_SIZE%", s1);
-            string s2 = String.Format("{0}GB", ((double)_setting.AlertMaxDatabaseLimit/1024/1024/1024).ToString("0.00"));
-            return content.Replace("%DATABASE_MAX_SIZE%", s2);
+            string databaseSize = String.Format("{0}GB", ((double)_databaseSize/1024/1024/1024).ToString("0.00"));
+            string content = contentTemplate.Replace(MacroConsts.DatabaseSize_Macro, databaseSize);
+            string maxDatabaseSize = String.Format("{0}GB", ((double)_setting.AlertMaxDatabaseLimit/1024/1024/1024).ToString("0.00"));
+            return content.Replace(MacroConsts.DatabaseMaxSize_Macro, maxDatabaseSize);
         }
 
         #endregion

@@ -25,7 +25,7 @@ namespace DALRITRO.Server.WindowsService.Notification_
 
         protected override string CreateDescription()
         {
-            return GetAlertContent().Replace("%POLICY_NAME%", _policyName).Replace("%PROTECTION_STATUS%", _newMbaeProtectionIsEnabled ? "ON" : "OFF");
+            return GetAlertContent().Replace(MacroConsts.PolicyName_Macro, _policyName).Replace(MacroConsts.ProtectionStatus_Macro, _newMbaeProtectionIsEnabled ? "ON" : "OFF");
         }
         #endregion
     }

@@ -83,10 +83,10 @@ namespace DALRITRO.Server.WindowsService.Notification_
         {
             // Only MaxEventDisplayedPerAlert entries are listed in detail, but TOTAL_COUNT reports
             // every pending entry.
-            int once = _threshold.MaxEventDisplayedPerAlert;
+            int maxDisplayCount = _threshold.MaxEventDisplayedPerAlert;
             return GetAlertContent()
-                .Replace("%THREAT_DETAILS%", CreateThreatDetailDescription(once, _mbaeLogList))
-                .Replace("%TOTAL_COUNT%",_mbaeLogList.Count.ToString());
+                .Replace(MacroConsts.ThreatDetails_Macro, CreateThreatDetailDescription(maxDisplayCount, _mbaeLogList))
+                .Replace(MacroConsts.TotalCount_Macro, _mbaeLogList.Count.ToString());
         }
         #endregion
 
