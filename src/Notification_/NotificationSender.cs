@@ -287,11 +287,11 @@ namespace DALRITRO.Server.WindowsService.Notification_
             // gives the head one extra line. For example, a maximum of 5 over 10 entries shows
             // lines 1 to 3, "...", then lines 9 and 10.
             int halfMaxDisplayCount = maxDisplayRecords / 2;
-            int beforeStart;
-            int afterStart;
+            int headCount;
+            int tailCount;
             int threatsCount = threats.Count;
-            beforeStart = maxDisplayRecords % 2 == 0 ? halfMaxDisplayCount : halfMaxDisplayCount + 1;
-            afterStart = halfMaxDisplayCount;
+            headCount = maxDisplayRecords % 2 == 0 ? halfMaxDisplayCount : halfMaxDisplayCount + 1;
+            tailCount = halfMaxDisplayCount;
 
             int i = 0;
             StringBuilder result = new StringBuilder(Environment.NewLine);
@@ -300,11 +300,11 @@ namespace DALRITRO.Server.WindowsService.Notification_
                 i++;
                 // When the list fits within the maximum, every line is shown and no ellipsis is
                 // added.
-                if (beforeStart >= i || i > threatsCount - afterStart)
+                if (headCount >= i || i > threatsCount - tailCount)
                 {
                     result.AppendLine(threat);
                 }
-                else if (i == beforeStart + 1)
+                else if (i == headCount + 1)
                 {
                     result.AppendLine("...");
                 }
