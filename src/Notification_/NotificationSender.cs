@@ -125,7 +125,7 @@ namespace DALRITRO.Server.WindowsService.Notification_
             }
 
             _senderEmail = notificationSetting.EmailNotification.EmailFormat.SenderEmail;
-            _recipents = notificationSetting.EmailNotification.Recipients;
+            _recipients = notificationSetting.EmailNotification.Recipients;
 
             if (!string.IsNullOrEmpty(notificationSetting.EmailNotification.EmailFormat.SenderName))
             {
@@ -163,7 +163,7 @@ namespace DALRITRO.Server.WindowsService.Notification_
 
             // The subject is the prefix plus a space and the template subject, for example "Draberia
             // Alert: <subject>".
-            Utility.SendMail(_senderEmail, _senderName, _recipents, String.Format("{0} {1}", _subjectPrefix, GetAlertSubject()), CreateEmailContent(),
+            Utility.SendMail(_senderEmail, _senderName, _recipients, String.Format("{0} {1}", _subjectPrefix, GetAlertSubject()), CreateEmailContent(),
                 _smtpServer, _smtpPort, _authenticationRequired, _username, _password, _enableSSL);
 
             Logger.Instance.Info(String.Format("Send {0} email completed.", _logMessage));
@@ -317,7 +317,7 @@ namespace DALRITRO.Server.WindowsService.Notification_
         /// </summary>
         protected string _senderName;
         protected string _senderEmail;
-        protected string _recipents;
+        protected string _recipients;
         protected string _subjectPrefix;
         protected string _username;
         protected string _password;
