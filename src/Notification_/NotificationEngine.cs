@@ -214,10 +214,10 @@ namespace DALRITRO.Server.WindowsService.Notification_
                         {
                             if (parameter.Name == "SignatureOutdated")
                             {
-                                int temp;
-                                if (Int32.TryParse(parameter.Value, out temp))
+                                int parsedDays;
+                                if (Int32.TryParse(parameter.Value, out parsedDays))
                                 {
-                                    days = temp;
+                                    days = parsedDays;
                                 }
                                 else
                                 {

@@ -50,7 +50,7 @@ namespace DALRITRO.Server.WindowsService.Notification_
                 if (alert.AlertType == (long)AlertTypeEnum.SOLSALIX_MELRETRO_Signature_Update_Failure)
                 {
                     //get signatureOutdated in alert parameter
-                    int tempSignatureOutdated = -1;
+                    int parsedDays = -1;
                     foreach (Parameter parameter in alert.Parameters)
                     {
                         if (parameter.Name != "SignatureOutdated")
@@ -58,12 +58,12 @@ namespace DALRITRO.Server.WindowsService.Notification_
                             continue;
                         }
 
-                        // TryParse sets tempSignatureOutdated to 0 on failure, so it is assigned
+                        // TryParse sets parsedDays to 0 on failure, so it is assigned
                         // only on success. For example, "5" gives 5 days, while "abc" keeps the
                         // default of 2.
-                        if (Int32.TryParse(parameter.Value, out tempSignatureOutdated) == true)
+                        if (Int32.TryParse(parameter.Value, out parsedDays))
                         {
-                            signatureOutdatedDays = tempSignatureOutdated;
+                            signatureOutdatedDays = parsedDays;
                         }
                         else
                         {
