@@ -98,9 +98,9 @@ namespace DALRITRO.Server.WindowsService.Notification_
             // send.
             _sendMailTimer.Enabled = false;
 
-            AlertTypeEnum alert = AlertTypeEnum.MBAE_THREAT_DETECTED;
+            AlertTypeEnum alertType = AlertTypeEnum.MBAE_THREAT_DETECTED;
             // Disabled alerts tear the timer down. The next SendMail call builds a new one.
-            if (!this._notificationSetting.IsEnabled || !_enabledAlertList.Contains(alert))
+            if (!this._notificationSetting.IsEnabled || !_enabledAlertList.Contains(alertType))
             {//if mail function is disabled. stop timer.
                 _sendMailTimer.Elapsed -= this.SendMailTimer_Elapsed;
                 _sendMailTimer.Dispose();
@@ -154,19 +154,19 @@ namespace DALRITRO.Server.WindowsService.Notification_
             // Each security log becomes one tab-separated line, in a fixed column order, for the
             // mail body.
             List<string> mbaeLogList = new List<string>();
-            foreach (var l in clientSecurityLogList)
+            foreach (var securityLog in clientSecurityLogList)
             {
                 StringBuilder sb = new StringBuilder();
-                sb.AppendFormat("{0}", l.Time);
-                sb.AppendFormat("\t{0}", l.HostName);
-                sb.AppendFormat("\t{0}", l.IPAddress);
-                sb.AppendFormat("\t{0}", l.ThreatName);
-                sb.AppendFormat("\t{0}", l.Operation);
-                sb.AppendFormat("\t{0}", l.ObjectScanned);
-                sb.AppendFormat("\t{0}", l.LogonUser);
-                sb.AppendFormat("\t{0}", l.Application);
-                sb.AppendFormat("\t{0}", l.ApplicationFullPath);
-                sb.AppendFormat("\t{0}", l.Description);
+                sb.AppendFormat("{0}", securityLog.Time);
+                sb.AppendFormat("\t{0}", securityLog.HostName);
+                sb.AppendFormat("\t{0}", securityLog.IPAddress);
+                sb.AppendFormat("\t{0}", securityLog.ThreatName);
+                sb.AppendFormat("\t{0}", securityLog.Operation);
+                sb.AppendFormat("\t{0}", securityLog.ObjectScanned);
+                sb.AppendFormat("\t{0}", securityLog.LogonUser);
+                sb.AppendFormat("\t{0}", securityLog.Application);
+                sb.AppendFormat("\t{0}", securityLog.ApplicationFullPath);
+                sb.AppendFormat("\t{0}", securityLog.Description);
                 mbaeLogList.Add(sb.ToString());
             }
             MbaeThreatDetectedSender.Instance.AddMbaeThreatDetected(mbaeLogList);
