@@ -675,8 +675,8 @@ namespace DALRITRO.Server.WindowsService
                 || preferredDNS != clientInfo.PreferredDNS
                 || alternateDNS != clientInfo.AlternateDNS)
             {
-                string clientStatus = ParseObjectHelper.XMLSerializeObject<ClientInfo>(clientInfo);
-                Logger.Instance.Info(string.Format("Client contains invalid IPv4 address, client: {0}, client info: {1}", clientInfo.HostName, clientStatus));
+                string clientInformation = ParseObjectHelper.XMLSerializeObject<ClientInfo>(clientInfo);
+                Logger.Instance.Info(string.Format("Client contains invalid IPv4 address, client: {0}, client info: {1}", clientInfo.HostName, clientInformation));
                 clientInfo.IPAddress = ipAddress;
                 clientInfo.SubnetMask = subnetMask;
                 clientInfo.DefaultGateway = defaultGateway;
