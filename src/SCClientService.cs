@@ -794,7 +794,7 @@ namespace DALRITRO.Server.WindowsService
                         (int)ErrorCode.ClientNoExists);
                 }
 
-                bool versionFlag = false;
+                bool isNewerVersion = false;
 
                 if (commandType == CommandTypeEnum.DatabaseForceUpdate)
                 {
@@ -807,12 +807,12 @@ namespace DALRITRO.Server.WindowsService
                             if (Utility.CompareSignatureVersion(errorMessage, 
                                 ClientCache.Current.GetClientDatabaseVersion(clientID)) > 0)
                             {
-                                versionFlag = true;
+                                isNewerVersion = true;
                             }
                         }
                     }
 
-                    if (!versionFlag)
+                    if (!isNewerVersion)
                     {
                         errorMessage = String.Empty;
                     }
@@ -822,7 +822,7 @@ namespace DALRITRO.Server.WindowsService
                     commandID, startTime, finishTime, errorCode, errorMessage);
 
                 // if install failed, we cannot get database version
-                if (versionFlag)
+                if (isNewerVersion)
                 {
                     ClientCache.Current.SetClientDatabaseVersion(clientID, errorMessage);
                 }
