@@ -1192,11 +1192,11 @@ namespace DALRITRO.Server.WindowsService
 
                 businessFacade.BatchAddSecurityLog(ClientCache.Current.GetClientByID(clientID), clientSecurityLogList);
 
-                AlertProducts res = AlertProducts.Undefined;
+                AlertProducts product = AlertProducts.Undefined;
                 // source is the Product that generated the log
-                Enum.TryParse<AlertProducts>(clientSecurityLogList[0].Source, /*ignore case */true, out res);
+                Enum.TryParse<AlertProducts>(clientSecurityLogList[0].Source, /*ignore case */true, out product);
                 NotificationItem newNotificationItem = null;
-                switch (res)
+                switch (product)
                 {
                     case AlertProducts.MBAE:
                         newNotificationItem = new MbaeThreatDetectedItem(NotificationEngine.Current, clientSecurityLogList);
