@@ -163,8 +163,8 @@ namespace DALRITRO.Server.WindowsService
 
                     if (request.MBAEVersion != null)
                     {
-                        string oldMabeVersion = ClientCache.Current.GetMBAEVersion(clientID);
-                        if (oldMabeVersion == null || 0 != Utility.CompareVersionAutoPadding(oldMabeVersion, request.MBAEVersion))
+                        string oldMbaeVersion = ClientCache.Current.GetMBAEVersion(clientID);
+                        if (oldMbaeVersion == null || 0 != Utility.CompareVersionAutoPadding(oldMbaeVersion, request.MBAEVersion))
                         {
                             // Even though only check the major, minor, revision number, report the real full version.
                             ReportMBAEVersion(clientID, request.MBAEVersion);
@@ -1592,12 +1592,12 @@ namespace DALRITRO.Server.WindowsService
         /// ReportMBAEVersion will update the MBAE verson to database.
         /// </summary>
         /// <param name="clientID">client ID</param>
-        /// <param name="mabeVersion">mabe version</param>
-        private void ReportMBAEVersion(Guid clientID, string mabeVersion)
+        /// <param name="mbaeVersion">MBAE version</param>
+        private void ReportMBAEVersion(Guid clientID, string mbaeVersion)
         {
             try
             {
-                businessFacade.UpdateMBAEVersion(clientID, mabeVersion);
+                businessFacade.UpdateMBAEVersion(clientID, mbaeVersion);
             }
             catch (MyException ex)
             {
