@@ -1283,9 +1283,8 @@ namespace DALRITRO.Server.WindowsService
                         ClientCache.Current.OnlineClientCount);
                 }
 
-                string temp = String.Format("client:{0}, policy: {1},{2},{3}", clientID, policyContentInfo.Name,
-                    policyContentInfo.x_Version, policyContentInfo.Updater.CheckInterval);
-                Logger.Instance.Info(temp);
+                Logger.Instance.Info(String.Format("client:{0}, policy: {1},{2},{3}", clientID, policyContentInfo.Name,
+                    policyContentInfo.x_Version, policyContentInfo.Updater.CheckInterval));
 
                 ClientCache.Current.SetClientCommInterval(clientID);
                 return policyContentInfo;
