@@ -1353,10 +1353,10 @@ namespace DALRITRO.Server.WindowsService
         private static bool IsValidDatabase()
         {
             bool isValid = false;
-            var numbers = ConfigurationManager.AppSettings["DatabaseVersion"];
-            if (numbers != null && numbers.Trim().Length > 0)
+            var databaseVersion = ConfigurationManager.AppSettings["DatabaseVersion"];
+            if (databaseVersion != null && databaseVersion.Trim().Length > 0)
             {
-                Logger.Instance.Info("The database version in service configuration: " + numbers);
+                Logger.Instance.Info("The database version in service configuration: " + databaseVersion);
                 isValid = true;
             }
             else
