@@ -1172,8 +1172,8 @@ namespace DALRITRO.Server.WindowsService
             // The size is in bytes and is converted to GB rounded to two places. For example,
             // 5,368,709,120 bytes gives 5.00. Anything under about 5.4 MB rounds to 0 and is shown
             // as "< 1 GB".
-            var sizeK = Math.Round(size / 1024m / 1024m / 1024, 2);
-            var sizeMessage = sizeK == decimal.Zero ? "< 1 GB" : $"{sizeK.ToString(CultureInfo.InvariantCulture)} GB";
+            var sizeGB = Math.Round(size / 1024m / 1024m / 1024, 2);
+            var sizeMessage = sizeGB == decimal.Zero ? "< 1 GB" : $"{sizeGB.ToString(CultureInfo.InvariantCulture)} GB";
 
             var item = new DatabaseSizeLimitItem(NotificationEngine.Current, size, AppHelper.DatabaseLimitSetting);
 
