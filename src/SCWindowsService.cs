@@ -1457,24 +1457,24 @@ namespace DALRITRO.Server.WindowsService
                 // With no thumbprint configured, an existing binding is kept as it is.
                 if (!string.IsNullOrEmpty(thumbPrint))
                 {
-                    var arr = result.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                    if (arr != null)
+                    var outputLines = result.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                    if (outputLines != null)
                     {
-                        int len = arr.Length;
-                        var foundIndex = string.Empty;
+                        int len = outputLines.Length;
+                        var thumbprintLine = string.Empty;
                         for (int i = 0; i < len; i++)
                         {
-                            if (arr[i].IndexOf("0.0.0.0:" + port) > 0)
+                            if (outputLines[i].IndexOf("0.0.0.0:" + port) > 0)
                             {
                                 //IP:port                        : 0.0.0.0:443
-                                foundIndex = arr[i + 1];
+                                thumbprintLine = outputLines[i + 1];
                                 break;
                             }
                         }
 
-                        if (foundIndex.Length > 0)
+                        if (thumbprintLine.Length > 0)
                         {
-                            Match match = Regex.Match(foundIndex, @"\s+:\s(.+)");//Certificate Thumbprint                : de c7 68 ce 5b 61 ba 37 35 9d 7b 0a e5 d1 57 c8 e9 64 ae f2
+                            Match match = Regex.Match(thumbprintLine, @"\s+:\s(.+)");//Certificate Thumbprint                : de c7 68 ce 5b 61 ba 37 35 9d 7b 0a e5 d1 57 c8 e9 64 ae f2
                             if (match.Success)
                             {
                                 var existingThumbPrint = match.Groups[1].Value.Replace(" ", "0");
