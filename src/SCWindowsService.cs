@@ -37,7 +37,7 @@ namespace DALRITRO.Server.WindowsService
         private static HttpServer HttpServer { get; set; } = null;
         private System.Timers.Timer MainServiceTimer;
         private DateTime LastActiveDirectorySync { get; set; }
-        private DateTime? LastWholePoint { get; set; }
+        private DateTime? LastHourlyRun { get; set; }
         private DateTime? LastSendSignatureOutdateAlert { get; set; }
         private DateTime? LastMidnightTime { get; set; }
 
@@ -328,7 +328,7 @@ namespace DALRITRO.Server.WindowsService
             Logger.Instance.Info("Service Starting...");
 
             // Reset the Timer
-            this.LastWholePoint = null;
+            this.LastHourlyRun = null;
 
             // Allow to check the signatures
             this.SignaturesLastChecked = null;
@@ -864,15 +864,15 @@ namespace DALRITRO.Server.WindowsService
 
             LogServiceTimeMessage(isMidnight, logBuilder.ToString(), false);
 
-            bool isWholePoint = false;
+            bool isNewHour = false;
             // The same hour-bucket comparison gates the hourly client and database maintenance. A
-            // null LastWholePoint, which OnStart sets, makes the first run after start count as a
+            // null LastHourlyRun, which OnStart sets, makes the first run after start count as a
             // new hour.
-            if (!LastWholePoint.HasValue || currentTime.Ticks / TimeSpan.TicksPerHour !=
-                    this.LastWholePoint.Value.Ticks / TimeSpan.TicksPerHour)
+            if (!LastHourlyRun.HasValue || currentTime.Ticks / TimeSpan.TicksPerHour !=
+                    this.LastHourlyRun.Value.Ticks / TimeSpan.TicksPerHour)
             {
-                LastWholePoint = currentTime;
-                isWholePoint = true;
+                LastHourlyRun = currentTime;
+                isNewHour = true;
             }
             // The signature settings are read once per run and shared by the update and
             // outdated-alert steps. A failed read fails those steps only, so the timer is re-enabled.
@@ -908,7 +908,7 @@ namespace DALRITRO.Server.WindowsService
 
             // Client clean-up and database clean-up run at most once per hour. Each also checks
             // settings.ClearTime itself.
-            if (isWholePoint)
+            if (isNewHour)
             {
                 #region Offline client to delete
                 try
