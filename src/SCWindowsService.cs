@@ -936,7 +936,7 @@ namespace DALRITRO.Server.WindowsService
                     logBuilder.Append("Check client and database maintenance and perform if necessary{0}");
                     LogServiceTimeMessage(isMidnight, logBuilder.ToString(), false);
 
-                    DatabaseMaintance(currentTime, bf);
+                    DatabaseMaintenance(currentTime, bf);
                 }
                 catch (Exception ex)
                 {
@@ -1334,7 +1334,7 @@ namespace DALRITRO.Server.WindowsService
             }
         }
 
-        private void DatabaseMaintance(DateTime currentTime, BusinessFacade businessFacade)
+        private void DatabaseMaintenance(DateTime currentTime, BusinessFacade businessFacade)
         {
             HistoryRecordSettings settings = AppHelper.HistoryRecordSettings;
 

@@ -52,7 +52,7 @@ namespace DALRITRO.Server.WindowsService.Tests
         public void RunHourly(DateTime now)
         {
             var service = new SCWindowsService();
-            foreach (string step in new[] { "ClientMaintenance", "DatabaseMaintance" })
+            foreach (string step in new[] { "ClientMaintenance", "DatabaseMaintenance" })
             {
                 typeof(SCWindowsService).GetMethod(step, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { now, new BusinessFacade() });
             }
