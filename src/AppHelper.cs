@@ -506,10 +506,10 @@ namespace DALRITRO.Server.WindowsService
         {
             string server = ConfigurationManager.AppSettings["InternetUpdateServer"];
             // This path is fixed and has no config override, unlike the data and meta file URLs.
-            string dataMetaPath = "data/rules.{0}.ref.json";
-            dataMetaPath = string.Format(dataMetaPath, version);
+            string dataJsonPath = "data/rules.{0}.ref.json";
+            dataJsonPath = string.Format(dataJsonPath, version);
 
-            return server + "/" + dataMetaPath;
+            return server + "/" + dataJsonPath;
         }
 
         /// <summary>
