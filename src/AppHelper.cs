@@ -1025,27 +1025,27 @@ namespace DALRITRO.Server.WindowsService
                 // "HttpSysAdapter". Outside a SOAP request this throws, is logged, and the method
                 // returns an empty string.
                 var httpContext = RequestSoapContext.Current.SessionState.Get<HttpListenerContext>("HttpSysAdapter");
-                var tmpIp = httpContext.Request.RemoteEndPoint.Address.ToString();
+                var remoteAddress = httpContext.Request.RemoteEndPoint.Address.ToString();
                 if (httpContext.Request.RemoteEndPoint.Address.AddressFamily == AddressFamily.InterNetwork)
                 {
-                    ip = tmpIp;
+                    ip = remoteAddress;
                 }
                 else
                 {
                     //IPV6
-                    ip = Utility.GetIpByHostName(tmpIp);
+                    ip = Utility.GetIpByHostName(remoteAddress);
                     // For IPv6 callers the host-name lookup is tried first. If that fails and the
                     // address is local, the server's own IPv4 address is used. The method can
                     // still return empty, and then only the raw IPv6 text is logged.
                     if (ip.Length == 0)
                     {
-                        if (Utility.IsLocalIPAddress(tmpIp))
+                        if (Utility.IsLocalIPAddress(remoteAddress))
                         {
                             ip = Utility.GetLocalIPAddress();
                         }
                         if (ip.Length == 0) // couldn't get ip, log the ipv6 address of the request
                         {
-                            SC.Common.Logger.Instance.Info(String.Format("Client IP is: {0}", tmpIp));
+                            SC.Common.Logger.Instance.Info(String.Format("Client IP is: {0}", remoteAddress));
                         }
                     }
                 }
