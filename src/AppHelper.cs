@@ -1063,8 +1063,6 @@ namespace DALRITRO.Server.WindowsService
             var senderEmail = info.EmailNotification.EmailFormat.SenderEmail;
             var smtpServer = info.EmailNotification.SmtpServer.Server;
             var smtpPort = info.EmailNotification.SmtpServer.Port;
-            var smtpUsr = info.EmailNotification.SmtpServer.UserName;
-            var smtpPwd = info.EmailNotification.SmtpServer.Password;
             // Required fields are checked only when notifications are enabled. The format and port
             // checks below run either way.
             if (info.IsEnabled == true)
