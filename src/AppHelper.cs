@@ -809,13 +809,13 @@ namespace DALRITRO.Server.WindowsService
                 // Mode 0 opens the MSI read-only, so reading the version never changes the
                 // package.
                 dynamic db = installer.OpenDatabase(msiPath, 0);
-                dynamic reqView = db.OpenView("SELECT Value FROM Property WHERE Property = 'MEEVersion'");
-                reqView.Execute(null);
-                dynamic req = reqView.Fetch();
+                dynamic view = db.OpenView("SELECT Value FROM Property WHERE Property = 'MEEVersion'");
+                view.Execute(null);
+                dynamic record = view.Fetch();
                 // Record fields are 1-based, so index 1 is the Value column. A missing MEEVersion
                 // row gives a null record, which throws and leads to the setup.exe fallback.
-                version = req.StringData[1];
-                reqView.Close();
+                version = record.StringData[1];
+                view.Close();
             }
             catch (Exception ex)
             {
