@@ -881,17 +881,17 @@ namespace DALRITRO.Server.WindowsService
         public static void StopUI0Detect()
         {
             string serviceName = "UI0Detect";
-            ServiceControllerStatus? s = Utility.GetServiceStatus(serviceName);
+            ServiceControllerStatus? status = Utility.GetServiceStatus(serviceName);
             // Only a running or starting service is stopped and then disabled. The else branch
             // also logs "Failed to get status" when the service exists but is already stopped.
-            if (s.HasValue && (s.Value == ServiceControllerStatus.Running || s.Value == ServiceControllerStatus.StartPending))
+            if (status.HasValue && (status.Value == ServiceControllerStatus.Running || status.Value == ServiceControllerStatus.StartPending))
             {
                 Utility.StopService(serviceName);
                 Utility.SetServiceStartType(serviceName, ServiceStartMode.Disabled);
-                s = Utility.GetServiceStatus(serviceName);
-                if (s.HasValue)
+                status = Utility.GetServiceStatus(serviceName);
+                if (status.HasValue)
                 {
-                    Logger.Instance.Info(String.Format("{0} status: {1}", serviceName, s));
+                    Logger.Instance.Info(String.Format("{0} status: {1}", serviceName, status));
                 }
                 else
                 {
