@@ -31,8 +31,6 @@ namespace DALRITRO.Server.WindowsService
         /// </returns>
         internal static bool IsProcessElevated()
         {
-            bool fIsElevated = false;
-
             // Open the primary access token of the process with TOKEN_QUERY.
             SafeTokenHandle hToken;
             // Only TOKEN_QUERY is requested, which is enough to read elevation information.
@@ -56,9 +54,7 @@ namespace DALRITRO.Server.WindowsService
             }
             // Any nonzero value means elevated. Default() gives 0, and a failed call has already
             // thrown.
-            fIsElevated = (uint)elevation.TokenIsElevated != 0;
-
-            return fIsElevated;
+            return elevation.TokenIsElevated != 0;
         }
     }
 }
