@@ -82,9 +82,9 @@ namespace DALRITRO.Server.WindowsService
 
             // "+" binds every host name; on Windows, registering the prefix may need rights or a
             // URL reservation for the service account.
-            string hc = String.Format("{0}://+:{1}{2}/", protocol, port, vdir);
+            string prefix = String.Format("{0}://+:{1}{2}/", protocol, port, vdir);
             _listener = new HttpListener();
-            _listener.Prefixes.Add(hc);
+            _listener.Prefixes.Add(prefix);
             _listenerThread = new Thread(HandleRequests);
         }
 
@@ -146,11 +146,11 @@ namespace DALRITRO.Server.WindowsService
         {
             while (_listener.IsListening)
             {
-                IAsyncResult context = _listener.BeginGetContext(ContextReady, null);
+                IAsyncResult result = _listener.BeginGetContext(ContextReady, null);
 
                 // Index 0 is the stop event; otherwise the loop waits for one accepted connection
                 // before it calls BeginGetContext again.
-                if (0 == WaitHandle.WaitAny(new WaitHandle[] { _stop, context.AsyncWaitHandle }))
+                if (0 == WaitHandle.WaitAny(new WaitHandle[] { _stop, result.AsyncWaitHandle }))
                     return;
             }
         }
