@@ -279,15 +279,15 @@ namespace DALRITRO.Server.WindowsService
         /// <summary>
         /// Gets the type of the content.
         /// </summary>
-        /// <param name="fileExtention">The file extention.</param>
+        /// <param name="fileExtension">The file extension.</param>
         /// <returns>System.String.</returns>
-        private string GetContentType(string fileExtention)
+        private string GetContentType(string fileExtension)
         {
-            fileExtention = fileExtention.ToLower();
+            fileExtension = fileExtension.ToLower();
 
             // Only these two extensions are served as text; every other file is served as a binary
             // download.
-            if (fileExtention == ".database" || fileExtention == ".yaml")
+            if (fileExtension == ".database" || fileExtension == ".yaml")
                 return "text/plain";
 
             return "application/octet-stream";
