@@ -39,31 +39,31 @@ namespace DALRITRO.Server.WindowsService
             // A value that fails to parse is logged and the default is kept; an empty or missing
             // key is kept silently.
             DatabaseLimitSetting setting = new DatabaseLimitSetting();
-            String check = ConfigurationManager.AppSettings["AlertMaxDatabaseLimit"];
-            if (!String.IsNullOrEmpty(check))
+            String value = ConfigurationManager.AppSettings["AlertMaxDatabaseLimit"];
+            if (!String.IsNullOrEmpty(value))
             {
                 Int64 result;
-                if (Int64.TryParse(check, out result))
+                if (Int64.TryParse(value, out result))
                 {
                     setting.AlertMaxDatabaseLimit = result;
                 }
                 else
                 {
-                    SC.Common.Logger.Instance.Error("Failed to parse AlertMaxDatabaseLimit in config file, value: {0}", check);
+                    SC.Common.Logger.Instance.Error("Failed to parse AlertMaxDatabaseLimit in config file, value: {0}", value);
                 }
             }
 
-            check = ConfigurationManager.AppSettings["AlertMaxDatabaseThreshold"];
-            if (!String.IsNullOrEmpty(check))
+            value = ConfigurationManager.AppSettings["AlertMaxDatabaseThreshold"];
+            if (!String.IsNullOrEmpty(value))
             {
                 Int32 result;
-                if (Int32.TryParse(check, out result))
+                if (Int32.TryParse(value, out result))
                 {
                     setting.AlertMaxDatabaseThreshold = result;
                 }
                 else
                 {
-                    SC.Common.Logger.Instance.Error("Failed to parse AlertMaxDatabaseThreshold in config file, value: {0}", check);
+                    SC.Common.Logger.Instance.Error("Failed to parse AlertMaxDatabaseThreshold in config file, value: {0}", value);
                 }
             }
 

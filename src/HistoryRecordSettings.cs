@@ -64,65 +64,65 @@ namespace DALRITRO.Server.WindowsService
             // Each key is read on its own, so one bad value keeps its default without affecting
             // the others.
             HistoryRecordSettings settings = new HistoryRecordSettings();
-            String check = ConfigurationManager.AppSettings["AutoClearLogs"];
-            if (!String.IsNullOrEmpty(check))
+            String value = ConfigurationManager.AppSettings["AutoClearLogs"];
+            if (!String.IsNullOrEmpty(value))
             {
                 bool result;
-                if (bool.TryParse(check, out result))
+                if (bool.TryParse(value, out result))
                 {
                     settings.IsAutoClearLog = result;
                 }
             }
 
-            check = ConfigurationManager.AppSettings["LogsKeptDays"];
-            if (!String.IsNullOrEmpty(check))
+            value = ConfigurationManager.AppSettings["LogsKeptDays"];
+            if (!String.IsNullOrEmpty(value))
             {
                 int result;
                 // Reading accepts 1 to 3650 days here, but SaveSettings rejects anything above
                 // 365, so a value such as 400 read from the file cannot be saved back unchanged.
-                if (int.TryParse(check, out result) && result > 0 && result <= 3650)
+                if (int.TryParse(value, out result) && result > 0 && result <= 3650)
                 {
                     settings.DataKeptDays = result;
                 }
             }
 
-            check = ConfigurationManager.AppSettings["SystemLogsKeptDays"];
-            if (!String.IsNullOrEmpty(check))
+            value = ConfigurationManager.AppSettings["SystemLogsKeptDays"];
+            if (!String.IsNullOrEmpty(value))
             {
                 int result;
-                if (int.TryParse(check, out result) && result > 0 && result <= 365)
+                if (int.TryParse(value, out result) && result > 0 && result <= 365)
                 {
                     settings.SystemLogsKeptDays = result;
                 }
             }
 
-            check = ConfigurationManager.AppSettings["ClearLogsTime"];
-            if (!String.IsNullOrEmpty(check))
+            value = ConfigurationManager.AppSettings["ClearLogsTime"];
+            if (!String.IsNullOrEmpty(value))
             {
                 int result;
                 // Hour of day, 0 to 23; for example "24" or "-1" leaves the default 0.
-                if (int.TryParse(check, out result) && result >= 0 && result < 24)
+                if (int.TryParse(value, out result) && result >= 0 && result < 24)
                 {
                     settings.ClearTime = result;
                 }
             }
 
-            check = ConfigurationManager.AppSettings["AutoClearOfflineClient"];
-            if (!String.IsNullOrEmpty(check))
+            value = ConfigurationManager.AppSettings["AutoClearOfflineClient"];
+            if (!String.IsNullOrEmpty(value))
             {
                 bool result;
-                if (Boolean.TryParse(check, out result))
+                if (Boolean.TryParse(value, out result))
                 {
                     settings.IsAutoClearClient = result;
                 }
             }
             
-            check = ConfigurationManager.AppSettings["InactiveDays"];
-            if (!String.IsNullOrEmpty(check))
+            value = ConfigurationManager.AppSettings["InactiveDays"];
+            if (!String.IsNullOrEmpty(value))
             {
                 int result;
                 // 0 or a negative value keeps the default; SaveSettings only accepts 1 to 365.
-                if (int.TryParse(check, out result) && result > 0)
+                if (int.TryParse(value, out result) && result > 0)
                 {
                     settings.ClientsKeptDays = result;
                 }
