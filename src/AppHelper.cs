@@ -241,12 +241,12 @@ namespace DALRITRO.Server.WindowsService
             get
             {
                 string key = "ClientSignatureDownloadPath";
-                string str = ConfigurationManager.AppSettings[key];
-                if (string.IsNullOrEmpty(str))
+                string downloadPath = ConfigurationManager.AppSettings[key];
+                if (string.IsNullOrEmpty(downloadPath))
                 {
-                    str = "SignatureDownload";
+                    downloadPath = "SignatureDownload";
                 }
-                return str;
+                return downloadPath;
             }
         }
 
@@ -284,11 +284,11 @@ namespace DALRITRO.Server.WindowsService
                 {
                     bool val;
                     string key = "UseLegacyRemoteWindowsServiceInstaller";
-                    string str = ConfigurationManager.AppSettings[key];
+                    string setting = ConfigurationManager.AppSettings[key];
                     // Anything bool.TryParse rejects, such as "yes" or "1", counts as false. The
                     // result is cached for the life of the process, so config edits need a
                     // restart.
-                    if (!string.IsNullOrEmpty(str) && bool.TryParse(str, out val))
+                    if (!string.IsNullOrEmpty(setting) && bool.TryParse(setting, out val))
                     {
                         _useLegacyRemoteWindowsServiceInstaller = val;
                     }
@@ -310,14 +310,14 @@ namespace DALRITRO.Server.WindowsService
             get
             {
                 string key = "TempFilePath";
-                string str = ConfigurationManager.AppSettings[key];
-                if (string.IsNullOrEmpty(str))
+                string tempFolder = ConfigurationManager.AppSettings[key];
+                if (string.IsNullOrEmpty(tempFolder))
                 {
-                    str = "Temp";
+                    tempFolder = "Temp";
                 }
                 // Unlike SignaturePath, this uses Path.Combine. A rooted TempFilePath setting
                 // therefore replaces the executable folder entirely.
-                return System.IO.Path.Combine(Path, str);
+                return System.IO.Path.Combine(Path, tempFolder);
             }
         }
 
