@@ -176,7 +176,7 @@ namespace DALRITRO.Server.WindowsService
             }
         }
 
-        public static string DealIPv6Address(string address)
+        public static string DropIPv6Address(string address)
         {
             if (address != null && address.Length > 15)
             {

@@ -222,7 +222,7 @@ namespace DALRITRO.Server.WindowsService
 
                     if (!String.IsNullOrEmpty(request.IPAddress))
                     {
-                        string newIPAddress = AppHelper.DealIPv6Address(request.IPAddress);
+                        string newIPAddress = AppHelper.DropIPv6Address(request.IPAddress);
                         if (newIPAddress != request.IPAddress)
                         {
                             isRequestContainsInvalidAddress = true;
@@ -243,7 +243,7 @@ namespace DALRITRO.Server.WindowsService
 
                     if (!String.IsNullOrEmpty(request.SubnetMask))
                     {
-                        string newSubnetMask = AppHelper.DealIPv6Address(request.SubnetMask);
+                        string newSubnetMask = AppHelper.DropIPv6Address(request.SubnetMask);
                         if (newSubnetMask != request.SubnetMask)
                         {
                             isRequestContainsInvalidAddress = true;
@@ -264,7 +264,7 @@ namespace DALRITRO.Server.WindowsService
 
                     if (!String.IsNullOrEmpty(request.DefaultGateway))
                     {
-                        string newDefaultGateway = AppHelper.DealIPv6Address(request.DefaultGateway);
+                        string newDefaultGateway = AppHelper.DropIPv6Address(request.DefaultGateway);
                         if (newDefaultGateway != request.DefaultGateway)
                         {
                             isRequestContainsInvalidAddress = true;
@@ -285,7 +285,7 @@ namespace DALRITRO.Server.WindowsService
 
                     if (request.PreferredDNS != null)
                     {
-                        string newPreferredDNS = AppHelper.DealIPv6Address(request.PreferredDNS);
+                        string newPreferredDNS = AppHelper.DropIPv6Address(request.PreferredDNS);
                         if (newPreferredDNS != request.PreferredDNS)
                         {
                             isRequestContainsInvalidAddress = true;
@@ -307,7 +307,7 @@ namespace DALRITRO.Server.WindowsService
 
                     if (request.AlternateDNS != null)
                     {
-                        string newAlternateDNS = AppHelper.DealIPv6Address(request.AlternateDNS);
+                        string newAlternateDNS = AppHelper.DropIPv6Address(request.AlternateDNS);
                         if (newAlternateDNS != request.AlternateDNS)
                         {
                             isRequestContainsInvalidAddress = true;
@@ -664,11 +664,11 @@ namespace DALRITRO.Server.WindowsService
             }
 
             Logger.Instance.Debug("if IPv6 address format, return empty");
-            string ipAddress = AppHelper.DealIPv6Address(clientInfo.IPAddress);
-            string subnetMask = AppHelper.DealIPv6Address(clientInfo.SubnetMask);
-            string defaultGateway = AppHelper.DealIPv6Address(clientInfo.DefaultGateway);
-            string preferredDNS = AppHelper.DealIPv6Address(clientInfo.PreferredDNS);
-            string alternateDNS = AppHelper.DealIPv6Address(clientInfo.AlternateDNS);
+            string ipAddress = AppHelper.DropIPv6Address(clientInfo.IPAddress);
+            string subnetMask = AppHelper.DropIPv6Address(clientInfo.SubnetMask);
+            string defaultGateway = AppHelper.DropIPv6Address(clientInfo.DefaultGateway);
+            string preferredDNS = AppHelper.DropIPv6Address(clientInfo.PreferredDNS);
+            string alternateDNS = AppHelper.DropIPv6Address(clientInfo.AlternateDNS);
             if (ipAddress != clientInfo.IPAddress
                 || subnetMask != clientInfo.SubnetMask
                 || defaultGateway != clientInfo.DefaultGateway
@@ -943,7 +943,7 @@ namespace DALRITRO.Server.WindowsService
                 }
 
                 // Bad network adapter configs (IPv6, etc.) can cause requests to fail here, so just swallow errors like that.
-                string ipAddress = AppHelper.DealIPv6Address(clientSystemLogInfo.IPAddress);
+                string ipAddress = AppHelper.DropIPv6Address(clientSystemLogInfo.IPAddress);
                 if (ipAddress != clientSystemLogInfo.IPAddress)
                 {
                     clientSystemLogInfo.IPAddress = ipAddress;
@@ -1021,7 +1021,7 @@ namespace DALRITRO.Server.WindowsService
                 foreach (ClientSystemLogInfo clientSystemLogInfo in clientSystemLogList)
                 {
                     // Bad network adapter configs (IPv6, etc.) can cause requests to fail here, so just swallow errors like that.
-                    string ipAddress = AppHelper.DealIPv6Address(clientSystemLogInfo.IPAddress);
+                    string ipAddress = AppHelper.DropIPv6Address(clientSystemLogInfo.IPAddress);
                     if (ipAddress != clientSystemLogInfo.IPAddress)
                     {
                         clientSystemLogInfo.IPAddress = ipAddress;
@@ -1094,7 +1094,7 @@ namespace DALRITRO.Server.WindowsService
                 }
 
                 // Bad network adapter configs (IPv6, etc.) can cause requests to fail here, so just swallow errors like that.
-                string ipAddress = AppHelper.DealIPv6Address(clientSecurityLogInfo.IPAddress);
+                string ipAddress = AppHelper.DropIPv6Address(clientSecurityLogInfo.IPAddress);
                 if (ipAddress != clientSecurityLogInfo.IPAddress)
                 {
                     clientSecurityLogInfo.IPAddress = ipAddress;
@@ -1173,7 +1173,7 @@ namespace DALRITRO.Server.WindowsService
                 foreach (ClientSecurityLogInfo clientSecurityLogInfo in clientSecurityLogList)
                 {
                     // Bad network adapter configs (IPv6, etc.) can cause requests to fail here, so just swallow errors like that.
-                    string ipAddress = AppHelper.DealIPv6Address(clientSecurityLogInfo.IPAddress);
+                    string ipAddress = AppHelper.DropIPv6Address(clientSecurityLogInfo.IPAddress);
                     if (ipAddress != clientSecurityLogInfo.IPAddress)
                     {
                         clientSecurityLogInfo.IPAddress = ipAddress;
