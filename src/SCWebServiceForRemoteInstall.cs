@@ -29,8 +29,8 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userName; string roles; AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out roles, out permission))
+                string clientIP; string userName; AdminPermission permission;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
                 {
                     // An invalid or expired session is reported with the SessionTimedOutError
                     // code, which the MyException catch passes on to the client unchanged.
@@ -38,7 +38,7 @@ namespace DALRITRO.Server.WindowsService
                 }
 
                 //Verify the permission, must be admin or have computerScan(write)/computerInstall permission.
-                if (string.Compare(roles, "Admin", true) != 0
+                if (string.Compare(userName, "Admin", true) != 0
                     && !permission.HasPermission(FunctionEnum.ComputerScanWrite)
                     && !permission.HasPermission(FunctionEnum.ComputerInstallWrite))
                 {
@@ -161,7 +161,7 @@ namespace DALRITRO.Server.WindowsService
                                     if (clientCount > 10)
                                     { sb.Append("..."); }
 
-                                    new BusinessFacade(roles, userName).LogAdminEvent(
+                                    new BusinessFacade(userName, clientIP).LogAdminEvent(
                                         AdminEventCategoryEnum.Operation,
                                         AdminEventEnum.RemoteNetworkSimulation,
                                         string.Format("Simulate remote installation on [{0}]. {1}",
@@ -171,7 +171,7 @@ namespace DALRITRO.Server.WindowsService
                                 // The database status is updated before the worker starts, using
                                 // the IDs sent by the caller. These can differ from the cached
                                 // computer.ID that is logged above.
-                                new BusinessFacade(roles, userName).BatchUpdateRemoteInstallComputerStatus(testedClientIDList, RemoteComputerStatusEnum.Simulating);
+                                new BusinessFacade(userName, clientIP).BatchUpdateRemoteInstallComputerStatus(testedClientIDList, RemoteComputerStatusEnum.Simulating);
                                 // The cancel event is reset before the worker starts. A signal
                                 // left over from an earlier cancelled run would otherwise stop
                                 // this run at once.
@@ -194,7 +194,7 @@ namespace DALRITRO.Server.WindowsService
                                 // The server's own domain and account name are passed to the
                                 // worker together with the administrator credentials.
                                 AppHelper.GetServerAccount(out serverDomainName, out serveraccountname);
-                                ComputerTest executor = new ComputerTest(userName, roles, clientInfos.ToArray(), adminName, adminPassword,
+                                ComputerTest executor = new ComputerTest(clientIP, userName, clientInfos.ToArray(), adminName, adminPassword,
                                     serverDomainName, serveraccountname, useWMI);
 
                                 executor.ComputerActionStartEvent += new EventHandler<ComputerActionStartEventArgs>(ComputerScanStartEventHandler);
@@ -261,14 +261,14 @@ namespace DALRITRO.Server.WindowsService
             // cached statuses and may close the helper processes.
             try
             {
-                string userName; string roles; AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out roles, out permission))
+                string clientIP; string userName; AdminPermission permission;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)MyExceptionCode.SessionTimedOutError);
                 }
 
                 //Verify the permission, must be admin or have computerScan(write)/computerInstall permission.
-                if (string.Compare(roles, "Admin", true) != 0
+                if (string.Compare(userName, "Admin", true) != 0
                     && !permission.HasPermission(FunctionEnum.ComputerScanWrite)
                     && !permission.HasPermission(FunctionEnum.ComputerInstallWrite))
                 {
@@ -350,14 +350,14 @@ namespace DALRITRO.Server.WindowsService
                     if (hostnameList.Count > 10)
                     { sb.Append("..."); }
 
-                    new BusinessFacade(roles, userName).LogAdminEvent(
+                    new BusinessFacade(userName, clientIP).LogAdminEvent(
                         AdminEventCategoryEnum.Operation,
                         AdminEventEnum.RemoteNetworkSimulation,
                         string.Format("Remote simulation task was cancelled on [{0}].", sb.ToString()));
                 }
                 else
                 {
-                    new BusinessFacade(roles, userName).LogAdminEvent(
+                    new BusinessFacade(userName, clientIP).LogAdminEvent(
                         AdminEventCategoryEnum.Operation,
                         AdminEventEnum.RemoteNetworkSimulation,
                         "Remote simulation task was cancelled.");
@@ -395,14 +395,14 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userName; string roles; AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out roles, out permission))
+                string clientIP; string userName; AdminPermission permission;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)MyExceptionCode.SessionTimedOutError);
                 }
 
                 //Verify the permission, must be admin or have computerInstall permission.
-                if (string.Compare(roles, "Admin", true) != 0 && !permission.HasPermission(FunctionEnum.ComputerInstallWrite))
+                if (string.Compare(userName, "Admin", true) != 0 && !permission.HasPermission(FunctionEnum.ComputerInstallWrite))
                 {
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
                 }
@@ -492,7 +492,7 @@ namespace DALRITRO.Server.WindowsService
                                     if (clientCount > 10)
                                     { sb.Append("..."); }
 
-                                    new BusinessFacade(roles, userName).LogAdminEvent(
+                                    new BusinessFacade(userName, clientIP).LogAdminEvent(
                                         AdminEventCategoryEnum.Operation,
                                         AdminEventEnum.RemoteNetworkInstall,
                                         string.Format("Install client software remotely on [{0}]. {1}",
@@ -501,7 +501,7 @@ namespace DALRITRO.Server.WindowsService
 
                                 // This persists the queued status for the caller's client IDs
                                 // before the worker starts, in the same way as the trial run.
-                                new BusinessFacade(roles, userName).BatchUpdateRemoteInstallComputerStatus(installedClientIDList, RemoteComputerStatusEnum.InstallQueue);
+                                new BusinessFacade(userName, clientIP).BatchUpdateRemoteInstallComputerStatus(installedClientIDList, RemoteComputerStatusEnum.InstallQueue);
                                 ComputerAction.CancelScanEvent.Reset();
                                 _computerActionThreadCount = 1;
                                 _computerAction = ComputerActionEnum.Install;
@@ -511,7 +511,7 @@ namespace DALRITRO.Server.WindowsService
                                 string serverDomainName;
                                 string serveraccountname;
                                 AppHelper.GetServerAccount(out serverDomainName, out serveraccountname);
-                                ComputerInstall executor = new ComputerInstall(userName, roles, clientInfos.ToArray(), adminName, adminPassword,
+                                ComputerInstall executor = new ComputerInstall(clientIP, userName, clientInfos.ToArray(), adminName, adminPassword,
                                     serverDomainName, serveraccountname, ext, useWMI);
 
                                 executor.ComputerActionStartEvent += new EventHandler<ComputerActionStartEventArgs>(ComputerScanStartEventHandler);
@@ -575,14 +575,14 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userName; string roles; AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out roles, out permission))
+                string clientIP; string userName; AdminPermission permission;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)MyExceptionCode.SessionTimedOutError);
                 }
 
                 //Verify the permission, must be admin or have computerInstall permission.
-                if (string.Compare(roles, "Admin", true) != 0 && !permission.HasPermission(FunctionEnum.ComputerInstallWrite))
+                if (string.Compare(userName, "Admin", true) != 0 && !permission.HasPermission(FunctionEnum.ComputerInstallWrite))
                 {
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
                 }
@@ -651,14 +651,14 @@ namespace DALRITRO.Server.WindowsService
                     if (hostnameList.Count > 10)
                     { sb.Append("..."); }
 
-                    new BusinessFacade(roles, userName).LogAdminEvent(
+                    new BusinessFacade(userName, clientIP).LogAdminEvent(
                         AdminEventCategoryEnum.Operation,
                         AdminEventEnum.RemoteNetworkInstall,
                         string.Format("Remote installation task was cancelled on [{0}].", sb.ToString()));
                 }
                 else
                 {
-                    new BusinessFacade(roles, userName).LogAdminEvent(
+                    new BusinessFacade(userName, clientIP).LogAdminEvent(
                         AdminEventCategoryEnum.Operation,
                         AdminEventEnum.RemoteNetworkInstall,
                         "Remote installation task was cancelled.");
@@ -690,14 +690,14 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userName; string roles; AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out roles, out permission))
+                string clientIP; string userName; AdminPermission permission;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)MyExceptionCode.SessionTimedOutError);
                 }
 
                 //Verify the permission, must be admin or have computerInstall permission.
-                if (string.Compare(roles, "Admin", true) != 0 && !permission.HasPermission(FunctionEnum.ComputerInstallWrite))
+                if (string.Compare(userName, "Admin", true) != 0 && !permission.HasPermission(FunctionEnum.ComputerInstallWrite))
                 {
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
                 }
@@ -777,14 +777,14 @@ namespace DALRITRO.Server.WindowsService
                                     if (clientCount > 10)
                                     { sb.Append("..."); }
 
-                                    new BusinessFacade(roles, userName).LogAdminEvent(
+                                    new BusinessFacade(userName, clientIP).LogAdminEvent(
                                         AdminEventCategoryEnum.Operation,
                                         AdminEventEnum.RemoteNetworkUninstall,
                                         string.Format("Uninstall client software remotely on [{0}]. {1}",
                                         sb.ToString(), (useWMI ? "Enable WMI." : "")));
                                 }
 
-                                new BusinessFacade(roles, userName).BatchUpdateRemoteInstallComputerStatus(uninstalledClientIDList, RemoteComputerStatusEnum.UninstallQueue);
+                                new BusinessFacade(userName, clientIP).BatchUpdateRemoteInstallComputerStatus(uninstalledClientIDList, RemoteComputerStatusEnum.UninstallQueue);
                                 ComputerAction.CancelScanEvent.Reset();
                                 _computerActionThreadCount = 1;
                                 _computerAction = ComputerActionEnum.Uninstall;
@@ -796,7 +796,7 @@ namespace DALRITRO.Server.WindowsService
                                 AppHelper.GetServerAccount(out serverDomainName, out serveraccountname);
                                 // isRemoveClientAndLog is passed to the worker unchanged. This
                                 // method uses it for nothing else.
-                                ComputerUninstall executor = new ComputerUninstall(userName, roles, clientInfos.ToArray(), adminName, adminPassword,
+                                ComputerUninstall executor = new ComputerUninstall(clientIP, userName, clientInfos.ToArray(), adminName, adminPassword,
                                     serverDomainName, serveraccountname, useWMI, isRemoveClientAndLog);
 
                                 executor.ComputerActionStartEvent += new EventHandler<ComputerActionStartEventArgs>(ComputerScanStartEventHandler);
@@ -852,14 +852,14 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userName; string roles; AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out roles, out permission))
+                string clientIP; string userName; AdminPermission permission;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)MyExceptionCode.SessionTimedOutError);
                 }
 
                 //Verify the permission, must be admin or have computerInstall permission.
-                if (string.Compare(roles, "Admin", true) != 0 && !permission.HasPermission(FunctionEnum.ComputerInstallWrite))
+                if (string.Compare(userName, "Admin", true) != 0 && !permission.HasPermission(FunctionEnum.ComputerInstallWrite))
                 {
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
                 }
@@ -928,14 +928,14 @@ namespace DALRITRO.Server.WindowsService
                     if (hostnameList.Count > 10)
                     { sb.Append("..."); }
 
-                    new BusinessFacade(roles, userName).LogAdminEvent(
+                    new BusinessFacade(userName, clientIP).LogAdminEvent(
                         AdminEventCategoryEnum.Operation,
                         AdminEventEnum.RemoteNetworkUninstall,
                         string.Format("Remote uninstallation task was cancelled on [{0}].", sb.ToString()));
                 }
                 else
                 {
-                    new BusinessFacade(roles, userName).LogAdminEvent(
+                    new BusinessFacade(userName, clientIP).LogAdminEvent(
                         AdminEventCategoryEnum.Operation,
                         AdminEventEnum.RemoteNetworkUninstall,
                         "Remote uninstallation task was cancelled.");
