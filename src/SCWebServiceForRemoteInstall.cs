@@ -189,13 +189,13 @@ namespace DALRITRO.Server.WindowsService
                                 _remoteClientMacAddressInAction = testedMacAddress.ToArray();
                                 Logger.Instance.Info(string.Format("Start {0} thread to test {1} IP.", _computerActionThreadCount, testedMacAddress.Count));
 
-                                string serverDomainName;
-                                string serveraccountname;
-                                // The server's own domain and account name are passed to the
+                                string serverAccountName;
+                                string serverAccountPassword;
+                                // The server's local process account and password are passed to the
                                 // worker together with the administrator credentials.
-                                AppHelper.GetServerAccount(out serverDomainName, out serveraccountname);
+                                AppHelper.GetServerAccount(out serverAccountName, out serverAccountPassword);
                                 ComputerTest executor = new ComputerTest(clientIP, userName, clientInfos.ToArray(), adminName, adminPassword,
-                                    serverDomainName, serveraccountname, useWMI);
+                                    serverAccountName, serverAccountPassword, useWMI);
 
                                 executor.ComputerActionStartEvent += new EventHandler<ComputerActionStartEventArgs>(ComputerScanStartEventHandler);
                                 executor.ComputerActionFinishedEvent += new EventHandler<ComputerActionFinishedEventArgs>(ComputerScanFinishedEventHandler);
@@ -508,11 +508,11 @@ namespace DALRITRO.Server.WindowsService
                                 _remoteClientMacAddressInAction = installedMacAddress.ToArray();
                                 Logger.Instance.Info(string.Format("Start {0} thread to install {1} IP.", _computerActionThreadCount, installedMacAddress.Count));
 
-                                string serverDomainName;
-                                string serveraccountname;
-                                AppHelper.GetServerAccount(out serverDomainName, out serveraccountname);
+                                string serverAccountName;
+                                string serverAccountPassword;
+                                AppHelper.GetServerAccount(out serverAccountName, out serverAccountPassword);
                                 ComputerInstall executor = new ComputerInstall(clientIP, userName, clientInfos.ToArray(), adminName, adminPassword,
-                                    serverDomainName, serveraccountname, ext, useWMI);
+                                    serverAccountName, serverAccountPassword, ext, useWMI);
 
                                 executor.ComputerActionStartEvent += new EventHandler<ComputerActionStartEventArgs>(ComputerScanStartEventHandler);
                                 executor.ComputerActionFinishedEvent += new EventHandler<ComputerActionFinishedEventArgs>(ComputerScanFinishedEventHandler);
@@ -791,13 +791,13 @@ namespace DALRITRO.Server.WindowsService
                                 _remoteClientMacAddressInAction = uninstalledMacAddress.ToArray();
                                 Logger.Instance.Info(string.Format("Start {0} thread to uninstall {1} IP.", _computerActionThreadCount, uninstalledMacAddress.Count));
 
-                                string serverDomainName;
-                                string serveraccountname;
-                                AppHelper.GetServerAccount(out serverDomainName, out serveraccountname);
+                                string serverAccountName;
+                                string serverAccountPassword;
+                                AppHelper.GetServerAccount(out serverAccountName, out serverAccountPassword);
                                 // isRemoveClientAndLog is passed to the worker unchanged. This
                                 // method uses it for nothing else.
                                 ComputerUninstall executor = new ComputerUninstall(clientIP, userName, clientInfos.ToArray(), adminName, adminPassword,
-                                    serverDomainName, serveraccountname, useWMI, isRemoveClientAndLog);
+                                    serverAccountName, serverAccountPassword, useWMI, isRemoveClientAndLog);
 
                                 executor.ComputerActionStartEvent += new EventHandler<ComputerActionStartEventArgs>(ComputerScanStartEventHandler);
                                 executor.ComputerActionFinishedEvent += new EventHandler<ComputerActionFinishedEventArgs>(ComputerScanFinishedEventHandler);
