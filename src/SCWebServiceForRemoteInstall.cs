@@ -236,7 +236,9 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(sex, "Error executing computer installation test: {0}", sex);
                 // These SqlException numbers are reported to the client under the DBConnectError
                 // code. Every other SQL error keeps no specific code.
-                if (sex.Number == -1 || sex.Number == 2 || sex.Number == 5 || sex.Number == 53 || sex.Number == 87)
+                if (sex.Number == (int)ServerErrorCodes.CanntConnetToDB || sex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    sex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || sex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible
+                    || sex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("ExecuteComputerInstallationTest", sex.Message, (int)MyExceptionCode.DBConnectError, sex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -552,7 +554,9 @@ namespace DALRITRO.Server.WindowsService
             catch (SqlException sex)
             {
                 Logger.Instance.Error(sex, "Error executing computer install: {0}", sex);
-                if (sex.Number == -1 || sex.Number == 2 || sex.Number == 5 || sex.Number == 53 || sex.Number == 87)
+                if (sex.Number == (int)ServerErrorCodes.CanntConnetToDB || sex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    sex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || sex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible
+                    || sex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("ExecuteComputerInstall", sex.Message, (int)MyExceptionCode.DBConnectError, sex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -829,7 +833,9 @@ namespace DALRITRO.Server.WindowsService
             catch (SqlException sex)
             {
                 Logger.Instance.Error(sex, "Error executing computer uninstall: {0}", sex);
-                if (sex.Number == -1 || sex.Number == 2 || sex.Number == 5 || sex.Number == 53 || sex.Number == 87)
+                if (sex.Number == (int)ServerErrorCodes.CanntConnetToDB || sex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    sex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || sex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible
+                    || sex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("ExecuteComputerUninstall", sex.Message, (int)MyExceptionCode.DBConnectError, sex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
