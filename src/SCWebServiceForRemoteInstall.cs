@@ -178,12 +178,12 @@ namespace DALRITRO.Server.WindowsService
                                 ComputerAction.CancelScanEvent.Reset();
                                 // Setting the count to 1 marks this action as running. It has to
                                 // happen inside the lock and before the worker starts, or a
-                                // concurrent Execute call could pass the check at line 57. Nothing
+                                // concurrent Execute call could pass the unlocked check above. Nothing
                                 // in this method sets it back to 0.
                                 _computerActionThreadCount = 1;
                                 _computerAction = ComputerActionEnum.InstallTest;
                                 // This array lists the MAC addresses the running action covers. It
-                                // also includes computers that were skipped at line 99 because
+                                // also includes computers that were skipped above because
                                 // they were already installed, so it can hold more entries than
                                 // the list passed to the worker.
                                 _remoteClientMacAddressInAction = testedMacAddress.ToArray();
@@ -214,7 +214,7 @@ namespace DALRITRO.Server.WindowsService
                         {
                             // This branch is reached only when another caller took the slot
                             // between the unlocked read and the lock. It gives the same fault as
-                            // the fast path at line 154.
+                            // the fast path below.
                             throw new MyException(string.Format(GlobalStrings.AlreadyRunningScan_Message, GetActionName()), (int)MyExceptionCode.ComputerActionAlreadyRunningError);
                         }
                     }
@@ -311,7 +311,7 @@ namespace DALRITRO.Server.WindowsService
                                 }
 
                                 // Once more than 11 names are collected, later names still go into
-                                // hostnameList, so the "..." check at line 260 counts every
+                                // hostnameList, so the "..." check below counts every
                                 // distinct host and not only the shown ones.
                                 if (hostnameList.Count <= 10)
                                 {
