@@ -64,22 +64,22 @@ namespace DALRITRO.Server.WindowsService
                     break;
                 }
 
-                string ip = _ipAddressRange.IPAddressList[index];
-                string name = ConvertNameToIP(ip);
+                string name = _ipAddressRange.IPAddressList[index];
+                string ip = ConvertNameToIP(name);
                 // When the conversion returns something other than the input, the input was a
                 // name; an empty result means it could not be resolved, which is logged and the
                 // entry is skipped.
                 if (ip != name)
                 {
-                    if (!String.IsNullOrEmpty(name))
+                    if (!String.IsNullOrEmpty(ip))
                     {
-                        Logger.Instance.Info(String.Format("Thread [{0}] obtain an IP address {1} by {2}.", Thread.CurrentThread.ManagedThreadId, name, ip));
+                        Logger.Instance.Info(String.Format("Thread [{0}] obtain an IP address {1} by {2}.", Thread.CurrentThread.ManagedThreadId, ip, name));
                     }
                     else
                     {
                         BusinessFacade businessFacade = new BusinessFacade(base._consoleLoginName, base._consoleIP);
-                        businessFacade.LogAdminEvent(AdminEventCategoryEnum.Event, AdminEventEnum.FailedToScan, String.Format("\"{0}\": Scan failed. Failed to obtain an IP address.", ip));
-                        OnComputerActionException(this, new ComputerActionExceptionEventArgs(new Exception(String.Format("Failed to obtain an IP address by {0}.", ip))));
+                        businessFacade.LogAdminEvent(AdminEventCategoryEnum.Event, AdminEventEnum.FailedToScan, String.Format("\"{0}\": Scan failed. Failed to obtain an IP address.", name));
+                        OnComputerActionException(this, new ComputerActionExceptionEventArgs(new Exception(String.Format("Failed to obtain an IP address by {0}.", name))));
                         continue;
                     }
                 }
@@ -90,13 +90,13 @@ namespace DALRITRO.Server.WindowsService
                     break;
                 }
 
-                base.OnComputerActionStart(this, new ComputerActionStartEventArgs(name));
-                Logger.Instance.Info(string.Format("Thread [{0}] was scanning: {1}", Thread.CurrentThread.ManagedThreadId, name));
+                base.OnComputerActionStart(this, new ComputerActionStartEventArgs(ip));
+                Logger.Instance.Info(string.Format("Thread [{0}] was scanning: {1}", Thread.CurrentThread.ManagedThreadId, ip));
 
                 // ScanIPAddress takes the address first and the name second, so here the resolved
                 // address goes first and the original name goes second, or null when the input was
                 // already an address.
-                var result = ScanIPAddress(base._consoleIP, base._consoleLoginName, name, ip == name ? null : ip);
+                var result = ScanIPAddress(base._consoleIP, base._consoleLoginName, ip, name == ip ? null : name);
                 if (result.IsCancelled)
                 {
                     isCancelled = true;
@@ -108,7 +108,7 @@ namespace DALRITRO.Server.WindowsService
                     var ci = result.RemoteInstallClientInfo;
                     if (ci != null)
                     {
-                        Logger.Instance.Info(String.Format("IP {0} was found, computer name was {1}, domain/workgroup was {2}.", name, ci.HostName, ci.Domain));
+                        Logger.Instance.Info(String.Format("IP {0} was found, computer name was {1}, domain/workgroup was {2}.", ip, ci.HostName, ci.Domain));
                             
                         // A failure to save one computer is reported and the loop moves on to the
                         // next address.
@@ -123,7 +123,7 @@ namespace DALRITRO.Server.WindowsService
                     }
                     else
                     {
-                        Logger.Instance.Info(String.Format("IP {0} was not found.", name));
+                        Logger.Instance.Info(String.Format("IP {0} was not found.", ip));
                     }
                 }
                 else
