@@ -161,25 +161,25 @@ namespace DALRITRO.Server.WindowsService
                 return ipScanResult.GetCancelledIPScan();
             }
 
-            byte[] bytes = new byte[] { 0, 0, 0, 16, 0, 1, 0, 0, 0, 0, 0, 0, 32, 67, 75, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65,
+            byte[] request = new byte[] { 0, 0, 0, 16, 0, 1, 0, 0, 0, 0, 0, 0, 32, 67, 75, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65,
                 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 65, 0, 0, 33, 0, 1 };
-            byte[] RecvBytes = new byte[512];
+            byte[] response = new byte[512];
             int bytesRead = 0;
-            byte[][] rb = new byte[18][];
+            byte[][] columns = new byte[18][];
             if (CancelScanEvent.WaitOne(0, false))
             {
                 return ipScanResult.GetCancelledIPScan();
             }
 
             // UDP port 137; a single request is sent and a single reply is awaited.
-            IPEndPoint iep1 = new IPEndPoint(IPAddress.Parse(ip), 137);
+            IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(ip), 137);
             Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             try
             {
                 // Receive times out after 3000 ms, so a host that does not answer costs about 3
                 // seconds and ends in the SocketException handler.
                 sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 3000);
-                sock.SendTo(bytes, bytes.Length, SocketFlags.None, iep1);
+                sock.SendTo(request, request.Length, SocketFlags.None, endPoint);
                 EndPoint tempRemoteEP = new IPEndPoint(IPAddress.Any, 0);
                 // Mono restarts a blocking receive with the whole ReceiveTimeout after each interruption (e.g. a
                 // garbage collection), so a silent host could be waited for forever: the 3 s are waited for with Poll.
@@ -187,7 +187,7 @@ namespace DALRITRO.Server.WindowsService
                 {
                     throw new SocketException((int)SocketError.TimedOut);
                 }
-                bytesRead = sock.ReceiveFrom(RecvBytes, ref tempRemoteEP);
+                bytesRead = sock.ReceiveFrom(response, ref tempRemoteEP);
             }
             catch (SocketException ex)
             {
@@ -196,7 +196,7 @@ namespace DALRITRO.Server.WindowsService
                     return ipScanResult.GetCancelledIPScan();
                 }
 
-                Logger.Instance.Info("There was a problem scanning {0} ({1}) (this might be normal): {2}", iep1, name, ex);
+                Logger.Instance.Info("There was a problem scanning {0} ({1}) (this might be normal): {2}", endPoint, name, ex);
 
                 if (String.IsNullOrEmpty(name))
                 {
@@ -216,7 +216,7 @@ namespace DALRITRO.Server.WindowsService
                     return ipScanResult.GetCancelledIPScan();
                 }
 
-                Logger.Instance.Info("There was a problem scanning {0} ({1}) (this might be normal): {2}", iep1, name, ex);
+                Logger.Instance.Info("There was a problem scanning {0} ({1}) (this might be normal): {2}", endPoint, name, ex);
 
                 if (String.IsNullOrEmpty(name))
                 {
@@ -244,7 +244,6 @@ namespace DALRITRO.Server.WindowsService
                 return ipScanResult.GetCancelledIPScan();
             }
 
-            int k = 0;
             string hostName = "", domain = "", macAddress = "";
             try
             {
@@ -253,59 +252,58 @@ namespace DALRITRO.Server.WindowsService
                 if (bytesRead > 0)
                 {
                     // The count byte gives the names; the row after them starts with the MAC address.
-                    int rowCount = RecvBytes[56] + 1;
+                    int rowCount = response[56] + 1;
                     for (int j = 0; j < 18; j++)
                     {
-                        rb[j] = new byte[rowCount];
+                        columns[j] = new byte[rowCount];
                         for (int n = 0; n < rowCount; n++)
                         {
-                            rb[j][n] = RecvBytes[57 + (18 * n) + j];
+                            columns[j][n] = response[57 + (18 * n) + j];
                         }
                     }
 
                     for (int n = 0; n < rowCount; n++)
                     {
-                        if (Convert.ToString(rb[15][n], 16) == "0")
+                        if (Convert.ToString(columns[15][n], 16) == "0")
                         {
-                            if (Convert.ToString(rb[16][n], 16) == "4" || Convert.ToString(rb[16][n], 16) == "44")
+                            if (Convert.ToString(columns[16][n], 16) == "4" || Convert.ToString(columns[16][n], 16) == "44")
                             {
-                                Byte[] tempbyte1 = new byte[15];
-                                for (int flag = 0; flag < 15; flag++)
+                                Byte[] hostNameBytes = new byte[15];
+                                for (int i = 0; i < 15; i++)
                                 {
-                                    tempbyte1[flag] = rb[flag][n];
+                                    hostNameBytes[i] = columns[i][n];
                                 }
-                                hostName = Encoding.Default.GetString(tempbyte1).Trim();
+                                hostName = Encoding.Default.GetString(hostNameBytes).Trim();
                             }
                         }
 
-                        if (Convert.ToString(rb[15][n], 16) == "0")
+                        if (Convert.ToString(columns[15][n], 16) == "0")
                         {
-                            if (Convert.ToString(rb[16][n], 16) == "84" || Convert.ToString(rb[16][n], 16).ToUpper(CultureInfo.CurrentCulture) == "C4")
+                            if (Convert.ToString(columns[16][n], 16) == "84" || Convert.ToString(columns[16][n], 16).ToUpper(CultureInfo.CurrentCulture) == "C4")
                             {
 
-                                Byte[] tempbyte2 = new byte[15];
-                                for (int flag = 0; flag < 15; flag++)
+                                Byte[] domainBytes = new byte[15];
+                                for (int i = 0; i < 15; i++)
                                 {
-                                    tempbyte2[flag] = rb[flag][n];
+                                    domainBytes[i] = columns[i][n];
                                 }
-                                domain = Encoding.Default.GetString(tempbyte2).Trim();
+                                domain = Encoding.Default.GetString(domainBytes).Trim();
                             }
 
                         }
 
-                        if (Convert.ToString(rb[15][n], 16) == "0" && Convert.ToString(rb[16][n], 16) == "0" && Convert.ToString(rb[17][n], 16) == "0")
+                        if (Convert.ToString(columns[15][n], 16) == "0" && Convert.ToString(columns[16][n], 16) == "0" && Convert.ToString(columns[17][n], 16) == "0")
                         {
-                            k = n;
-                            for (int flag = 0; flag < 6; flag++)
+                            for (int i = 0; i < 6; i++)
                             {
-                                if (flag < 5)
+                                if (i < 5)
                                 {
-                                    macAddress += Convert.ToString(rb[flag][k], 16).PadLeft(2, '0').ToUpper(CultureInfo.CurrentCulture) + "-";
+                                    macAddress += Convert.ToString(columns[i][n], 16).PadLeft(2, '0').ToUpper(CultureInfo.CurrentCulture) + "-";
                                 }
 
-                                if (flag == 5)
+                                if (i == 5)
                                 {
-                                    macAddress += Convert.ToString(rb[flag][k], 16).PadLeft(2, '0').ToUpper(CultureInfo.CurrentCulture);
+                                    macAddress += Convert.ToString(columns[i][n], 16).PadLeft(2, '0').ToUpper(CultureInfo.CurrentCulture);
                                 }
                             }
 
@@ -323,7 +321,7 @@ namespace DALRITRO.Server.WindowsService
                     return ipScanResult.GetCancelledIPScan();
                 }
 
-                Logger.Instance.Info("There was a problem scanning {0} ({1}) (this might be normal): {2}", iep1, name, ex);
+                Logger.Instance.Info("There was a problem scanning {0} ({1}) (this might be normal): {2}", endPoint, name, ex);
 
                 if (String.IsNullOrEmpty(name))
                 {
