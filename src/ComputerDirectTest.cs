@@ -102,8 +102,8 @@ namespace DALRITRO.Server.WindowsService
         /// <summary>
         /// Tests one computer without the NetBIOS probe, over its admin share with the credentials
         /// (as <see cref="ComputerTest.TestIPAddress"/> does), and records it in
-        /// <see cref="SCWebService.FoundComputerList"/> and the database with status 6 (passed) or
-        /// 7 (failed) as <see cref="ComputerScanAndTest"/> does. Its host name, domain and MAC (the
+        /// <see cref="SCWebService.FoundComputerList"/> and the database with status Success or
+        /// Failed as <see cref="ComputerScanAndTest"/> does. Its host name, domain and MAC (the
         /// list's key) come from the computer itself through WMI. Returns true when cancelled.
         /// </summary>
         private bool TestComputer(string ipAddress, string name)
@@ -157,7 +157,7 @@ namespace DALRITRO.Server.WindowsService
 
             if (_versions[0].Length == 0 || _versions[1].Length == 0)
             {
-                client.Status = 7;
+                client.Status = (byte)RemoteComputerStatusEnum.Failed;
                 client.ExecutionResult = "Detection failed. Failed to get client installation version.";
             }
             else
@@ -172,7 +172,7 @@ namespace DALRITRO.Server.WindowsService
                 string text = result.Exception == null ? result.TestResultInfo : result.Exception.Message;
                 if (text == "Passed")
                 {
-                    client.Status = 6;
+                    client.Status = (byte)RemoteComputerStatusEnum.Success;
                     client.ExecutionResult = string.IsNullOrEmpty(result.ManagedClientVersion) ? "Detection passed."
                         : "Detection passed. Client software installed on the remote machine was an older version, you can perform an upgrade installation.";
                     client.IsManagedClient = !string.IsNullOrEmpty(result.ManagedClientVersion);
@@ -180,7 +180,7 @@ namespace DALRITRO.Server.WindowsService
                 else
                 {
                     bool hasAddress = !string.IsNullOrEmpty(result.ServerAddress);
-                    client.Status = 7;
+                    client.Status = (byte)RemoteComputerStatusEnum.Failed;
                     client.ExecutionResult = "Detection failed. " + GetProperErrorMessage(text, hasAddress ? IsThisServerAddress(result.ServerAddress) : (bool?)null,
                         hasAddress ? IsThisServerPort(result.ServerPort) : (bool?)null, result.ClientRegisterInfo, false);
                     client.IsManagedClient = hasAddress;
@@ -222,7 +222,7 @@ namespace DALRITRO.Server.WindowsService
                 stored.IsModified = true;
                 facade.ModifyRemoteInstallClient(null, stored);
             }
-            if (client.Status == 7)
+            if (client.Status == (byte)RemoteComputerStatusEnum.Failed)
             {
                 facade.LogAdminEvent(AdminEventCategoryEnum.RemoteInstall, AdminEventEnum.RemoteInstallWizardDetectionFailed,
                     string.Format("\"{0}\" [{1}]: {2}", client.HostName, ipAddress, client.ExecutionResult));

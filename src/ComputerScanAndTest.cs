@@ -221,12 +221,12 @@ namespace DALRITRO.Server.WindowsService
                                                 // Both branches set the same status (6). Only the
                                                 // message differs, depending on whether a managed
                                                 // client version came back.
-                                                remoteInstallClientInfo.Status = 6;
+                                                remoteInstallClientInfo.Status = (byte)RemoteComputerStatusEnum.Success;
                                                 remoteInstallClientInfo.ExecutionResult = "Detection passed.";
                                             }
                                             else
                                             {
-                                                remoteInstallClientInfo.Status = 6;
+                                                remoteInstallClientInfo.Status = (byte)RemoteComputerStatusEnum.Success;
                                                 remoteInstallClientInfo.ExecutionResult = "Detection passed. Client software installed on the remote machine was an older version, you can perform an upgrade installation.";
                                             }
 
@@ -273,13 +273,13 @@ namespace DALRITRO.Server.WindowsService
                                                 remoteInstallClientInfo.ManagedClientVersion = ipTestResult.ManagedClientVersion;
                                                 remoteInstallClientInfo.ServerAddress = ipTestResult.ServerAddress;
                                             }
-                                            remoteInstallClientInfo.Status = 7;
+                                            remoteInstallClientInfo.Status = (byte)RemoteComputerStatusEnum.Failed;
                                         }
                                     }
                                     else
                                     {
                                         remoteInstallClientInfo.ExecutionResult = "Detection failed. Failed to get client installation version.";
-                                        remoteInstallClientInfo.Status = 7;
+                                        remoteInstallClientInfo.Status = (byte)RemoteComputerStatusEnum.Failed;
                                     }
 
                                     if (simulation_result != null)
@@ -363,7 +363,7 @@ namespace DALRITRO.Server.WindowsService
                                             // A repeated failure (status 7) with no field change
                                             // writes no database update, but it is still logged as
                                             // an admin event.
-                                            if (oldRemoteInstallClientInfo.Status == 7)
+                                            if (oldRemoteInstallClientInfo.Status == (byte)RemoteComputerStatusEnum.Failed)
                                             {
                                                 BusinessFacade businessFacade = new BusinessFacade(_consoleLoginName, _consoleIP);
                                                 businessFacade.LogAdminEvent(AdminEventCategoryEnum.RemoteInstall, AdminEventEnum.RemoteInstallWizardDetectionFailed, string.Format("\"{0}\" [{1}]: {2}", oldRemoteInstallClientInfo.HostName, oldRemoteInstallClientInfo.IPAddress, oldRemoteInstallClientInfo.ExecutionResult));
