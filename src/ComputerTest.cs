@@ -49,11 +49,11 @@ namespace DALRITRO.Server.WindowsService
             int ipCount = _clients.Length;
             int executeIndex = 0;
 
-            var k = _adminName;
+            var adminUserName = _adminName;
 
             //current default version.
-            string cunSccommVersion = AppHelper.GetSccommVersion();
-            Logger.Instance.Info(string.Format("sccomm version: {0}", cunSccommVersion));
+            string curSccommVersion = AppHelper.GetSccommVersion();
+            Logger.Instance.Info(string.Format("sccomm version: {0}", curSccommVersion));
             string curSolsalixVersion = AppHelper.GetCoreclientVersion();
             Logger.Instance.Info(string.Format("coreclient version: {0}", curSolsalixVersion));
             string curMbaeVersion = AppHelper.GetMbaeVersion();
@@ -145,12 +145,12 @@ namespace DALRITRO.Server.WindowsService
                         {
                             string oriExecutionResult = null;
 
-                            if (cunSccommVersion.Length > 0
+                            if (curSccommVersion.Length > 0
                                 &&
                                 curSolsalixVersion.Length > 0)
                             {
-                                IPTestResult testResult = ComputerTest.TestIPAddress(clientInfo, _adminName, ref k, _adminPassword,
-                                                                    true, cunSccommVersion, curSolsalixVersion, curMbaeVersion, localDomain,
+                                IPTestResult testResult = ComputerTest.TestIPAddress(clientInfo, _adminName, ref adminUserName, _adminPassword,
+                                                                    true, curSccommVersion, curSolsalixVersion, curMbaeVersion, localDomain,
                                                                     localNetBiosDomain, _localAdminName, _localAdminPassword, _useWMI);
 
                                 if (clientInfo.Status == (Byte)RemoteComputerStatusEnum.SimulateCancelling)
@@ -338,10 +338,10 @@ namespace DALRITRO.Server.WindowsService
                 return result.GetCancelledIPTest();
             }
 
-            bool shouldCheckRet = false;
+            bool isRemoteFolderCreated = false;
             bool isConnectOK = true;
-            bool shouldDeleteFolder = false;
-            bool shouldDeleteShare = true;
+            bool hasStartedTest = false;
+            bool canRetryWithDomain = true;
 
             bool isGetOutputFileRun = false;
 
@@ -367,12 +367,12 @@ namespace DALRITRO.Server.WindowsService
                        )
                     {
                         tempAdminName = newAdminName;
-                        shouldDeleteShare = false;
+                        canRetryWithDomain = false;
                     }
                 }
                 else
                 {
-                    shouldDeleteShare = false;
+                    canRetryWithDomain = false;
                 }
 
                 string connectRet = null;
@@ -401,11 +401,11 @@ namespace DALRITRO.Server.WindowsService
                     Logger.Instance.Info(string.Format("Failed to connect to {0}: {1}", clientInfo.IPAddress, connectToShareRet.Replace(Environment.NewLine, " ")));
 
                     //检查域用户是否存在
-                    if (shouldDeleteShare && !string.IsNullOrEmpty(clientInfo.Domain))
+                    if (canRetryWithDomain && !string.IsNullOrEmpty(clientInfo.Domain))
                     {
                         tempAdminName = string.Format("{0}\\{1}", clientInfo.Domain, originAdminName);
 
-                        string backup = NetUse.ConnectToShare(clientInfo.IPAddress, adminPassword, tempAdminName, out retCodeValue);
+                        string domainConnectToShareRet = NetUse.ConnectToShare(clientInfo.IPAddress, adminPassword, tempAdminName, out retCodeValue);
 
                         if (CancelScanEvent.WaitOne(0, false))
                         {
@@ -425,7 +425,7 @@ namespace DALRITRO.Server.WindowsService
                         }
                         else
                         {
-                            Logger.Instance.Info(string.Format("Failed to connect to {0}: {1}", clientInfo.IPAddress, backup.Replace(Environment.NewLine, " ")));
+                            Logger.Instance.Info(string.Format("Failed to connect to {0}: {1}", clientInfo.IPAddress, domainConnectToShareRet.Replace(Environment.NewLine, " ")));
                         }
                     }
                 }
@@ -459,7 +459,7 @@ namespace DALRITRO.Server.WindowsService
                         Directory.CreateDirectory(remoteHostFolder);
                     }
 
-                    shouldCheckRet = true;
+                    isRemoteFolderCreated = true;
 
                     if (CancelScanEvent.WaitOne(0, false))
                     {
@@ -514,7 +514,7 @@ namespace DALRITRO.Server.WindowsService
 
                     string outputFile = System.IO.Path.Combine(AppHelper.TempPath, string.Format("svclog_{0}.txt", Guid.NewGuid().ToString().Replace("-", "_")));
 
-                    shouldDeleteFolder = true;
+                    hasStartedTest = true;
 
                     if (!useWMI)
                     {
@@ -528,7 +528,7 @@ namespace DALRITRO.Server.WindowsService
 
                             string domainName = null;
                             string userName = null;
-                            bool IsBadPasswordTime = false;
+                            bool isFirstExecutionFailed = false;
 
                             if (ComputerAction.IsDomainUser(tempAdminName, out tempAdminUser))
                             {
@@ -579,7 +579,7 @@ namespace DALRITRO.Server.WindowsService
 
                                     if (retCodeValue != 0)
                                     {
-                                        IsBadPasswordTime = true;
+                                        isFirstExecutionFailed = true;
                                         isLoginUserDomainUser = false;
 
                                         //输出详细的log到文件中去
@@ -648,7 +648,7 @@ namespace DALRITRO.Server.WindowsService
                                         Logger.Instance.Info(string.Format("IP Address {0} second execution result: {1}{2}", clientInfo.IPAddress, Environment.NewLine, info));
                                     }
 
-                                    if (IsBadPasswordTime)
+                                    if (isFirstExecutionFailed)
                                     {
                                         throw new Exception("Failed to start service control program.");
                                     }
@@ -919,9 +919,9 @@ namespace DALRITRO.Server.WindowsService
             {
                 if (isConnectOK)
                 {
-                    if (shouldCheckRet)
+                    if (isRemoteFolderCreated)
                     {
-                        if (!result.IsCancelled || !shouldDeleteFolder)
+                        if (!result.IsCancelled || !hasStartedTest)
                         {
                             //删除远程文件夹
                             string remoteHostFolder = string.Format(@"\\{0}\C$\{1}", clientInfo.IPAddress, remoteFolderName);
