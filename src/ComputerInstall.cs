@@ -71,7 +71,7 @@ namespace DALRITRO.Server.WindowsService
             // This is set once the installer is about to be started on the remote machine. After
             // that, a cancel cannot stop the remote work, so the remote folder is kept and a
             // different cancel message is stored.
-            bool hasInvokeAnother = false;
+            bool hasStartedInstaller = false;
             // This starts as the configured name. It becomes "DOMAIN\name" after the first
             // successful domain-qualified connection, and later computers in a matching domain
             // reuse it directly.
@@ -80,7 +80,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 cancelIndex = i;
                 bool isInstalled = false;
-                hasInvokeAnother = false;
+                hasStartedInstaller = false;
 
                 if (CancelScanEvent.WaitOne(0, false))
                 {
@@ -136,7 +136,7 @@ namespace DALRITRO.Server.WindowsService
                     // been given a result, that result is copied instead of installing twice. An
                     // entry still at InstallQueue has no result yet and is
                     // ignored.
-                    bool isAnother = true;
+                    bool shouldInstall = true;
                     for (int j = 0; j < i; j++)
                     {
                         RemoteInstallClientInfo client;
@@ -152,21 +152,21 @@ namespace DALRITRO.Server.WindowsService
                                 clientInfo.MbaeVersion = client.MbaeVersion;
                                 clientInfo.ServerAddress = client.ServerAddress;
 
-                                isAnother = false;
+                                shouldInstall = false;
                                 Logger.Instance.Info(string.Format("IP {0} find the same {1} 's execution result.", clientInfo.IPAddress, client.HostName));
                                 break;
                             }
                         }
                     }
 
-                    if (isAnother)
+                    if (shouldInstall)
                     {
                         #region 1.  Connect to remote computer's hidden shared resource
 
                         // This is true only when the account is a bare name that was first tried
                         // as a local account on the target. In that case a second attempt as
                         // "Domain\name" is allowed.
-                        bool isInvokeAnother = true;
+                        bool canRetryWithDomain = true;
                         string originAdminName = this._originAdminName;
                         string currentAdminName = originAdminName;
                         if (originAdminName.IndexOf("\\") == -1 && originAdminName.IndexOf("@") == -1)
@@ -179,12 +179,12 @@ namespace DALRITRO.Server.WindowsService
                             if (originAdminName != domainAdminName && !string.IsNullOrEmpty(clientInfo.Domain) && domainAdminName.StartsWith(clientInfo.Domain))
                             {
                                 currentAdminName = domainAdminName;
-                                isInvokeAnother = false;
+                                canRetryWithDomain = false;
                             }
                         }
                         else
                         {
-                            isInvokeAnother = false;
+                            canRetryWithDomain = false;
                         }
 
                         string solsalixVersion = null;
@@ -212,14 +212,14 @@ namespace DALRITRO.Server.WindowsService
                         {
                             Logger.Instance.Info(string.Format("Failed to connect to {0}: {1}", clientInfo.IPAddress, ipc.Replace(Environment.NewLine, " ")));
 
-                            if (isInvokeAnother && !string.IsNullOrEmpty(clientInfo.Domain))
+                            if (canRetryWithDomain && !string.IsNullOrEmpty(clientInfo.Domain))
                             {
                                 // This is the retry with the computer's own domain, for example
                                 // "CORP\admin". On success it is remembered in domainAdminName for
                                 // the following computers.
                                 currentAdminName = string.Format("{0}\\{1}", clientInfo.Domain, originAdminName);
 
-                                string ipc2 = NetUse.ConnectToShare(clientInfo.IPAddress, this._adminPassword, currentAdminName, out exitCode);
+                                string domainConnectResult = NetUse.ConnectToShare(clientInfo.IPAddress, this._adminPassword, currentAdminName, out exitCode);
                                 if (CancelScanEvent.WaitOne(0, false))
                                 {
                                     isCancelled = true;
@@ -235,7 +235,7 @@ namespace DALRITRO.Server.WindowsService
                                 }
                                 else
                                 {
-                                    Logger.Instance.Info(string.Format("Failed to connect to {0}: {1}", clientInfo.IPAddress, ipc2.Replace(Environment.NewLine, " ")));
+                                    Logger.Instance.Info(string.Format("Failed to connect to {0}: {1}", clientInfo.IPAddress, domainConnectResult.Replace(Environment.NewLine, " ")));
                                 }
                             }
                         }
@@ -311,9 +311,9 @@ namespace DALRITRO.Server.WindowsService
 #region Remote Service Install Service Support 
                             // The service executable is copied into the same temporary folder. Its
                             // local C:\ path is later registered as the remote service binary.
-                            string distFileStopModuleController = Path.Combine(AppHelper.Path, "Tools\\clientinstallservice.exe");
+                            string serviceProgram = Path.Combine(AppHelper.Path, "Tools\\clientinstallservice.exe");
                             distFile = string.Format(@"{0}\clientinstallservice.exe", remoteDir);
-                            File.Copy(distFileStopModuleController, distFile, true);
+                            File.Copy(serviceProgram, distFile, true);
 #endregion                            
                             if (CancelScanEvent.WaitOne(0, false))
                             {
@@ -326,9 +326,9 @@ namespace DALRITRO.Server.WindowsService
                             // scinstall.exe is the program the WMI path launches by name, and its
                             // process name is polled until it exits.
                             string appInstallProgram = Path.Combine(AppHelper.Path, "Tools\\scinstall.exe");
-                            string appInstallProgramMonitor = string.Format(@"{0}\scinstall.exe", remoteDir);
-                            File.Copy(appInstallProgram, appInstallProgramMonitor, true);
-                            Logger.Instance.Info(string.Format("File {0} version: {1}", appInstallProgramMonitor, Utility.GetFileVersion(appInstallProgram)));
+                            string remoteInstallProgram = string.Format(@"{0}\scinstall.exe", remoteDir);
+                            File.Copy(appInstallProgram, remoteInstallProgram, true);
+                            Logger.Instance.Info(string.Format("File {0} version: {1}", remoteInstallProgram, Utility.GetFileVersion(appInstallProgram)));
 
                             if (CancelScanEvent.WaitOne(0, false))
                             {
@@ -340,7 +340,7 @@ namespace DALRITRO.Server.WindowsService
 
                             // From here on, the remote installer may be running and a cancel
                             // cannot undo it.
-                            hasInvokeAnother = true;
+                            hasStartedInstaller = true;
 
                             // A local file, not a remote one. Only the legacy service controller
                             // writes it, and its last line is read as the controller's outcome.
@@ -547,8 +547,8 @@ namespace DALRITRO.Server.WindowsService
                                     // Splitting "\r\n" by characters yields empty entries. A log
                                     // ending in a newline therefore gives "" as its last element,
                                     // not "Passed".
-                                    string[] ipc2 = ipc.Split(Environment.NewLine.ToCharArray());
-                                    ipc = ipc2[ipc2.Length - 1];
+                                    string[] lines = ipc.Split(Environment.NewLine.ToCharArray());
+                                    ipc = lines[lines.Length - 1];
                                 }
 
                                 // When a controller log exists, it must end in "Passed". With no
@@ -728,7 +728,7 @@ namespace DALRITRO.Server.WindowsService
                             // When a computer, or the whole task, was cancelled after the installer
                             // started, the remote folder is left, since the installer may still be
                             // using it. In every other case it is removed. A failed delete is only logged.
-                            if ((clientInfo.Status != (byte)RemoteComputerStatusEnum.InstallCancelling && !isCancelled) || !hasInvokeAnother)
+                            if ((clientInfo.Status != (byte)RemoteComputerStatusEnum.InstallCancelling && !isCancelled) || !hasStartedInstaller)
                             {
                                 string remoteDir = string.Format("\\\\{0}\\C$\\{1}", clientInfo.IPAddress, temporaryRemoteServiceDirectory);
                                 Logger.Instance.Info("Delete folder: " + remoteDir);
@@ -754,7 +754,7 @@ namespace DALRITRO.Server.WindowsService
                     // after the push was launched.
                     if (clientInfo.Status == (byte)RemoteComputerStatusEnum.InstallCancelling)
                     {
-                        if (!hasInvokeAnother)
+                        if (!hasStartedInstaller)
                             clientInfo.ExecutionResult = "The installation task was cancelled.";
                         else
                             clientInfo.ExecutionResult = "Client software installation was in progress. It could not be stopped remotely. The task on Management Server was cancelled.";
@@ -785,7 +785,7 @@ namespace DALRITRO.Server.WindowsService
                         clientInfo.Status = (byte)RemoteComputerStatusEnum.InstallCancelling;
                         // The "could not be stopped" wording applies only to the computer that was
                         // in progress, and only if its installer had been started.
-                        if (hasInvokeAnother == false || i > cancelIndex)
+                        if (hasStartedInstaller == false || i > cancelIndex)
                             clientInfo.ExecutionResult = "The installation task was cancelled.";
                         else
                             clientInfo.ExecutionResult = "Client software installation was in progress. It could not be stopped remotely. The task on Management Server was cancelled.";
