@@ -195,7 +195,7 @@ namespace DALRITRO.Server.WindowsService
                         string mbaeVersionString = null;
 
                         int exitCode;
-                        string ipc = NetUse.ConnectToShare(clientInfo.IPAddress, this._adminPassword, currentAdminName, out exitCode);
+                        string resultText = NetUse.ConnectToShare(clientInfo.IPAddress, this._adminPassword, currentAdminName, out exitCode);
                         if (CancelScanEvent.WaitOne(0, false))
                         {
                             isCancelled = true;
@@ -210,7 +210,7 @@ namespace DALRITRO.Server.WindowsService
                         isConnected = (exitCode == 0);
                         if (!isConnected)
                         {
-                            Logger.Instance.Info(string.Format("Failed to connect to {0}: {1}", clientInfo.IPAddress, ipc.Replace(Environment.NewLine, " ")));
+                            Logger.Instance.Info(string.Format("Failed to connect to {0}: {1}", clientInfo.IPAddress, resultText.Replace(Environment.NewLine, " ")));
 
                             if (canRetryWithDomain && !string.IsNullOrEmpty(clientInfo.Domain))
                             {
@@ -250,10 +250,10 @@ namespace DALRITRO.Server.WindowsService
 
                         if (isConnected)
                         {
-                            // The connection output is cleared here. From now on, ipc holds the
+                            // The connection output is cleared here. From now on, resultText holds the
                             // remote outcome, and the outcome counts as success only when it
                             // equals "Passed".
-                            ipc = "";
+                            resultText = "";
 
                             if (CancelScanEvent.WaitOne(0, false))
                             {
@@ -541,20 +541,20 @@ namespace DALRITRO.Server.WindowsService
                                 {
                                     Logger.Instance.Info(string.Format("Service control program log file: {0}", svcLogFilePath));
 
-                                    ipc = File.ReadAllText(svcLogFilePath,Encoding.Default);
-                                    Logger.Instance.Info("IP Address {0} remote service control log: {1}", clientInfo.IPAddress, ipc);
+                                    resultText = File.ReadAllText(svcLogFilePath,Encoding.Default);
+                                    Logger.Instance.Info("IP Address {0} remote service control log: {1}", clientInfo.IPAddress, resultText);
 
                                     // Splitting "\r\n" by characters yields empty entries. A log
                                     // ending in a newline therefore gives "" as its last element,
                                     // not "Passed".
-                                    string[] lines = ipc.Split(Environment.NewLine.ToCharArray());
-                                    ipc = lines[lines.Length - 1];
+                                    string[] lines = resultText.Split(Environment.NewLine.ToCharArray());
+                                    resultText = lines[lines.Length - 1];
                                 }
 
                                 // When a controller log exists, it must end in "Passed". With no
                                 // log (WMI or the new service), the remote result file alone
                                 // decides.
-                                if (ipc == "Passed" || !File.Exists(svcLogFilePath))
+                                if (resultText == "Passed" || !File.Exists(svcLogFilePath))
                                 {
 
                                     string installResultFilePath = string.Format("{0}\\installresult.txt", remoteDir);
@@ -579,7 +579,7 @@ namespace DALRITRO.Server.WindowsService
                                         {
                                             throw new Exception("Installation result is invalid.");
                                         }
-                                        ipc = executionResults[0].Replace(Environment.NewLine, " ");
+                                        resultText = executionResults[0].Replace(Environment.NewLine, " ");
                                         registrationError = executionResults[1];
                                         solsalixVersion = executionResults[2];
                                         serverAddress = executionResults[3];
@@ -590,7 +590,7 @@ namespace DALRITRO.Server.WindowsService
                                     }
                                     else
                                     {
-                                        ipc = "Installation was interrupted because of loss of connectivity.";
+                                        resultText = "Installation was interrupted because of loss of connectivity.";
                                     }
                                 }
 
@@ -603,14 +603,14 @@ namespace DALRITRO.Server.WindowsService
                             }
                             else
                             {
-                                ipc = "Service control program failed to execute, output file was not found.";
+                                resultText = "Service control program failed to execute, output file was not found.";
                             }
                         }
                         else
                         {
                             // The connection failure output from net use is stored as the result
                             // on a single line.
-                            ipc = ipc.Replace(Environment.NewLine, " ");
+                            resultText = resultText.Replace(Environment.NewLine, " ");
                         }
 
                         #endregion
@@ -627,7 +627,7 @@ namespace DALRITRO.Server.WindowsService
                         string innerMessage = null;
                         // This exact text is the only success marker. Any other text, including a
                         // blank one, is treated as a failure.
-                        if (ipc == "Passed")
+                        if (resultText == "Passed")
                         {
                             // A non-empty server address means the client registered with a
                             // server. Otherwise, any registration error text is appended to the
@@ -653,26 +653,26 @@ namespace DALRITRO.Server.WindowsService
                         }
                         else
                         {
-                            innerMessage = ipc;
+                            innerMessage = resultText;
                             if (!string.IsNullOrEmpty(serverAddress))
                             {
                                 // The address and port reported by the client are compared with
                                 // this server, so the message can tell wrong-server registration
                                 // apart from other errors.
-                                ipc = GetProperErrorMessage(ipc, IsThisServerAddress(serverAddress), IsThisServerPort(serverPort), registrationError, true);
+                                resultText = GetProperErrorMessage(resultText, IsThisServerAddress(serverAddress), IsThisServerPort(serverPort), registrationError, true);
                             }
                             else
                             {
-                                ipc = GetProperErrorMessage(ipc, null, null, registrationError, true);
+                                resultText = GetProperErrorMessage(resultText, null, null, registrationError, true);
                             }
 
                             clientInfo.Status = (byte)RemoteComputerStatusEnum.InstallationFailed;
                             // Messages beginning with the reboot text keep status
                             // InstallationFailed, but are worded as a successful install.
-                            if (!ipc.StartsWith("Reboot is required to complete the installation"))
-                                clientInfo.ExecutionResult = string.Format("Installation failed. {0}", ipc);
+                            if (!resultText.StartsWith("Reboot is required to complete the installation"))
+                                clientInfo.ExecutionResult = string.Format("Installation failed. {0}", resultText);
                             else
-                                clientInfo.ExecutionResult = string.Format("Installed successfully. {0}", ipc);
+                                clientInfo.ExecutionResult = string.Format("Installed successfully. {0}", resultText);
 
                             // The installer ran and wrote its result file, so the versions it
                             // reported are kept even though the outcome was not "Passed".
