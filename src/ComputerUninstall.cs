@@ -174,9 +174,9 @@ namespace DALRITRO.Server.WindowsService
                             {
                                 isConnectWithIPAddress = false;
                             }
-                            string connectResult1 = null, connectResult2 = null;
-                            string connectResult3 = null, connectResult4 = null;
-                            Guid cID;
+                            string solsalixVersion = null, serverAddress = null;
+                            string managedClientVersion = null, mbaeVersion = null;
+                            Guid clientID;
                             int result;
                             string serverConnectedResult = NetUse.ConnectToShare(client.IPAddress, _adminPassword, machineNameOrDomain, out result);
                             if (CancelScanEvent.WaitOne(0, false))
@@ -593,10 +593,10 @@ namespace DALRITRO.Server.WindowsService
                                                 throw new Exception("Uninstallation result is invalid.");
                                             }
                                             serverConnectedResult = lines[0].Replace(Environment.NewLine, " ");
-                                            connectResult1 = lines[2];
-                                            connectResult2 = lines[3];
-                                            connectResult3 = lines[4];
-                                            connectResult4 = lines[5];
+                                            solsalixVersion = lines[2];
+                                            serverAddress = lines[3];
+                                            managedClientVersion = lines[4];
+                                            mbaeVersion = lines[5];
                                             // A valid client id is collected only when clients and
                                             // logs are to be removed. The list is handed over when
                                             // the task finishes.
@@ -608,11 +608,11 @@ namespace DALRITRO.Server.WindowsService
                                                     solsalixClient = solsalixClient.Trim();
                                                     if (solsalixClient.Length > 0)
                                                     {
-                                                        if (Guid.TryParse(solsalixClient, out cID))
+                                                        if (Guid.TryParse(solsalixClient, out clientID))
                                                         {
                                                             removeClientList.Add(new ClientInfo()
                                                             {
-                                                                x_ID = cID,
+                                                                x_ID = clientID,
                                                                 HostName = client.HostName
                                                             });
                                                         }
@@ -657,7 +657,7 @@ namespace DALRITRO.Server.WindowsService
                             {
                                 continue;
                             }
-                            string retryResult = null;
+                            string rawResult = null;
                             if (serverConnectedResult == "Passed")
                             {
                                 // On success the version and server fields are cleared so the
@@ -675,7 +675,7 @@ namespace DALRITRO.Server.WindowsService
                             {
                                 // The raw message is kept so it can be logged next to the friendly
                                 // text shown to the user.
-                                retryResult = serverConnectedResult;
+                                rawResult = serverConnectedResult;
                                 serverConnectedResult = GetProperErrorMessage(serverConnectedResult, null, null, null, false);
                                 client.Status = (byte)RemoteComputerStatusEnum.Failed;
                                 client.ExecutionResult = string.Format("Uninstallation failed. {0}", serverConnectedResult);
@@ -684,20 +684,20 @@ namespace DALRITRO.Server.WindowsService
                                 // managed.
                                 if (hasUninstallResult)
                                 {
-                                    client.IsManagedClient = !string.IsNullOrEmpty(connectResult2);
-                                    client.SolsalixVersion = connectResult1;
-                                    client.MbaeVersion = connectResult4;
-                                    client.ManagedClientVersion = connectResult3;
-                                    client.ServerAddress = connectResult2;
+                                    client.IsManagedClient = !string.IsNullOrEmpty(serverAddress);
+                                    client.SolsalixVersion = solsalixVersion;
+                                    client.MbaeVersion = mbaeVersion;
+                                    client.ManagedClientVersion = managedClientVersion;
+                                    client.ServerAddress = serverAddress;
                                 }
                             }
-                            if (retryResult != null)
+                            if (rawResult != null)
                             {
-                                Logger.Instance.Info("IP {0} uninstallation result: {1}", client.IPAddress, retryResult);
+                                Logger.Instance.Info("IP {0} uninstallation result: {1}", client.IPAddress, rawResult);
                             }
                             // The friendly text is logged only when it differs from the raw
                             // result.
-                            if (retryResult != null && retryResult != client.ExecutionResult)
+                            if (rawResult != null && rawResult != client.ExecutionResult)
                             {
                                 Logger.Instance.Info("IP {0} uninstallation result: {1}", client.IPAddress, client.ExecutionResult);
                             }
