@@ -64,7 +64,7 @@ namespace DALRITRO.Server.WindowsService
             // loop can mark that computer and every later one.
             int index = 0; //record cancel location
             bool hasUninstallResult;
-            bool isUninstallMsg = false;
+            bool hasStartedUninstaller = false;
             // Starts as the configured admin name. It is replaced by a domain-qualified name once
             // a domain retry succeeds, so later computers in the same domain try that name first.
             string connectUsername = _originAdminName;
@@ -78,7 +78,7 @@ namespace DALRITRO.Server.WindowsService
                 // Both flags are reset for each computer, because the finally block and the
                 // cancellation loop read them for the computer being handled.
                 hasUninstallResult = false;
-                isUninstallMsg = false;
+                hasStartedUninstaller = false;
                 if (CancelScanEvent.WaitOne(0, false))
                 {
                     isCanceled = true;
@@ -153,20 +153,20 @@ namespace DALRITRO.Server.WindowsService
                         {
                             isConnectWithIPAddress = true;
                             adminName = _originAdminName;
-                            string machineNameOrDomain = adminName;
+                            string currentAdminName = adminName;
                             // A bare user name is qualified with the target's IP address, so it
                             // connects as a local account of that computer. A name that already
                             // contains "\" or "@" is used as given.
                             if (adminName.IndexOf("\\") == -1
                                 && adminName.IndexOf("@") == -1)
                             {
-                                machineNameOrDomain = string.Format(@"{0}\{1}", client.IPAddress, adminName);
+                                currentAdminName = string.Format(@"{0}\{1}", client.IPAddress, adminName);
                                 // Reuses the domain name remembered from an earlier successful
                                 // retry when it starts with this computer's domain. That skips a
                                 // login attempt that is expected to fail.
                                 if (adminName != connectUsername && !string.IsNullOrEmpty(client.Domain) && connectUsername.StartsWith(client.Domain))
                                 {
-                                    machineNameOrDomain = connectUsername;
+                                    currentAdminName = connectUsername;
                                     isConnectWithIPAddress = false;
                                 }
                             }
@@ -178,7 +178,7 @@ namespace DALRITRO.Server.WindowsService
                             string managedClientVersion = null, mbaeVersion = null;
                             Guid clientID;
                             int result;
-                            string serverConnectedResult = NetUse.ConnectToShare(client.IPAddress, _adminPassword, machineNameOrDomain, out result);
+                            string serverConnectedResult = NetUse.ConnectToShare(client.IPAddress, _adminPassword, currentAdminName, out result);
                             if (CancelScanEvent.WaitOne(0, false))
                             {
                                 isCanceled = true;
@@ -196,8 +196,8 @@ namespace DALRITRO.Server.WindowsService
                                 //try to connect with domain user name
                                 if (isConnectWithIPAddress && !string.IsNullOrEmpty(client.Domain))
                                 {
-                                    machineNameOrDomain = string.Format(@"{0}\{1}", client.Domain, adminName);
-                                    string retryConnectResult = NetUse.ConnectToShare(client.IPAddress, _adminPassword, machineNameOrDomain, out result);
+                                    currentAdminName = string.Format(@"{0}\{1}", client.Domain, adminName);
+                                    string retryConnectResult = NetUse.ConnectToShare(client.IPAddress, _adminPassword, currentAdminName, out result);
                                     if (CancelScanEvent.WaitOne(0, false))
                                     {
                                         isCanceled = true;
@@ -212,7 +212,7 @@ namespace DALRITRO.Server.WindowsService
                                     {
                                         // Later computers start from this working domain name (see
                                         // the check above).
-                                        adminName = connectUsername = machineNameOrDomain;
+                                        adminName = connectUsername = currentAdminName;
                                     }
                                     else
                                     {
@@ -224,7 +224,7 @@ namespace DALRITRO.Server.WindowsService
                             {
                                 // Keeps adminName in step with the remembered domain name when
                                 // that name was the one that connected.
-                                if(machineNameOrDomain == connectUsername)
+                                if(currentAdminName == connectUsername)
                                 {
                                     adminName = connectUsername;
                                 }
@@ -292,7 +292,7 @@ namespace DALRITRO.Server.WindowsService
                                 // From here on the remote removal may be running. A cancellation
                                 // after this point reports that the removal could not be stopped,
                                 // and the folder is left in place.
-                                isUninstallMsg = true;
+                                hasStartedUninstaller = true;
                                 //execute uninstallation program
                                 string tempFile = Path.Combine(AppHelper.TempPath, string.Format("svclog_{0}.txt", Guid.NewGuid().ToString().Replace("-", "_")));
                                 if (!_useWMI)
@@ -303,21 +303,21 @@ namespace DALRITRO.Server.WindowsService
                                     // account.
                                     if (string.IsNullOrEmpty(_localAdminName) || string.IsNullOrEmpty(_localAdminPassword))
                                     {
-                                        bool isRunned = false;
+                                        bool isDomainAdminName = false;
                                         DomainUser du;
                                         string domain = null;
                                         string admin = null;
                                         bool isFailFirstExec = false;
-                                        if (ComputerAction.IsDomainUser(machineNameOrDomain, out du))
+                                        if (ComputerAction.IsDomainUser(currentAdminName, out du))
                                         {
                                             domain = du.DomainName;
                                             admin = du.UserName;
                                             // The controller runs as the domain user only when
                                             // that user's domain matches this server's DNS or
                                             // NetBIOS domain name.
-                                            isRunned = (string.Compare(domain, localMachineDomain, true) == 0) || (string.Compare(domain, localMachineNetBiosDomain, true) == 0);
+                                            isDomainAdminName = (string.Compare(domain, localMachineDomain, true) == 0) || (string.Compare(domain, localMachineNetBiosDomain, true) == 0);
                                         }
-                                        if (isRunned)
+                                        if (isDomainAdminName)
                                         {
                                             // The password appears in the batch file only as the
                                             // batch placeholder %1 and is not written into the
@@ -356,7 +356,7 @@ namespace DALRITRO.Server.WindowsService
                                                 if (result != 0)
                                                 {
                                                     isFailFirstExec = true;
-                                                    isRunned = false;
+                                                    isDomainAdminName = false;
                                                     if (File.Exists(tempFile) && !_useWMI)
                                                     {
                                                         string logContent = File.ReadAllText(tempFile);
@@ -366,7 +366,7 @@ namespace DALRITRO.Server.WindowsService
                                             }
                                             catch (Exception e)
                                             {
-                                                isRunned = false;
+                                                isDomainAdminName = false;
                                                 Logger.Instance.Error(e.ToString());
                                                 if (File.Exists(tempFile) && !_useWMI)
                                                 {
@@ -387,7 +387,7 @@ namespace DALRITRO.Server.WindowsService
                                         // Reached when no domain run was made or the domain run
                                         // failed. This command line carries the password directly
                                         // instead of %1.
-                                        if (!isRunned)
+                                        if (!isDomainAdminName)
                                         {
                                             parameters = string.Format(@"""{0}"" ""{1}"" ""{2}"" ""C:\{3}\clientinstallservice.exe"" ""{5}"" ""{4}""", client.IPAddress, adminName, _adminPassword, targetFolder, tempFile, client.HostName);
                                             Logger.Instance.Info("Remote install service controller: system");
@@ -449,11 +449,11 @@ namespace DALRITRO.Server.WindowsService
                                     // The WMI path has no service-controller log. It starts
                                     // scuninstall.exe directly and judges the outcome only from
                                     // the result file.
-                                    Logger.Instance.Info("Use WMI to connect {0}: {1}", client.IPAddress, machineNameOrDomain);
+                                    Logger.Instance.Info("Use WMI to connect {0}: {1}", client.IPAddress, currentAdminName);
                                     WMIManager wmiManager = null;
                                     try
                                     {
-                                        wmiManager = new WMIManager(client.IPAddress, machineNameOrDomain, _adminPassword);
+                                        wmiManager = new WMIManager(client.IPAddress, currentAdminName, _adminPassword);
                                     }
                                     catch (System.Runtime.InteropServices.COMException comException)
                                     {
@@ -723,7 +723,7 @@ namespace DALRITRO.Server.WindowsService
                             {
                                 // The tool folder is kept when the computer was cancelled after
                                 // removal started, because the tools may still be running.
-                                if (client.Status != (byte)RemoteComputerStatusEnum.UninstallCancelling || !isUninstallMsg)
+                                if (client.Status != (byte)RemoteComputerStatusEnum.UninstallCancelling || !hasStartedUninstaller)
                                 {
                                     string remoteFolder = string.Format(@"\\{0}\C$\{1}", client.IPAddress, targetFolder);
                                     Logger.Instance.Info("Delete folder: {0}", remoteFolder);
@@ -744,7 +744,7 @@ namespace DALRITRO.Server.WindowsService
                         // A per-computer cancellation is recorded here, whichever step noticed it.
                         if (client.Status == (byte)RemoteComputerStatusEnum.UninstallCancelling)
                         {
-                            if (!isUninstallMsg)
+                            if (!hasStartedUninstaller)
                             {
                                 client.ExecutionResult = "The uninstallation task was cancelled.";
                             }
@@ -776,7 +776,7 @@ namespace DALRITRO.Server.WindowsService
                         client.Status = (byte)RemoteComputerStatusEnum.UninstallCancelling;
                         // Only the computer in hand, when its removal had already started, gets
                         // the "could not be stopped" text. Later ones never started.
-                        if (!isUninstallMsg || i > index)
+                        if (!hasStartedUninstaller || i > index)
                         {
                             client.ExecutionResult = "The uninstallation task was cancelled.";
                         }
