@@ -180,7 +180,7 @@ namespace DALRITRO.Server.WindowsService
 
                                 if (isNewRemoteInstallClient)
                                 {
-                                    string simulation_result = null;
+                                    string rawResult = null;
                                     // Without both the sccomm and coreclient versions no remote
                                     // test can run, so every found host is marked failed. The mbae
                                     // version is not required here.
@@ -245,7 +245,7 @@ namespace DALRITRO.Server.WindowsService
                                             // GetProperErrorMessage rewrites it, so the log below
                                             // can show both the raw and the rewritten text when
                                             // they differ.
-                                            simulation_result = testResultInfo;
+                                            rawResult = testResultInfo;
 
                                             if (!string.IsNullOrEmpty(ipTestResult.ServerAddress))
                                             {
@@ -282,12 +282,12 @@ namespace DALRITRO.Server.WindowsService
                                         remoteInstallClientInfo.Status = (byte)RemoteComputerStatusEnum.Failed;
                                     }
 
-                                    if (simulation_result != null)
+                                    if (rawResult != null)
                                     {
-                                        Logger.Instance.Info(string.Format("IP {0} simulation result: {1}", newIPAddress, simulation_result));
+                                        Logger.Instance.Info(string.Format("IP {0} simulation result: {1}", newIPAddress, rawResult));
                                     }
 
-                                    if (simulation_result != null && string.Format("Detection failed. {0}", simulation_result) != remoteInstallClientInfo.ExecutionResult)
+                                    if (rawResult != null && string.Format("Detection failed. {0}", rawResult) != remoteInstallClientInfo.ExecutionResult)
                                     {
                                         Logger.Instance.Info(string.Format("IP {0} simulation result: {1}", newIPAddress, remoteInstallClientInfo.ExecutionResult));
                                     }
