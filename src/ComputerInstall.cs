@@ -881,7 +881,7 @@ namespace DALRITRO.Server.WindowsService
 
                 // is assigned administrator account in the same domain as the related computer
 
-                bool isExceptionOccured = false;
+                bool isFirstExecutionFailed = false;
                 if (IsDomainUser(adminName, out domainUser))
                 {
                     domainName = domainUser.DomainName;
@@ -930,9 +930,9 @@ namespace DALRITRO.Server.WindowsService
 
                         if (exitCode != 0)
                         {
-                            isExceptionOccured = true;
+                            isFirstExecutionFailed = true;
                             // A nonzero exit clears the domain flag, so the fallback below runs.
-                            // isExceptionOccured makes a later failure of that fallback report
+                            // isFirstExecutionFailed makes a later failure of that fallback report
                             // that both attempts failed.
                             isDomainAdminName = false;
 
@@ -989,7 +989,7 @@ namespace DALRITRO.Server.WindowsService
                         }
                         // If the domain attempt already failed, the error is wrapped into a single
                         // message. Otherwise the original error is rethrown.
-                        if (isExceptionOccured)
+                        if (isFirstExecutionFailed)
                         {
                             throw new Exception("Failed to start service control program.", ex);
                         }
