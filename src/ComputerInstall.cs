@@ -420,10 +420,10 @@ namespace DALRITRO.Server.WindowsService
                                 catch (COMException comException)
                                 {
                                     Logger.Instance.Error(comException, "There was an error connecting to the computer with WMI: {0}", comException);
-                                    // -2147023174 is HRESULT 0x800706BA (RPC server unavailable).
+                                    // RpcServerUnavailable is HRESULT 0x800706BA (-2147023174).
                                     // It is rethrown with a firewall hint, and the outer catch
                                     // stores that message as the result.
-                                    if (comException.ErrorCode == -2147023174)
+                                    if (comException.ErrorCode == WMIManager.RpcServerUnavailable)
                                     {
                                         throw new Exception("The RPC server is unavailable. Please allow WMI through Windows Firewall.", comException);
                                     }
@@ -493,7 +493,7 @@ namespace DALRITRO.Server.WindowsService
                                             // A COM error with this code is rethrown with a
                                             // firewall hint. Any other COM error is rethrown
                                             // unchanged, with no retry.
-                                            if (comException.ErrorCode == -2147023174)
+                                            if (comException.ErrorCode == WMIManager.RpcServerUnavailable)
                                             {
                                                 throw new COMException("The RPC server is unavailable. Please allow WMI through Windows Firewall.", comException);
                                             }

@@ -708,7 +708,7 @@ namespace DALRITRO.Server.WindowsService
                         }
                         catch (System.Runtime.InteropServices.COMException ex)
                         {
-                            if (ex.ErrorCode == -2147023174)
+                            if (ex.ErrorCode == WMIManager.RpcServerUnavailable)
                             {
                                 throw new Exception("The RPC server is unavailable. Please allow WMI through Windows Firewall.", ex);
                             }
@@ -775,7 +775,7 @@ namespace DALRITRO.Server.WindowsService
                                 }
                                 catch (System.Runtime.InteropServices.COMException ex)
                                 {
-                                    if (ex.ErrorCode == -2147023174)
+                                    if (ex.ErrorCode == WMIManager.RpcServerUnavailable)
                                     {
                                         throw new System.Runtime.InteropServices.COMException("The RPC server is unavailable. Please allow WMI through Windows Firewall.", ex);
                                     }

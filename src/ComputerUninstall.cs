@@ -458,7 +458,7 @@ namespace DALRITRO.Server.WindowsService
                                     catch (System.Runtime.InteropServices.COMException comException)
                                     {
                                         // The code maps this error code to a firewall hint.
-                                        if (comException.ErrorCode == -2147023174)
+                                        if (comException.ErrorCode == WMIManager.RpcServerUnavailable)
                                         {
                                             throw new Exception("The RPC server is unavailable. Please allow WMI through Windows Firewall.", comException);
                                         }
@@ -519,7 +519,7 @@ namespace DALRITRO.Server.WindowsService
                                             }
                                             catch (System.Runtime.InteropServices.COMException comException)
                                             {
-                                                if (comException.ErrorCode == -2147023174)
+                                                if (comException.ErrorCode == WMIManager.RpcServerUnavailable)
                                                 {
                                                     throw new System.Runtime.InteropServices.COMException("The RPC server is unavailable. Please allow WMI through Windows Firewall.", comException);
                                                 }

@@ -13,7 +13,7 @@ namespace SC.Common.Net
         // Stands in for a WMI/DCOM connection to a remote Windows computer (root\cimv2: Win32_Process,
         // Win32_ComputerSystem, Win32_NetworkAdapterConfiguration): each call goes to the stand-in computer's RPC port
         // (RemoteComputerConnection) with the account, as each DCOM call carries the connection's credentials.
-        private const int RpcServerUnavailable = unchecked((int)0x800706BA);
+        public const int RpcServerUnavailable = unchecked((int)0x800706BA);
         private const int RpcCallFailed = unchecked((int)0x800706BE);
         private readonly string _host;
         private readonly string _userName;
