@@ -169,8 +169,8 @@ namespace DALRITRO.Server.WindowsService
                     return true;
                 }
 
-                string text = result.Exception == null ? result.TestResultInfo : result.Exception.Message;
-                if (text == "Passed")
+                string testResultInfo = result.Exception == null ? result.TestResultInfo : result.Exception.Message;
+                if (testResultInfo == "Passed")
                 {
                     client.Status = (byte)RemoteComputerStatusEnum.Success;
                     client.ExecutionResult = string.IsNullOrEmpty(result.ManagedClientVersion) ? "Detection passed."
@@ -181,7 +181,7 @@ namespace DALRITRO.Server.WindowsService
                 {
                     bool hasAddress = !string.IsNullOrEmpty(result.ServerAddress);
                     client.Status = (byte)RemoteComputerStatusEnum.Failed;
-                    client.ExecutionResult = "Detection failed. " + GetProperErrorMessage(text, hasAddress ? IsThisServerAddress(result.ServerAddress) : (bool?)null,
+                    client.ExecutionResult = "Detection failed. " + GetProperErrorMessage(testResultInfo, hasAddress ? IsThisServerAddress(result.ServerAddress) : (bool?)null,
                         hasAddress ? IsThisServerPort(result.ServerPort) : (bool?)null, result.ClientRegisterInfo, false);
                     client.IsManagedClient = hasAddress;
                     client.ServerAddress = result.ServerAddress ?? string.Empty;
