@@ -3,8 +3,7 @@ namespace DALRITRO.Server.Model
     /// <summary>
     /// The state of a computer found by a network scan (RemoteInstallClientInfo.Status, a byte).
     /// A value below Installed may be queued for an action; adding 99 marks the computer as
-    /// ignored, so every value stays below 99. ComputerScanAndTest writes Success and Failed as the
-    /// numbers 6 and 7.
+    /// ignored, so every value stays below 99.
     /// </summary>
     public enum RemoteComputerStatusEnum : byte
     {
