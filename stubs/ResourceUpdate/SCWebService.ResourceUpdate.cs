@@ -3,7 +3,7 @@
 // ClientSetup.exe. This machine has no kernel32 and the template ClientSetup.exe is a blank placeholder, so the
 // resources are kept as a zip archive appended to the file: one entry "TYPE/NAME" per resource (e.g.
 // "CUSTOM/SCCOMM.XML"; the language is not kept). `unzip -l ClientSetup.exe` lists them. Compiled into the server
-// (csproj item); the calls in SCWebService.4.cs resolve to these members.
+// (csproj item); the calls in SCWebService.InstallPackageAndReports.cs resolve to these members.
 using System;
 using System.Collections.Generic;
 using System.IO;

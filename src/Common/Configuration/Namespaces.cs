@@ -1,4 +1,4 @@
-// Namespaces of the Common library that files import (SCWebService.6.cs) but use nothing from.
+// Namespaces of the Common library that files import (SCWebService.UpdatesAndLicensing.cs) but use nothing from.
 namespace SC.Common.Configuration
 {
 }
