@@ -129,14 +129,14 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string LocalSessionID;
+                string LocalClientIP;
                 string LocalOperator;
-                Guid LocalSqlSessionID;
+                Guid LocalUserID;
                 AdminPermission LocalPermission;
                 List<Guid> LocalGroupList;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out LocalSessionID, out LocalOperator,
-                    out LocalSqlSessionID, out LocalPermission, out LocalGroupList))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out LocalClientIP, out LocalOperator,
+                    out LocalUserID, out LocalPermission, out LocalGroupList))
                 {
                     // Code 1001 marks an expired or invalid session, and every method here uses
                     // it. The admin methods also throw it on purpose when the operator removed or
@@ -160,14 +160,14 @@ namespace DALRITRO.Server.WindowsService
                     adminInfo.Permission = -1;
                 }
 
-                BusinessFacade LocalBusinessFacade = new BusinessFacade(LocalOperator, LocalSessionID);
-                AdminInfo LocalOperatorInfo = LocalBusinessFacade.GetAdminByUserID(LocalSqlSessionID);
+                BusinessFacade LocalBusinessFacade = new BusinessFacade(LocalOperator, LocalClientIP);
+                AdminInfo LocalOperatorInfo = LocalBusinessFacade.GetAdminByUserID(LocalUserID);
                 if (LocalOperatorInfo == null)
                 {
                     LocalOperatorInfo = new AdminInfo();
-                    LocalOperatorInfo.Role = LocalBusinessFacade.GetUserRole(LocalSqlSessionID, LocalGroupList);
+                    LocalOperatorInfo.Role = LocalBusinessFacade.GetUserRole(LocalUserID, LocalGroupList);
                     LocalOperatorInfo.ManagedClientGroups =
-                        LocalBusinessFacade.GetUserManagedClientGroup(LocalSqlSessionID, LocalGroupList);
+                        LocalBusinessFacade.GetUserManagedClientGroup(LocalUserID, LocalGroupList);
                 }
 
                 // An Administrator role always forces the group role to All, whatever the client
@@ -200,13 +200,13 @@ namespace DALRITRO.Server.WindowsService
                     {
                         throw new Exception(GlobalStrings.ServerNotInDomain_Message);
                     }
-                    String LocalDomain;
+                    String LocalDomainAdminName;
                     String LocalPassword;
-                    GetDomainAdminInfo(sessionID, out LocalDomain, out LocalPassword);
+                    GetDomainAdminInfo(sessionID, out LocalDomainAdminName, out LocalPassword);
                     // An empty domain means no domain credentials are stored. It is reported with
                     // code 1008, and the text names an AD group or a domain account to match the
                     // request.
-                    if (string.IsNullOrEmpty(LocalDomain))
+                    if (string.IsNullOrEmpty(LocalDomainAdminName))
                     {
                         throw new MyException(
                             string.Format(GlobalStrings.DomainAdminMissing_Message,
@@ -214,8 +214,8 @@ namespace DALRITRO.Server.WindowsService
                     }
                     try
                     {
-                        result = new BusinessFacade(LocalOperator, LocalSessionID).CreateAdmin(adminInfo,
-                            LocalDomain, LocalPassword);
+                        result = new BusinessFacade(LocalOperator, LocalClientIP).CreateAdmin(adminInfo,
+                            LocalDomainAdminName, LocalPassword);
                     }
                     catch (COMException e)
                     {
@@ -236,7 +236,7 @@ namespace DALRITRO.Server.WindowsService
                 }
                 else
                 {
-                    result = new BusinessFacade(LocalOperator, LocalSessionID)
+                    result = new BusinessFacade(LocalOperator, LocalClientIP)
                         .CreateAdmin(adminInfo, null, null);
                 }
 
@@ -304,14 +304,14 @@ namespace DALRITRO.Server.WindowsService
 
             try
             {
-                string localSessionID;
+                string localClientIP;
                 string localOperator;
-                Guid localSqlSessionId;
+                Guid localUserID;
                 AdminPermission localPermission;
                 List<Guid> localGroupList;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out localSessionID, out localOperator,
-                    out localSqlSessionId, out localPermission, out localGroupList))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out localClientIP, out localOperator,
+                    out localUserID, out localPermission, out localGroupList))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -327,10 +327,10 @@ namespace DALRITRO.Server.WindowsService
                 {
                     throw new Exception(GlobalStrings.ServerNotInDomain_Message);
                 }
-                String localDomain;
+                String localDomainAdminName;
                 String localPassword;
-                GetDomainAdminInfo(sessionID, out localDomain, out localPassword);
-                if (string.IsNullOrEmpty(localDomain))
+                GetDomainAdminInfo(sessionID, out localDomainAdminName, out localPassword);
+                if (string.IsNullOrEmpty(localDomainAdminName))
                 {
                     throw new MyException(GlobalStrings.DomainAdminMissing2_Message, 1008);
                 }
@@ -359,15 +359,15 @@ namespace DALRITRO.Server.WindowsService
 
                 try
                 {
-                    BusinessFacade localBusinessFacade = new BusinessFacade(localOperator, localSessionID);
-                    AdminInfo localOperatorInfo = localBusinessFacade.GetAdminByUserID(localSqlSessionId);
+                    BusinessFacade localBusinessFacade = new BusinessFacade(localOperator, localClientIP);
+                    AdminInfo localOperatorInfo = localBusinessFacade.GetAdminByUserID(localUserID);
                     if (localOperatorInfo == null)
                     {
                         localOperatorInfo = new AdminInfo();
-                        localOperatorInfo.Role = localBusinessFacade.GetUserRole(localSqlSessionId,
+                        localOperatorInfo.Role = localBusinessFacade.GetUserRole(localUserID,
                             localGroupList);
                         localOperatorInfo.ManagedClientGroups =
-                            localBusinessFacade.GetUserManagedClientGroup(localSqlSessionId, localGroupList);
+                            localBusinessFacade.GetUserManagedClientGroup(localUserID, localGroupList);
                     }
 
                     // Role and group fields are normalised on every entry before the batch starts.
@@ -472,11 +472,11 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                String localSessionID;
+                String localClientIP;
                 String localOperator;
                 AdminPermission localPermission;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out localSessionID, out localOperator,
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out localClientIP, out localOperator,
                     out localPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
@@ -504,7 +504,7 @@ namespace DALRITRO.Server.WindowsService
                 // the Domain Admins.
                 cancelBatchImportDomainUserEvent.Set();
 
-                new BusinessFacade(localOperator, localSessionID).LogAdminEvent(AdminEventCategoryEnum.Admin,
+                new BusinessFacade(localOperator, localClientIP).LogAdminEvent(AdminEventCategoryEnum.Admin,
                     AdminEventEnum.ReqCancel, "Cancel importing domain accounts.");
             }
             catch (MyException exception)
@@ -550,14 +550,14 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                String LocalSessionID;
+                String LocalClientIP;
                 String LocalOperator;
-                Guid LocalSqlSessionID;
+                Guid LocalUserID;
                 AdminPermission LocalPermission;
                 List<Guid> LocalGroupList;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out LocalSessionID, out LocalOperator,
-                    out LocalSqlSessionID, out LocalPermission, out LocalGroupList))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out LocalClientIP, out LocalOperator,
+                    out LocalUserID, out LocalPermission, out LocalGroupList))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -580,18 +580,18 @@ namespace DALRITRO.Server.WindowsService
                     adminInfo.Permission = -1;
                 }
 
-                BusinessFacade LocalBusinessFacade = new BusinessFacade(LocalOperator, LocalSessionID);
+                BusinessFacade LocalBusinessFacade = new BusinessFacade(LocalOperator, LocalClientIP);
                 // The record loaded here is the stored state of the admin being modified. It is
                 // read before ModifyAdmin runs so UserInfoIsChanged can compare the old and new
                 // values afterwards.
-                AdminInfo LocalOperatorInfo = LocalBusinessFacade.GetAdminByUserID(adminInfo.x_ID);
+                AdminInfo LocalOldAdminInfo = LocalBusinessFacade.GetAdminByUserID(adminInfo.x_ID);
 
                 // The operator's role decides first. A group operator's request is given the
                 // groups of the loaded record. Otherwise an Administrator role or a group role of
                 // All replaces the list with the single fixed group used here.
-                if (LocalBusinessFacade.GetUserRole(LocalSqlSessionID, LocalGroupList) == AdminRoleEnum.Group)
+                if (LocalBusinessFacade.GetUserRole(LocalUserID, LocalGroupList) == AdminRoleEnum.Group)
                 {
-                    adminInfo.ManagedClientGroups = LocalOperatorInfo.ManagedClientGroups;
+                    adminInfo.ManagedClientGroups = LocalOldAdminInfo.ManagedClientGroups;
                 }
                 else if (adminInfo.Role == AdminRoleEnum.Administrator
                     || adminInfo.GroupRole == GroupRoleEnum.All)
@@ -607,7 +607,7 @@ namespace DALRITRO.Server.WindowsService
                 // A changed account or a disabled one has its sessions ended so the new settings
                 // take effect. The built-in "Admin" account keeps its sessions and only gets the
                 // refresh notice.
-                if (UserInfoIsChanged(LocalOperatorInfo, adminInfo) || !adminInfo.IsEnabled)
+                if (UserInfoIsChanged(LocalOldAdminInfo, adminInfo) || !adminInfo.IsEnabled)
                 {
                     if (string.Compare(adminInfo.UserName, "Admin", true) != 0)
                     {
@@ -682,11 +682,11 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                String LocalSessionID;
+                String LocalClientIP;
                 String LocalOperator;
                 AdminPermission LocalPermission;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out LocalSessionID, out LocalOperator,
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out LocalClientIP, out LocalOperator,
                     out LocalPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
@@ -706,7 +706,7 @@ namespace DALRITRO.Server.WindowsService
                 // The order matters: the database row goes first, then that user's sessions, the
                 // refresh notice and the cache entry. If the delete throws, sessions and cache are
                 // left untouched.
-                new BusinessFacade(LocalOperator, LocalSessionID).RemoveAdmin(adminInfo);
+                new BusinessFacade(LocalOperator, LocalClientIP).RemoveAdmin(adminInfo);
                 DALRITRO.Server.WindowsService.Session.Current.RemoveSessionByUserID(adminInfo.x_ID, adminInfo.IsADGroup);
                 DALRITRO.Server.WindowsService.Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshAdmin);
                 UserCache.Current.DeleteUser(adminInfo.x_ID);
@@ -753,11 +753,11 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                String LocalSessionID;
+                String LocalClientIP;
                 String LocalOperator;
                 AdminPermission LocalPermission;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out LocalSessionID, out LocalOperator,
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out LocalClientIP, out LocalOperator,
                     out LocalPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
@@ -771,7 +771,7 @@ namespace DALRITRO.Server.WindowsService
 
                 // All removals happen in one facade call before any session or cache cleanup. If
                 // that call throws, no session is ended.
-                new BusinessFacade(LocalOperator, LocalSessionID).BatchRemoveAdmin(adminList);
+                new BusinessFacade(LocalOperator, LocalClientIP).BatchRemoveAdmin(adminList);
 
                 bool localExitCurrentSession = false;
                 // Sessions and cache entries are cleared for every removed entry. The self-removal
