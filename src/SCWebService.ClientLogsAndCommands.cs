@@ -29,12 +29,12 @@ namespace DALRITRO.Server.WindowsService
             {
                 string userName, ip;
                 SCHelper.AdminPermission adminPermission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out adminPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
 
-                if (string.Compare(ip, "Admin", true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ViewInformation))
+                if (string.Compare(userName, "Admin", true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ViewInformation))
                 {
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
                 }
@@ -43,7 +43,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if (ClientCache.Current.GetClientByID(clientID, out client))
                 {
-                    new BusinessFacade(ip, userName).DeleteSystemLog(client);
+                    new BusinessFacade(userName, ip).DeleteSystemLog(client);
                 }
                 else
                 {
@@ -142,12 +142,12 @@ namespace DALRITRO.Server.WindowsService
             {
                 string userName, ip;
                 SCHelper.AdminPermission adminPermission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out adminPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
 
-                if (string.Compare(ip, "Admin", true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ViewInformation))
+                if (string.Compare(userName, "Admin", true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ViewInformation))
                 {
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
                 }
@@ -156,7 +156,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if (ClientCache.Current.GetClientByID(clientID, out client))
                 {
-                    new BusinessFacade(ip, userName).DeleteSecurityLog(client);
+                    new BusinessFacade(userName, ip).DeleteSecurityLog(client);
                 }
                 else
                 {
@@ -198,7 +198,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 string userName, ip;
                 Guid userID;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out ip, out userID))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out ip, out userName, out userID))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -256,7 +256,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 string userName, ip;
                 Guid userID;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out ip, out userID))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out ip, out userName, out userID))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -351,12 +351,12 @@ namespace DALRITRO.Server.WindowsService
             {
                 string userName, ip;
                 SCHelper.AdminPermission adminPermission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out adminPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
 
-                if (string.Compare(ip, "Admin", true) != 0)
+                if (string.Compare(userName, "Admin", true) != 0)
                 {
                     if (commandType == CommandTypeEnum.Scan)
                     {
@@ -373,7 +373,7 @@ namespace DALRITRO.Server.WindowsService
 
                 ValidateClientsExist(clientInfoArray);
 
-                return SendCommand(commandType, isRemoveThreats, null, clientInfoArray, ip, userName);
+                return SendCommand(commandType, isRemoveThreats, null, clientInfoArray, userName, ip);
             }
             catch (MyException ex)
             {
@@ -413,7 +413,7 @@ namespace DALRITRO.Server.WindowsService
                 Guid userID;
                 SCHelper.AdminPermission adminPermission;
                 List<Guid> adminGroupIDList;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip, out userID, out adminPermission, out adminGroupIDList))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out userID, out adminPermission, out adminGroupIDList))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -428,7 +428,7 @@ namespace DALRITRO.Server.WindowsService
                 {
                     throw new Exception(string.Format(GlobalStrings.UnauthorizedAccessGroup_Message, clientGroupInfo.GroupName));
                 }
-                if (string.Compare(ip, "Admin", true) != 0)
+                if (string.Compare(userName, "Admin", true) != 0)
                 {
                     if (commandType == CommandTypeEnum.Scan)
                     {
@@ -443,15 +443,15 @@ namespace DALRITRO.Server.WindowsService
                     }
                 }
 
-                BusinessFacade businessFacase = new BusinessFacade(ip, userName);
+                BusinessFacade businessFacade = new BusinessFacade(userName, ip);
 
-                String groupFullPath = businessFacase.GetGroupFullPath(clientGroupInfo.ID);
+                String groupFullPath = businessFacade.GetGroupFullPath(clientGroupInfo.ID);
                 if (String.IsNullOrEmpty(groupFullPath))
                 {
                     throw new MyException(String.Format(GlobalStrings.NotExistsClientGroup_Message, clientGroupInfo.GroupName), 100);
                 }
 
-                IList<ClientInfo> clientInfoList = businessFacase.GetClientInfosByClientGroup(clientGroupInfo.ID);
+                IList<ClientInfo> clientInfoList = businessFacade.GetClientInfosByClientGroup(clientGroupInfo.ID);
                 if (String.Compare(clientGroupInfo.ID.ToString(), "00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1", true) == 0
                     && !UserCache.Current.isAllGroupsRole(userID))
                 {
@@ -477,7 +477,7 @@ namespace DALRITRO.Server.WindowsService
                     throw new MyException(String.Format(GlobalStrings.SOLSALIXNotInstalled_Message, clientGroupInfo.GroupName), 100);
                 }
 
-                return SendCommand(commandType, isRemoveThreats, groupFullPath, installedClients.ToArray(), ip, userName);
+                return SendCommand(commandType, isRemoveThreats, groupFullPath, installedClients.ToArray(), userName, ip);
             }
             catch (MyException ex)
             {
@@ -533,12 +533,12 @@ namespace DALRITRO.Server.WindowsService
             {
                 string userName, ip;
                 SCHelper.AdminPermission adminPermission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out adminPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
 
-                if (string.Compare(ip, "Admin", true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.RestoreQuarantineFiles))
+                if (string.Compare(userName, "Admin", true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.RestoreQuarantineFiles))
                 {
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
                 }
@@ -565,7 +565,7 @@ namespace DALRITRO.Server.WindowsService
                     }
                 }
 
-                new BusinessFacade(ip, userName).SendRestoreCommand(clientInfo, threatPath);
+                new BusinessFacade(userName, ip).SendRestoreCommand(clientInfo, threatPath);
                 {
                     int count = clientInfo.Count;
 
@@ -649,17 +649,17 @@ namespace DALRITRO.Server.WindowsService
             {
                 string userName, ip;
                 SCHelper.AdminPermission adminPermission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out adminPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
 
-                if (string.Compare(ip, "Admin", true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ExportInstallPackage))
+                if (string.Compare(userName, "Admin", true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ExportInstallPackage))
                 {
                     throw new System.Exception(GlobalStrings.UnauthorizedAccess_Message);
                 }
 
-                Logger.Instance.Info("IP " + userName + " begin to create client installation package.");
+                Logger.Instance.Info("IP " + ip + " begin to create client installation package.");
 
                 if (policy != null)
                 {
@@ -684,9 +684,9 @@ namespace DALRITRO.Server.WindowsService
 
                 policyAndClientGroupString = policyAndClientGroupString + ".";
 
-                new BusinessFacade(ip, userName).LogAdminEvent(AdminEventCategoryEnum.Client, AdminEventEnum.AdminCreateClientInstallPackage, "Create client installation package" + policyAndClientGroupString);
+                new BusinessFacade(userName, ip).LogAdminEvent(AdminEventCategoryEnum.Client, AdminEventEnum.AdminCreateClientInstallPackage, "Create client installation package" + policyAndClientGroupString);
 
-                Logger.Instance.Info("IP " + userName + " client installation package creation is complete.");
+                Logger.Instance.Info("IP " + ip + " client installation package creation is complete.");
 
                 return mbSetup;
             }
