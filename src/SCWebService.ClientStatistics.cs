@@ -37,7 +37,7 @@ namespace DALRITRO.Server.WindowsService
                 string username, clientIP;
                 // Every web method validates the session first. An invalid or expired ID becomes a
                 // SessionIDExpired fault so the console can prompt for login again.
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out username, out clientIP))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out username))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
@@ -95,7 +95,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string username, clientIP;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out username, out clientIP))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out username))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
@@ -144,7 +144,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string username, clientIP;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out username, out clientIP))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out username))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
@@ -219,7 +219,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string username, clientIP;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out username, out clientIP))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out username))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
@@ -279,7 +279,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string username, clientIP;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out username, out clientIP))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out username))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
@@ -338,7 +338,7 @@ namespace DALRITRO.Server.WindowsService
             {
 
                 string username, clientIP;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out username, out clientIP))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out username))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
@@ -394,7 +394,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string username, clientIP;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out username, out clientIP))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out username))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
@@ -452,7 +452,7 @@ namespace DALRITRO.Server.WindowsService
                 // This method takes no group and no isManualAccess flag. It ranks across all
                 // client groups and validates the session with the shorter overload.
                 string username, clientIP;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out username, out clientIP))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out username))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
@@ -501,7 +501,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string username, clientIP;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out username, out clientIP))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out username))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
@@ -548,7 +548,7 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 string username, clientIP;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out username, out clientIP))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out username))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
