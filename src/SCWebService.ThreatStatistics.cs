@@ -29,11 +29,11 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userName, source;
+                string clientIP, userName;
                 // Session validation runs first so no group lookup or query happens for an expired
                 // or unknown session. A false result becomes MyException 1001, which the first
                 // catch passes on to the client with that number.
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -90,8 +90,8 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userName, source;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                string clientIP, userName;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -140,8 +140,8 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userName, source;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                string clientIP, userName;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -191,8 +191,8 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userName, source;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                string clientIP, userName;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -205,9 +205,9 @@ namespace DALRITRO.Server.WindowsService
                     throw new ArgumentNullException("filter", GlobalStrings.FilterEmpty_Message);
                 }
 
-                // Unlike the group-based calls, this facade is built from the source and userName
+                // Unlike the group-based calls, this facade is built from the userName and clientIP
                 // returned by session validation.
-                return new BusinessFacade(source, userName).GetThreatOnMachineStatistics(filter, indexPage, pageRows);
+                return new BusinessFacade(userName, clientIP).GetThreatOnMachineStatistics(filter, indexPage, pageRows);
             }
             catch (MyException exc)
             {
@@ -245,8 +245,8 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userName, source;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                string clientIP, userName;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -256,7 +256,7 @@ namespace DALRITRO.Server.WindowsService
                     throw new ArgumentNullException("filter", GlobalStrings.FilterEmpty_Message);
                 }
                 
-                return (new BusinessFacade(source, userName)).GetThreatOnMachineCount(filter);
+                return (new BusinessFacade(userName, clientIP)).GetThreatOnMachineCount(filter);
             }
             catch (MyException exc)
             {
@@ -295,8 +295,8 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userName, source;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                string clientIP, userName;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }              
@@ -392,8 +392,8 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userName, source;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                string clientIP, userName;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -439,8 +439,8 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userName, source;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out source))
+                string clientIP, userName;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }           
@@ -482,8 +482,8 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userName, source;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out source))
+                string clientIP, userName;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -524,8 +524,8 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userName, source;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                string clientIP, userName;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -574,8 +574,8 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userName, source;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                string clientIP, userName;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -623,8 +623,8 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userName, source;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                string clientIP, userName;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -673,8 +673,8 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userName, source;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out source))
+                string clientIP, userName;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
