@@ -358,16 +358,16 @@ namespace DALRITRO.Server.WindowsService
             try
             {
                 // validate session
-                string username, userType;
+                string clientIP, userName;
                 AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out username, out userType, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
 
                 // Admin users pass whatever their permissions are. Any other user type needs this
                 // specific feature permission.
-                if (string.Compare(userType, "Admin", true) != 0 && !permission.HasPermission(FunctionEnum.PageConfigCustomFeature_FlowMonitor_Threats))
+                if (string.Compare(userName, "Admin", true) != 0 && !permission.HasPermission(FunctionEnum.PageConfigCustomFeature_FlowMonitor_Threats))
                 {
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
                 }
@@ -381,12 +381,12 @@ namespace DALRITRO.Server.WindowsService
 
                 // The settings are saved to the database first. The cache update and the restart
                 // below only happen when the save succeeds.
-                new BusinessFacade(userType, username).ModifySignatureConfigInfo(signatureConfigInfo);
+                new BusinessFacade(userName, clientIP).ModifySignatureConfigInfo(signatureConfigInfo);
                 if (containsProxyConfig && signatureConfigInfo.ProxyServer.IsUseProxyServer)
                 {
                     // A change is only written to the admin event log when a proxy is in use.
                     // Turning the proxy off is not logged.
-                    new BusinessFacade(userType, username).LogAdminEvent(AdminEventCategoryEnum.AdminActiveMonitor, AdminEventEnum.WebProxySetting, string.Format("Changed proxy settings for server address : {0}", signatureConfigInfo.ProxyServer.Address));
+                    new BusinessFacade(userName, clientIP).LogAdminEvent(AdminEventCategoryEnum.AdminActiveMonitor, AdminEventEnum.WebProxySetting, string.Format("Changed proxy settings for server address : {0}", signatureConfigInfo.ProxyServer.Address));
                 }
 
                 // The cache receives the caller's object itself, so later reads see the new values
@@ -448,8 +448,8 @@ namespace DALRITRO.Server.WindowsService
                     throw new ArgumentNullException("group");
                 }
 
-                string username, userType;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out username, out userType))
+                string clientIP, userName;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -542,8 +542,8 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string username, userType;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out username, out userType))
+                string clientIP, userName;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -596,10 +596,10 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string username, userType;
+                string clientIP, userName;
                 // This check uses the overload without isManualAccess, and the result is not
                 // filtered by group.
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out username, out userType))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -645,8 +645,8 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string username, userType;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out username, out userType))
+                string clientIP, userName;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -702,8 +702,8 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string username, userType;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out username, out userType))
+                string clientIP, userName;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -758,8 +758,8 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string username, userType;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out username, out userType))
+                string clientIP, userName;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -813,8 +813,8 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string username, userType;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out username, out userType))
+                string clientIP, userName;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
