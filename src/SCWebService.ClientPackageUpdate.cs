@@ -33,14 +33,14 @@ namespace DALRITRO.Server.WindowsService
 			SignatureConfigInfo setting = null;
 			try
 			{
-				String applicator, applicatorType;
+				String clientIP, userName;
 				AdminPermission adminPermission;
-				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out applicator, out applicatorType, out adminPermission))
+				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out adminPermission))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
 
-				if(String.Compare(applicatorType, "Admin", true) != 0 && !adminPermission.HasPermission(FunctionEnum.UpdateSettings))
+				if(String.Compare(userName, "Admin", true) != 0 && !adminPermission.HasPermission(FunctionEnum.UpdateSettings))
 				{
 					throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 				}
@@ -188,14 +188,14 @@ namespace DALRITRO.Server.WindowsService
 			SignatureConfigInfo setting = null;
 			try
 			{
-				String applicator, applicatorType;
+				String clientIP, userName;
 				AdminPermission adminPermission;
-				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out applicator, out applicatorType, out adminPermission))
+				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out adminPermission))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
 
-				if(String.Compare(applicatorType, "Admin", true) != 0 && !adminPermission.HasPermission(FunctionEnum.UpdateSettings))
+				if(String.Compare(userName, "Admin", true) != 0 && !adminPermission.HasPermission(FunctionEnum.UpdateSettings))
 				{
 					throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 				}
@@ -204,7 +204,7 @@ namespace DALRITRO.Server.WindowsService
 
 				var info = DownloadClientPackageFromInternet(setting);
 
-				BusinessFacade businessFacade = new BusinessFacade(applicatorType, applicator);
+				BusinessFacade businessFacade = new BusinessFacade(userName, clientIP);
 				businessFacade.LogAdminEvent(AdminEventCategoryEnum.Upgrade, AdminEventEnum.DownloadClientPackageFromInternet, "Download client package from Internet.");
 				DALRITRO.Server.WindowsService.Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshClientPackage);
 
@@ -474,19 +474,19 @@ namespace DALRITRO.Server.WindowsService
 		{
 			try
 			{
-				String applicator, applicatorType;
+				String clientIP, userName;
 				AdminPermission adminPermission;
-				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out applicator, out applicatorType, out adminPermission))
+				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out adminPermission))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
 
-				if(String.Compare(applicatorType, "Admin", true) != 0 && !adminPermission.HasPermission(FunctionEnum.ViewSystemLogs))
+				if(String.Compare(userName, "Admin", true) != 0 && !adminPermission.HasPermission(FunctionEnum.ViewSystemLogs))
 				{
 					throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 				}
 
-				BusinessFacade businessFacade = new BusinessFacade(applicatorType, applicator);
+				BusinessFacade businessFacade = new BusinessFacade(userName, clientIP);
 				businessFacade.ClearAdminLog();
 			}
 			catch(MyException me)
@@ -522,14 +522,14 @@ namespace DALRITRO.Server.WindowsService
 		{
 			try
 			{
-				String applicator, applicatorType;
+				String clientIP, userName;
 				AdminPermission adminPermission;
-				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out applicator, out applicatorType, out adminPermission))
+				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out adminPermission))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
 
-				if(String.Compare(applicatorType, "Admin", true) != 0 && !adminPermission.HasPermission(FunctionEnum.ExecuteComputerScan))
+				if(String.Compare(userName, "Admin", true) != 0 && !adminPermission.HasPermission(FunctionEnum.ExecuteComputerScan))
 				{
 					throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 				}
@@ -555,14 +555,14 @@ namespace DALRITRO.Server.WindowsService
 					operation = string.Format("Scan remote computer. IP range: {0} - {1}. {2}", startIP, endIP, useWMI ? "Enable WMI." : "");
 				}
 				string detail = string.Format("Start {0} threads to scan: {1} - {2}", addressRanges.Length, startIP, endIP);
-				if(ExecuteComputerScan(addressRanges, isDeepScan, adminName.Trim(), Encoding.UTF8.GetString(Convert.FromBase64String(adminPassword)), applicatorType, applicator, useWMI, skipScan, operation, detail))
+				if(ExecuteComputerScan(addressRanges, isDeepScan, adminName.Trim(), Encoding.UTF8.GetString(Convert.FromBase64String(adminPassword)), userName, clientIP, useWMI, skipScan, operation, detail))
 				{
 					ComputerScanTaskInfo.StartTaskTime = DateTime.Now;
 					ComputerScanTaskInfo.StartIP = startIP;
 					ComputerScanTaskInfo.EndIP = endIP;
 					ComputerScanTaskInfo.IPCount = ipCount;
 					ComputerScanTaskInfo.ScanMode = ComputerScanModeEnum.IPRange;
-					BusinessFacade businessFacade = new BusinessFacade(applicatorType, applicator);
+					BusinessFacade businessFacade = new BusinessFacade(userName, clientIP);
 					businessFacade.UpdateComputerScanTask(ComputerScanTaskInfo);
 				}
 			}
@@ -595,14 +595,14 @@ namespace DALRITRO.Server.WindowsService
 		{
 			try
 			{
-				String applicator, applicatorType;
+				String clientIP, userName;
 				AdminPermission adminPermission;
-				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out applicator, out applicatorType, out adminPermission))
+				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out adminPermission))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
 
-				if(String.Compare(applicatorType, "Admin", true) != 0 && !adminPermission.HasPermission(FunctionEnum.ExecuteComputerScan))
+				if(String.Compare(userName, "Admin", true) != 0 && !adminPermission.HasPermission(FunctionEnum.ExecuteComputerScan))
 				{
 					throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 				}
@@ -628,13 +628,13 @@ namespace DALRITRO.Server.WindowsService
 					operation = string.Format("Scan remote computer. IP addresses file: {0}. {1}", file, useWMI ? "Enable WMI." : "");
 				}
 				string detail = string.Format("Start {0} threads to scan: {1}", addressRanges.Length, file);
-				if(ExecuteComputerScan(addressRanges, isDeepScan, adminName.Trim(), Encoding.UTF8.GetString(Convert.FromBase64String(adminPassword)), applicatorType, applicator, useWMI, skipScan, operation, detail))
+				if(ExecuteComputerScan(addressRanges, isDeepScan, adminName.Trim(), Encoding.UTF8.GetString(Convert.FromBase64String(adminPassword)), userName, clientIP, useWMI, skipScan, operation, detail))
 				{
 					ComputerScanTaskInfo.StartTaskTime = DateTime.Now;
 					ComputerScanTaskInfo.FileName = file;
 					ComputerScanTaskInfo.IPCount = ipList.Count;
 					ComputerScanTaskInfo.ScanMode = ComputerScanModeEnum.IPList;
-					BusinessFacade businessFacade = new BusinessFacade(applicatorType, applicator);
+					BusinessFacade businessFacade = new BusinessFacade(userName, clientIP);
 					businessFacade.UpdateComputerScanTask(ComputerScanTaskInfo);
 				}
 			}
