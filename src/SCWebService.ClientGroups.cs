@@ -36,16 +36,16 @@ namespace DALRITRO.Server.WindowsService
 			try
 			{
 				// Validate session
+				string clientIP;
 				string userName;
-				string userType;
 				SCHelper.AdminPermission permission;
-				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out userType, out permission))
+				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
 
 				// Check permission
-				if (string.Compare(userType, "Admin", true) != 0 && !permission.HasPermission(SCHelper.FunctionEnum.RMTM))
+				if (string.Compare(userName, "Admin", true) != 0 && !permission.HasPermission(SCHelper.FunctionEnum.RMTM))
 				{
 					throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 				}
@@ -56,7 +56,7 @@ namespace DALRITRO.Server.WindowsService
 					throw new MyException(string.Format(GlobalStrings.AlreadyRunningScan_Message, GetActionName()), 1006);
 				}
 
-				var businessFacade = new BusinessFacade(userType, userName);
+				var businessFacade = new BusinessFacade(userName, clientIP);
 				businessFacade.ClearScanResult();
 				lock (FoundComputerList)
 				{
@@ -96,16 +96,16 @@ namespace DALRITRO.Server.WindowsService
 			try
 			{
 				// Validate session
+				string clientIP;
 				string userName;
-				string userType;
 				SCHelper.AdminPermission permission;
-				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out userType, out permission))
+				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
 
 				// Check permission
-				if (string.Compare(userType, "Admin", true) != 0 && !permission.HasPermission(SCHelper.FunctionEnum.RMTM))
+				if (string.Compare(userName, "Admin", true) != 0 && !permission.HasPermission(SCHelper.FunctionEnum.RMTM))
 				{
 					throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 				}
@@ -130,7 +130,7 @@ namespace DALRITRO.Server.WindowsService
 							}
 							if (guids.Count > 0)
 							{
-								var businessFacade = new BusinessFacade(userType, userName);
+								var businessFacade = new BusinessFacade(userName, clientIP);
 								businessFacade.BatchDeleteRemoteInstallComputer(guids);
 							}
 
@@ -232,16 +232,16 @@ namespace DALRITRO.Server.WindowsService
 			try
 			{
 				// Validate session
+				string clientIP;
 				string userName;
-				string userType;
-                Guid clientGroupID;
-			    List<Guid> loginInfoClientGroupIDList;
-				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out userType, out clientGroupID, out loginInfoClientGroupIDList))
+                Guid userID;
+			    List<Guid> adminGroupIDList;
+				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out userID, out adminGroupIDList))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
 
-			    List<Guid> buffredClientGroupID = UserCache.Current.GetBufferredClientGroupID(clientGroupID, loginInfoClientGroupIDList);
+			    List<Guid> buffredClientGroupID = UserCache.Current.GetBufferredClientGroupID(userID, adminGroupIDList);
 
 			    return buffredClientGroupID.Count == 0;
 			}
@@ -278,18 +278,18 @@ namespace DALRITRO.Server.WindowsService
 			try
 			{
 				// Validate session
+				string clientIP;
 				string userName;
-				string userType;
-                Guid clientGroupID;
-                List<Guid> loginInfoClientGroupIDList;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out userName, out userType, out clientGroupID, out loginInfoClientGroupIDList))
+                Guid userID;
+                List<Guid> adminGroupIDList;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName, out userID, out adminGroupIDList))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
 
-                List<Guid> bufferredClientGroupID = UserCache.Current.GetBufferredClientGroupID(clientGroupID, loginInfoClientGroupIDList);
+                List<Guid> bufferredClientGroupID = UserCache.Current.GetBufferredClientGroupID(userID, adminGroupIDList);
 
-				var businessFacade = new BusinessFacade(userType, userName);
+				var businessFacade = new BusinessFacade(userName, clientIP);
                 return businessFacade.GetClientGroupInfo(bufferredClientGroupID);
 			}
 			catch (MyException ex)
@@ -325,17 +325,17 @@ namespace DALRITRO.Server.WindowsService
 			try
 			{
 				// Validate session
+				string clientIP;
 				string userName;
-				string userType;
-				Guid groupID;
+				Guid userID;
 			    SCHelper.AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out userType, out groupID, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out userID, out permission))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
 
 				// Check permission
-				if (string.Compare(userType, "Admin", true) != 0 && !permission.HasPermission(SCHelper.FunctionEnum.ClNT))
+				if (string.Compare(userName, "Admin", true) != 0 && !permission.HasPermission(SCHelper.FunctionEnum.ClNT))
 				{
 					throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 				}
@@ -345,12 +345,12 @@ namespace DALRITRO.Server.WindowsService
 					throw new Exception(GlobalStrings.ParentGroupRemoved_Message);
 				}
 
-				if (!UserCache.Current.CanAccessGroup(groupID, clientGroupInfo.PID))
+				if (!UserCache.Current.CanAccessGroup(userID, clientGroupInfo.PID))
 				{
 					throw new Exception(string.Format(GlobalStrings.UnauthorizedAccessGroup_Message, clientGroupInfo.GroupName));
 				}
 
-                var businessFacade = new BusinessFacade(userType, userName);
+                var businessFacade = new BusinessFacade(userName, clientIP);
                 Guid newGroupID = businessFacade.CreateClientGroup(clientGroupInfo);
 
                 UserCache.Current.AddGroup(newGroupID, clientGroupInfo.PID);
@@ -394,17 +394,17 @@ namespace DALRITRO.Server.WindowsService
 					domain.Name, ou.Name, parent.GroupName, "ImportOUToClientGroup");
 
 				// Validate session
+				string clientIP;
 				string userName;
-				string userType;
-				Guid groupID;
+				Guid userID;
 			    SCHelper.AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out userType, out groupID, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out userID, out permission))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
 
 				// Check permission
-				if (string.Compare(userType, "Admin", true) != 0 && !permission.HasPermission(SCHelper.FunctionEnum.ClNT))
+				if (string.Compare(userName, "Admin", true) != 0 && !permission.HasPermission(SCHelper.FunctionEnum.ClNT))
 				{
 					throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 				}
@@ -420,7 +420,7 @@ namespace DALRITRO.Server.WindowsService
 					throw new Exception(GlobalStrings.ParentGroupRemoved_Message);
 				}
 
-				if (!UserCache.Current.CanAccessGroup(groupID, parent.ID))
+				if (!UserCache.Current.CanAccessGroup(userID, parent.ID))
 				{
 					throw new Exception(string.Format(GlobalStrings.UnauthorizedAccessParentGroup_Message, parent.GroupName));
 				}
@@ -440,7 +440,7 @@ namespace DALRITRO.Server.WindowsService
 				try
 				{
                     List<ClientGroupInfo> clientGroups = new List<ClientGroupInfo>();
-					var businessFacade = new BusinessFacade(userType, userName);
+					var businessFacade = new BusinessFacade(userName, clientIP);
                     clients = businessFacade.ImportOUToClientGroup(domain, domainAdminUserName, domainAdminPassword, ou, parent, false, lastOUSynchronizeReportingTime, ref clientGroups);
 
 					Logger.Instance.Debug("Recieved client list from business layer: {0}", clients.Count());
@@ -536,17 +536,17 @@ namespace DALRITRO.Server.WindowsService
 			try
 			{
 				// Validate session
+				string clientIP;
 				string userName;
-				string userType;
-				Guid groupID;
+				Guid userID;
 			    SCHelper.AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out userType, out groupID, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out userID, out permission))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
 
 				// Check permission
-				if (string.Compare(userType, "Admin", true) != 0 && !permission.HasPermission(SCHelper.FunctionEnum.ClNT))
+				if (string.Compare(userName, "Admin", true) != 0 && !permission.HasPermission(SCHelper.FunctionEnum.ClNT))
 				{
 					throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 				}
@@ -556,12 +556,12 @@ namespace DALRITRO.Server.WindowsService
 					throw new Exception(string.Format(GlobalStrings.NotExistsClientGroup_Message, renameGroup.GroupName));
 				}
 
-				if (!UserCache.Current.CanAccessGroup(groupID, renameGroup.ID))
+				if (!UserCache.Current.CanAccessGroup(userID, renameGroup.ID))
 				{
                     throw new Exception(string.Format(GlobalStrings.UnauthorizedAccessGroup_Message, renameGroup.GroupName));
                 }
 
-                var businessFacade = new BusinessFacade(userType, userName);
+                var businessFacade = new BusinessFacade(userName, clientIP);
                 businessFacade.ModifyClientGroupName(renameGroup, groupName, null);   
 			}
 			catch (MyException ex)
@@ -601,17 +601,17 @@ namespace DALRITRO.Server.WindowsService
 			try
 			{
 				// Validate session
+				string clientIP;
 				string userName;
-				string userType;
-				Guid groupID;
+				Guid userID;
 			    SCHelper.AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out userType, out groupID, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out userID, out permission))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
 
 				// Check permission
-				if (string.Compare(userType, "Admin", true) != 0 && !permission.HasPermission(SCHelper.FunctionEnum.ClNT))
+				if (string.Compare(userName, "Admin", true) != 0 && !permission.HasPermission(SCHelper.FunctionEnum.ClNT))
 				{
 					throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 				}
@@ -631,12 +631,12 @@ namespace DALRITRO.Server.WindowsService
 					return;
 				}
 
-                if (!UserCache.Current.CanAccessGroup(groupID, clientGroup.PID))
+                if (!UserCache.Current.CanAccessGroup(userID, clientGroup.PID))
 				{
                     throw new Exception(string.Format(GlobalStrings.UnauthorizedAccessParentGroup_Message, clientGroup.GroupName));
                 }
 
-                var businessFacade = new BusinessFacade(userType, userName);
+                var businessFacade = new BusinessFacade(userName, clientIP);
                 var childrenGroupIDList = businessFacade.GetChildGroupByGroupID(clientGroup.ID, true);
 				var result = businessFacade.DeleteClientGroupInfo(clientGroup, true);
 
@@ -684,24 +684,24 @@ namespace DALRITRO.Server.WindowsService
 			try
 			{
 				// Validate session
+				string clientIP;
 				string userName;
-				string userType;
-				Guid groupID;
+				Guid userID;
 				SCHelper.AdminPermission permission;
-				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out userType, out groupID, out permission))
+				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out userID, out permission))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
 
 				// Check permission
-				if (string.Compare(userType, "Admin", true) != 0 && !permission.HasPermission(SCHelper.FunctionEnum.ClTM))
+				if (string.Compare(userName, "Admin", true) != 0 && !permission.HasPermission(SCHelper.FunctionEnum.ClTM))
 				{
 					throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 				}
 
 				ValidateClientsExist(clientInfo);
 
-				if (clientGroupInfo != null && !UserCache.Current.CanAccessGroup(groupID, clientGroupInfo.ID))
+				if (clientGroupInfo != null && !UserCache.Current.CanAccessGroup(userID, clientGroupInfo.ID))
 				{
 					throw new Exception(string.Format(GlobalStrings.UnauthorizedAccessGroup_Message, clientGroupInfo.GroupName));
 				}
@@ -717,14 +717,14 @@ namespace DALRITRO.Server.WindowsService
 
 						ClientInfo cachedClient;
 						if (ClientCache.Current.GetClientByID(c.x_ID, out cachedClient) && cachedClient.GroupID.HasValue
-							&& !UserCache.Current.CanAccessGroup(groupID, cachedClient.GroupID.Value))
+							&& !UserCache.Current.CanAccessGroup(userID, cachedClient.GroupID.Value))
 						{
 							throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 						}
 					}
 				}
 
-				var businessFacade = new BusinessFacade(userType, userName);
+				var businessFacade = new BusinessFacade(userName, clientIP);
 				businessFacade.MoveClientsToGroup(clientInfo.ToList(), clientGroupInfo);
 
 				ClientCache.Current.MoveClientsToGroup(clientInfo.ToList(), clientGroupInfo == null ? (Guid?)null : clientGroupInfo.ID);
@@ -762,17 +762,17 @@ namespace DALRITRO.Server.WindowsService
 			try
 			{
 				// Validate session
+				string clientIP;
 				string userName;
-				string userType;
-				Guid groupID;
+				Guid userID;
 			    SCHelper.AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out userType, out groupID, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out userID, out permission))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
 
 				// Check permission
-				if (string.Compare(userType, "Admin", true) != 0 && !permission.HasPermission(SCHelper.FunctionEnum.ClTM))
+				if (string.Compare(userName, "Admin", true) != 0 && !permission.HasPermission(SCHelper.FunctionEnum.ClTM))
 				{
 					throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 				}
@@ -787,17 +787,17 @@ namespace DALRITRO.Server.WindowsService
 					throw new Exception(string.Format(GlobalStrings.NotExistsClientGroup_Message, parentClientGroupInfo.GroupName));
 				}
 
-				if (!UserCache.Current.CanAccessGroup(groupID, childClientGroupInfo.PID))
+				if (!UserCache.Current.CanAccessGroup(userID, childClientGroupInfo.PID))
 				{
 					throw new Exception(string.Format(GlobalStrings.UnauthorizedAccessParentGroup_Message, childClientGroupInfo.GroupName));
 				}
 
-				if (!UserCache.Current.CanAccessGroup(groupID, parentClientGroupInfo.ID))
+				if (!UserCache.Current.CanAccessGroup(userID, parentClientGroupInfo.ID))
 				{
 					throw new Exception(string.Format(GlobalStrings.UnauthorizedAccessGroup_Message, parentClientGroupInfo.GroupName));
 				}
 
-                var businessFacade = new BusinessFacade(userType, userName);
+                var businessFacade = new BusinessFacade(userName, clientIP);
 				businessFacade.MoveGroup(childClientGroupInfo, parentClientGroupInfo);
                 UserCache.Current.MoveGroup(childClientGroupInfo, parentClientGroupInfo);
 			}
@@ -833,9 +833,9 @@ namespace DALRITRO.Server.WindowsService
 			try
 			{
 				// Validate session
+				string clientIP;
 				string userName;
-				string userType;
-				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out userType))
+				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
 				{
 					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 				}
