@@ -35,18 +35,18 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string       role, user;
-                AdminPermission p;
+                string       userName, clientIP;
+                AdminPermission permission;
 
                 // A failed session check always raises fault 1001 with the timeout message,
                 // whatever the reason for the failure.
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role, out p))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
-                // Role names are compared case-insensitively. An Admin role bypasses the
-                // per-function permission check, while other roles need DataCleanup.
-                if (string.Compare(role, "Admin", true) != 0 &&
-                    !p.HasPermission(FunctionEnum.DataCleanup))
+                // User names are compared case-insensitively. The user Admin bypasses the
+                // per-function permission check, while other users need DataCleanup.
+                if (string.Compare(userName, "Admin", true) != 0 &&
+                    !permission.HasPermission(FunctionEnum.DataCleanup))
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 
                 StringBuilder operationLogContent = new StringBuilder();
@@ -59,7 +59,7 @@ namespace DALRITRO.Server.WindowsService
                 // disabled. The kept-days values and the clear time are not written to the log.
                 if (!settings.IsAutoClearLog && !settings.IsAutoClearClient)
                 {   
-                    BusinessFacade bf = new BusinessFacade(role, user);
+                    BusinessFacade bf = new BusinessFacade(userName, clientIP);
                     bf.LogAdminEvent(AdminEventCategoryEnum.System, AdminEventEnum.UpdateDataCleanupSettinng,
                                      "Disable cleanup setting.");
 
@@ -88,29 +88,29 @@ namespace DALRITRO.Server.WindowsService
                     // Builds a short hour:minute pattern from the culture's long time pattern by
                     // dropping the seconds and padding the hour to two digits. For example,
                     // "h:mm:ss tt" becomes "hh:mm tt".
-                    string shortTimePattern = DateTimeFormatInfo.CurrentInfo.LongTimePattern.ToString();
-                    string timePattern      = string.Empty;
+                    string longTimePattern = DateTimeFormatInfo.CurrentInfo.LongTimePattern;
+                    string timePattern     = string.Empty;
 
-                    if (shortTimePattern.Contains("h"))
+                    if (longTimePattern.Contains("h"))
                     {
-                        timePattern = shortTimePattern.Replace("h:mm:ss", "hh:mm");
+                        timePattern = longTimePattern.Replace("h:mm:ss", "hh:mm");
                     }
 
                     // The check for "H" runs after the check for "h". If a pattern contained both,
                     // the 24-hour replacement would win.
-                    if (shortTimePattern.Contains("H"))
+                    if (longTimePattern.Contains("H"))
                     {
-                        timePattern = shortTimePattern.Replace("H:mm:ss", "HH:mm");
+                        timePattern = longTimePattern.Replace("H:mm:ss", "HH:mm");
                     }
 
                     // The date part is arbitrary; only the time of day is formatted. ClearTime is
                     // treated as an hour offset from midnight. For example, ClearTime 15 with
                     // "hh:mm tt" gives "03:00 PM".
-                    DateTime dt1 = new DateTime(2000, 1, 1, 0, 0, 0);
-                    string   dt2 = dt1.AddHours(settings.ClearTime).ToString(timePattern);
+                    DateTime midnight      = new DateTime(2000, 1, 1, 0, 0, 0);
+                    string   clearTimeText = midnight.AddHours(settings.ClearTime).ToString(timePattern);
 
-                    operationLogContent.Append(string.Format(" Perform cleanup process at {0}.", dt2));
-                    BusinessFacade bf = new BusinessFacade(role, user);
+                    operationLogContent.Append(string.Format(" Perform cleanup process at {0}.", clearTimeText));
+                    BusinessFacade bf = new BusinessFacade(userName, clientIP);
                     bf.LogAdminEvent(AdminEventCategoryEnum.System, AdminEventEnum.UpdateDataCleanupSettinng,
                                      operationLogContent.ToString());
                 }
@@ -144,13 +144,12 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string user, role;
+                string clientIP, userName;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
-                int OUInterval = AppHelper.CheckOUInterval;
-                return OUInterval;
+                return AppHelper.CheckOUInterval;
             }
             catch (MyException me)
             {
@@ -194,10 +193,10 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string       role, user;
-                AdminPermission p;
+                string       userName, clientIP;
+                AdminPermission permission;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role, out p))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 // The domain check runs before the permission check. A caller outside a domain
@@ -205,14 +204,14 @@ namespace DALRITRO.Server.WindowsService
                 if (!AppHelper.ServerIsInDomain)
                     throw new Exception(GlobalStrings.ServerNotInDomain3_Message);
 
-                if (string.Compare(role, "Admin", true) != 0 &&
-                    !p.HasPermission(FunctionEnum.ClientGroup))
+                if (string.Compare(userName, "Admin", true) != 0 &&
+                    !permission.HasPermission(FunctionEnum.ClientGroup))
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 
                 // The interval is persisted through the business layer first. The in-memory value
                 // is updated only if that call succeeds, so a database failure leaves the running
                 // value unchanged.
-                new BusinessFacade(role, user).SetCheckOUInterval(interval);
+                new BusinessFacade(userName, clientIP).SetCheckOUInterval(interval);
 
                 AppHelper.CheckOUInterval = interval;
             }
@@ -259,14 +258,14 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string       role, user;
-                AdminPermission p;
+                string       userName, clientIP;
+                AdminPermission permission;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role, out p))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
-                if (string.Compare(role, "Admin", true) != 0 &&
-                    !p.HasPermission(FunctionEnum.OperationLog))
+                if (string.Compare(userName, "Admin", true) != 0 &&
+                    !permission.HasPermission(FunctionEnum.OperationLog))
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 
                 // A null array is accepted and does nothing. A non-null array must pass the
@@ -277,7 +276,7 @@ namespace DALRITRO.Server.WindowsService
                     // unknown client stops the whole batch before any deletion.
                     ValidateClientsExist(clientInfoArray);
 
-                    BusinessFacade bf = new BusinessFacade(role, user);
+                    BusinessFacade bf = new BusinessFacade(userName, clientIP);
                     bf.DeleteClientLog(clientInfoArray);
                 }
             }
@@ -318,17 +317,17 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string       role, user;
-                AdminPermission p;
+                string       userName, clientIP;
+                AdminPermission permission;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role, out p))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
-                if (string.Compare(role, "Admin", true) != 0 &&
-                    !p.HasPermission(FunctionEnum.OperationLog))
+                if (string.Compare(userName, "Admin", true) != 0 &&
+                    !permission.HasPermission(FunctionEnum.OperationLog))
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 
-                new BusinessFacade(role, user).DeleteAllClientLog();
+                new BusinessFacade(userName, clientIP).DeleteAllClientLog();
             }
             catch (MyException me)
             {
@@ -371,17 +370,17 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string       role, user;
-                AdminPermission p;
+                string       userName, clientIP;
+                AdminPermission permission;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role, out p))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
-                if (string.Compare(role, "Admin", true) != 0 &&
-                    !p.HasPermission(FunctionEnum.OperationLog))
+                if (string.Compare(userName, "Admin", true) != 0 &&
+                    !permission.HasPermission(FunctionEnum.OperationLog))
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 
-                new BusinessFacade(role, user).DeleteAllClientSecurityLog();
+                new BusinessFacade(userName, clientIP).DeleteAllClientSecurityLog();
             }
             catch (MyException me)
             {
@@ -420,19 +419,19 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string       role, user;
-                AdminPermission p;
+                string       userName, clientIP;
+                AdminPermission permission;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role, out p))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
-                if (string.Compare(role, "Admin", true) != 0 &&
-                    !p.HasPermission(FunctionEnum.OperationLog))
+                if (string.Compare(userName, "Admin", true) != 0 &&
+                    !permission.HasPermission(FunctionEnum.OperationLog))
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 
                 // The list is passed through as given. Handling of null or empty lists is left to
                 // the business layer.
-                new BusinessFacade(role, user).BatchDeleteClientSecurityLog(logIDList);
+                new BusinessFacade(userName, clientIP).BatchDeleteClientSecurityLog(logIDList);
             }
             catch (MyException me)
             {
@@ -470,9 +469,9 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string user, role;
+                string clientIP, userName;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 ClientInfo ci;
@@ -550,9 +549,9 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string user, role;
+                string clientIP, userName;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 if (!AppHelper.ServerIsInDomain)
@@ -645,9 +644,9 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string user, role;
+                string clientIP, userName;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 if (!AppHelper.ServerIsInDomain)
@@ -659,7 +658,7 @@ namespace DALRITRO.Server.WindowsService
                 if (string.IsNullOrEmpty(domainAdminName))
                     throw new MyException(GlobalStrings.DomainAdminMissing2_Message, 1008);
 
-                OrganizationUnit dataTable = null;
+                OrganizationUnit ouTree = null;
                 string           adAddress = ClientHostInfo.GetDomain();
 
                 try
@@ -669,7 +668,7 @@ namespace DALRITRO.Server.WindowsService
                         // The lookup connects to the local domain address but asks for the tree of
                         // the trusted domain by name. That is why the not-accessible message below
                         // names the trusted domain rather than adAddress.
-                        dataTable = ad.GetOUTreeByDomainName(trustDomain.Name);
+                        ouTree = ad.GetOUTreeByDomainName(trustDomain.Name);
                     }
                 }
                 catch (System.Runtime.InteropServices.COMException ce)
@@ -693,7 +692,7 @@ namespace DALRITRO.Server.WindowsService
                     }
                 }
 
-                return dataTable;
+                return ouTree;
             }
             catch (MyException me)
             {
@@ -718,9 +717,9 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string user, role;
+                string clientIP, userName;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 if (!AppHelper.ServerIsInDomain)
@@ -794,9 +793,9 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string user, role;
+                string clientIP, userName;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 if (!AppHelper.ServerIsInDomain)
@@ -810,8 +809,8 @@ namespace DALRITRO.Server.WindowsService
 
                 // The parsed domain name and the other out value are not used later in this
                 // method.
-                string domainName, unuse;
-                Utility.IsDomainUser(domainAdminName, out domainName, out unuse);
+                string userOrGroup, domainName;
+                Utility.IsDomainUser(domainAdminName, out userOrGroup, out domainName);
 
                 string adAddress;
 
@@ -879,9 +878,9 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Debug("Entering GetHeartbeatByClientNumber (SCWebService)");
 
-                string user, role;
+                string clientIP, userName;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 // A supplied policy ID only has to exist. The result depends solely on the current
@@ -919,16 +918,16 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string role, user;
-                AdminPermission p;
+                string userName, clientIP;
+                AdminPermission permission;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out user, out role, out p))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
 
                 // The permission is checked before the domain check here, which is the reverse of
                 // SetCheckOUInterval.
-                if (string.Compare(role, "Admin", true) != 0 &&
-                    !p.HasPermission(FunctionEnum.ClientGroup))
+                if (string.Compare(userName, "Admin", true) != 0 &&
+                    !permission.HasPermission(FunctionEnum.ClientGroup))
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 
                 if (!AppHelper.ServerIsInDomain)
@@ -943,7 +942,7 @@ namespace DALRITRO.Server.WindowsService
 
                 // The audit entry is written right after the thread is started, so it records that
                 // a sync was requested, not that it finished.
-                BusinessFacade bf = new BusinessFacade(role, user);
+                BusinessFacade bf = new BusinessFacade(userName, clientIP);
                 bf.LogAdminEvent(AdminEventCategoryEnum.Clients, AdminEventEnum.SyncGroup, "Synchronize client group.");
             }
             catch (MyException me)
