@@ -34,10 +34,10 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
+                string clientIP;
                 string userName;
-                string domain;
                 AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out domain,
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName,
                     out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
@@ -48,8 +48,8 @@ namespace DALRITRO.Server.WindowsService
                 //Encrypt password.
                 var hash = new Hash();
                 var decryptKey = hash.SHA1AlgorithmWithSalt(sessionID);
-                var desService = new AESEncryption();
-                info.EmailNotification.SmtpServer.Password = desService.Encrypt(info.EmailNotification.SmtpServer.Password, decryptKey);
+                var aesService = new AESEncryption();
+                info.EmailNotification.SmtpServer.Password = aesService.Encrypt(info.EmailNotification.SmtpServer.Password, decryptKey);
 
                 return info;
             }
@@ -91,10 +91,10 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
+                string clientIP;
                 string userName;
-                string domain;
                 AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out domain,
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName,
                     out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
@@ -103,12 +103,12 @@ namespace DALRITRO.Server.WindowsService
                 //Decrypt password.
                 var hash = new Hash();
                 var encryptKey = hash.SHA1AlgorithmWithSalt(sessionID);
-                var desService = new AESEncryption();
-                info.EmailNotification.SmtpServer.Password = desService.Decrypt(info.EmailNotification.SmtpServer.Password, encryptKey);
+                var aesService = new AESEncryption();
+                info.EmailNotification.SmtpServer.Password = aesService.Decrypt(info.EmailNotification.SmtpServer.Password, encryptKey);
 
                 AppHelper.ValidateNotificationInfo(info);
 
-                var bf = new BusinessFacade(domain, userName);
+                var bf = new BusinessFacade(userName, clientIP);
                 bf.SetNotificationInfo(info);
 
                 NotificationEngine.Current.UpdateConfig(info);
@@ -152,10 +152,10 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
+                string clientIP;
                 string userName;
-                string domain;
                 AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out domain,
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName,
                     out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
@@ -166,8 +166,8 @@ namespace DALRITRO.Server.WindowsService
                 //Decrypt password.
                 var hash = new Hash();
                 var decryptKey = hash.SHA1AlgorithmWithSalt(sessionID);
-                var desService = new AESEncryption();
-                var decryptPassWord = desService.Decrypt(info.EmailNotification.SmtpServer.Password, decryptKey);
+                var aesService = new AESEncryption();
+                var decryptPassWord = aesService.Decrypt(info.EmailNotification.SmtpServer.Password, decryptKey);
 
                 string body = string.Format(GlobalStrings.TestEmailContent_Message, Environment.NewLine,
                     ClientHostInfo.GetHostName(), ClientHostInfo.GetDomain(), ClientHostInfo.GetNetworkInfo().IPAddress);
@@ -213,16 +213,16 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
+                string clientIP;
                 string userName;
-                string domain;
                 AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, false, out   userName, out   domain,
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, false, out   clientIP, out   userName,
                     out  permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
 
-                var businessFacade = new BusinessFacade(domain, userName);
+                var businessFacade = new BusinessFacade(userName, clientIP);
                 return businessFacade.GetDatabaseSize();
             }
             catch (MyException ex)
@@ -246,9 +246,9 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
+                string clientIP;
                 string userName;
-                string domain;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out domain))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -283,9 +283,9 @@ namespace DALRITRO.Server.WindowsService
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
-                var businessFace = new BusinessFacade();
+                var businessFacade = new BusinessFacade();
 
-                return businessFace.IsExpressEdition();
+                return businessFacade.IsExpressEdition();
             }
             catch (MyException ex)
             {
@@ -314,17 +314,17 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
+                string clientIP;
                 string userName;
-                string domain;
                 AdminPermission permission;
 
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out userName, out domain, out permission) || !permission.HasPermission(FunctionEnum.Administrator_EditElements) || !permission.HasPermission(FunctionEnum.Administrator_SystemSettings))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out clientIP, out userName, out permission) || !permission.HasPermission(FunctionEnum.Administrator_EditElements) || !permission.HasPermission(FunctionEnum.Administrator_SystemSettings))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
 
 
-                var businessFacade = new BusinessFacade(domain, userName);
+                var businessFacade = new BusinessFacade(userName, clientIP);
 
 
                 ThreadStart threadStart = () => businessFacade.DatabaseCleanup(logsAndReportsExpiredDays,
@@ -376,13 +376,12 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userID = null;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, false))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
 
-                var bf = new BusinessFacade(null, userID);
+                var bf = new BusinessFacade(null, null);
                 return bf.GetThreatDetectedThreshold(product);
             }
             catch (MyException ex)
@@ -406,13 +405,12 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string userID = null;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, false))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
 
-                var bf = new BusinessFacade(null, userID);
+                var bf = new BusinessFacade(null, null);
                 bf.SetThreatDetectedThreshold(threshold, product);
             }
             catch (MyException ex)
@@ -484,17 +482,17 @@ namespace DALRITRO.Server.WindowsService
                 List<ClientInfo> changedClients = new List<ClientInfo>();
                 List<ClientGroupInfo> changedClientGroups = new List<ClientGroupInfo>();
 
-                DateTime dt = DateTime.Parse(DateTime.Now.ToShortDateString());
+                DateTime today = DateTime.Parse(DateTime.Now.ToShortDateString());
 
                 var bf = new BusinessFacade(WebServiceHelper.GetUserName());
-                bf.SyncClientGroup(userName, password, dt, ref isChanged, ref changedClients, ref changedClientGroups);
+                bf.SyncClientGroup(userName, password, today, ref isChanged, ref changedClients, ref changedClientGroups);
 
                 if (isChanged)
                 {
                     Logger.Instance.Debug("Refresh client cache.");
 
-                    int num = changedClients.Count;
-                    for (int i = 0; i < num; i++)
+                    int changedClientCount = changedClients.Count;
+                    for (int i = 0; i < changedClientCount; i++)
                     {
                         switch (changedClients[i].Operation)
                         {
@@ -555,15 +553,15 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
+                string clientIP;
                 string userName;
-                string domain;
                 AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out userName, out domain, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out clientIP, out userName, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
 
-                var businessFacade = new BusinessFacade(domain, userName);
+                var businessFacade = new BusinessFacade(userName, clientIP);
                 return businessFacade.GetSyslogConfiguration();
             }
             catch (MyException ex)
@@ -607,18 +605,18 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
+                string clientIP;
                 string userName;
-                string domain;
                 AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out userName, out domain, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out clientIP, out userName, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
 
-                var businessFacade = new BusinessFacade(domain, userName);
+                var businessFacade = new BusinessFacade(userName, clientIP);
                 businessFacade.SetSyslogConfiguration(config);
 
-                new BusinessFacade(domain, userName).LogAdminEvent(AdminEventCategoryEnum.SystemSettings, AdminEventEnum.ChangingSysLogger,
+                new BusinessFacade(userName, clientIP).LogAdminEvent(AdminEventCategoryEnum.SystemSettings, AdminEventEnum.ChangingSysLogger,
                     string.Format("Changing SysLogger settings for SysLog Server Addresss: {0}", config.ServerAddress));
             }
 
@@ -663,10 +661,10 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
+                string clientIP;
                 string userName;
-                string domain;
                 AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out userName, out domain, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out clientIP, out userName, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -696,10 +694,10 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
+                string clientIP;
                 string userName;
-                string domain;
                 AdminPermission permission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out userName, out domain, out permission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out clientIP, out userName, out permission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
