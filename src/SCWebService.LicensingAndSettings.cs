@@ -326,10 +326,10 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string username;
-                string password;
+                string userName;
+                string clientIP;
                 AdminPermission perm;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out password, out username, out perm)) //sessionid timeout,have to go back to login page.
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out perm)) //sessionid timeout,have to go back to login page.
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -358,7 +358,7 @@ namespace DALRITRO.Server.WindowsService
                     ssi.DatabaseSetting.SAUserName = scnsb.UserID;
 
                     // The database password goes only to an admin who may change the database settings.
-                    if (string.Compare(username, "Admin", true) == 0 || perm.HasPermission(FunctionEnum.DatabaseSettings))
+                    if (string.Compare(userName, "Admin", true) == 0 || perm.HasPermission(FunctionEnum.DatabaseSettings))
                     {
                         scnsb = ConfigFileHelper.DecryptConnectionString(scnsb);
 
@@ -407,14 +407,14 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string username;
-                string password;
+                string userName;
+                string clientIP;
                 AdminPermission perm;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out password, out username, out perm))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out perm))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
-                if (string.Compare(username, "Admin", true) != 0)
+                if (string.Compare(userName, "Admin", true) != 0)
                 {
                     if (!perm.HasPermission(FunctionEnum.NetworkSettings))
                     {
@@ -565,7 +565,7 @@ namespace DALRITRO.Server.WindowsService
                 }
 
                 AppHelper.ForceClientsToUseNewServerAddress = networkSetting.ForceClients;
-                BusinessFacade bf = new BusinessFacade(username, password);
+                BusinessFacade bf = new BusinessFacade(userName, clientIP);
                 bf.LogAdminEvent(AdminEventCategoryEnum.LicenseConfiguration, AdminEventEnum.ChangeNetworkSetting, "Change server address setting.");
                 //update config file and registry.
                 ProcessStartInfo psi = new ProcessStartInfo();
@@ -599,14 +599,14 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string username;
-                string password;
+                string userName;
+                string clientIP;
                 AdminPermission perm;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out password, out username, out perm))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out perm))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
-                if (string.Compare(username, "Admin", true) != 0)
+                if (string.Compare(userName, "Admin", true) != 0)
                 {
                     if (!perm.HasPermission(FunctionEnum.DatabaseSettings))
                     {
@@ -681,14 +681,14 @@ namespace DALRITRO.Server.WindowsService
                     strChangedConnect = scsb.ConnectionString;
                 }
 
-                string strTemp = ConfigurationManager.ConnectionStrings["ScConnectionString"].ConnectionString;
-                if (strTemp.Equals(strConnect, StringComparison.InvariantCultureIgnoreCase))
+                string currentConnectionString = ConfigurationManager.ConnectionStrings["ScConnectionString"].ConnectionString;
+                if (currentConnectionString.Equals(strConnect, StringComparison.InvariantCultureIgnoreCase))
                 {
                     // no changes.
                     return;
                 }
 
-                BusinessFacade bf = new BusinessFacade(username, password);
+                BusinessFacade bf = new BusinessFacade(userName, clientIP);
                 SC.Common.Logger.Instance.Info("The new connection string: {0}", strChangedConnect);
 
                 if (databaseSetting.UseEmbeddedDatabase)
@@ -723,7 +723,7 @@ namespace DALRITRO.Server.WindowsService
                     bf.UpdateOtherDBMEEServerInfo(strNewConnect, Utility.GetFQDN());
                 }
 
-                if (strTemp.IndexOf("Initial Catalog", StringComparison.CurrentCultureIgnoreCase) > 0)
+                if (currentConnectionString.IndexOf("Initial Catalog", StringComparison.CurrentCultureIgnoreCase) > 0)
                 {
                     bf.ResetMEEServerInfo();
                 }
