@@ -1134,7 +1134,7 @@ namespace DALRITRO.Server.WindowsService
         /// The plain text is written to a temp file, passed through the external tool, and the
         /// output file is read back as raw bytes. Both temp files are left on disk by this method.
         /// </summary>
-        private byte[] EncryptIngoreList(string plainText)
+        private byte[] EncryptIgnoreList(string plainText)
         {
             byte[] cipherText = null;
 

@@ -28,11 +28,11 @@ namespace DALRITRO.Server.WindowsService{
                 string userName;
                 string ip;
                 SCHelper.AdminPermission adminPermission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out adminPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
-                if (String.Compare(ip, "Admin",true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ADD_EXCLUSION_ITEM))
+                if (String.Compare(userName, "Admin",true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ADD_EXCLUSION_ITEM))
                 {
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
                 }
@@ -44,7 +44,7 @@ namespace DALRITRO.Server.WindowsService{
                     int policyCount = ids.Count;
                     for (int i = 0; i < policyCount; i++)
                     {
-                        AddMELRETROExclusionToPolicyObject(sessionID, ip, userName,ids[i], objectPath);
+                        AddMELRETROExclusionToPolicyObject(sessionID, userName, ip,ids[i], objectPath);
 
                     }
                 }
@@ -89,11 +89,11 @@ namespace DALRITRO.Server.WindowsService{
                 string userName;
                 string ip;
                 SCHelper.AdminPermission adminPermission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip,out adminPermission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName,out adminPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
-                if (String.Compare(ip, "Admin",true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ADD_EXCLUSION_ITEM))
+                if (String.Compare(userName, "Admin",true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ADD_EXCLUSION_ITEM))
                 {
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
                 }
@@ -165,7 +165,7 @@ namespace DALRITRO.Server.WindowsService{
                 pathCount = policyPathMap.Count;
                 for (int i = 0; i < pathCount; i++)
                 {
-                    AddExclusionObjectToPolicy(sessionID, ip, userName, policyPathMap.Keys.ElementAt(i), policyPathMap.Values.ElementAt(i).ToArray());
+                    AddExclusionObjectToPolicy(sessionID, userName, ip, policyPathMap.Keys.ElementAt(i), policyPathMap.Values.ElementAt(i).ToArray());
                 }
             }
             catch (MyException e)
@@ -213,11 +213,11 @@ namespace DALRITRO.Server.WindowsService{
                 string userName;
                 string ip;
                 SCHelper.AdminPermission adminPermission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out adminPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
-                if (String.Compare(ip, "Admin",true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ADD_EXCLUSION_ITEM))
+                if (String.Compare(userName, "Admin",true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ADD_EXCLUSION_ITEM))
                 {
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
                 }
@@ -229,7 +229,7 @@ namespace DALRITRO.Server.WindowsService{
                     int policyCount = ids.Count;
                     for (int i = 0; i < policyCount; i++)
                     {
-                        AddSOLSALIXIgnoreObjectToPolicy(sessionID, ip, userName, ids[i], objectPath);
+                        AddSOLSALIXIgnoreObjectToPolicy(sessionID, userName, ip, ids[i], objectPath);
                         
                     }
                 }
@@ -274,11 +274,11 @@ namespace DALRITRO.Server.WindowsService{
                 string userName;
                 string ip;
                 SCHelper.AdminPermission adminPermission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip, out adminPermission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out adminPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
-                if (String.Compare(ip, "Admin",true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ADD_EXCLUSION_ITEM))
+                if (String.Compare(userName, "Admin",true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ADD_EXCLUSION_ITEM))
                 {
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
                 }
@@ -291,7 +291,7 @@ namespace DALRITRO.Server.WindowsService{
                     int policyCount = ids.Count;                    
                     for (int i = 0; i < policyCount; i++)
                     {                        
-                        AddExclusionObjectToPolicy(sessionID, ip, userName,ids[i], objectPath);
+                        AddExclusionObjectToPolicy(sessionID, userName, ip,ids[i], objectPath);
                     }
                 }
             }
@@ -419,7 +419,7 @@ namespace DALRITRO.Server.WindowsService{
                 return;
             }
 
-            policyInfo.PolicyContent.MELRETROSetting.ExclusionList.EncryptedText = EncryptIngoreList(policyInfo.PolicyContent.MELRETROSetting.ExclusionList.PlainText);
+            policyInfo.PolicyContent.MELRETROSetting.ExclusionList.EncryptedText = EncryptIgnoreList(policyInfo.PolicyContent.MELRETROSetting.ExclusionList.PlainText);
 
             policyInfo.PolicyContent.x_LastModificationPerson = DALRITRO.Server.WindowsService.Session.Current.GetSessionByID(sessionID).UserName;
             BusinessFacade business = new BusinessFacade(userName, ip);
@@ -522,7 +522,7 @@ namespace DALRITRO.Server.WindowsService{
             {
                 return;
             }
-            policyInfo.PolicyContent.IgnoreList.EncryptedText = EncryptIngoreList(policyInfo.PolicyContent.IgnoreList.PlainText);
+            policyInfo.PolicyContent.IgnoreList.EncryptedText = EncryptIgnoreList(policyInfo.PolicyContent.IgnoreList.PlainText);
 
             policyInfo.PolicyContent.x_LastModificationPerson = DALRITRO.Server.WindowsService.Session.Current.GetSessionByID(sessionID).UserName;
             BusinessFacade business = new BusinessFacade(userName, ip);
@@ -568,17 +568,17 @@ namespace DALRITRO.Server.WindowsService{
 
             List<string> exclusionList = new List<string>();
             List<string> exclusionHostNameList = new List<string>();
-            string[] tempList = policyInfo.PolicyContent.ExclusionList.PlainText.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-            for (int i = 0; i < tempList.Length; i++)
+            string[] storedExclusions = policyInfo.PolicyContent.ExclusionList.PlainText.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < storedExclusions.Length; i++)
             {
-                if (tempList[i] == null || tempList[i].Length == 0)
+                if (storedExclusions[i] == null || storedExclusions[i].Length == 0)
                 {
                     continue;
                 }
-                exclusionList.Add(tempList[i]);
-                exclusionHostNameList.Add(tempList[i].Split(';')[0]);
+                exclusionList.Add(storedExclusions[i]);
+                exclusionHostNameList.Add(storedExclusions[i].Split(';')[0]);
             }
-            int clientCount = exclusionList.Count;
+            int exclusionCount = exclusionList.Count;
             string hostName = String.Empty;
 
             for (int i = 0; i < objectPath.Length; i++)
@@ -597,7 +597,7 @@ namespace DALRITRO.Server.WindowsService{
 
             }
 
-            if (clientCount == exclusionList.Count)
+            if (exclusionCount == exclusionList.Count)
             {
                 return;
             }
@@ -710,7 +710,7 @@ namespace DALRITRO.Server.WindowsService{
                 string userName;
                 string ip;
                 Guid userID;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID,isManualAccess, out userName, out ip,out userID))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID,isManualAccess, out ip, out userName,out userID))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -755,17 +755,17 @@ namespace DALRITRO.Server.WindowsService{
                 string userName;
                 string ip;
                 SCHelper.AdminPermission adminPermission;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userName, out ip,out adminPermission))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName,out adminPermission))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
-                if (String.Compare(ip, "Admin",true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.REMOVE_CLIENT))
+                if (String.Compare(userName, "Admin",true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.REMOVE_CLIENT))
                 {
                     throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
                 }
                 #endregion
 
-                RemoveClients(ip, userName, clientInfoArray);
+                RemoveClients(userName, ip, clientInfoArray);
             }
             catch (MyException e)
             {

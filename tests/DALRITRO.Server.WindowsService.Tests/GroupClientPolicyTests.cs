@@ -285,7 +285,7 @@ namespace DALRITRO.Server.WindowsService.Tests
         }
 
         /// <summary>
-        /// Puts the stand-in stubs/ilenc/ilenc.exe where EncryptIngoreList runs it (Tools\ilenc.exe beside the server).
+        /// Puts the stand-in stubs/ilenc/ilenc.exe where EncryptIgnoreList runs it (Tools\ilenc.exe beside the server).
         /// </summary>
         private static void InstallIlenc()
         {
