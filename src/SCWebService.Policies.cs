@@ -31,13 +31,13 @@ namespace DALRITRO.Server.WindowsService
 		{
 			try
 			{
-				string hostName, loginName;
+				string clientIP, loginName;
 				Guid userID;
 				SCHelper.AdminPermission userPermission;
 				List<Guid> userGroupIDs;
 				#region Validate
 				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(
-					sessionID, out hostName, out loginName, out userID, out userPermission, out userGroupIDs))
+					sessionID, out clientIP, out loginName, out userID, out userPermission, out userGroupIDs))
 				{
 					throw new MyException(
 						GlobalStrings.SessionTimeout_Message,
@@ -72,7 +72,7 @@ namespace DALRITRO.Server.WindowsService
 				}
 				#endregion
 
-				BusinessFacade businessFacade = new BusinessFacade(loginName, hostName);
+				BusinessFacade businessFacade = new BusinessFacade(loginName, clientIP);
 				//Retrieve the full group name by group id.
 				string groupName = businessFacade.GetGroupFullPath(clientGroupInfo.ID);
 				// An empty full path is treated as a group that does not exist, even though the ID
@@ -115,7 +115,7 @@ namespace DALRITRO.Server.WindowsService
 							{
 								this.SetPolicyToClient(realClientList, policyInfo);
 
-								new BusinessFacade(loginName, hostName).LogAdminEvent(
+								new BusinessFacade(loginName, clientIP).LogAdminEvent(
 									AdminEventCategoryEnum.ClientGroup,
 									AdminEventEnum.SetPolicyToClientGroup,
 									string.Format("Switch client group [{0}] to policy [{1}].",
@@ -218,10 +218,10 @@ namespace DALRITRO.Server.WindowsService
 		{
 			try
 			{
-				string hostName, loginName;
+				string clientIP, loginName;
 				SCHelper.AdminPermission userPermission;
 				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(
-					sessionID, out hostName, out loginName, out userPermission))
+					sessionID, out clientIP, out loginName, out userPermission))
 				{
 					throw new MyException(
 						GlobalStrings.SessionTimeout_Message,
@@ -233,7 +233,7 @@ namespace DALRITRO.Server.WindowsService
 					throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 				}
 
-				BusinessFacade businessFacade = new BusinessFacade(loginName, hostName);
+				BusinessFacade businessFacade = new BusinessFacade(loginName, clientIP);
 				// The database is updated first, and the cached priorities are changed only if
 				// that call does not throw. A conflict raised there leaves the cache untouched.
 				businessFacade.ResetPolicyPriority(newPolivyPriority, true);
@@ -338,11 +338,11 @@ namespace DALRITRO.Server.WindowsService
 		{
 			try
 			{
-				string hostName, loginName;
+				string clientIP, loginName;
 				SCHelper.AdminPermission userPermission;
 				Guid userID;
 				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(
-					sessionID, out hostName, out loginName, out userID, out userPermission))
+					sessionID, out clientIP, out loginName, out userID, out userPermission))
 				{
 					throw new MyException(
 						GlobalStrings.SessionTimeout_Message,
@@ -366,7 +366,7 @@ namespace DALRITRO.Server.WindowsService
 
 				// The database is updated before the cache, so a failed database call leaves the
 				// cached deployment unchanged.
-				BusinessFacade businessFacade = new BusinessFacade(loginName, hostName);
+				BusinessFacade businessFacade = new BusinessFacade(loginName, clientIP);
 				businessFacade.SetPolicyDeployment(policyInfo, deploymentInfo);
 				PolicyCache.Current.SetPolicyDeployment(
 					policyInfo.x_ID, policyInfo.x_Version, deploymentInfo);
@@ -506,10 +506,10 @@ namespace DALRITRO.Server.WindowsService
 		{
 			try
 			{
-				string hostName, loginName;
+				string clientIP, loginName;
 				SCHelper.AdminPermission userPermission;
 				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(
-					sessionID, out hostName, out loginName, out userPermission))
+					sessionID, out clientIP, out loginName, out userPermission))
 				{
 					throw new MyException(
 						GlobalStrings.SessionTimeout_Message,
@@ -522,9 +522,9 @@ namespace DALRITRO.Server.WindowsService
 				}
 
 				// Permission and session checks are done here. The helper receives the already
-				// validated login and host for logging and processing.
+				// validated login and client IP for logging and processing.
 				this.AddSOLSALIXIgnoreObjectToPolicy(
-					sessionID, loginName, hostName, policyID, objectPath);
+					sessionID, loginName, clientIP, policyID, objectPath);
 			}
 			catch (MyException ex)
 			{
@@ -587,10 +587,10 @@ namespace DALRITRO.Server.WindowsService
 		{
 			try
 			{
-				string hostName, loginName;
+				string clientIP, loginName;
 				SCHelper.AdminPermission userPermission;
 				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(
-					sessionID, out hostName, out loginName, out userPermission))
+					sessionID, out clientIP, out loginName, out userPermission))
 				{
 					throw new MyException(
 						GlobalStrings.SessionTimeout_Message,
@@ -602,10 +602,10 @@ namespace DALRITRO.Server.WindowsService
 					throw new Exception(GlobalStrings.UnauthorizedAccess_Message);
 				}
 
-				// Calls the overload with login and host, not this web method itself. The argument
+				// Calls the overload with login and client IP, not this web method itself. The argument
 				// lists differ, so the call does not recurse.
 				this.AddExclusionObjectToPolicy(
-					sessionID, loginName, hostName, policyID, objectPath);
+					sessionID, loginName, clientIP, policyID, objectPath);
 			}
 			catch (MyException ex)
 			{
@@ -667,10 +667,10 @@ namespace DALRITRO.Server.WindowsService
 		{
 			try
 			{
-				string hostName, loginName;
+				string clientIP, loginName;
 				SCHelper.AdminPermission userPermission;
 				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(
-					sessionID, out hostName, out loginName, out userPermission))
+					sessionID, out clientIP, out loginName, out userPermission))
 				{
 					throw new MyException(
 						GlobalStrings.SessionTimeout_Message,
@@ -693,37 +693,37 @@ namespace DALRITRO.Server.WindowsService
 				//We group by the clients effect to the same policy
 				Dictionary<Guid, List<string>> policyAndPathList = new Dictionary<Guid, List<string>>();
 				//Check the clients
-				ClientInfo c;
+				ClientInfo cachedClient;
 				int badClientCount = 0;
 				StringBuilder badMachineName = new StringBuilder();
-				List<Guid> buffClientList = new List<Guid>();
+				List<Guid> unknownClientIDs = new List<Guid>();
 				for (int i = 0; i < count; i++)
 				{
-					// buffClientList holds only IDs already found missing from the cache, so each
+					// unknownClientIDs holds only IDs already found missing from the cache, so each
 					// unknown client is counted once. A known client that repeats in the array
 					// adds its path again for every occurrence.
-					if (!buffClientList.Contains(clientInfoArray[i].x_ID))
+					if (!unknownClientIDs.Contains(clientInfoArray[i].x_ID))
 					{
-						if (ClientCache.Current.GetClientByID(clientInfoArray[i].x_ID, out c))
+						if (ClientCache.Current.GetClientByID(clientInfoArray[i].x_ID, out cachedClient))
 						{
 							// Paths are grouped by the policy each client currently uses. Several
 							// selected clients on the same policy then lead to one update of that
 							// policy. x_PolicyID must have a value; a client without one ends in
 							// the generic exception handler.
-							if (policyAndPathList.ContainsKey(c.x_PolicyID.Value))
+							if (policyAndPathList.ContainsKey(cachedClient.x_PolicyID.Value))
 							{
-								policyAndPathList[c.x_PolicyID.Value].Add(objectPath[i]);
+								policyAndPathList[cachedClient.x_PolicyID.Value].Add(objectPath[i]);
 							}
 							else
 							{
 								List<string> pathList = new List<string>();
 								pathList.Add(objectPath[i]);
-								policyAndPathList.Add(c.x_PolicyID.Value, pathList);
+								policyAndPathList.Add(cachedClient.x_PolicyID.Value, pathList);
 							}
 						}
 						else
 						{
-							buffClientList.Add(clientInfoArray[i].x_ID);
+							unknownClientIDs.Add(clientInfoArray[i].x_ID);
 							badClientCount++;
 							// Stops scanning at the 11th unknown client. That client's name is not
 							// appended, and the count of 11 is what later triggers the "..."
@@ -763,7 +763,7 @@ namespace DALRITRO.Server.WindowsService
 				// not modified here, so they stay paired with the same entry.
 				for (int i = 0; i < count; i++)
 				{
-					AddSOLSALIXIgnoreObjectToPolicy(sessionID, loginName, hostName,
+					AddSOLSALIXIgnoreObjectToPolicy(sessionID, loginName, clientIP,
 						policyAndPathList.Keys.ElementAt(i),
 						policyAndPathList.Values.ElementAt(i).ToArray());
 				}
@@ -836,11 +836,11 @@ namespace DALRITRO.Server.WindowsService
 			
 			try
 			{
-				string hostName, loginName;
+				string clientIP, loginName;
 				SCHelper.AdminPermission userPermission;
 
 				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(
-					sessionID, out hostName, out loginName, out userPermission))
+					sessionID, out clientIP, out loginName, out userPermission))
 				{
 					throw new MyException(
 						GlobalStrings.SessionTimeout_Message,
@@ -855,7 +855,7 @@ namespace DALRITRO.Server.WindowsService
 
 				// The session ID is passed on so the helper can work with the caller's session.
 				this.AddMELRETROExclusionToPolicyObject(sessionID,
-					loginName, hostName, policyID, objectPath);
+					loginName, clientIP, policyID, objectPath);
 			}
 			catch (MyException ex)
 			{
@@ -935,11 +935,11 @@ namespace DALRITRO.Server.WindowsService
 				
 				if (count != objectPath.Length) return;
 
-				string hostName, loginName;
+				string clientIP, loginName;
 				SCHelper.AdminPermission userPermission;
 				
 				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(
-					sessionID, out hostName, out loginName, out userPermission))
+					sessionID, out clientIP, out loginName, out userPermission))
 				{
 					throw new MyException(
 						GlobalStrings.SessionTimeout_Message,
@@ -958,33 +958,33 @@ namespace DALRITRO.Server.WindowsService
 					new Dictionary<Guid, List<string>>();
 				
 				//Check the clients
-				ClientInfo c;
+				ClientInfo cachedClient;
 				int badClientCount = 0;
 				StringBuilder badMachineName = new StringBuilder();
-				List<Guid> buffClientList = new List<Guid>();
+				List<Guid> unknownClientIDs = new List<Guid>();
 				
 				// This works the same way as the grouping in AddIgnoreObjectToClientPolicy:
 				// unknown clients are counted once, and scanning stops after more than 10.
 				for (int i = 0; i < count; i++)
 				{
-					if (!buffClientList.Contains(clientInfoArray[i].x_ID))
+					if (!unknownClientIDs.Contains(clientInfoArray[i].x_ID))
 					{
-						if (ClientCache.Current.GetClientByID(clientInfoArray[i].x_ID, out c))
+						if (ClientCache.Current.GetClientByID(clientInfoArray[i].x_ID, out cachedClient))
 						{
-							if (policyAndPathList.ContainsKey(c.x_PolicyID.Value))
+							if (policyAndPathList.ContainsKey(cachedClient.x_PolicyID.Value))
 							{
-								policyAndPathList[c.x_PolicyID.Value].Add(objectPath[i]);
+								policyAndPathList[cachedClient.x_PolicyID.Value].Add(objectPath[i]);
 							}
 							else
 							{
 								List<string> pathList = new List<string>();
 								pathList.Add(objectPath[i]);
-								policyAndPathList.Add(c.x_PolicyID.Value, pathList);
+								policyAndPathList.Add(cachedClient.x_PolicyID.Value, pathList);
 							}
 						}
 						else
 						{
-							buffClientList.Add(clientInfoArray[i].x_ID);
+							unknownClientIDs.Add(clientInfoArray[i].x_ID);
 							badClientCount++;
 							// The 11th unknown client ends the scan without its name being added,
 							// and the "..." suffix is added below.
@@ -1024,7 +1024,7 @@ namespace DALRITRO.Server.WindowsService
 				// call.
 				for (int i = 0; i < count; i++)
 				{
-					AddMELRETROExclusionToPolicyObject(sessionID, loginName, hostName,
+					AddMELRETROExclusionToPolicyObject(sessionID, loginName, clientIP,
 						policyAndPathList.Keys.ElementAt(i),
 						policyAndPathList.Values.ElementAt(i).ToArray());
 				}
