@@ -255,7 +255,7 @@ namespace DALRITRO.Server.WindowsService
 
         private static long GetTimeStamp(string metaData)
         {
-            var rs = DateTime.Now.Ticks;
+            var timestamp = DateTime.Now.Ticks;
 
             if (!string.IsNullOrEmpty(metaData))
             {
@@ -275,11 +275,11 @@ namespace DALRITRO.Server.WindowsService
                     DateTime.TryParse(dateString.Substring(5, dateString.Length - 5).Trim(), CultureInfo.InvariantCulture,
                                       DateTimeStyles.AssumeUniversal, out dateValue))
                 {
-                    rs = dateValue.Ticks;
+                    timestamp = dateValue.Ticks;
                 }
             }
 
-            return rs;
+            return timestamp;
         }
 
         #region Import Client Installation Package
@@ -303,11 +303,11 @@ namespace DALRITRO.Server.WindowsService
                 string createTime = string.Empty;
                 using (var fileStream = new FileStream(AppHelper.ClientVersionFile, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    using (var standout = new StreamReader(fileStream))
+                    using (var reader = new StreamReader(fileStream))
                     {
-                        version = standout.ReadLine();
-                        createTime = standout.ReadLine();
-                        standout.Close();
+                        version = reader.ReadLine();
+                        createTime = reader.ReadLine();
+                        reader.Close();
                     }
 
                     fileStream.Close();
