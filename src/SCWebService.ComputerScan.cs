@@ -275,17 +275,17 @@ namespace DALRITRO.Server.WindowsService
 								if (isDeepScan)
 								{
 									string domainDefinedUser;
-									string domainDefinedPassord;
-									AppHelper.GetServerAccount(out domainDefinedUser, out domainDefinedPassord);
+									string domainDefinedPassword;
+									AppHelper.GetServerAccount(out domainDefinedUser, out domainDefinedPassword);
 									if (!skipScan)
 									{
 										computerAction = new ComputerScanAndTest(ip, userName, ipRanges[index],
-											adminName, adminPassword, domainDefinedUser, domainDefinedPassord, useWMI);
+											adminName, adminPassword, domainDefinedUser, domainDefinedPassword, useWMI);
 									}
 									else
 									{
 										computerAction = new ComputerDirectTest(ip, userName, ipRanges[index],
-											adminName, adminPassword, domainDefinedUser, domainDefinedPassord, useWMI);
+											adminName, adminPassword, domainDefinedUser, domainDefinedPassword, useWMI);
 									}
 								}
 								else
@@ -355,9 +355,9 @@ namespace DALRITRO.Server.WindowsService
 					sb.AppendFormat("Scan time: {0} to {1}{2}",
 						ComputerScanTaskInfo.StartTaskTime, ComputerScanTaskInfo.FinishTaskTime, Environment.NewLine);
 
-					int foundCount = (from ip in FoundComputerList
-									  where ip.Value.IsModified
-									  select ip).Count();
+					int foundCount = (from computer in FoundComputerList
+									  where computer.Value.IsModified
+									  select computer).Count();
 					// The number not found is IPCount minus the devices flagged in this run. For
 					// example, 50 computers listed with 42 flagged gives 8 not found and adds the
 					// pointer to the admin logs.
@@ -731,9 +731,9 @@ namespace DALRITRO.Server.WindowsService
 				string endIP = "192.168.1.254";
 				if (protocolIP.Length > 0)
 				{
-					string tmpIP = protocolIP.Substring(0, protocolIP.LastIndexOf(".") + 1);
-					startIP = string.Format("{0}1", tmpIP);
-					endIP = string.Format("{0}254", tmpIP);
+					string subnetPrefix = protocolIP.Substring(0, protocolIP.LastIndexOf(".") + 1);
+					startIP = string.Format("{0}1", subnetPrefix);
+					endIP = string.Format("{0}254", subnetPrefix);
 				}
 				ComputerScanTaskInfo = new ComputerScanTaskInfo()
 				{
@@ -776,14 +776,14 @@ namespace DALRITRO.Server.WindowsService
 					{
 						StringBuilder hostName = new StringBuilder();
 						List<string> hostNameList = new List<string>();
-						RemoteInstallClientInfo tempClient;
+						RemoteInstallClientInfo foundComputer;
 						byte status;
 						for (int index = 0; index < clientInfos.Count; index++)
 						{
 							// Clients whose MAC is not in FoundComputerList are skipped and add
 							// nothing to the result, so the returned list can be shorter than the
 							// input.
-							if (FoundComputerList.TryGetValue(clientInfos[index].MacAddress, out tempClient))
+							if (FoundComputerList.TryGetValue(clientInfos[index].MacAddress, out foundComputer))
 							{
 								// A status of 99 or more means ignored, and the ignored value is
 								// the base status plus 99, so toggling adds or subtracts 99. The
@@ -792,34 +792,34 @@ namespace DALRITRO.Server.WindowsService
 								status = 255;
 								if (isIngore)
 								{
-									if (tempClient.Status < 99)
+									if (foundComputer.Status < 99)
 									{
-										status = (byte)(tempClient.Status + 99);
+										status = (byte)(foundComputer.Status + 99);
 									}
 								}
-								else if (tempClient.Status >= 99)
+								else if (foundComputer.Status >= 99)
 								{
-									status = (byte)(tempClient.Status - 99);
+									status = (byte)(foundComputer.Status - 99);
 								}
 
 								if (status != 255)
 								{
-									tempClient.Status = status;
-									new BusinessFacade(userName, ip).SetRemoteInstallClientAsIgnoreObject(tempClient.ID, isIngore, status);
+									foundComputer.Status = status;
+									new BusinessFacade(userName, ip).SetRemoteInstallClientAsIgnoreObject(foundComputer.ID, isIngore, status);
 
 									returnValue.Add(status);
 									// Collects up to eleven distinct host names for the log text.
 									// The "..." depends on how many clients were passed in, not on
 									// how many were logged.
-									if (hostNameList.Count <= 10 && !hostNameList.Contains(tempClient.HostName))
+									if (hostNameList.Count <= 10 && !hostNameList.Contains(foundComputer.HostName))
 									{
-										hostNameList.Add(tempClient.HostName);
-										hostName.AppendFormat("{0},", tempClient.HostName);
+										hostNameList.Add(foundComputer.HostName);
+										hostName.AppendFormat("{0},", foundComputer.HostName);
 									}
 								}
 								else
 								{
-									returnValue.Add(tempClient.Status);
+									returnValue.Add(foundComputer.Status);
 								}
 							}
 						}
