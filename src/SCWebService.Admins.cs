@@ -655,14 +655,14 @@ namespace DALRITRO.Server.WindowsService
                             aDHelper.CheckUserState(userName);
                         }
                     }
-                    catch (InvalidOperationException ex1)
+                    catch (InvalidOperationException userStateException)
                     {
-                        Logger.Instance.Error(ex1, "Error checking status of user {0}: {1}", userName, ex1);
-                        errMessage = ex1.Message;
+                        Logger.Instance.Error(userStateException, "Error checking status of user {0}: {1}", userName, userStateException);
+                        errMessage = userStateException.Message;
                     }
-                    catch (Exception ex2)
+                    catch (Exception checkStateException)
                     {
-                        Logger.Instance.Error(ex2, "Error checking status of user {0}: {1}", userName, ex2);
+                        Logger.Instance.Error(checkStateException, "Error checking status of user {0}: {1}", userName, checkStateException);
                     }
                 }
 
@@ -695,14 +695,14 @@ namespace DALRITRO.Server.WindowsService
                             aDHelper.CheckUserState(userName);
                         }
                     }
-                    catch (InvalidOperationException ex1)
+                    catch (InvalidOperationException userStateException)
                     {
-                        Logger.Instance.Error(ex1, "Error checking status of user {0}: {1}", userName, ex1);
-                        errMessage = ex1.Message;
+                        Logger.Instance.Error(userStateException, "Error checking status of user {0}: {1}", userName, userStateException);
+                        errMessage = userStateException.Message;
                     }
-                    catch (Exception ex2)
+                    catch (Exception checkStateException)
                     {
-                        Logger.Instance.Error(ex2, "Error checking status of user {0}: {1}", userName, ex2);
+                        Logger.Instance.Error(checkStateException, "Error checking status of user {0}: {1}", userName, checkStateException);
                     }
                 }
 
