@@ -42,8 +42,7 @@ namespace DALRITRO.Server.WindowsService
         public static SoapException RaiseException(string uri, string errMessage, int errNumber, string errSource, FaultCode code)
         {
             XmlDocument doc = new XmlDocument();
-            string schemaSOAPFault = "<Detail><Error></Error></Detail>";
-            doc.LoadXml(schemaSOAPFault);
+            doc.LoadXml("<Detail><Error></Error></Detail>");
             XmlNode error = doc.GetElementsByTagName("Error")[0];
             XmlElement elem = doc.CreateElement("ErrorNumber");
             elem.InnerText = errNumber.ToString();
@@ -58,8 +57,7 @@ namespace DALRITRO.Server.WindowsService
             // A client fault means the request was at fault. Any other value of code maps to a
             // server fault.
             XmlQualifiedName faultcode = code == FaultCode.ClientFault ? SoapException.ClientFaultCode : SoapException.ServerFaultCode;
-            SoapException ex = new SoapException(errMessage, faultcode, uri, doc.DocumentElement);
-            return ex;
+            return new SoapException(errMessage, faultcode, uri, doc.DocumentElement);
         }
 
         public static string GetUserName()
