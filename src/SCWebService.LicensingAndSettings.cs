@@ -175,9 +175,9 @@ namespace DALRITRO.Server.WindowsService
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
                 SC.Common.Logger.Instance.Debug("Entering RedeemLicenseKeyForProduct with product code: {0} and sessionID: {1} in WebService layer", productCode, sessionID);
-                string username = string.Empty;
-                string password = string.Empty;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out username, out password))
+                string clientIP = string.Empty;
+                string userName = string.Empty;
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
@@ -194,7 +194,7 @@ namespace DALRITRO.Server.WindowsService
 
                 ret.LicenseInfo = response;
                 LicenseTypeEnum? licensetype = ProductSettings.GetLicenseTypeEnum(productCode);
-                BusinessFacade bf = new BusinessFacade(password, username);
+                BusinessFacade bf = new BusinessFacade(userName, clientIP);
                 bf.LogAdminEvent(AdminEventCategoryEnum.LicenseConfiguration, AdminEventEnum.RedeemedLicenseKey, (licensetype.GetValueOrDefault() == LicenseTypeEnum.DrabeRia3 && licensetype.HasValue) ? string.Format("Redeemed License Key for Anti-Malware, License Key: {0}", licensetype) : string.Format("Redeemed License Key for Anti-Exploit, License Key: {0}", licensetype));
 
             }
@@ -278,14 +278,14 @@ namespace DALRITRO.Server.WindowsService
         {
             try
             {
-                string username;
-                string password;
+                string userName;
+                string clientIP;
                 AdminPermission perm;
-                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out password, out username, out perm))
+                if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out perm))
                 {
                     throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
                 }
-                if (string.Compare(username, "Admin", true) != 0)
+                if (string.Compare(userName, "Admin", true) != 0)
                 {
                     if (!perm.HasPermission(FunctionEnum.LicenseConfigurationSettings))
                     {
@@ -300,7 +300,7 @@ namespace DALRITRO.Server.WindowsService
                     throw new ApplicationException(string.Format("Error looking up product code by enum value: {0}", licenseType.ToString()));
                 }
                 licenseManager.UnredeemProduct(productCode);
-                BusinessFacade bf = new BusinessFacade(username, password);
+                BusinessFacade bf = new BusinessFacade(userName, clientIP);
                 bf.LogAdminEvent(AdminEventCategoryEnum.LicenseConfiguration, AdminEventEnum.RemoveLicenseKey, licenseType == LicenseTypeEnum.DrabeRia3 ? "Remove Anti-Malware license key." : "Remove Anti-Exploit license key.");
                 DALRITRO.Server.WindowsService.Session.Current.SetNotifyDataType(sessionID, NotifyDataTypeEnum.RefreshLicense);
             }
