@@ -41,7 +41,7 @@ namespace DALRITRO.Server.WindowsService
                 // A failed session check always raises fault 1001 with the timeout message,
                 // whatever the reason for the failure.
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 
                 // User names are compared case-insensitively. The user Admin bypasses the
                 // per-function permission check, while other users need DataCleanup.
@@ -147,7 +147,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
 
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 
                 return AppHelper.CheckOUInterval;
             }
@@ -197,7 +197,7 @@ namespace DALRITRO.Server.WindowsService
                 AdminPermission permission;
 
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 
                 // The domain check runs before the permission check. A caller outside a domain
                 // gets the not-in-domain message even without the ClientGroup permission.
@@ -262,7 +262,7 @@ namespace DALRITRO.Server.WindowsService
                 AdminPermission permission;
 
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 
                 if (string.Compare(userName, "Admin", true) != 0 &&
                     !permission.HasPermission(FunctionEnum.OperationLog))
@@ -321,7 +321,7 @@ namespace DALRITRO.Server.WindowsService
                 AdminPermission permission;
 
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 
                 if (string.Compare(userName, "Admin", true) != 0 &&
                     !permission.HasPermission(FunctionEnum.OperationLog))
@@ -374,7 +374,7 @@ namespace DALRITRO.Server.WindowsService
                 AdminPermission permission;
 
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 
                 if (string.Compare(userName, "Admin", true) != 0 &&
                     !permission.HasPermission(FunctionEnum.OperationLog))
@@ -423,7 +423,7 @@ namespace DALRITRO.Server.WindowsService
                 AdminPermission permission;
 
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 
                 if (string.Compare(userName, "Admin", true) != 0 &&
                     !permission.HasPermission(FunctionEnum.OperationLog))
@@ -472,7 +472,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
 
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 
                 ClientInfo ci;
 
@@ -552,7 +552,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
 
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 
                 if (!AppHelper.ServerIsInDomain)
                     throw new Exception(GlobalStrings.ServerNotInDomain2_Message);
@@ -647,7 +647,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
 
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 
                 if (!AppHelper.ServerIsInDomain)
                     throw new Exception(GlobalStrings.ServerNotInDomain2_Message);
@@ -720,7 +720,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
 
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 
                 if (!AppHelper.ServerIsInDomain)
                     throw new Exception(GlobalStrings.ServerNotInDomain2_Message);
@@ -796,7 +796,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
 
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 
                 if (!AppHelper.ServerIsInDomain)
                     throw new Exception(GlobalStrings.ServerNotInDomain2_Message);
@@ -881,7 +881,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
 
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 
                 // A supplied policy ID only has to exist. The result depends solely on the current
                 // online client count and is the same as when no ID is given.
@@ -922,7 +922,7 @@ namespace DALRITRO.Server.WindowsService
                 AdminPermission permission;
 
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 
                 // The permission is checked before the domain check here, which is the reverse of
                 // SetCheckOUInterval.

@@ -52,7 +52,7 @@ namespace DALRITRO.Server.WindowsService
                 if (!WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out adminPermission))
                 {
                     // Session expired
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 // The built-in "Admin" account (any case) always passes. Every other admin needs
@@ -209,7 +209,7 @@ namespace DALRITRO.Server.WindowsService
                 // even though the other changes are already saved.
                 if (loggedUserRemoved)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 Logger.Instance.Info("Sync administrators finished. Users and Groups updated: {0}, deleted: {1}", countSync, countRemoved);                
@@ -281,7 +281,7 @@ namespace DALRITRO.Server.WindowsService
                 if (!WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out adminPermission))
                 {
                     // Session expired
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 if (String.Compare(userName, "Admin", true) != 0 && 
@@ -314,7 +314,7 @@ namespace DALRITRO.Server.WindowsService
                     if (String.Compare(userName, adminInfo.UserName, true) == 0)
                     {
                         //Disable myself
-                        throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                        throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                     }
                 }
                 else
@@ -401,7 +401,7 @@ namespace DALRITRO.Server.WindowsService
                 if (!WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out adminPermission))
                 {
                     // Session expired
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 if (String.Compare(userName, "Admin", true) != 0 && 
@@ -426,7 +426,7 @@ namespace DALRITRO.Server.WindowsService
                         // again.
                         if (String.Compare(userName, adminInfo.UserName, true) == 0)
                         {
-                            throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                            throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                         }
                     }
                 }
@@ -738,7 +738,7 @@ namespace DALRITRO.Server.WindowsService
                 if (!WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
                 {
                     // Session expired
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 BusinessFacade bizLogic = new BusinessFacade(userName, clientIP);
@@ -778,7 +778,7 @@ namespace DALRITRO.Server.WindowsService
                 {
                     // Session expired
                     throw new MyException(
-                        GlobalStrings.SessionTimeout_Message, 1001);
+                        GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 if (String.Compare(userName, "Admin", true) != 0 && 
@@ -879,7 +879,7 @@ namespace DALRITRO.Server.WindowsService
                 if (!WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out adminPermission))
                 {
                     // Session expired
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 // This method does not check permissions: any valid session may read the name.
@@ -978,7 +978,7 @@ namespace DALRITRO.Server.WindowsService
                 if (!WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out adminPermission))
                 {
                     // Session expired
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 if (String.Compare(userName, "Admin", true) != 0 && 

@@ -41,7 +41,7 @@ namespace DALRITRO.Server.WindowsService
 				SCHelper.AdminPermission permission;
 				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				// Check permission
@@ -101,7 +101,7 @@ namespace DALRITRO.Server.WindowsService
 				SCHelper.AdminPermission permission;
 				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				// Check permission
@@ -238,7 +238,7 @@ namespace DALRITRO.Server.WindowsService
 			    List<Guid> adminGroupIDList;
 				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out userID, out adminGroupIDList))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 			    List<Guid> buffredClientGroupID = UserCache.Current.GetBufferredClientGroupID(userID, adminGroupIDList);
@@ -284,7 +284,7 @@ namespace DALRITRO.Server.WindowsService
                 List<Guid> adminGroupIDList;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName, out userID, out adminGroupIDList))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
                 List<Guid> bufferredClientGroupID = UserCache.Current.GetBufferredClientGroupID(userID, adminGroupIDList);
@@ -331,7 +331,7 @@ namespace DALRITRO.Server.WindowsService
 			    SCHelper.AdminPermission permission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out userID, out permission))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				// Check permission
@@ -400,7 +400,7 @@ namespace DALRITRO.Server.WindowsService
 			    SCHelper.AdminPermission permission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out userID, out permission))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				// Check permission
@@ -542,7 +542,7 @@ namespace DALRITRO.Server.WindowsService
 			    SCHelper.AdminPermission permission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out userID, out permission))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				// Check permission
@@ -607,7 +607,7 @@ namespace DALRITRO.Server.WindowsService
 			    SCHelper.AdminPermission permission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out userID, out permission))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				// Check permission
@@ -690,7 +690,7 @@ namespace DALRITRO.Server.WindowsService
 				SCHelper.AdminPermission permission;
 				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out userID, out permission))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				// Check permission
@@ -768,7 +768,7 @@ namespace DALRITRO.Server.WindowsService
 			    SCHelper.AdminPermission permission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out userID, out permission))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				// Check permission
@@ -837,7 +837,7 @@ namespace DALRITRO.Server.WindowsService
 				string userName;
 				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				return AppHelper.HistoryRecordSettings;

@@ -31,7 +31,7 @@ namespace DALRITRO.Server.WindowsService
                 SCHelper.AdminPermission adminPermission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out adminPermission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 if (string.Compare(userName, "Admin", true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ViewInformation))
@@ -85,7 +85,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 IEnumerable<ClientSystemLogInfo> result = new BusinessFacade(WebServiceHelper.GetUserName()).GetSystemLogByClientID(clientID, filter);
@@ -144,7 +144,7 @@ namespace DALRITRO.Server.WindowsService
                 SCHelper.AdminPermission adminPermission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out adminPermission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 if (string.Compare(userName, "Admin", true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ViewInformation))
@@ -200,7 +200,7 @@ namespace DALRITRO.Server.WindowsService
                 Guid userID;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out ip, out userName, out userID))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 LicenseManager licenseManager = LicenseManager.CreateObject();
@@ -258,7 +258,7 @@ namespace DALRITRO.Server.WindowsService
                 Guid userID;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out ip, out userName, out userID))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 LicenseManager licenseManager = LicenseManager.CreateObject();
                 bool isSOLSALIX = licenseManager.GetIsProductRegistered(ProductSettings.GetProductCode(SCHelper.LicenseTypeEnum.DrabeRia3));
@@ -353,7 +353,7 @@ namespace DALRITRO.Server.WindowsService
                 SCHelper.AdminPermission adminPermission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out adminPermission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 if (string.Compare(userName, "Admin", true) != 0)
@@ -415,7 +415,7 @@ namespace DALRITRO.Server.WindowsService
                 List<Guid> adminGroupIDList;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out userID, out adminPermission, out adminGroupIDList))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 if (!UserCache.Current.AllGroupIDList.Contains(clientGroupInfo.ID))
@@ -535,7 +535,7 @@ namespace DALRITRO.Server.WindowsService
                 SCHelper.AdminPermission adminPermission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out adminPermission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 if (string.Compare(userName, "Admin", true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.RestoreQuarantineFiles))
@@ -651,7 +651,7 @@ namespace DALRITRO.Server.WindowsService
                 SCHelper.AdminPermission adminPermission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out adminPermission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 if (string.Compare(userName, "Admin", true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ExportInstallPackage))

@@ -37,7 +37,7 @@ namespace DALRITRO.Server.WindowsService
 				AdminPermission adminPermission;
 				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out adminPermission))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				if(String.Compare(userName, "Admin", true) != 0 && !adminPermission.HasPermission(FunctionEnum.UpdateSettings))
@@ -192,7 +192,7 @@ namespace DALRITRO.Server.WindowsService
 				AdminPermission adminPermission;
 				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out adminPermission))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				if(String.Compare(userName, "Admin", true) != 0 && !adminPermission.HasPermission(FunctionEnum.UpdateSettings))
@@ -377,7 +377,7 @@ namespace DALRITRO.Server.WindowsService
 			{
 				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, false))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 				return DALRITRO.Server.WindowsService.Session.Current.GetNotifyDataType(sessionID);
 			}
@@ -402,7 +402,7 @@ namespace DALRITRO.Server.WindowsService
 			{
 				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				BusinessFacade businessFacade = new BusinessFacade(WebServiceHelper.GetUserName());
@@ -439,7 +439,7 @@ namespace DALRITRO.Server.WindowsService
 			{
 				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				BusinessFacade businessFacade = new BusinessFacade(WebServiceHelper.GetUserName());
@@ -478,7 +478,7 @@ namespace DALRITRO.Server.WindowsService
 				AdminPermission adminPermission;
 				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out adminPermission))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				if(String.Compare(userName, "Admin", true) != 0 && !adminPermission.HasPermission(FunctionEnum.ViewSystemLogs))
@@ -526,7 +526,7 @@ namespace DALRITRO.Server.WindowsService
 				AdminPermission adminPermission;
 				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out adminPermission))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				if(String.Compare(userName, "Admin", true) != 0 && !adminPermission.HasPermission(FunctionEnum.ExecuteComputerScan))
@@ -599,7 +599,7 @@ namespace DALRITRO.Server.WindowsService
 				AdminPermission adminPermission;
 				if(!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out adminPermission))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				if(String.Compare(userName, "Admin", true) != 0 && !adminPermission.HasPermission(FunctionEnum.ExecuteComputerScan))

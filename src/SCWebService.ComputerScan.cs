@@ -34,7 +34,7 @@ namespace DALRITRO.Server.WindowsService
 				SCHelper.AdminPermission permission;
 				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out permission))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				// The built-in "Admin" account, matched without regard to case, bypasses the scan
@@ -458,7 +458,7 @@ namespace DALRITRO.Server.WindowsService
 				SCHelper.AdminPermission permission;
 				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out permission))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				if (string.Compare(userName, "Admin", true) != 0 && !permission.HasPermission(SCHelper.FunctionEnum.IsAbleExecuteScan))
@@ -525,7 +525,7 @@ namespace DALRITRO.Server.WindowsService
 				string ip;
 				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				// The task info is loaded lazily, once, under its own lock, so the first poll
@@ -672,7 +672,7 @@ namespace DALRITRO.Server.WindowsService
 				string ip;
 				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				// Throws a null reference fault if no task info has been loaded yet, because
@@ -756,7 +756,7 @@ namespace DALRITRO.Server.WindowsService
 				SCHelper.AdminPermission permission;
 				if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out permission))
 				{
-					throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
 				if (string.Compare(userName, "Admin", true) != 0

@@ -30,7 +30,7 @@ namespace DALRITRO.Server.WindowsService{
                 SCHelper.AdminPermission adminPermission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out adminPermission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 if (String.Compare(userName, "Admin",true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ADD_EXCLUSION_ITEM))
                 {
@@ -91,7 +91,7 @@ namespace DALRITRO.Server.WindowsService{
                 SCHelper.AdminPermission adminPermission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName,out adminPermission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 if (String.Compare(userName, "Admin",true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ADD_EXCLUSION_ITEM))
                 {
@@ -215,7 +215,7 @@ namespace DALRITRO.Server.WindowsService{
                 SCHelper.AdminPermission adminPermission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out adminPermission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 if (String.Compare(userName, "Admin",true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ADD_EXCLUSION_ITEM))
                 {
@@ -276,7 +276,7 @@ namespace DALRITRO.Server.WindowsService{
                 SCHelper.AdminPermission adminPermission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName, out adminPermission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 if (String.Compare(userName, "Admin",true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.ADD_EXCLUSION_ITEM))
                 {
@@ -621,7 +621,7 @@ namespace DALRITRO.Server.WindowsService{
 
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 #endregion
 
@@ -666,7 +666,7 @@ namespace DALRITRO.Server.WindowsService{
                 Guid userID;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID,isManualAccess, out ip, out userName,out userID))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 bool isAllGroupsRole = UserCache.Current.isAllGroupsRole(userID);
@@ -712,7 +712,7 @@ namespace DALRITRO.Server.WindowsService{
                 Guid userID;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID,isManualAccess, out ip, out userName,out userID))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 
                 bool isAllGroupsRole = UserCache.Current.isAllGroupsRole(userID);
@@ -757,7 +757,7 @@ namespace DALRITRO.Server.WindowsService{
                 SCHelper.AdminPermission adminPermission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out ip, out userName,out adminPermission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 if (String.Compare(userName, "Admin",true) != 0 && !adminPermission.HasPermission(SCHelper.FunctionEnum.REMOVE_CLIENT))
                 {

@@ -247,7 +247,7 @@ namespace DALRITRO.Server.WindowsService
                 // The session is checked before any cached or database data is read.
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 var result = GetSignatureConfigInfo();
@@ -362,7 +362,7 @@ namespace DALRITRO.Server.WindowsService
                 AdminPermission permission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out permission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 // Admin users pass whatever their permissions are. Any other user type needs this
@@ -451,7 +451,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 // validate group
@@ -545,7 +545,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 // Unlike GetOverallSystemStatus, this method has no null check on group and no
@@ -601,7 +601,7 @@ namespace DALRITRO.Server.WindowsService
                 // filtered by group.
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 return new BusinessFacade(WebServiceHelper.GetUserName()).GetThreatDetectedIn24Hours();
@@ -648,7 +648,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 var validate = new BusinessFacade(WebServiceHelper.GetUserName());
@@ -705,7 +705,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 var validate = new BusinessFacade(WebServiceHelper.GetUserName());
@@ -761,7 +761,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 var validate = new BusinessFacade(WebServiceHelper.GetUserName());
@@ -816,7 +816,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 var validate = new BusinessFacade(WebServiceHelper.GetUserName());

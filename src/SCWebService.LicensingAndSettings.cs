@@ -39,7 +39,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID)) //sessionid timeout,have to go back to login page.
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 ProductLicenseInfo ret = LicenseManager.CreateObject().GetProductLicenseInfo(productCode, false);
                 PrepareProductLicenseInfo(ret);
@@ -71,7 +71,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess)) //sessionid timeout,have to go back to login page.
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 SerializableDictionary<LicenseTypeEnum, ProductLicenseInfo> ret = LicenseManager.CreateObject().GetAllProductLicenseInfo();
                 PrepareProductLicenseInfo(ret);
@@ -106,7 +106,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID)) //sessionid timeout,have to go back to login page.
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 return (LicenseManager.CreateObject().GetIsProductInLegalEvaluation(productCode));
             }
@@ -135,7 +135,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID)) //sessionid timeout,have to go back to login page.
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 SC.Common.Logger.Instance.Debug("Entering GetIsProductLicensed with product code: {0} in WebService layer", productCode);
                 LicenseManager licenseManager = LicenseManager.CreateObject();
@@ -172,14 +172,14 @@ namespace DALRITRO.Server.WindowsService
             {
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 SC.Common.Logger.Instance.Debug("Entering RedeemLicenseKeyForProduct with product code: {0} and sessionID: {1} in WebService layer", productCode, sessionID);
                 string clientIP = string.Empty;
                 string userName = string.Empty;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 LicenseManager licenseManager = LicenseManager.CreateObject();
                 if (object.ReferenceEquals(null, licenseManager))
@@ -237,7 +237,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 SC.Common.Logger.Instance.Info("Client with sessionID of: {0} has requested seat count for product: {1}", sessionID, licenseType);
 
@@ -283,7 +283,7 @@ namespace DALRITRO.Server.WindowsService
                 AdminPermission perm;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out perm))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 if (string.Compare(userName, "Admin", true) != 0)
                 {
@@ -331,7 +331,7 @@ namespace DALRITRO.Server.WindowsService
                 AdminPermission perm;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out perm)) //sessionid timeout,have to go back to login page.
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 SystemSettingInfo ssi = new SystemSettingInfo();
@@ -412,7 +412,7 @@ namespace DALRITRO.Server.WindowsService
                 AdminPermission perm;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out perm))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 if (string.Compare(userName, "Admin", true) != 0)
                 {
@@ -604,7 +604,7 @@ namespace DALRITRO.Server.WindowsService
                 AdminPermission perm;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName, out perm))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 if (string.Compare(userName, "Admin", true) != 0)
                 {

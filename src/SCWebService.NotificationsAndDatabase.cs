@@ -40,7 +40,7 @@ namespace DALRITRO.Server.WindowsService
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName,
                     out permission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 Notification info = Notification.Clone(NotificationEngine.Current.NotificationSetting);
@@ -97,7 +97,7 @@ namespace DALRITRO.Server.WindowsService
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName,
                     out permission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 //Decrypt password.
@@ -158,7 +158,7 @@ namespace DALRITRO.Server.WindowsService
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName,
                     out permission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 AppHelper.ValidateNotificationInfo(info);
@@ -219,7 +219,7 @@ namespace DALRITRO.Server.WindowsService
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, false, out   clientIP, out   userName,
                     out  permission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 var businessFacade = new BusinessFacade(userName, clientIP);
@@ -250,7 +250,7 @@ namespace DALRITRO.Server.WindowsService
                 string userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 DatabaseLimitSetting databaseLimitSetting = AppHelper.DatabaseLimitSetting;
@@ -281,7 +281,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, false))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 var businessFacade = new BusinessFacade();
 
@@ -320,7 +320,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out clientIP, out userName, out permission) || !permission.HasPermission(FunctionEnum.Administrator_EditElements) || !permission.HasPermission(FunctionEnum.Administrator_SystemSettings))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
 
@@ -378,7 +378,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, false))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 var bf = new BusinessFacade(null, null);
@@ -407,7 +407,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, false))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 var bf = new BusinessFacade(null, null);
@@ -558,7 +558,7 @@ namespace DALRITRO.Server.WindowsService
                 AdminPermission permission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out clientIP, out userName, out permission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 var businessFacade = new BusinessFacade(userName, clientIP);
@@ -610,7 +610,7 @@ namespace DALRITRO.Server.WindowsService
                 AdminPermission permission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out clientIP, out userName, out permission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 var businessFacade = new BusinessFacade(userName, clientIP);
@@ -666,7 +666,7 @@ namespace DALRITRO.Server.WindowsService
                 AdminPermission permission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out clientIP, out userName, out permission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 AppHelper.ConsoleSessionTimeout = timeout;
@@ -699,7 +699,7 @@ namespace DALRITRO.Server.WindowsService
                 AdminPermission permission;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionId, out clientIP, out userName, out permission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 return AppHelper.ConsoleSessionTimeout;

@@ -35,7 +35,7 @@ namespace DALRITRO.Server.WindowsService
                 // catch passes on to the client with that number.
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 
                 BusinessFacade bf = new BusinessFacade(WebServiceHelper.GetUserName());
@@ -93,7 +93,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 BusinessFacade bf = new BusinessFacade(WebServiceHelper.GetUserName());
@@ -143,7 +143,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 BusinessFacade bf = new BusinessFacade(WebServiceHelper.GetUserName());
@@ -194,7 +194,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 // A null filter or an empty ThreatName is rejected before any query.
@@ -248,7 +248,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 if ((null == filter)|| string.IsNullOrEmpty(filter.ThreatName))
@@ -298,7 +298,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }              
 
                 BusinessFacade bf = new BusinessFacade(WebServiceHelper.GetUserName());
@@ -395,7 +395,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 
 
@@ -442,7 +442,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }           
 
                 return new BusinessFacade(WebServiceHelper.GetUserName()).GetThreatDetectionTrend();
@@ -485,7 +485,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 return new BusinessFacade(WebServiceHelper.GetUserName()).GetThreatCorrectionTrend();
@@ -527,7 +527,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 BusinessFacade bf = new BusinessFacade(WebServiceHelper.GetUserName());
@@ -577,7 +577,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 BusinessFacade bf = new BusinessFacade(WebServiceHelper.GetUserName());
@@ -626,7 +626,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 BusinessFacade bf = new BusinessFacade(WebServiceHelper.GetUserName());
@@ -676,7 +676,7 @@ namespace DALRITRO.Server.WindowsService
                 string clientIP, userName;
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, isManualAccess, out clientIP, out userName))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 BusinessFacade bf = new BusinessFacade(WebServiceHelper.GetUserName());

@@ -71,7 +71,7 @@ namespace DALRITRO.Server.WindowsService
                 var result = DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userIP, out userName, out adminPermission);
                 if (!result)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 if (string.Compare(userName, "Admin", StringComparison.OrdinalIgnoreCase) != 0 &&
@@ -296,7 +296,7 @@ namespace DALRITRO.Server.WindowsService
                 var result = DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID);
                 if (!result)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 
                 string version = string.Empty;
@@ -349,7 +349,7 @@ namespace DALRITRO.Server.WindowsService
                 var result = DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out userIP, out userName, out adminPermission);
                 if (!result)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 if (string.Compare(userName, "Admin", StringComparison.OrdinalIgnoreCase) != 0 &&
@@ -415,7 +415,7 @@ namespace DALRITRO.Server.WindowsService
                 var result = DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID);
                 if (!result)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 var rs = string.Empty;
@@ -464,7 +464,7 @@ namespace DALRITRO.Server.WindowsService
                 var result = DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID);
                 if (!result)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 var productLicense = Licensing.LicenseManager.CreateObject().Check(productCode, seatsUsed);
@@ -508,7 +508,7 @@ namespace DALRITRO.Server.WindowsService
                 var result = DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID);
                 if (!result)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 return Licensing.LicenseManager.CreateObject().GetIsProductRegistered(productCode);
@@ -537,7 +537,7 @@ namespace DALRITRO.Server.WindowsService
                 var result = DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID);
                 if (!result)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 return Licensing.LicenseManager.CreateObject().GetProductTermIsInSubscription(productCode);
@@ -567,7 +567,7 @@ namespace DALRITRO.Server.WindowsService
                 var result = DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID);
                 if (!result)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 return Licensing.LicenseManager.CreateObject().GetIsProductEntitlementIsExpired(productCode);
@@ -597,7 +597,7 @@ namespace DALRITRO.Server.WindowsService
                 var result = DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID);
                 if (!result)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 
                 return Licensing.LicenseManager.CreateObject().GetIsProductEntitlementIsGrace(productCode);
@@ -627,7 +627,7 @@ namespace DALRITRO.Server.WindowsService
                 var result = DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID);
                 if (!result)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 
                 return Licensing.LicenseManager.CreateObject().GetIsProductEntitlementActive(productCode);
@@ -657,7 +657,7 @@ namespace DALRITRO.Server.WindowsService
                 var result = DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID);
                 if (!result)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 
                 return Licensing.LicenseManager.CreateObject().GetIsProductVolumeMaxedOut(productCode);
@@ -687,7 +687,7 @@ namespace DALRITRO.Server.WindowsService
                 var result = DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID);
                 if (!result)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 return Licensing.LicenseManager.CreateObject().GetIsProductVolumeInGrace(productCode);
@@ -717,7 +717,7 @@ namespace DALRITRO.Server.WindowsService
                 var result = DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID);
                 if (!result)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 return Licensing.LicenseManager.CreateObject().GetIsProductVolumeInLegalUsage(productCode);
@@ -747,7 +747,7 @@ namespace DALRITRO.Server.WindowsService
                 var result = DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID);
                 if (!result)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 return Licensing.LicenseManager.CreateObject().GetIsInAbusedState(productCode);
@@ -777,7 +777,7 @@ namespace DALRITRO.Server.WindowsService
                 var result = DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID);
                 if (!result)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
                 
                 return Licensing.LicenseManager.CreateObject().GetIsInEnabledState(productCode);
@@ -807,7 +807,7 @@ namespace DALRITRO.Server.WindowsService
                 var result = DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID);
                 if (!result)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 return Licensing.LicenseManager.CreateObject().GetIsKeyActive(productCode);

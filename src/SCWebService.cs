@@ -141,7 +141,7 @@ namespace DALRITRO.Server.WindowsService
                     // Code 1001 marks an expired or invalid session, and every method here uses
                     // it. The admin methods also throw it on purpose when the operator removed or
                     // changed their own account.
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 // The built-in "Admin" operator, matched without regard to case, passes without
@@ -313,7 +313,7 @@ namespace DALRITRO.Server.WindowsService
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out localClientIP, out localOperator,
                     out localUserID, out localPermission, out localGroupList))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 if (string.Compare(localOperator, "Admin", true) != 0
@@ -479,7 +479,7 @@ namespace DALRITRO.Server.WindowsService
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out localClientIP, out localOperator,
                     out localPermission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 if (string.Compare(localOperator, "Admin", true) != 0 &&
@@ -559,7 +559,7 @@ namespace DALRITRO.Server.WindowsService
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out LocalClientIP, out LocalOperator,
                     out LocalUserID, out LocalPermission, out LocalGroupList))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 if (string.Compare(LocalOperator, "Admin", true) != 0
@@ -618,7 +618,7 @@ namespace DALRITRO.Server.WindowsService
                         // saved.
                         if (string.Compare(LocalOperator, adminInfo.UserName, true) == 0)
                         {
-                            throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                            throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                         }
                     }
                     else
@@ -689,7 +689,7 @@ namespace DALRITRO.Server.WindowsService
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out LocalClientIP, out LocalOperator,
                     out LocalPermission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 if (string.Compare(LocalOperator, "Admin", true) != 0
@@ -715,7 +715,7 @@ namespace DALRITRO.Server.WindowsService
                 // so the client goes back to sign-in.
                 if (string.Compare(LocalOperator, adminInfo.UserName, true) == 0)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
             }
             catch (MyException exception)
@@ -760,7 +760,7 @@ namespace DALRITRO.Server.WindowsService
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID, out LocalClientIP, out LocalOperator,
                     out LocalPermission))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 if (string.Compare(LocalOperator, "Admin", true) != 0
@@ -792,7 +792,7 @@ namespace DALRITRO.Server.WindowsService
                 // clients still learn that the list changed.
                 if (localExitCurrentSession)
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
             }
             catch (MyException exception)
@@ -834,7 +834,7 @@ namespace DALRITRO.Server.WindowsService
                 // check as in the other admin methods.
                 if (!DALRITRO.Server.WindowsService.Session.Current.ValidateSession(sessionID))
                 {
-                    throw new MyException(GlobalStrings.SessionTimeout_Message, 1001);
+                    throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
                 }
 
                 return new BusinessFacade(WebServiceHelper.GetUserName()).GetAdminList();
