@@ -891,7 +891,7 @@ namespace DALRITRO.Server.WindowsService
                     if (PolicyCache.Current.GetPolicyByID(policyID.Value) != null)
                         return ClientCache.GetHeartbeatByClientNumber(ClientCache.Current.OnlineClientCount);
                     else
-                        throw new MyException(GlobalStrings.RemovePolicy_Message, 100);
+                        throw new MyException(GlobalStrings.RemovePolicy_Message, (int)WebServiceHelper.ExceptionNumber.ServerError);
                 }
 
                 return ClientCache.GetHeartbeatByClientNumber(ClientCache.Current.OnlineClientCount);

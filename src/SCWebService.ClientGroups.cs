@@ -53,7 +53,7 @@ namespace DALRITRO.Server.WindowsService
 				// Computer remote task running
 				if (_computerActionThreadCount > 0)
 				{
-					throw new MyException(string.Format(GlobalStrings.AlreadyRunningScan_Message, GetActionName()), 1006);
+					throw new MyException(string.Format(GlobalStrings.AlreadyRunningScan_Message, GetActionName()), (int)MyExceptionCode.ComputerActionAlreadyRunningError);
 				}
 
 				var businessFacade = new BusinessFacade(userName, clientIP);
@@ -113,7 +113,7 @@ namespace DALRITRO.Server.WindowsService
 				// Computer remote task running
 				if (_computerActionThreadCount > 0)
 				{
-					throw new MyException(string.Format(GlobalStrings.AlreadyRunningScan_Message, GetActionName()), 1006);
+					throw new MyException(string.Format(GlobalStrings.AlreadyRunningScan_Message, GetActionName()), (int)MyExceptionCode.ComputerActionAlreadyRunningError);
 				}
 
 				if (clientInfos != null)

@@ -448,7 +448,7 @@ namespace DALRITRO.Server.WindowsService
                 String groupFullPath = businessFacade.GetGroupFullPath(clientGroupInfo.ID);
                 if (String.IsNullOrEmpty(groupFullPath))
                 {
-                    throw new MyException(String.Format(GlobalStrings.NotExistsClientGroup_Message, clientGroupInfo.GroupName), 100);
+                    throw new MyException(String.Format(GlobalStrings.NotExistsClientGroup_Message, clientGroupInfo.GroupName), (int)BusinessErrorCodes.ClientGroupNotExists);
                 }
 
                 IList<ClientInfo> clientInfoList = businessFacade.GetClientInfosByClientGroup(clientGroupInfo.ID);
@@ -470,11 +470,11 @@ namespace DALRITRO.Server.WindowsService
 
                 if (clientInfoList == null || clientInfoList.Count <= 0)
                 {
-                    throw new MyException(String.Format(GlobalStrings.GroupHasNoClient2_Message, clientGroupInfo.GroupName), 100);
+                    throw new MyException(String.Format(GlobalStrings.GroupHasNoClient2_Message, clientGroupInfo.GroupName), (int)WebServiceHelper.ExceptionNumber.ServerError);
                 }
                 else if (installedClients.Count <= 0)
                 {
-                    throw new MyException(String.Format(GlobalStrings.SOLSALIXNotInstalled_Message, clientGroupInfo.GroupName), 100);
+                    throw new MyException(String.Format(GlobalStrings.SOLSALIXNotInstalled_Message, clientGroupInfo.GroupName), (int)WebServiceHelper.ExceptionNumber.ServerError);
                 }
 
                 return SendCommand(commandType, isRemoveThreats, groupFullPath, installedClients.ToArray(), userName, ip);

@@ -305,13 +305,13 @@ namespace DALRITRO.Server.WindowsService
 					}
 					else
 					{
-						throw new MyException(string.Format(GlobalStrings.AlreadyRunningScan_Message, GetActionName()), 1006);
+						throw new MyException(string.Format(GlobalStrings.AlreadyRunningScan_Message, GetActionName()), (int)MyExceptionCode.ComputerActionAlreadyRunningError);
 					}
 				}
 			}
 			else
 			{
-				throw new MyException(string.Format(GlobalStrings.AlreadyRunningScan_Message, GetActionName()), 1006);
+				throw new MyException(string.Format(GlobalStrings.AlreadyRunningScan_Message, GetActionName()), (int)MyExceptionCode.ComputerActionAlreadyRunningError);
 			}
 
 			return isSuccessful;
@@ -841,7 +841,7 @@ namespace DALRITRO.Server.WindowsService
 				}
 				else
 				{
-					throw new MyException(string.Format(GlobalStrings.AlreadyRunningScan_Message, GetActionName()), 1006);
+					throw new MyException(string.Format(GlobalStrings.AlreadyRunningScan_Message, GetActionName()), (int)MyExceptionCode.ComputerActionAlreadyRunningError);
 				}
 
 				return returnValue;

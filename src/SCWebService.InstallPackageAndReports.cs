@@ -460,7 +460,7 @@ namespace DALRITRO.Server.WindowsService
                 // this exception.
                 if (group.ID != Guid.Empty && !bo.GroupExists(group.ID))
                 {
-                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), 100);
+                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), (int)BusinessErrorCodes.ClientGroupNotExists);
                 }
 
                 string signatureVersion;
@@ -555,7 +555,7 @@ namespace DALRITRO.Server.WindowsService
                 // validata group 
                 if (!validate.GroupExists(group.ID))
                 {
-                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), 100);
+                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), (int)BusinessErrorCodes.ClientGroupNotExists);
                 }
 
                 // The time range and the interval, given in minutes, are passed to the business
@@ -656,7 +656,7 @@ namespace DALRITRO.Server.WindowsService
                 // validata group 
                 if (!validate.GroupExists(group.ID))
                 {
-                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), 100);
+                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), (int)BusinessErrorCodes.ClientGroupNotExists);
                 }
 
                 // topNumber is passed on as it is. The "Top10" in the method name does not cap it
@@ -713,7 +713,7 @@ namespace DALRITRO.Server.WindowsService
                 // validate group 
                 if (!validate.GroupExists(group.ID))
                 {
-                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), 100);
+                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), (int)BusinessErrorCodes.ClientGroupNotExists);
                 }
 
                 // The facade that was used for the group check is reused for the query.
@@ -769,7 +769,7 @@ namespace DALRITRO.Server.WindowsService
                 // validate group 
                 if (!validate.GroupExists(group.ID))
                 {
-                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), 100);
+                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), (int)BusinessErrorCodes.ClientGroupNotExists);
                 }
 
                 return validate.GetTop10Application(startTime, endTime, topNumber, group.ID, isContainsChild);
@@ -824,7 +824,7 @@ namespace DALRITRO.Server.WindowsService
                 // validate group
                 if (!validate.GroupExists(group.ID))
                 {
-                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), 100);
+                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), (int)BusinessErrorCodes.ClientGroupNotExists);
                 }
 
                 return validate.GetTop10ClientWithMostAlerts(startTime, endTime, topNumber, group.ID, isContainsChild);

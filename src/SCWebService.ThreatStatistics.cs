@@ -46,7 +46,7 @@ namespace DALRITRO.Server.WindowsService
                 // number.
                 if (!bf.GroupExists(group.ID))
                 {
-                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), 100);
+                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), (int)BusinessErrorCodes.ClientGroupNotExists);
                 }
                 
                 return bf.GetTop10ClientWithMostExploits(startTime, endTime, topNumber, group.ID, isContainsChild);
@@ -100,7 +100,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if (!bf.GroupExists(group.ID))
                 {
-                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), 100);
+                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), (int)BusinessErrorCodes.ClientGroupNotExists);
                 }
                                 
                 return bf.GetTop10UserWithMostAlerts(startTime, endTime, topNumber, group.ID, isContainsChild);
@@ -149,7 +149,7 @@ namespace DALRITRO.Server.WindowsService
                 BusinessFacade bf = new BusinessFacade(WebServiceHelper.GetUserName());
                 if (!bf.GroupExists(group.ID))
                 {
-                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), 100);
+                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), (int)BusinessErrorCodes.ClientGroupNotExists);
                 }
 
                 // This is a second facade built for the same user name as bf, which did the group
@@ -304,7 +304,7 @@ namespace DALRITRO.Server.WindowsService
                 BusinessFacade bf = new BusinessFacade(WebServiceHelper.GetUserName());
                 if (!bf.GroupExists(group.ID))
                 {
-                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), 100);
+                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), (int)BusinessErrorCodes.ClientGroupNotExists);
                 }
 
                 List<SimpleStatisticInfo> simpleStatistics = new List<SimpleStatisticInfo>();
@@ -534,7 +534,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if (!bf.GroupExists(group.ID))
                 {
-                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), 100);
+                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), (int)BusinessErrorCodes.ClientGroupNotExists);
                 }
 
                 return bf.GetCommandStatistics(startTime, endTime, group.ID, isContainsChild); 
@@ -584,7 +584,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if (!bf.GroupExists(group.ID))
                 {
-                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), 100);
+                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), (int)BusinessErrorCodes.ClientGroupNotExists);
                 }
 
                 return new BusinessFacade(WebServiceHelper.GetUserName()).GetThreatDetectionStatisticsByDay(startTime, endTime, group.ID, isContainsChild);
@@ -633,7 +633,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if (!bf.GroupExists(group.ID))
                 {
-                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), 100);
+                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), (int)BusinessErrorCodes.ClientGroupNotExists);
                 }
 
                 return bf.GetExploitsDetectionStatisticsByDay(startTime, endTime, group.ID, isContainsChild);
@@ -683,7 +683,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if (!bf.GroupExists(group.ID))
                 {
-                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), 100);
+                    throw new MyException(string.Format(GlobalStrings.NotExistsClientGroup_Message, group.GroupName), (int)BusinessErrorCodes.ClientGroupNotExists);
                 }
 
                 return bf.GetThreatDetectionStatisticsByWeek(startTime, endTime, group.ID, isContainsChild);
