@@ -169,7 +169,7 @@ namespace DALRITRO.Server.WindowsService
                     se.Number == 5 ||
                     se.Number == 53 ||
                     se.Number == 87)
-                    throw WebServiceHelper.RaiseException("GetCheckOUInterval", se.Message, 1005, se.Source,
+                    throw WebServiceHelper.RaiseException("GetCheckOUInterval", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source,
                                                           WebServiceHelper.FaultCode.ServerFault);
 
                 throw WebServiceHelper.RaiseException("GetCheckOUInterval", se.Message, se.Source,
@@ -232,7 +232,7 @@ namespace DALRITRO.Server.WindowsService
                     se.Number == 5 ||
                     se.Number == 53 ||
                     se.Number == 87)
-                    throw WebServiceHelper.RaiseException("SetCheckOUInterval", se.Message, 1005, se.Source,
+                    throw WebServiceHelper.RaiseException("SetCheckOUInterval", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source,
                                                           WebServiceHelper.FaultCode.ServerFault);
 
                 throw WebServiceHelper.RaiseException("SetCheckOUInterval", se.Message, se.Source,
@@ -295,7 +295,7 @@ namespace DALRITRO.Server.WindowsService
                     se.Number == 5 ||
                     se.Number == 53 ||
                     se.Number == 87)
-                    throw WebServiceHelper.RaiseException("DeleteClientLog", se.Message, 1005, se.Source,
+                    throw WebServiceHelper.RaiseException("DeleteClientLog", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source,
                                                           WebServiceHelper.FaultCode.ServerFault);
 
                 throw WebServiceHelper.RaiseException("DeleteClientLog", se.Message, se.Source,
@@ -344,7 +344,7 @@ namespace DALRITRO.Server.WindowsService
                     se.Number == 5 ||
                     se.Number == 53 ||
                     se.Number == 87)
-                    throw WebServiceHelper.RaiseException("DeleteAllClientLog", se.Message, 1005, se.Source,
+                    throw WebServiceHelper.RaiseException("DeleteAllClientLog", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source,
                                                           WebServiceHelper.FaultCode.ServerFault);
 
                 throw WebServiceHelper.RaiseException("DeleteAllClientLog", se.Message, se.Source,
@@ -397,7 +397,7 @@ namespace DALRITRO.Server.WindowsService
                     se.Number == 5 ||
                     se.Number == 53 ||
                     se.Number == 87)
-                    throw WebServiceHelper.RaiseException("DeleteAllClientSecurityLog", se.Message, 1005, se.Source,
+                    throw WebServiceHelper.RaiseException("DeleteAllClientSecurityLog", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source,
                                                           WebServiceHelper.FaultCode.ServerFault);
 
                 throw WebServiceHelper.RaiseException("DeleteAllClientSecurityLog", se.Message, se.Source,
@@ -448,7 +448,7 @@ namespace DALRITRO.Server.WindowsService
                     se.Number == 5 ||
                     se.Number == 53 ||
                     se.Number == 87)
-                    throw WebServiceHelper.RaiseException("DeleteClientSecurityLog", se.Message, 1005, se.Source,
+                    throw WebServiceHelper.RaiseException("DeleteClientSecurityLog", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source,
                                                           WebServiceHelper.FaultCode.ServerFault);
 
                 throw WebServiceHelper.RaiseException("DeleteClientSecurityLog", se.Message, se.Source,
@@ -497,7 +497,7 @@ namespace DALRITRO.Server.WindowsService
                     se.Number == 5 ||
                     se.Number == 53 ||
                     se.Number == 87)
-                    throw WebServiceHelper.RaiseException("GetPolicyNameByClientID", se.Message, 1005, se.Source,
+                    throw WebServiceHelper.RaiseException("GetPolicyNameByClientID", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source,
                                                           WebServiceHelper.FaultCode.ServerFault);
 
                 throw WebServiceHelper.RaiseException("GetPolicyNameByClientID", se.Message, se.Source,

@@ -243,7 +243,7 @@ namespace DALRITRO.Server.WindowsService
                     throw WebServiceHelper.RaiseException(
                         "SyncAdminList",
                         ex.Message,
-                        1005,
+                        (int)DBErrorCodes.SQLServerConnectionFailed,
                         ex.Source,
                         WebServiceHelper.FaultCode.ServerFault
                     );
@@ -355,7 +355,7 @@ namespace DALRITRO.Server.WindowsService
                     throw WebServiceHelper.RaiseException(
                         "EnableAdmin",
                         ex.Message,
-                        1005,
+                        (int)DBErrorCodes.SQLServerConnectionFailed,
                         ex.Source,
                         WebServiceHelper.FaultCode.ServerFault
                     );
@@ -464,7 +464,7 @@ namespace DALRITRO.Server.WindowsService
                     throw WebServiceHelper.RaiseException(
                         "ModifyAdminPassword",
                         ex.Message,
-                        1005,
+                        (int)DBErrorCodes.SQLServerConnectionFailed,
                         ex.Source,
                         WebServiceHelper.FaultCode.ServerFault
                     );
@@ -611,7 +611,7 @@ namespace DALRITRO.Server.WindowsService
                     throw WebServiceHelper.RaiseException(
                         "AdminLogon",
                         ex.Message,
-                        1005,
+                        (int)DBErrorCodes.SQLServerConnectionFailed,
                         ex.Source,
                         WebServiceHelper.FaultCode.ServerFault
                     );
@@ -840,7 +840,7 @@ namespace DALRITRO.Server.WindowsService
                     throw WebServiceHelper.RaiseException(
                         "SetDomainAdmin",
                         ex.Message,
-                        1005,
+                        (int)DBErrorCodes.SQLServerConnectionFailed,
                         ex.Source,
                         WebServiceHelper.FaultCode.ServerFault
                     );
@@ -939,7 +939,7 @@ namespace DALRITRO.Server.WindowsService
                     throw WebServiceHelper.RaiseException(
                         "GetDomainAdminName",
                         ex.Message,
-                        1005,
+                        (int)DBErrorCodes.SQLServerConnectionFailed,
                         ex.Source,
                         WebServiceHelper.FaultCode.ServerFault
                     );
@@ -1037,7 +1037,7 @@ namespace DALRITRO.Server.WindowsService
                     throw WebServiceHelper.RaiseException(
                         "RemoveDomainAdmin",
                         ex.Message,
-                        1005,
+                        (int)DBErrorCodes.SQLServerConnectionFailed,
                         ex.Source,
                         WebServiceHelper.FaultCode.ServerFault
                     );

@@ -73,7 +73,7 @@ namespace DALRITRO.Server.WindowsService
 				Logger.Instance.Error(ex, "Error clearing scan result: {0}", ex);
 				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
 				{
-					throw WebServiceHelper.RaiseException("ClearScanResult", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+					throw WebServiceHelper.RaiseException("ClearScanResult", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				throw WebServiceHelper.RaiseException("ClearScanResult", ex.Message, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 			}
@@ -154,7 +154,7 @@ namespace DALRITRO.Server.WindowsService
 				Logger.Instance.Error(ex, "Error removing scan result: {0}", ex);
 				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
 				{
-					throw WebServiceHelper.RaiseException("RemoveScanResult", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+					throw WebServiceHelper.RaiseException("RemoveScanResult", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				throw WebServiceHelper.RaiseException("RemoveScanResult", ex.Message, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 			}
@@ -255,7 +255,7 @@ namespace DALRITRO.Server.WindowsService
 				Logger.Instance.Error(ex, "Error removing scan result: {0}", ex);
 				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
 				{
-					throw WebServiceHelper.RaiseException("UserNoGroups", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+					throw WebServiceHelper.RaiseException("UserNoGroups", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				throw WebServiceHelper.RaiseException("UserNoGroups", ex.Message, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 			}
@@ -302,7 +302,7 @@ namespace DALRITRO.Server.WindowsService
 				Logger.Instance.Error(ex, "Error getting client group info: {0}", ex);
 				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
 				{
-					throw WebServiceHelper.RaiseException("GetClientGroupInfo", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+					throw WebServiceHelper.RaiseException("GetClientGroupInfo", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				throw WebServiceHelper.RaiseException("GetClientGroupInfo", ex.Message, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 			}
@@ -367,7 +367,7 @@ namespace DALRITRO.Server.WindowsService
 				Logger.Instance.Error(ex, "Error creating client group: {0}", ex);
 				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
 				{
-					throw WebServiceHelper.RaiseException("CreateClientGroup", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+					throw WebServiceHelper.RaiseException("CreateClientGroup", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				throw WebServiceHelper.RaiseException("CreateClientGroup", ex.Message, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 			}
@@ -509,7 +509,7 @@ namespace DALRITRO.Server.WindowsService
 				Logger.Instance.Error(ex, "Error importing OU to client group: {0}", ex);
 				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
 				{
-					throw WebServiceHelper.RaiseException("ImportOUToClientGroup", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+					throw WebServiceHelper.RaiseException("ImportOUToClientGroup", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				throw WebServiceHelper.RaiseException("ImportOUToClientGroup", ex.Message, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 			}
@@ -574,7 +574,7 @@ namespace DALRITRO.Server.WindowsService
 				Logger.Instance.Error(ex, "Error modifying client group name: {0}", ex);
 				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
 				{
-					throw WebServiceHelper.RaiseException("ModifyClientGroupName", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+					throw WebServiceHelper.RaiseException("ModifyClientGroupName", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				throw WebServiceHelper.RaiseException("ModifyClientGroupName", ex.Message, ex.Source, WebServiceHelper.FaultCode.ServerFault);
             }
@@ -661,7 +661,7 @@ namespace DALRITRO.Server.WindowsService
 				Logger.Instance.Error(ex, "Error deleting client group: {0}", ex);
 				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
 				{
-					throw WebServiceHelper.RaiseException("DeleteClientGroupInfo", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+					throw WebServiceHelper.RaiseException("DeleteClientGroupInfo", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				throw WebServiceHelper.RaiseException("DeleteClientGroupInfo", ex.Message, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 			}
@@ -739,7 +739,7 @@ namespace DALRITRO.Server.WindowsService
 				Logger.Instance.Error(ex, "Error moving clients to group: {0}", ex);
 				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
 				{
-					throw WebServiceHelper.RaiseException("MoveClientsToGroup", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+					throw WebServiceHelper.RaiseException("MoveClientsToGroup", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				throw WebServiceHelper.RaiseException("MoveClientsToGroup", ex.Message, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 			}
@@ -811,7 +811,7 @@ namespace DALRITRO.Server.WindowsService
 				Logger.Instance.Error(ex, "Error moving client to group: {0}", ex);
 				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
 				{
-					throw WebServiceHelper.RaiseException("MoveClientGroup", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+					throw WebServiceHelper.RaiseException("MoveClientGroup", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				throw WebServiceHelper.RaiseException("MoveClientGroup", ex.Message, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 			}

@@ -60,7 +60,7 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(ex, "Error deleting system log for {0}: {1}", clientID, ex);
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("DeleteSystemLog", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("DeleteSystemLog", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -118,7 +118,7 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(ex, "Error getting system log for {0}: {1}", clientID, ex);
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("GetSystemLogByClientID", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetSystemLogByClientID", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -173,7 +173,7 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(ex, "Error deleting security log for {0}: {1}", clientID, ex);
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("DeleteSecurityLog", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("DeleteSecurityLog", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -231,7 +231,7 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(ex, "Error getting security log list by condition: {0}", ex);
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("GetSecurityLogListByCondition", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetSecurityLogListByCondition", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -280,7 +280,7 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(ex, "Error getting security log count by condition: {0}", ex);
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("GetSecurityLogCountByCondition", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetSecurityLogCountByCondition", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -385,7 +385,7 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(ex, "Error sending command to clients: {0}", ex);
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("SendCommandToClients", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("SendCommandToClients", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -489,7 +489,7 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(ex, "Error sending command to client group: {0}", ex);
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("SendCommandToClientGroup", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("SendCommandToClientGroup", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -585,7 +585,7 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(ex, "Error sending restore command to clients: {0}", ex);
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("SendRestoreCommandToClients", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("SendRestoreCommandToClients", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {

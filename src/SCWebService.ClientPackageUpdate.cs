@@ -77,7 +77,7 @@ namespace DALRITRO.Server.WindowsService
 				Logger.Instance.Error(se, "Error checking client package from internet: {0}", se);
 				if(se.Number == -1 || se.Number == 2 || se.Number == 5 || se.Number == 53 || se.Number == 87)
 				{
-					throw WebServiceHelper.RaiseException("CheckClientPackageFromInternet", se.Message, 1005, se.Source, WebServiceHelper.FaultCode.ServerFault);
+					throw WebServiceHelper.RaiseException("CheckClientPackageFromInternet", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				else
 				{
@@ -238,7 +238,7 @@ namespace DALRITRO.Server.WindowsService
 				Logger.Instance.Error(se, "Error downloading client package from internet: {0}", se);
 				if(se.Number == -1 || se.Number == 2 || se.Number == 5 || se.Number == 53 || se.Number == 87)
 				{
-					throw WebServiceHelper.RaiseException("DownloadClientPackageFromInternet", se.Message, 1005, se.Source, WebServiceHelper.FaultCode.ServerFault);
+					throw WebServiceHelper.RaiseException("DownloadClientPackageFromInternet", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				else
 				{
@@ -418,7 +418,7 @@ namespace DALRITRO.Server.WindowsService
 				Logger.Instance.Error(se, "Error getting admin log list: {0}", se);
 				if(se.Number == -1 || se.Number == 2 || se.Number == 5 || se.Number == 53 || se.Number == 87)
 				{
-					throw WebServiceHelper.RaiseException("GetAdminLogList", se.Message, 1005, se.Source, WebServiceHelper.FaultCode.ServerFault);
+					throw WebServiceHelper.RaiseException("GetAdminLogList", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				else
 				{
@@ -455,7 +455,7 @@ namespace DALRITRO.Server.WindowsService
 				Logger.Instance.Error(se, "Error getting admin log count: {0}", se);
 				if(se.Number == -1 || se.Number == 2 || se.Number == 5 || se.Number == 53 || se.Number == 87)
 				{
-					throw WebServiceHelper.RaiseException("GetAdminLogCount", se.Message, 1005, se.Source, WebServiceHelper.FaultCode.ServerFault);
+					throw WebServiceHelper.RaiseException("GetAdminLogCount", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				else
 				{
@@ -499,7 +499,7 @@ namespace DALRITRO.Server.WindowsService
 				Logger.Instance.Error(se, "Error clearing admin log: {0}", se);
 				if(se.Number == -1 || se.Number == 2 || se.Number == 5 || se.Number == 53 || se.Number == 87)
 				{
-					throw WebServiceHelper.RaiseException("ClearAdminLog", se.Message, 1005, se.Source, WebServiceHelper.FaultCode.ServerFault);
+					throw WebServiceHelper.RaiseException("ClearAdminLog", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				else
 				{
@@ -576,7 +576,7 @@ namespace DALRITRO.Server.WindowsService
 				Logger.Instance.Error(se, "Error executing computer scan: {0}", se);
 				if(se.Number == -1 || se.Number == 2 || se.Number == 5 || se.Number == 53 || se.Number == 87)
 				{
-					throw WebServiceHelper.RaiseException("ExecuteComputerScan", se.Message, 1005, se.Source, WebServiceHelper.FaultCode.ServerFault);
+					throw WebServiceHelper.RaiseException("ExecuteComputerScan", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				else
 				{
@@ -648,7 +648,7 @@ namespace DALRITRO.Server.WindowsService
 				Logger.Instance.Error(se, "Error executing computer scan by list: {0}", se);
 				if(se.Number == -1 || se.Number == 2 || se.Number == 5 || se.Number == 53 || se.Number == 87)
 				{
-					throw WebServiceHelper.RaiseException("ExecuteComputerScanByList", se.Message, 1005, se.Source, WebServiceHelper.FaultCode.ServerFault);
+					throw WebServiceHelper.RaiseException("ExecuteComputerScanByList", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				else
 				{

@@ -193,7 +193,7 @@ namespace DALRITRO.Server.WindowsService
 				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
 				{
 					throw WebServiceHelper.RaiseException("ExecuteComputerScanByOU", ex.Message,
-						1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+						(int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				else
 				{
@@ -647,7 +647,7 @@ namespace DALRITRO.Server.WindowsService
 				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
 				{
 					throw WebServiceHelper.RaiseException("GetComputerScanResult", ex.Message,
-						1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+						(int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				else
 				{
@@ -858,7 +858,7 @@ namespace DALRITRO.Server.WindowsService
 				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
 				{
 					throw WebServiceHelper.RaiseException("SetRemoteInstallClientAsIgnoreObject", ex.Message,
-						1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+						(int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
 				else
 				{

@@ -68,7 +68,7 @@ namespace DALRITRO.Server.WindowsService{
                     e.Number == 53 ||
                     e.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("AddIgnoreObjectToAllPolicy", e.Message, 1005, e.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("AddIgnoreObjectToAllPolicy", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 throw WebServiceHelper.RaiseException("AddIgnoreObjectToAllPolicy", e.Message, e.Source, WebServiceHelper.FaultCode.ServerFault);
             }
@@ -188,7 +188,7 @@ namespace DALRITRO.Server.WindowsService{
                     e.Number == 87)
                 
                 {
-                    throw WebServiceHelper.RaiseException("AddExclusionObjectToClientPolicy", e.Message, 1005, e.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("AddExclusionObjectToClientPolicy", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 throw WebServiceHelper.RaiseException("AddExclusionObjectToClientPolicy", e.Message, e.Source, WebServiceHelper.FaultCode.ServerFault);
 
@@ -253,7 +253,7 @@ namespace DALRITRO.Server.WindowsService{
                     e.Number == 53 ||
                     e.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("AddIgnoreObjectToAllPolicy", e.Message, 1005, e.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("AddIgnoreObjectToAllPolicy", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 throw WebServiceHelper.RaiseException("AddIgnoreObjectToAllPolicy", e.Message, e.Source, WebServiceHelper.FaultCode.ServerFault);
             }
@@ -315,7 +315,7 @@ namespace DALRITRO.Server.WindowsService{
                     e.Number == 87)
                 
                 {
-                    throw WebServiceHelper.RaiseException("AddExclusionObjectToAllPolicy", e.Message, 1005, e.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("AddExclusionObjectToAllPolicy", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 throw WebServiceHelper.RaiseException("AddExclusionObjectToAllPolicy", e.Message, e.Source, WebServiceHelper.FaultCode.ServerFault);
 
@@ -643,7 +643,7 @@ namespace DALRITRO.Server.WindowsService{
                     e.Number == 53 ||
                     e.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("GetClientInfoByID", e.Message, 1005, e.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetClientInfoByID", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 throw WebServiceHelper.RaiseException("GetClientInfoByID", e.Message, e.Source, WebServiceHelper.FaultCode.ServerFault);
             }
@@ -689,7 +689,7 @@ namespace DALRITRO.Server.WindowsService{
                     e.Number == 53 ||
                     e.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("GetClientList", e.Message, 1005, e.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetClientList", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 throw WebServiceHelper.RaiseException("GetClientList", e.Message, e.Source, WebServiceHelper.FaultCode.ServerFault);
             }
@@ -735,7 +735,7 @@ namespace DALRITRO.Server.WindowsService{
                     e.Number == 53 ||
                     e.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("GetClientCount", e.Message, 1005, e.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetClientCount", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 throw WebServiceHelper.RaiseException("GetClientCount", e.Message, e.Source, WebServiceHelper.FaultCode.ServerFault);
             }
@@ -781,7 +781,7 @@ namespace DALRITRO.Server.WindowsService{
                     e.Number == 53 ||
                     e.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("RemoveClients", e.Message, 1005, e.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("RemoveClients", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 throw WebServiceHelper.RaiseException("RemoveClients", e.Message, e.Source, WebServiceHelper.FaultCode.ServerFault);
             }

@@ -296,7 +296,7 @@ namespace DALRITRO.Server.WindowsService
                 // SqlException is raised without a number.
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("GetSignatureConfigInfo", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetSignatureConfigInfo", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -414,7 +414,7 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(ex, "Error modifying signature config info: {0}", ex);
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("ModifySignatureConfigInfo", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("ModifySignatureConfigInfo", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -514,7 +514,7 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(ex, "Error getting overall system status: {0}", ex);
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("GetOverallSystemStatus", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetOverallSystemStatus", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -572,7 +572,7 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(ex, "Error getting the number of online clients in the past 24 hours: {0}", ex);
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("GetOnlineClientNumberIn24Hours", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetOnlineClientNumberIn24Hours", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -616,7 +616,7 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(ex, "Error getting the number of threats detected in the past 24 hours: {0}", ex);
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("GetThreatDetectedIn24Hours", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetThreatDetectedIn24Hours", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -673,7 +673,7 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(ex, "Error getting the top 10 threats: {0}", ex);
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("GetTop10Threat", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetTop10Threat", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -729,7 +729,7 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(ex, "Error getting the top 10 exploits: {0}", ex);
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("GetTop10Exploits", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetTop10Exploits", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -784,7 +784,7 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(ex, "Error getting the top 10 applications: {0}", ex);
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("GetTop10Application", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetTop10Application", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -839,7 +839,7 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(ex, "Error getting the top 10 clients with the most alerts: {0}", ex);
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("GetTop10ClientWithMostAlerts", ex.Message, 1005, ex.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetTop10ClientWithMostAlerts", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {

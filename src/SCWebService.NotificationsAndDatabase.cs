@@ -67,7 +67,7 @@ namespace DALRITRO.Server.WindowsService
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
                     //Failed to connect to server.
-                    throw WebServiceHelper.RaiseException("GetNotificationInfo", ex.Message, 1005,
+                    throw WebServiceHelper.RaiseException("GetNotificationInfo", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed,
                         ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
@@ -128,7 +128,7 @@ namespace DALRITRO.Server.WindowsService
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
                     //Failed to connect to server.
-                    throw WebServiceHelper.RaiseException("SetNotificationInfo", ex.Message, 1005,
+                    throw WebServiceHelper.RaiseException("SetNotificationInfo", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed,
                         ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
@@ -578,7 +578,7 @@ namespace DALRITRO.Server.WindowsService
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
                     //Failed to connect to server.
-                    throw WebServiceHelper.RaiseException("GetSyslogConfiguration", ex.Message, 1005,
+                    throw WebServiceHelper.RaiseException("GetSyslogConfiguration", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed,
                         ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
@@ -634,7 +634,7 @@ namespace DALRITRO.Server.WindowsService
                 if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
                 {
                     //Failed to connect to server.
-                    throw WebServiceHelper.RaiseException("SetSyslogConfiguration", ex.Message, 1005,
+                    throw WebServiceHelper.RaiseException("SetSyslogConfiguration", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed,
                         ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else

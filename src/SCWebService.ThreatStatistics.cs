@@ -67,7 +67,7 @@ namespace DALRITRO.Server.WindowsService
                 // each method, so a change here must be made in all of them.
                 if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
                 {
-                    throw WebServiceHelper.RaiseException("GetTop10ClientWithMostExploits", sqlerror.Message, 1005, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetTop10ClientWithMostExploits", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -117,7 +117,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
                 {
-                    throw WebServiceHelper.RaiseException("GetTop10UserWithMostAlerts", sqlerror.Message, 1005, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetTop10UserWithMostAlerts", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -168,7 +168,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
                 {
-                    throw WebServiceHelper.RaiseException("GetTop10UserWithMostExploits", sqlerror.Message, 1005, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetTop10UserWithMostExploits", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -221,7 +221,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
                 {
-                    throw WebServiceHelper.RaiseException("GetThreatOnMachineStatistics", sqlerror.Message, 1005, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetThreatOnMachineStatistics", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -270,7 +270,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
                 {
-                    throw WebServiceHelper.RaiseException("GetThreatOnMachineCount", sqlerror.Message, 1005, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetThreatOnMachineCount", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -369,7 +369,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
                 {
-                    throw WebServiceHelper.RaiseException("GetDeployedClient", sqlerror.Message, 1005, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetDeployedClient", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -416,7 +416,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
                 {
-                    throw WebServiceHelper.RaiseException("GetServerSystemStatus", sqlerror.Message, 1005, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetServerSystemStatus", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -458,7 +458,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
                 {
-                    throw WebServiceHelper.RaiseException("GetThreatDetectionTrend", sqlerror.Message, 1005, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetThreatDetectionTrend", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -501,7 +501,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
                 {
-                    throw WebServiceHelper.RaiseException("GetThreatCorrectionTrend", sqlerror.Message, 1005, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetThreatCorrectionTrend", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -550,7 +550,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
                 {
-                    throw WebServiceHelper.RaiseException("GetCommandStatistics", sqlerror.Message, 1005, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetCommandStatistics", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -600,7 +600,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
                 {
-                    throw WebServiceHelper.RaiseException("GetThreatDetectionStatisticsByDay", sqlerror.Message, 1005, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetThreatDetectionStatisticsByDay", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -649,7 +649,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
                 {
-                    throw WebServiceHelper.RaiseException("GetExploitsDetectionStatisticsByDay", sqlerror.Message, 1005, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetExploitsDetectionStatisticsByDay", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
@@ -699,7 +699,7 @@ namespace DALRITRO.Server.WindowsService
 
                 if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
                 {
-                    throw WebServiceHelper.RaiseException("GetThreatDetectionStatisticsByWeek", sqlerror.Message, 1005, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException("GetThreatDetectionStatisticsByWeek", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {

@@ -136,7 +136,7 @@ namespace DALRITRO.Server.WindowsService
                     e.Number == 53 ||
                     e.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("DownloadSignatureFromInternet", e.Message, 1005, e.Source,
+                    throw WebServiceHelper.RaiseException("DownloadSignatureFromInternet", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source,
                                                           WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
@@ -384,7 +384,7 @@ namespace DALRITRO.Server.WindowsService
                     e.Number == 53 ||
                     e.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("ImportClientPackage", e.Message, 1005, e.Source,
+                    throw WebServiceHelper.RaiseException("ImportClientPackage", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source,
                                                           WebServiceHelper.FaultCode.ServerFault);
                 }
                 else

@@ -272,7 +272,7 @@ namespace DALRITRO.Server.WindowsService
                 if (exception.Number == -1 || exception.Number == 2 || exception.Number == 5 ||
                     exception.Number == 53 || exception.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("CreateAdmin", exception.Message, 1005, exception.Source,
+                    throw WebServiceHelper.RaiseException("CreateAdmin", exception.Message, (int)DBErrorCodes.SQLServerConnectionFailed, exception.Source,
                         WebServiceHelper.FaultCode.ServerFault);
                 }
                 throw WebServiceHelper.RaiseException("CreateAdmin", exception.Message, exception.Source,
@@ -431,7 +431,7 @@ namespace DALRITRO.Server.WindowsService
                 if (exception.Number == -1 || exception.Number == 2 || exception.Number == 5 ||
                     exception.Number == 53 || exception.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("BatchCreateAdmin", exception.Message, 1005, exception.Source,
+                    throw WebServiceHelper.RaiseException("BatchCreateAdmin", exception.Message, (int)DBErrorCodes.SQLServerConnectionFailed, exception.Source,
                         WebServiceHelper.FaultCode.ServerFault);
                 }
 
@@ -529,7 +529,7 @@ namespace DALRITRO.Server.WindowsService
                 if (exception.Number == -1 || exception.Number == 2 || exception.Number == 5 ||
                     exception.Number == 53 || exception.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("CancelBatchCreateAdmin", exception.Message, 1005, exception.Source,
+                    throw WebServiceHelper.RaiseException("CancelBatchCreateAdmin", exception.Message, (int)DBErrorCodes.SQLServerConnectionFailed, exception.Source,
                         WebServiceHelper.FaultCode.ServerFault);
                 }
 
@@ -653,7 +653,7 @@ namespace DALRITRO.Server.WindowsService
                 if (exception.Number == -1 || exception.Number == 2 || exception.Number == 5 ||
                     exception.Number == 53 || exception.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("ModifyAdmin", exception.Message, 1005, exception.Source,
+                    throw WebServiceHelper.RaiseException("ModifyAdmin", exception.Message, (int)DBErrorCodes.SQLServerConnectionFailed, exception.Source,
                         WebServiceHelper.FaultCode.ServerFault);
                 }
 
@@ -732,7 +732,7 @@ namespace DALRITRO.Server.WindowsService
                 if (exception.Number == -1 || exception.Number == 2 || exception.Number == 5 ||
                     exception.Number == 53 || exception.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("RemoveAdmin", exception.Message, 1005, exception.Source,
+                    throw WebServiceHelper.RaiseException("RemoveAdmin", exception.Message, (int)DBErrorCodes.SQLServerConnectionFailed, exception.Source,
                         WebServiceHelper.FaultCode.ServerFault);
                 }
 
@@ -809,7 +809,7 @@ namespace DALRITRO.Server.WindowsService
                 if (exception.Number == -1 || exception.Number == 2 || exception.Number == 5 ||
                     exception.Number == 53 || exception.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("BatchRemoveAdmin", exception.Message, 1005, exception.Source,
+                    throw WebServiceHelper.RaiseException("BatchRemoveAdmin", exception.Message, (int)DBErrorCodes.SQLServerConnectionFailed, exception.Source,
                         WebServiceHelper.FaultCode.ServerFault);
                 }
 
@@ -853,7 +853,7 @@ namespace DALRITRO.Server.WindowsService
                 if (exception.Number == -1 || exception.Number == 2 || exception.Number == 5 ||
                     exception.Number == 53 || exception.Number == 87)
                 {
-                    throw WebServiceHelper.RaiseException("GetAdminList", exception.Message, 1005, exception.Source,
+                    throw WebServiceHelper.RaiseException("GetAdminList", exception.Message, (int)DBErrorCodes.SQLServerConnectionFailed, exception.Source,
                         WebServiceHelper.FaultCode.ServerFault);
                 }
 
