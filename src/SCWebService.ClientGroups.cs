@@ -467,7 +467,7 @@ namespace DALRITRO.Server.WindowsService
 						throw new Exception(GlobalStrings.OURemoved_Message, ex);
 					}
 
-					if (ex.ErrorCode == -2147016646)
+					if (ex.ErrorCode == (int)ADErrorCode.AD_SERVERDOWN)
 					{
 						throw new Exception(string.Format(GlobalStrings.DomainNotAccessible_Message, domain.Name), ex);
 					}

@@ -99,7 +99,7 @@ namespace DALRITRO.Server.WindowsService
 								//0x80072030(-2147016656)
 								throw new Exception(string.Format(GlobalStrings.RemovedOU_Message, ouList[index].Name), exception);
 							}
-							else if (exception.ErrorCode == -2147016646)
+							else if (exception.ErrorCode == (int)ADErrorCode.AD_SERVERDOWN)
 							{
 								//0x8007203A(-2147016646)
 								throw new Exception(String.Format(GlobalStrings.DomainNotAccessible_Message, userDomain), exception);

@@ -222,7 +222,7 @@ namespace DALRITRO.Server.WindowsService
                         // This COM error code is mapped to the domain-not-accessible message. Any
                         // other COM failure during domain creation is reported as the missing
                         // domain admin error with code 1008.
-                        if (e.ErrorCode == unchecked((int) 0x8007203A))
+                        if (e.ErrorCode == (int)ADErrorCode.AD_SERVERDOWN)
                         {
                             throw new Exception(
                                 string.Format(GlobalStrings.DomainNotAccessible_Message,
@@ -398,7 +398,7 @@ namespace DALRITRO.Server.WindowsService
                     // This uses the same COM error mapping as CreateAdmin. Only COM errors thrown
                     // inside the import block are translated here; other exceptions go to the
                     // outer handlers.
-                    if (e.ErrorCode == unchecked((int) 0x8007203A))
+                    if (e.ErrorCode == (int)ADErrorCode.AD_SERVERDOWN)
                     {
                         throw new Exception(
                             string.Format(GlobalStrings.DomainNotAccessible_Message, ClientHostInfo.GetDomain()),
