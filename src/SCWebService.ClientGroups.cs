@@ -241,9 +241,7 @@ namespace DALRITRO.Server.WindowsService
 					throw new MyException(GlobalStrings.SessionTimeout_Message, (int)ServerErrorCodes.SessionIDExpired);
 				}
 
-			    List<Guid> buffredClientGroupID = UserCache.Current.GetBufferredClientGroupID(userID, adminGroupIDList);
-
-			    return buffredClientGroupID.Count == 0;
+			    return UserCache.Current.GetBufferredClientGroupID(userID, adminGroupIDList).Count == 0;
 			}
 			catch (MyException ex)
 			{
@@ -488,11 +486,11 @@ namespace DALRITRO.Server.WindowsService
 							}
 							else
 							{
-								ClientInfo orinalClient;
-								if (ClientCache.Current.GetClientByID(c.x_ID, out orinalClient))
+								ClientInfo originalClient;
+								if (ClientCache.Current.GetClientByID(c.x_ID, out originalClient))
 								{
-									ClientCache.Current.MoveClientToGroup(orinalClient, c.GroupID.Value);
-									orinalClient.DomainHostUUID = c.DomainHostUUID;
+									ClientCache.Current.MoveClientToGroup(originalClient, c.GroupID.Value);
+									originalClient.DomainHostUUID = c.DomainHostUUID;
 								}
 							}
 						}
