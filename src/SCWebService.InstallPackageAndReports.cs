@@ -485,14 +485,14 @@ namespace DALRITRO.Server.WindowsService
                 {
                     // For this one fixed group ID, the online count covers all clients instead of
                     // only the listed groups.
-                    var isSystemAdmin = group.ID == new Guid("00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1");
+                    var isRootGroup = group.ID == new Guid("00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1");
                     // Whether child groups are included in the cache counts follows
                     // isContainsChild, the same as in the database query.
                     var groups = bo.GetChildGroupByGroupID(group.ID, isContainsChild);
                     result.TotalClient = ClientCache.Current.GetTotalClientCountByGroup(groups);
                     result.SOLSALIXClient = ClientCache.Current.GetSOLSALIXClientCountByGroup(groups);
                     result.MBAEClient = ClientCache.Current.GetMBAEClientCountByGroup(groups);
-                    if (isSystemAdmin)
+                    if (isRootGroup)
                     {
                         result.OnlineClient = ClientCache.Current.GetAllOnlineClientCount();
                     }
