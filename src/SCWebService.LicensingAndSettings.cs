@@ -80,15 +80,15 @@ namespace DALRITRO.Server.WindowsService
             catch (Exception ex)
             {
                 SC.Common.Logger.Instance.Error(ex, "There was an error getting the product license info for all products: {0}", ex);
-                MyException obj = ex as MyException;
+                MyException myException = ex as MyException;
 
-                if (object.ReferenceEquals(null, obj))
+                if (object.ReferenceEquals(null, myException))
                 {
                     throw WebServiceHelper.RaiseException(@"GetProductLicenseInfo", ex.Message, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
                 else
                 {
-                    throw WebServiceHelper.RaiseException(@"GetProductLicenseInfo", obj.Message, obj.Number, obj.Source, WebServiceHelper.FaultCode.ServerFault);
+                    throw WebServiceHelper.RaiseException(@"GetProductLicenseInfo", myException.Message, myException.Number, myException.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
             }
         }
