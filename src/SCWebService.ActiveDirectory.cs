@@ -164,11 +164,11 @@ namespace DALRITRO.Server.WindowsService
                 // These particular SQL error numbers are reported to the caller as fault number
                 // 1005 instead of the SQL error text alone. All other SqlExceptions pass through
                 // without a number.
-                if (se.Number == -1 ||
-                    se.Number == 2 ||
-                    se.Number == 5 ||
-                    se.Number == 53 ||
-                    se.Number == 87)
+                if (se.Number == (int)ServerErrorCodes.CanntConnetToDB ||
+                    se.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    se.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    se.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible ||
+                    se.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                     throw WebServiceHelper.RaiseException("GetCheckOUInterval", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source,
                                                           WebServiceHelper.FaultCode.ServerFault);
 
@@ -227,11 +227,11 @@ namespace DALRITRO.Server.WindowsService
 
                 // This uses the same SQL error-number mapping to fault 1005 as the other methods
                 // in this class.
-                if (se.Number == -1 ||
-                    se.Number == 2 ||
-                    se.Number == 5 ||
-                    se.Number == 53 ||
-                    se.Number == 87)
+                if (se.Number == (int)ServerErrorCodes.CanntConnetToDB ||
+                    se.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    se.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    se.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible ||
+                    se.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                     throw WebServiceHelper.RaiseException("SetCheckOUInterval", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source,
                                                           WebServiceHelper.FaultCode.ServerFault);
 
@@ -290,11 +290,11 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(se, "Error deleting client log: {0}", se);
 
-                if (se.Number == -1 ||
-                    se.Number == 2 ||
-                    se.Number == 5 ||
-                    se.Number == 53 ||
-                    se.Number == 87)
+                if (se.Number == (int)ServerErrorCodes.CanntConnetToDB ||
+                    se.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    se.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    se.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible ||
+                    se.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                     throw WebServiceHelper.RaiseException("DeleteClientLog", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source,
                                                           WebServiceHelper.FaultCode.ServerFault);
 
@@ -339,11 +339,11 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(se, "Error deleting all client logs: {0}", se);
 
-                if (se.Number == -1 ||
-                    se.Number == 2 ||
-                    se.Number == 5 ||
-                    se.Number == 53 ||
-                    se.Number == 87)
+                if (se.Number == (int)ServerErrorCodes.CanntConnetToDB ||
+                    se.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    se.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    se.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible ||
+                    se.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                     throw WebServiceHelper.RaiseException("DeleteAllClientLog", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source,
                                                           WebServiceHelper.FaultCode.ServerFault);
 
@@ -392,11 +392,11 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(se, "Error deleting all client security logs: {0}", se);
 
-                if (se.Number == -1 ||
-                    se.Number == 2 ||
-                    se.Number == 5 ||
-                    se.Number == 53 ||
-                    se.Number == 87)
+                if (se.Number == (int)ServerErrorCodes.CanntConnetToDB ||
+                    se.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    se.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    se.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible ||
+                    se.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                     throw WebServiceHelper.RaiseException("DeleteAllClientSecurityLog", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source,
                                                           WebServiceHelper.FaultCode.ServerFault);
 
@@ -443,11 +443,11 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(se, "Error deleting client security log: {0}", se);
 
-                if (se.Number == -1 ||
-                    se.Number == 2 ||
-                    se.Number == 5 ||
-                    se.Number == 53 ||
-                    se.Number == 87)
+                if (se.Number == (int)ServerErrorCodes.CanntConnetToDB ||
+                    se.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    se.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    se.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible ||
+                    se.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                     throw WebServiceHelper.RaiseException("DeleteClientSecurityLog", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source,
                                                           WebServiceHelper.FaultCode.ServerFault);
 
@@ -492,11 +492,11 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(se, "Error getting policy name by client ID: {0}", se);
 
-                if (se.Number == -1 ||
-                    se.Number == 2 ||
-                    se.Number == 5 ||
-                    se.Number == 53 ||
-                    se.Number == 87)
+                if (se.Number == (int)ServerErrorCodes.CanntConnetToDB ||
+                    se.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    se.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    se.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible ||
+                    se.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                     throw WebServiceHelper.RaiseException("GetPolicyNameByClientID", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source,
                                                           WebServiceHelper.FaultCode.ServerFault);
 

@@ -234,11 +234,11 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(ex, "Error syncing admins: {0}", ex);
                 // These SQL error numbers are sent to the client as fault number 1005. Any other
                 // SqlException is sent with its message only, without a number.
-                if (ex.Number == -1
-                    || ex.Number == 2
-                    || ex.Number == 5
-                    || ex.Number == 53
-                    || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB
+                    || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist
+                    || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied
+                    || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible
+                    || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException(
                         "SyncAdminList",
@@ -346,11 +346,11 @@ namespace DALRITRO.Server.WindowsService
             catch (SqlException ex)
             {
                 Logger.Instance.Error(ex, "Error enabling admin: {0}", ex);
-                if (ex.Number == -1
-                    || ex.Number == 2
-                    || ex.Number == 5
-                    || ex.Number == 53
-                    || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB
+                    || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist
+                    || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied
+                    || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible
+                    || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException(
                         "EnableAdmin",
@@ -455,11 +455,11 @@ namespace DALRITRO.Server.WindowsService
             catch (SqlException ex)
             {
                 Logger.Instance.Error(ex, "Error modifying password for admin {0}: {1}", adminID, ex);
-                if (ex.Number == -1
-                    || ex.Number == 2
-                    || ex.Number == 5
-                    || ex.Number == 53
-                    || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB
+                    || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist
+                    || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied
+                    || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible
+                    || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException(
                         "ModifyAdminPassword",
@@ -602,11 +602,11 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(ex, "Error with admin logon: {0}", ex);
                 Logger.Instance.Error("SqlException number: {0}", ex.Number);
-                if (ex.Number == -1
-                    || ex.Number == 2
-                    || ex.Number == 5
-                    || ex.Number == 53
-                    || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB
+                    || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist
+                    || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied
+                    || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible
+                    || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException(
                         "AdminLogon",
@@ -831,11 +831,11 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(ex, "Error setting the domain admin: {0}", ex);
 
-                if (ex.Number == -1
-                    || ex.Number == 2
-                    || ex.Number == 5
-                    || ex.Number == 53
-                    || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB
+                    || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist
+                    || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied
+                    || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible
+                    || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException(
                         "SetDomainAdmin",
@@ -930,11 +930,11 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(ex, "Error getting domain admin name: {0}", ex);
 
-                if (ex.Number == -1
-                    || ex.Number == 2
-                    || ex.Number == 5
-                    || ex.Number == 53
-                    || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB
+                    || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist
+                    || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied
+                    || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible
+                    || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException(
                         "GetDomainAdminName",
@@ -1028,11 +1028,11 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(ex, "Error removing domain admin: {0}", ex);
 
-                if (ex.Number == -1
-                    || ex.Number == 2
-                    || ex.Number == 5
-                    || ex.Number == 53
-                    || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB
+                    || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist
+                    || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied
+                    || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible
+                    || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException(
                         "RemoveDomainAdmin",

@@ -71,7 +71,7 @@ namespace DALRITRO.Server.WindowsService
 			catch (SqlException ex)
 			{
 				Logger.Instance.Error(ex, "Error clearing scan result: {0}", ex);
-				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+				if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("ClearScanResult", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
@@ -152,7 +152,7 @@ namespace DALRITRO.Server.WindowsService
 			catch (SqlException ex)
 			{
 				Logger.Instance.Error(ex, "Error removing scan result: {0}", ex);
-				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+				if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("RemoveScanResult", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
@@ -251,7 +251,7 @@ namespace DALRITRO.Server.WindowsService
 			catch (SqlException ex)
 			{
 				Logger.Instance.Error(ex, "Error removing scan result: {0}", ex);
-				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+				if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("UserNoGroups", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
@@ -298,7 +298,7 @@ namespace DALRITRO.Server.WindowsService
 			catch (SqlException ex)
 			{
 				Logger.Instance.Error(ex, "Error getting client group info: {0}", ex);
-				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+				if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("GetClientGroupInfo", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
@@ -363,7 +363,7 @@ namespace DALRITRO.Server.WindowsService
 			catch (SqlException ex)
 			{
 				Logger.Instance.Error(ex, "Error creating client group: {0}", ex);
-				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+				if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("CreateClientGroup", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
@@ -505,7 +505,7 @@ namespace DALRITRO.Server.WindowsService
 			catch (SqlException ex)
 			{
 				Logger.Instance.Error(ex, "Error importing OU to client group: {0}", ex);
-				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+				if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("ImportOUToClientGroup", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
@@ -570,7 +570,7 @@ namespace DALRITRO.Server.WindowsService
 			catch (SqlException ex)
 			{
 				Logger.Instance.Error(ex, "Error modifying client group name: {0}", ex);
-				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+				if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("ModifyClientGroupName", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
@@ -657,7 +657,7 @@ namespace DALRITRO.Server.WindowsService
 			catch (SqlException ex)
 			{
 				Logger.Instance.Error(ex, "Error deleting client group: {0}", ex);
-				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+				if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("DeleteClientGroupInfo", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
@@ -735,7 +735,7 @@ namespace DALRITRO.Server.WindowsService
 			catch (SqlException ex)
 			{
 				Logger.Instance.Error(ex, "Error moving clients to group: {0}", ex);
-				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+				if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("MoveClientsToGroup", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
@@ -807,7 +807,7 @@ namespace DALRITRO.Server.WindowsService
 			catch (SqlException ex)
 			{
 				Logger.Instance.Error(ex, "Error moving client to group: {0}", ex);
-				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+				if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("MoveClientGroup", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
 				}

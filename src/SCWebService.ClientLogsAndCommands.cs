@@ -58,7 +58,7 @@ namespace DALRITRO.Server.WindowsService
             catch (System.Data.SqlClient.SqlException ex)
             {
                 Logger.Instance.Error(ex, "Error deleting system log for {0}: {1}", clientID, ex);
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("DeleteSystemLog", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -116,7 +116,7 @@ namespace DALRITRO.Server.WindowsService
             catch (System.Data.SqlClient.SqlException ex)
             {
                 Logger.Instance.Error(ex, "Error getting system log for {0}: {1}", clientID, ex);
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("GetSystemLogByClientID", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -171,7 +171,7 @@ namespace DALRITRO.Server.WindowsService
             catch (System.Data.SqlClient.SqlException ex)
             {
                 Logger.Instance.Error(ex, "Error deleting security log for {0}: {1}", clientID, ex);
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("DeleteSecurityLog", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -229,7 +229,7 @@ namespace DALRITRO.Server.WindowsService
             catch (System.Data.SqlClient.SqlException ex)
             {
                 Logger.Instance.Error(ex, "Error getting security log list by condition: {0}", ex);
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("GetSecurityLogListByCondition", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -278,7 +278,7 @@ namespace DALRITRO.Server.WindowsService
             catch (System.Data.SqlClient.SqlException ex)
             {
                 Logger.Instance.Error(ex, "Error getting security log count by condition: {0}", ex);
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("GetSecurityLogCountByCondition", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -383,7 +383,7 @@ namespace DALRITRO.Server.WindowsService
             catch (System.Data.SqlClient.SqlException ex)
             {
                 Logger.Instance.Error(ex, "Error sending command to clients: {0}", ex);
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("SendCommandToClients", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -487,7 +487,7 @@ namespace DALRITRO.Server.WindowsService
             catch (System.Data.SqlClient.SqlException ex)
             {
                 Logger.Instance.Error(ex, "Error sending command to client group: {0}", ex);
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("SendCommandToClientGroup", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -583,7 +583,7 @@ namespace DALRITRO.Server.WindowsService
             catch (System.Data.SqlClient.SqlException ex)
             {
                 Logger.Instance.Error(ex, "Error sending restore command to clients: {0}", ex);
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("SendRestoreCommandToClients", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }

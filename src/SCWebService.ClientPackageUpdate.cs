@@ -75,7 +75,7 @@ namespace DALRITRO.Server.WindowsService
 			catch(System.Data.SqlClient.SqlException se)
 			{
 				Logger.Instance.Error(se, "Error checking client package from internet: {0}", se);
-				if(se.Number == -1 || se.Number == 2 || se.Number == 5 || se.Number == 53 || se.Number == 87)
+				if(se.Number == (int)ServerErrorCodes.CanntConnetToDB || se.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || se.Number == (int)DBErrorCodes.SQLServer_AccessDenied || se.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || se.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("CheckClientPackageFromInternet", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
@@ -236,7 +236,7 @@ namespace DALRITRO.Server.WindowsService
 			catch(System.Data.SqlClient.SqlException se)
 			{
 				Logger.Instance.Error(se, "Error downloading client package from internet: {0}", se);
-				if(se.Number == -1 || se.Number == 2 || se.Number == 5 || se.Number == 53 || se.Number == 87)
+				if(se.Number == (int)ServerErrorCodes.CanntConnetToDB || se.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || se.Number == (int)DBErrorCodes.SQLServer_AccessDenied || se.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || se.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("DownloadClientPackageFromInternet", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
@@ -416,7 +416,7 @@ namespace DALRITRO.Server.WindowsService
 			catch(System.Data.SqlClient.SqlException se)
 			{
 				Logger.Instance.Error(se, "Error getting admin log list: {0}", se);
-				if(se.Number == -1 || se.Number == 2 || se.Number == 5 || se.Number == 53 || se.Number == 87)
+				if(se.Number == (int)ServerErrorCodes.CanntConnetToDB || se.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || se.Number == (int)DBErrorCodes.SQLServer_AccessDenied || se.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || se.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("GetAdminLogList", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
@@ -453,7 +453,7 @@ namespace DALRITRO.Server.WindowsService
 			catch(System.Data.SqlClient.SqlException se)
 			{
 				Logger.Instance.Error(se, "Error getting admin log count: {0}", se);
-				if(se.Number == -1 || se.Number == 2 || se.Number == 5 || se.Number == 53 || se.Number == 87)
+				if(se.Number == (int)ServerErrorCodes.CanntConnetToDB || se.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || se.Number == (int)DBErrorCodes.SQLServer_AccessDenied || se.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || se.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("GetAdminLogCount", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
@@ -497,7 +497,7 @@ namespace DALRITRO.Server.WindowsService
 			catch(System.Data.SqlClient.SqlException se)
 			{
 				Logger.Instance.Error(se, "Error clearing admin log: {0}", se);
-				if(se.Number == -1 || se.Number == 2 || se.Number == 5 || se.Number == 53 || se.Number == 87)
+				if(se.Number == (int)ServerErrorCodes.CanntConnetToDB || se.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || se.Number == (int)DBErrorCodes.SQLServer_AccessDenied || se.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || se.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("ClearAdminLog", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
@@ -574,7 +574,7 @@ namespace DALRITRO.Server.WindowsService
 			catch(System.Data.SqlClient.SqlException se)
 			{
 				Logger.Instance.Error(se, "Error executing computer scan: {0}", se);
-				if(se.Number == -1 || se.Number == 2 || se.Number == 5 || se.Number == 53 || se.Number == 87)
+				if(se.Number == (int)ServerErrorCodes.CanntConnetToDB || se.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || se.Number == (int)DBErrorCodes.SQLServer_AccessDenied || se.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || se.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("ExecuteComputerScan", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source, WebServiceHelper.FaultCode.ServerFault);
 				}
@@ -646,7 +646,7 @@ namespace DALRITRO.Server.WindowsService
 			catch(System.Data.SqlClient.SqlException se)
 			{
 				Logger.Instance.Error(se, "Error executing computer scan by list: {0}", se);
-				if(se.Number == -1 || se.Number == 2 || se.Number == 5 || se.Number == 53 || se.Number == 87)
+				if(se.Number == (int)ServerErrorCodes.CanntConnetToDB || se.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || se.Number == (int)DBErrorCodes.SQLServer_AccessDenied || se.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || se.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("ExecuteComputerScanByList", se.Message, (int)DBErrorCodes.SQLServerConnectionFailed, se.Source, WebServiceHelper.FaultCode.ServerFault);
 				}

@@ -190,7 +190,7 @@ namespace DALRITRO.Server.WindowsService
 				Logger.Instance.Error(ex, "Error executing computer scan by OU: {0}", ex);
 				// These SQL error numbers are mapped to fault code 1005 for the client. Any other
 				// SQL error is raised without a number.
-				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+				if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("ExecuteComputerScanByOU", ex.Message,
 						(int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
@@ -644,7 +644,7 @@ namespace DALRITRO.Server.WindowsService
 			catch (System.Data.SqlClient.SqlException ex)
 			{
 				Logger.Instance.Error(ex, "Error getting computer scan results: {0}", ex);
-				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+				if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("GetComputerScanResult", ex.Message,
 						(int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
@@ -855,7 +855,7 @@ namespace DALRITRO.Server.WindowsService
 			catch (System.Data.SqlClient.SqlException ex)
 			{
 				Logger.Instance.Error(ex, "Error setting remote client install as ignore object: {0}", ex);
-				if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+				if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
 				{
 					throw WebServiceHelper.RaiseException("SetRemoteInstallClientAsIgnoreObject", ex.Message,
 						(int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);

@@ -62,11 +62,11 @@ namespace DALRITRO.Server.WindowsService{
             catch (SqlException e)
             {
                 Logger.Instance.Error(e,"Error adding ignored object to all policies: {0}", e);
-                if (e.Number == -1 ||
-                    e.Number == 2 ||
-                    e.Number == 5 ||
-                    e.Number == 53 ||
-                    e.Number == 87)
+                if (e.Number == (int)ServerErrorCodes.CanntConnetToDB ||
+                    e.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    e.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("AddIgnoreObjectToAllPolicy", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -181,11 +181,11 @@ namespace DALRITRO.Server.WindowsService{
             catch (SqlException e)
             {
                 Logger.Instance.Error(e,"Error adding exclusion object to client policy: {0}", e);
-                if (e.Number == -1 ||
-                    e.Number == 2 ||
-                    e.Number == 5 ||
-                    e.Number == 53 ||
-                    e.Number == 87)
+                if (e.Number == (int)ServerErrorCodes.CanntConnetToDB ||
+                    e.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    e.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 
                 {
                     throw WebServiceHelper.RaiseException("AddExclusionObjectToClientPolicy", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source, WebServiceHelper.FaultCode.ServerFault);
@@ -247,11 +247,11 @@ namespace DALRITRO.Server.WindowsService{
             catch (SqlException e)
             {
                 Logger.Instance.Error(e, "Error adding ignored object to all policies: {0}", e);
-                if (e.Number == -1 ||
-                    e.Number == 2 ||
-                    e.Number == 5 ||
-                    e.Number == 53 ||
-                    e.Number == 87)
+                if (e.Number == (int)ServerErrorCodes.CanntConnetToDB ||
+                    e.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    e.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("AddIgnoreObjectToAllPolicy", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -308,11 +308,11 @@ namespace DALRITRO.Server.WindowsService{
             catch (SqlException e)
             {
                 Logger.Instance.Error(e,"Error adding exclusion object to all policies: {0}", e);
-                if (e.Number == -1 ||
-                    e.Number == 2 ||
-                    e.Number == 5 ||
-                    e.Number == 53 ||
-                    e.Number == 87)
+                if (e.Number == (int)ServerErrorCodes.CanntConnetToDB ||
+                    e.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    e.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 
                 {
                     throw WebServiceHelper.RaiseException("AddExclusionObjectToAllPolicy", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source, WebServiceHelper.FaultCode.ServerFault);
@@ -637,11 +637,11 @@ namespace DALRITRO.Server.WindowsService{
             catch (SqlException e)
             {
                 Logger.Instance.Error(e,"Error getting client {0}: {1}", clientID, e);
-                if (e.Number == -1 ||
-                    e.Number == 2 ||
-                    e.Number == 5 ||
-                    e.Number == 53 ||
-                    e.Number == 87)
+                if (e.Number == (int)ServerErrorCodes.CanntConnetToDB ||
+                    e.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    e.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("GetClientInfoByID", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -683,11 +683,11 @@ namespace DALRITRO.Server.WindowsService{
             catch (SqlException e)
             {
                 Logger.Instance.Error(e,"Error getting client list: {0}", e);
-                if (e.Number == -1 ||
-                    e.Number == 2 ||
-                    e.Number == 5 ||
-                    e.Number == 53 ||
-                    e.Number == 87)
+                if (e.Number == (int)ServerErrorCodes.CanntConnetToDB ||
+                    e.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    e.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("GetClientList", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -729,11 +729,11 @@ namespace DALRITRO.Server.WindowsService{
             catch (SqlException e)
             {
                 Logger.Instance.Error(e,"Error getting client count: {0}", e);
-                if (e.Number == -1 ||
-                    e.Number == 2 ||
-                    e.Number == 5 ||
-                    e.Number == 53 ||
-                    e.Number == 87)
+                if (e.Number == (int)ServerErrorCodes.CanntConnetToDB ||
+                    e.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    e.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("GetClientCount", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -775,11 +775,11 @@ namespace DALRITRO.Server.WindowsService{
             catch (SqlException e)
             {
                 Logger.Instance.Error(e,"Error removing clients: {0}", e);
-                if (e.Number == -1 ||
-                    e.Number == 2 ||
-                    e.Number == 5 ||
-                    e.Number == 53 ||
-                    e.Number == 87)
+                if (e.Number == (int)ServerErrorCodes.CanntConnetToDB ||
+                    e.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    e.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("RemoveClients", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source, WebServiceHelper.FaultCode.ServerFault);
                 }

@@ -294,7 +294,7 @@ namespace DALRITRO.Server.WindowsService
                 Logger.Instance.Error(ex, "Error getting signature config info: {0}", ex);
                 // These SQL error numbers are reported with fault number 1005. Any other
                 // SqlException is raised without a number.
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("GetSignatureConfigInfo", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -412,7 +412,7 @@ namespace DALRITRO.Server.WindowsService
             catch (SqlException ex)
             {
                 Logger.Instance.Error(ex, "Error modifying signature config info: {0}", ex);
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("ModifySignatureConfigInfo", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -512,7 +512,7 @@ namespace DALRITRO.Server.WindowsService
             catch (SqlException ex)
             {
                 Logger.Instance.Error(ex, "Error getting overall system status: {0}", ex);
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("GetOverallSystemStatus", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -570,7 +570,7 @@ namespace DALRITRO.Server.WindowsService
             catch (SqlException ex)
             {
                 Logger.Instance.Error(ex, "Error getting the number of online clients in the past 24 hours: {0}", ex);
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("GetOnlineClientNumberIn24Hours", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -614,7 +614,7 @@ namespace DALRITRO.Server.WindowsService
             catch (SqlException ex)
             {
                 Logger.Instance.Error(ex, "Error getting the number of threats detected in the past 24 hours: {0}", ex);
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("GetThreatDetectedIn24Hours", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -671,7 +671,7 @@ namespace DALRITRO.Server.WindowsService
             catch (SqlException ex)
             {
                 Logger.Instance.Error(ex, "Error getting the top 10 threats: {0}", ex);
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("GetTop10Threat", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -727,7 +727,7 @@ namespace DALRITRO.Server.WindowsService
             catch (SqlException ex)
             {
                 Logger.Instance.Error(ex, "Error getting the top 10 exploits: {0}", ex);
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("GetTop10Exploits", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -782,7 +782,7 @@ namespace DALRITRO.Server.WindowsService
             catch (SqlException ex)
             {
                 Logger.Instance.Error(ex, "Error getting the top 10 applications: {0}", ex);
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("GetTop10Application", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -837,7 +837,7 @@ namespace DALRITRO.Server.WindowsService
             catch (SqlException ex)
             {
                 Logger.Instance.Error(ex, "Error getting the top 10 clients with the most alerts: {0}", ex);
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("GetTop10ClientWithMostAlerts", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed, ex.Source, WebServiceHelper.FaultCode.ServerFault);
                 }

@@ -64,7 +64,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(ex, "Error getting notification info: {0}", ex);
 
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     //Failed to connect to server.
                     throw WebServiceHelper.RaiseException("GetNotificationInfo", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed,
@@ -125,7 +125,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(ex, "Error setting notification info: {0}", ex);
 
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     //Failed to connect to server.
                     throw WebServiceHelper.RaiseException("SetNotificationInfo", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed,
@@ -575,7 +575,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error("There was an error getting SyslogConfiguration: {0}", ex);
 
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     //Failed to connect to server.
                     throw WebServiceHelper.RaiseException("GetSyslogConfiguration", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed,
@@ -631,7 +631,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error("There was an error setting SyslogConfiguration: {0}", ex);
 
-                if (ex.Number == -1 || ex.Number == 2 || ex.Number == 5 || ex.Number == 53 || ex.Number == 87)
+                if (ex.Number == (int)ServerErrorCodes.CanntConnetToDB || ex.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || ex.Number == (int)DBErrorCodes.SQLServer_AccessDenied || ex.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || ex.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     //Failed to connect to server.
                     throw WebServiceHelper.RaiseException("SetSyslogConfiguration", ex.Message, (int)DBErrorCodes.SQLServerConnectionFailed,

@@ -65,7 +65,7 @@ namespace DALRITRO.Server.WindowsService
                 // These SQL error numbers are all reported to the client as fault number 1005.
                 // Every other SQL error is raised without a number. The same list is repeated in
                 // each method, so a change here must be made in all of them.
-                if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
+                if ((sqlerror.Number == (int)ServerErrorCodes.CanntConnetToDB) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_ServerNotExist) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_AccessDenied) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound))
                 {
                     throw WebServiceHelper.RaiseException("GetTop10ClientWithMostExploits", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -115,7 +115,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(sqlerror, "Error getting the top 10 users with the most alerts: {0}", sqlerror);
 
-                if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
+                if ((sqlerror.Number == (int)ServerErrorCodes.CanntConnetToDB) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_ServerNotExist) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_AccessDenied) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound))
                 {
                     throw WebServiceHelper.RaiseException("GetTop10UserWithMostAlerts", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -166,7 +166,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(sqlerror, "Error getting the top 10 users with the most exploits: {0}", sqlerror);
 
-                if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
+                if ((sqlerror.Number == (int)ServerErrorCodes.CanntConnetToDB) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_ServerNotExist) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_AccessDenied) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound))
                 {
                     throw WebServiceHelper.RaiseException("GetTop10UserWithMostExploits", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -219,7 +219,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(sqlerror, "Error getting threat on machine statistics: {0}", sqlerror);
 
-                if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
+                if ((sqlerror.Number == (int)ServerErrorCodes.CanntConnetToDB) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_ServerNotExist) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_AccessDenied) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound))
                 {
                     throw WebServiceHelper.RaiseException("GetThreatOnMachineStatistics", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -268,7 +268,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(sqlerror, "Error getting threat on machine count: {0}", sqlerror);
 
-                if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
+                if ((sqlerror.Number == (int)ServerErrorCodes.CanntConnetToDB) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_ServerNotExist) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_AccessDenied) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound))
                 {
                     throw WebServiceHelper.RaiseException("GetThreatOnMachineCount", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -367,7 +367,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(sqlerror, "Error getting deployed client statistics: {0}", sqlerror);
 
-                if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
+                if ((sqlerror.Number == (int)ServerErrorCodes.CanntConnetToDB) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_ServerNotExist) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_AccessDenied) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound))
                 {
                     throw WebServiceHelper.RaiseException("GetDeployedClient", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -414,7 +414,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(sqlerror, "Error getting server system status: {0}", sqlerror);
 
-                if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
+                if ((sqlerror.Number == (int)ServerErrorCodes.CanntConnetToDB) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_ServerNotExist) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_AccessDenied) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound))
                 {
                     throw WebServiceHelper.RaiseException("GetServerSystemStatus", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -456,7 +456,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(sqlerror, "Error getting server system status: {0}", sqlerror);
 
-                if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
+                if ((sqlerror.Number == (int)ServerErrorCodes.CanntConnetToDB) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_ServerNotExist) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_AccessDenied) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound))
                 {
                     throw WebServiceHelper.RaiseException("GetThreatDetectionTrend", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -499,7 +499,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(sqlerror, "Error getting threat correction trend: {0}", sqlerror);
 
-                if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
+                if ((sqlerror.Number == (int)ServerErrorCodes.CanntConnetToDB) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_ServerNotExist) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_AccessDenied) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound))
                 {
                     throw WebServiceHelper.RaiseException("GetThreatCorrectionTrend", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -548,7 +548,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(sqlerror, "Error getting command statistics: {0}", sqlerror);
 
-                if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
+                if ((sqlerror.Number == (int)ServerErrorCodes.CanntConnetToDB) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_ServerNotExist) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_AccessDenied) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound))
                 {
                     throw WebServiceHelper.RaiseException("GetCommandStatistics", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -598,7 +598,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(sqlerror, "Error getting threat detection stats by day: {0}", sqlerror);
 
-                if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
+                if ((sqlerror.Number == (int)ServerErrorCodes.CanntConnetToDB) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_ServerNotExist) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_AccessDenied) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound))
                 {
                     throw WebServiceHelper.RaiseException("GetThreatDetectionStatisticsByDay", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -647,7 +647,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(sqlerror, "Error getting exploit detection stats by day: {0}", sqlerror);
 
-                if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
+                if ((sqlerror.Number == (int)ServerErrorCodes.CanntConnetToDB) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_ServerNotExist) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_AccessDenied) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound))
                 {
                     throw WebServiceHelper.RaiseException("GetExploitsDetectionStatisticsByDay", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
@@ -697,7 +697,7 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(sqlerror, "Error getting threat detection stats by week: {0}", sqlerror);
 
-                if ((sqlerror.Number == -1) || (sqlerror.Number == 2) || (sqlerror.Number == 5) || (sqlerror.Number == 53) || (sqlerror.Number == 87))
+                if ((sqlerror.Number == (int)ServerErrorCodes.CanntConnetToDB) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_ServerNotExist) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_AccessDenied) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible) || (sqlerror.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound))
                 {
                     throw WebServiceHelper.RaiseException("GetThreatDetectionStatisticsByWeek", sqlerror.Message, (int)DBErrorCodes.SQLServerConnectionFailed, sqlerror.Source, WebServiceHelper.FaultCode.ServerFault);
                 }

@@ -130,11 +130,11 @@ namespace DALRITRO.Server.WindowsService
             catch (SqlException e)
             {
                 Logger.Instance.Error(e, "Error getting defs from internet: {0}", e);
-                if (e.Number == -1 ||
-                    e.Number == 2 ||
-                    e.Number == 5 ||
-                    e.Number == 53 ||
-                    e.Number == 87)
+                if (e.Number == (int)ServerErrorCodes.CanntConnetToDB ||
+                    e.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    e.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("DownloadSignatureFromInternet", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source,
                                                           WebServiceHelper.FaultCode.ServerFault);
@@ -378,11 +378,11 @@ namespace DALRITRO.Server.WindowsService
             catch (SqlException e)
             {
                 Logger.Instance.Error(e, "Error importing client package: {0}", e);
-                if (e.Number == -1 ||
-                    e.Number == 2 ||
-                    e.Number == 5 ||
-                    e.Number == 53 ||
-                    e.Number == 87)
+                if (e.Number == (int)ServerErrorCodes.CanntConnetToDB ||
+                    e.Number == (int)DBErrorCodes.SQLServer_ServerNotExist ||
+                    e.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible ||
+                    e.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("ImportClientPackage", e.Message, (int)DBErrorCodes.SQLServerConnectionFailed, e.Source,
                                                           WebServiceHelper.FaultCode.ServerFault);

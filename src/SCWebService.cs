@@ -269,8 +269,8 @@ namespace DALRITRO.Server.WindowsService
 
                 // These SQL error numbers are passed to the client with code 1005. Any other SQL
                 // error is passed on without a code.
-                if (exception.Number == -1 || exception.Number == 2 || exception.Number == 5 ||
-                    exception.Number == 53 || exception.Number == 87)
+                if (exception.Number == (int)ServerErrorCodes.CanntConnetToDB || exception.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || exception.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    exception.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || exception.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("CreateAdmin", exception.Message, (int)DBErrorCodes.SQLServerConnectionFailed, exception.Source,
                         WebServiceHelper.FaultCode.ServerFault);
@@ -428,8 +428,8 @@ namespace DALRITRO.Server.WindowsService
                         WebServiceHelper.FaultCode.ServerFault);
                 }
 
-                if (exception.Number == -1 || exception.Number == 2 || exception.Number == 5 ||
-                    exception.Number == 53 || exception.Number == 87)
+                if (exception.Number == (int)ServerErrorCodes.CanntConnetToDB || exception.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || exception.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    exception.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || exception.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("BatchCreateAdmin", exception.Message, (int)DBErrorCodes.SQLServerConnectionFailed, exception.Source,
                         WebServiceHelper.FaultCode.ServerFault);
@@ -526,8 +526,8 @@ namespace DALRITRO.Server.WindowsService
                         exception.Source, WebServiceHelper.FaultCode.ServerFault);
                 }
 
-                if (exception.Number == -1 || exception.Number == 2 || exception.Number == 5 ||
-                    exception.Number == 53 || exception.Number == 87)
+                if (exception.Number == (int)ServerErrorCodes.CanntConnetToDB || exception.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || exception.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    exception.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || exception.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("CancelBatchCreateAdmin", exception.Message, (int)DBErrorCodes.SQLServerConnectionFailed, exception.Source,
                         WebServiceHelper.FaultCode.ServerFault);
@@ -650,8 +650,8 @@ namespace DALRITRO.Server.WindowsService
                         WebServiceHelper.FaultCode.ServerFault);
                 }
 
-                if (exception.Number == -1 || exception.Number == 2 || exception.Number == 5 ||
-                    exception.Number == 53 || exception.Number == 87)
+                if (exception.Number == (int)ServerErrorCodes.CanntConnetToDB || exception.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || exception.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    exception.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || exception.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("ModifyAdmin", exception.Message, (int)DBErrorCodes.SQLServerConnectionFailed, exception.Source,
                         WebServiceHelper.FaultCode.ServerFault);
@@ -729,8 +729,8 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(exception, "Error removing admin: {0}", exception);
 
-                if (exception.Number == -1 || exception.Number == 2 || exception.Number == 5 ||
-                    exception.Number == 53 || exception.Number == 87)
+                if (exception.Number == (int)ServerErrorCodes.CanntConnetToDB || exception.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || exception.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    exception.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || exception.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("RemoveAdmin", exception.Message, (int)DBErrorCodes.SQLServerConnectionFailed, exception.Source,
                         WebServiceHelper.FaultCode.ServerFault);
@@ -806,8 +806,8 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(exception, "Error removing batch of admins: {0}", exception);
 
-                if (exception.Number == -1 || exception.Number == 2 || exception.Number == 5 ||
-                    exception.Number == 53 || exception.Number == 87)
+                if (exception.Number == (int)ServerErrorCodes.CanntConnetToDB || exception.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || exception.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    exception.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || exception.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("BatchRemoveAdmin", exception.Message, (int)DBErrorCodes.SQLServerConnectionFailed, exception.Source,
                         WebServiceHelper.FaultCode.ServerFault);
@@ -850,8 +850,8 @@ namespace DALRITRO.Server.WindowsService
             {
                 Logger.Instance.Error(exception, "Error getting admin list: {0}", exception);
 
-                if (exception.Number == -1 || exception.Number == 2 || exception.Number == 5 ||
-                    exception.Number == 53 || exception.Number == 87)
+                if (exception.Number == (int)ServerErrorCodes.CanntConnetToDB || exception.Number == (int)DBErrorCodes.SQLServer_ServerNotExist || exception.Number == (int)DBErrorCodes.SQLServer_AccessDenied ||
+                    exception.Number == (int)DBErrorCodes.SQLServer_NetworkNotAccessible || exception.Number == (int)DBErrorCodes.SQLServer_NetworkPathNotFound)
                 {
                     throw WebServiceHelper.RaiseException("GetAdminList", exception.Message, (int)DBErrorCodes.SQLServerConnectionFailed, exception.Source,
                         WebServiceHelper.FaultCode.ServerFault);
